@@ -1,0 +1,11 @@
+using System.Web.Http;
+
+namespace UAWebArchivService.Controller
+{
+    public class AppInstance : ApiController
+    {
+        public AppInstance()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Dralalio.UAComClientWAWI;
+using Dralalio.UACommonDlg.Wawi.BuWkMng;
+
+namespace UAWebCaptureService.Models.Wareneingang
+{
+    /// <summary>
+    /// Shared base, so every request brings the processing context.
+    /// </summary>
+    public class WawiRequestBase
+    {
+        public BuWkStateContext Context { get; set; }
+    }
+}

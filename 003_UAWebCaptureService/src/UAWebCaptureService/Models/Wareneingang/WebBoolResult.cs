@@ -1,0 +1,34 @@
+using System;
+using System.Runtime.Serialization;
+using Dralalio.UAComClientWAWI;
+using Dralalio.UACommonDlg.Wawi.BuWkMng;
+
+namespace UAWebCaptureService.Models.Wareneingang
+{
+    [Serializable]
+    [DataContract]
+    public class WebBoolResult
+    {
+        public bool Result { get; set; }
+        public string ErrorMsg { get; set; }
+
+        /// <summary>
+        /// Defaults to success with an empty message, so callers only set members when something
+        /// fails.
+        /// </summary>
+        public WebBoolResult()
+        {
+            Result = true;
+            ErrorMsg = string.Empty;
+        }
+
+        /// <summary>
+        /// The message is stored as given and may be null.
+        /// </summary>
+        public WebBoolResult(bool bResult, string sErrorMessage)
+        {
+            Result = bResult;
+            ErrorMsg = sErrorMessage;
+        }
+    }
+}
