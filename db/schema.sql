@@ -1,0 +1,31 @@
+-- PostgreSQL stand-in for the product database: the tables and columns the given SQL and the stand-ins use,
+-- and the functions that let the given SQL Server-style SQL run unchanged.
+
+-- SQL Server compatibility
+CREATE FUNCTION ISNULL(anyelement, anyelement) RETURNS anyelement AS 'SELECT COALESCE($1, $2)' LANGUAGE SQL IMMUTABLE;
+CREATE FUNCTION LEN(text) RETURNS integer AS 'SELECT length(rtrim($1))' LANGUAGE SQL IMMUTABLE;
+CREATE FUNCTION text_concat_plus(text, text) RETURNS text AS 'SELECT $1 || $2' LANGUAGE SQL IMMUTABLE;
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = text_concat_plus);
+
+-- System parameters and system variables (CBaseContext.LoadSysPara, SystemContextVarHelper)
+CREATE TABLE SYSPARA_ (
+    NAME varchar(100) PRIMARY KEY,
+    INT_WERT integer,
+    CHAR_WERT varchar(1000)
+);
+
+-- 002 archive
+
+-- 003 capture
+
+-- 003 capture stacks
+
+-- 003 document viewer
+
+-- 005 management accounts
+
+-- 005 management settings
+
+-- 006 workflow
+
+-- 001 accounting import

@@ -1,0 +1,74 @@
+// Stand-in for the connection and system context of the UAManagement library: the settings come from the
+// host's App.config appSettings (ODBC_CONNECTION, DB_TYPE, FIBU, DEF_ROOT, DEF_DATA, DEF_SYNC, DEF_TMP).
+using System;
+using System.Configuration;
+using System.Data.Odbc;
+using System.Globalization;
+using Uniarchiv.Context;
+
+namespace Uniarchiv.Context
+{
+    public enum DBType { MSSQL, Firebird }
+
+    public enum FIBU { KEINE, DATEV, DORRINEX, WAC, Bestellung }
+}
+
+namespace UAManagement
+{
+    public class CConnectionContext
+    {
+        public string ConnStrUD { get; private set; }
+        public string UnidesConnectionString { get { return ConnStrUD; } }
+        public DBType DbType { get; private set; }
+        public FIBU Fibu { get; private set; }
+
+        public CConnectionContext Init(string a = null, string b = null)
+        {
+            ConnStrUD = ConfigurationManager.AppSettings["ODBC_CONNECTION"];
+            DBType dbType;
+            DbType = Enum.TryParse(ConfigurationManager.AppSettings["DB_TYPE"], out dbType) ? dbType : DBType.Firebird;
+            FIBU fibu;
+            Fibu = Enum.TryParse(ConfigurationManager.AppSettings["FIBU"], out fibu) ? fibu : FIBU.KEINE;
+            return this;
+        }
+    }
+}
+
+namespace UAManagement.Context
+{
+    public class CDirs
+    {
+        public string DEF_ROOT { get { return ConfigurationManager.AppSettings["DEF_ROOT"]; } }
+        public string DEF_DATA { get { return ConfigurationManager.AppSettings["DEF_DATA"]; } }
+        public string DEF_SYNC { get { return ConfigurationManager.AppSettings["DEF_SYNC"]; } }
+        public string DEF_TMP { get { return ConfigurationManager.AppSettings["DEF_TMP"]; } }
+    }
+
+    public class CBaseSystemContext
+    {
+        public CBaseSystemContext()
+        {
+            ConContext = new CConnectionContext().Init();
+            Dirs = new CDirs();
+            CurrentCultureInfo = CultureInfo.CurrentCulture;
+        }
+
+        public CConnectionContext ConContext { get; private set; }
+        public CDirs Dirs { get; private set; }
+        public CultureInfo CurrentCultureInfo { get; private set; }
+    }
+
+    public class CBaseContext
+    {
+        /// <summary>INT_WERT of the system parameter, or the default when the row or value is missing.</summary>
+        public static int LoadSysPara(string name, int defaultValue, OdbcConnection con)
+        {
+            using (var cmd = new OdbcCommand("select INT_WERT from SYSPARA_ where NAME = ?", con))
+            {
+                cmd.Parameters.AddWithValue("@NAME", name);
+                object value = cmd.ExecuteScalar();
+                return value == null || value is DBNull ? defaultValue : Convert.ToInt32(value);
+            }
+        }
+    }
+}
