@@ -29,3 +29,15 @@ CREATE TABLE SYSPARA_ (
 -- 006 workflow
 
 -- 001 accounting import
+CREATE TABLE BANKAVENUE_AUSZUEGE (
+    ID serial PRIMARY KEY,
+    IBAN varchar(34),
+    BLZ varchar(20),
+    KONTONR varchar(30),
+    AUSZUGNR integer,
+    DATUM date,
+    ANFANGSSALDO numeric(15,2),
+    ENDSALDO numeric(15,2)
+);
+CREATE VIEW vAuszuege AS
+    SELECT ID, IBAN, BLZ, KONTONR, AUSZUGNR, DATUM, ANFANGSSALDO, ENDSALDO FROM BANKAVENUE_AUSZUEGE;

@@ -230,9 +230,9 @@ namespace Dorrinex.Business.ReWe.Import
                 foreach (string filePath in Directory.EnumerateFiles(path))
                 {
                     string shortFileName = filePath;
-                    // This assumes EnumerateFiles returns paths as path + "\" + name. The
-                    // remaining short name is what GetKey parses.
-                    shortFileName = shortFileName.Replace(path + @"\", "");
+                    // The remaining short name (the file name without its folder) is what GetKey
+                    // parses.
+                    shortFileName = Path.GetFileName(shortFileName);
                     this._tracer.TraceInfo("Datei gefunden: " + shortFileName);
                     if (shortFileName.EndsWith(".txt", true, null))
                     {
@@ -645,7 +645,7 @@ namespace Dorrinex.Business.ReWe.Import
 
             foreach (string filePath in this._originalFiles)
             {
-                string outputFullPath = outputPath + filePath;
+                string outputFullPath = outputPath + Path.GetFileName(filePath);
                 string fallback = this._payPalTurnoversRootPath;
                 fallback += @"Orgabrufe PayPal\";
                 outputFullPath = outputFullPath.Replace(fallback, "");
@@ -692,23 +692,23 @@ namespace Dorrinex.Business.ReWe.Import
             StringBuilder builder = new StringBuilder();
             builder.Append(umsaetze.bankaccount.iban);
             builder.Append(FIELDSEPARATOR);
-            // Empty dates produce no column at all, not an empty one. The balance lines get their
-            // dates from the fetch's from and to dates.
+            // Empty dates produce an empty column. The balance lines get their dates from the
+            // fetch's from and to dates.
             if (umsatz.bookingDateUtc != null
                     && umsatz.bookingDateUtc.Length > 0)
             {
                 DateTime bookingDate = DateTime.ParseExact(umsatz.bookingDateUtc, TIMESTAMPFORMAT, ci);
                 builder.Append(bookingDate.ToString(GERMANDATEFORMAT));
-                builder.Append(FIELDSEPARATOR);
             }
+            builder.Append(FIELDSEPARATOR);
 
             if (umsatz.valueDateUtc != null
                     && umsatz.valueDateUtc.Length > 0)
             {
                 DateTime valueDate = DateTime.ParseExact(umsatz.valueDateUtc, TIMESTAMPFORMAT, ci);
                 builder.Append(valueDate.ToString(GERMANDATEFORMAT));
-                builder.Append(FIELDSEPARATOR);
             }
+            builder.Append(FIELDSEPARATOR);
 
             builder.Append(umsaetze.fetch.fetchNumber);
             builder.Append(FIELDSEPARATOR);

@@ -336,9 +336,9 @@ namespace Dorrinex.Business.ReWe.Import
             string baseFull = Path.GetFullPath(_dstFolder);
             // The trailing separator keeps a sibling folder with the same prefix from matching.
             // For example, "C:\out2\x" does not pass for "C:\out\".
-            if (!baseFull.EndsWith("\\"))
+            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                baseFull += "\\";
+                baseFull += Path.DirectorySeparatorChar;
             }
             string full = Path.GetFullPath(filePath);
             // The comparison ignores case, as Windows file paths do.

@@ -290,7 +290,7 @@ namespace Dorrinex.Business.ReWe.Import
                     // neither it is dropped.
                     if (iban.Length > 0 || (konto.Length > 0 && blz.Length > 0))
                     {
-                        _bankList.Add(new BankInfo(blz, name, konto, "", auszugsnummer, 0, 0, iban, bic, BuDatMin, BuDatMax));
+                        _bankList.Add(new BankInfo(blz, name, konto, fibuKonto, auszugsnummer, 0, 0, iban, bic, BuDatMin, BuDatMax));
                     }
                     else if (fibuKonto.Length > 0)
                     {
@@ -333,9 +333,9 @@ namespace Dorrinex.Business.ReWe.Import
                 }
                 else if (buMonatJahr.Length == 7)
                 {
-                    // For length 7, the month is read from positions 1-2 and the year from 4-7.
-                    int.TryParse(buMonatJahr.Substring(1, 2), out monat);
-                    int.TryParse(buMonatJahr.Substring(4, 4), out jahr);
+                    // For length 7 ("MM/yyyy"), the month is read from positions 0-1 and the year from 3-6.
+                    int.TryParse(buMonatJahr.Substring(0, 2), out monat);
+                    int.TryParse(buMonatJahr.Substring(3, 4), out jahr);
                 }
                 Monat = monat;
                 Jahr = jahr;
