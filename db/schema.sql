@@ -21,6 +21,16 @@ CREATE TABLE SYSPARA_ (
 -- 003 capture stacks
 
 -- 003 document viewer
+-- Capture stacks, folders, documents and pages (CapPageUnionAccessor); page file items (stand-in CPage: ART 0 page
+-- image, 1 full text, 4 annotation; the bytes lie in DEF_DATA\Pages\<SYS_ID>.<EXTENSION>); users (stand-in User)
+CREATE TABLE SYS_STAPEL (ID varchar(40) PRIMARY KEY, USER_ID varchar(20), NAME varchar(100));
+CREATE TABLE SYS_MAPPEN (ID varchar(40) PRIMARY KEY, STAPEL_ID varchar(40), NAME varchar(100), POS integer);
+CREATE TABLE SYS_DMS_HEFT (ID varchar(40) PRIMARY KEY, MAPPEN_ID varchar(40), NAME varchar(100), POS integer,
+    LOCKED varchar(20), LOCK_TIME timestamp);
+CREATE TABLE SYS_DMS_PAGES (SYS_ID varchar(40) PRIMARY KEY, HEFT_ID varchar(40), POS integer);
+CREATE TABLE SYS_DMS_DOC (SYS_ID varchar(40) PRIMARY KEY, PAGE_ID varchar(40), ART integer, DATEINAME varchar(255),
+    EXTENSION varchar(10), ERSTELLT timestamp, ERSTELLER varchar(20), FILESIZE integer);
+CREATE TABLE BENUTZER (KUERZEL varchar(20) PRIMARY KEY, NAME varchar(100));
 
 -- 005 management accounts
 

@@ -61,5 +61,12 @@ namespace UAManagement.Helpers
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
             return (T)Convert.ChangeType(value, type);
         }
+
+        /// <summary>The database server's current time, or null when it cannot be read.</summary>
+        public static DateTime? GetDBTime(Uniarchiv.Context.DBType dbType, System.Data.Odbc.OdbcConnection con)
+        {
+            using (var cmd = new System.Data.Odbc.OdbcCommand("select CURRENT_TIMESTAMP", con))
+                return cmd.ExecuteScalar() as DateTime?;
+        }
     }
 }

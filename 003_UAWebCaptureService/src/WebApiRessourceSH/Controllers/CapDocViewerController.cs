@@ -26,7 +26,7 @@ namespace WebApiRessourceSH.Controllers
             if (webDocAccess == null)
                 return (new FILE_ITEM_BASE64());
             else
-                 return (webDocAccess.GetDocumentPageItems(pageUID, false, false, true, false).DOC);
+                 return (webDocAccess.GetDocumentPageItems(pageUID, true, false, false, false).DOC);
             
         }
 
@@ -137,6 +137,7 @@ namespace WebApiRessourceSH.Controllers
                 anno.posY = posY;
                 anno.width = width;
                 anno.height = height;
+                anno.percentMetric = percentMetric;
 
                 return webDocAccess.CreateAnnotation(pageUID, new AnnotationDescriptor[] { anno });
             }

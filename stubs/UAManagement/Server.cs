@@ -1,0 +1,23 @@
+// Stand-in for the server registry of the UAManagement.Server library: every server kind runs on this
+// machine, as the plain stand-ins in Uniarchiv/Workflow.cs.
+using System.Collections.Generic;
+using System.Data.Odbc;
+
+namespace UAManagement.Server
+{
+    public enum WCFServerType { WCF_Approve_Server }
+
+    public class ServerInfo
+    {
+        public WCFServerType Type { get; set; }
+        public string Host { get; set; }
+    }
+
+    public static class Server
+    {
+        public static List<ServerInfo> GetAllByType(WCFServerType type, OdbcConnection con)
+        {
+            return new List<ServerInfo> { new ServerInfo { Type = type, Host = "127.0.0.1" } };
+        }
+    }
+}
