@@ -146,7 +146,10 @@ namespace Uniarchiv.UAAnnotations
         {
             try
             {
-                foreach (XElement e in XDocument.Load(sAnnFile).Root.Elements("Note"))
+                XDocument xml;
+                using (FileStream fs = File.OpenRead(sAnnFile))
+                    xml = XDocument.Load(fs);
+                foreach (XElement e in xml.Root.Elements("Note"))
                 {
                     Layer layer = (string)e.Attribute("Type") == ANNENUM.ANNENUM_HIGHLITE.ToString() ? new HighlightLayer() : new Layer();
                     layer.Id = (string)e.Attribute("Id");
@@ -187,7 +190,8 @@ namespace Uniarchiv.UAAnnotations
                 n.Text == null ? null : new XAttribute("Text", n.Text),
                 n.StampName == null ? null : new XAttribute("Stamp", n.StampName),
                 n.Points == null ? null : new XAttribute("Points", string.Join(" ", n.Points.Select(p => p.X + "," + p.Y))))));
-            new XDocument(root).Save(sPath);
+            using (FileStream fs = File.Create(sPath))
+                new XDocument(root).Save(fs);
             return new FileInfo(sPath);
         }
     }
