@@ -1,6 +1,6 @@
 // Stand-in for the annotation library Uniarchiv.UAAnnotations: the notes of a page (rectangle, box, note,
-// highlight, text note, stamp, free drawing) with author and time, kept in an .ann file (XML), and drawn with
-// System.Drawing.
+// highlight, text note, stamp, free drawing) with author and time, kept in an .ann file (XML: root UAANNO with
+// the format Version, one Note element a note), and drawn with System.Drawing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -178,7 +178,7 @@ namespace Uniarchiv.UAAnnotations
 
         public FileInfo Save(string sPath)
         {
-            var root = new XElement("UAANNO", Manager.Notes.Select(n => new XElement("Note",
+            var root = new XElement("UAANNO", new XAttribute("Version", "1.7"), Manager.Notes.Select(n => new XElement("Note",
                 new XAttribute("Id", n.Id),
                 new XAttribute("Type", n.Type.ToString()),
                 new XAttribute("Bounds", string.Join(",", n.Bounds.X, n.Bounds.Y, n.Bounds.Width, n.Bounds.Height)),
