@@ -1,6 +1,6 @@
 // Stand-in for the annotation library Uniarchiv.UAAnnotations: the notes of a page (rectangle, box, note,
-// highlight, text note, stamp, free drawing) with author and time, kept in an .ann file (XML), and drawn with
-// System.Drawing.
+// highlight, text note, stamp, free drawing) with author and time, kept in an .ann file (XML: root UAANNO with
+// the format Version, one Note element a note), and drawn with System.Drawing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -146,7 +146,10 @@ namespace Uniarchiv.UAAnnotations
         {
             try
             {
-                foreach (XElement e in XDocument.Load(sAnnFile).Root.Elements("Note"))
+                XDocument xml;
+                using (FileStream fs = File.OpenRead(sAnnFile))
+                    xml = XDocument.Load(fs);
+                foreach (XElement e in xml.Root.Elements("Note"))
                 {
                     Layer layer = (string)e.Attribute("Type") == ANNENUM.ANNENUM_HIGHLITE.ToString() ? new HighlightLayer() : new Layer();
                     layer.Id = (string)e.Attribute("Id");
@@ -175,7 +178,7 @@ namespace Uniarchiv.UAAnnotations
 
         public FileInfo Save(string sPath)
         {
-            var root = new XElement("UAANNO", Manager.Notes.Select(n => new XElement("Note",
+            var root = new XElement("UAANNO", new XAttribute("Version", "1.7"), Manager.Notes.Select(n => new XElement("Note",
                 new XAttribute("Id", n.Id),
                 new XAttribute("Type", n.Type.ToString()),
                 new XAttribute("Bounds", string.Join(",", n.Bounds.X, n.Bounds.Y, n.Bounds.Width, n.Bounds.Height)),
@@ -187,7 +190,8 @@ namespace Uniarchiv.UAAnnotations
                 n.Text == null ? null : new XAttribute("Text", n.Text),
                 n.StampName == null ? null : new XAttribute("Stamp", n.StampName),
                 n.Points == null ? null : new XAttribute("Points", string.Join(" ", n.Points.Select(p => p.X + "," + p.Y))))));
-            new XDocument(root).Save(sPath);
+            using (FileStream fs = File.Create(sPath))
+                new XDocument(root).Save(fs);
             return new FileInfo(sPath);
         }
     }
