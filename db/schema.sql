@@ -15,6 +15,71 @@ CREATE TABLE SYSPARA_ (
 );
 
 -- 002 archive
+-- LEN over the non-text columns the grid summaries count
+CREATE FUNCTION LEN(integer) RETURNS integer AS 'SELECT length($1::text)' LANGUAGE SQL IMMUTABLE;
+CREATE FUNCTION LEN(numeric) RETURNS integer AS 'SELECT length($1::text)' LANGUAGE SQL IMMUTABLE;
+CREATE FUNCTION LEN(date) RETURNS integer AS 'SELECT length($1::text)' LANGUAGE SQL IMMUTABLE;
+
+-- Archived documents: system columns and one column per index field (FELDER.INDEX_BEZ)
+CREATE TABLE SYS_SUCHTAB (
+    UID_THIS varchar(40) PRIMARY KEY,
+    ARCNR integer,
+    ARO varchar(30),
+    CHILD_COUNT integer DEFAULT 0,
+    UID_PARENT varchar(40),
+    UID_HEFT varchar(40),
+    UID_BASE varchar(40),
+    ALTE_REVISION integer DEFAULT 0,
+    A_NAME varchar(255),
+    A_DATUM date,
+    A_ZEIT varchar(8),
+    ARCHIVAR varchar(20),
+    HAS_ORIGIN integer DEFAULT 0,
+    SYS_STATUS integer DEFAULT 0,
+    UMSATZ numeric(15, 2),
+    FIRMA varchar(255),
+    BELEGNR varchar(50),
+    BELEGDATUM date
+);
+
+-- Archives, shelves and folders (ARO); the folders a user may read: one table <KUERZEL>_ORDNER(ARO) per user
+CREATE TABLE ARCHIVE (ANAME varchar(10) PRIMARY KEY, BESCHR varchar(100));
+CREATE TABLE REGALE (RNAME varchar(10) PRIMARY KEY, BESCHR varchar(100));
+CREATE TABLE ORDNER (ARO varchar(30) PRIMARY KEY, ANAME varchar(10), RNAME varchar(10), BESCHR varchar(100));
+
+-- Index fields of the folders' masks; ART 1 date, 14 date-time, 9/10 list; entries of list fields
+CREATE TABLE FELDER (
+    ID serial PRIMARY KEY,
+    ARO varchar(30),
+    NAME varchar(100),
+    INDEX_BEZ varchar(60),
+    ART integer DEFAULT 0,
+    EXT_ART integer DEFAULT 0,
+    XA integer, XE integer, YA integer, YE integer,
+    APPENDED_FLAG integer DEFAULT 0,
+    BESCHREIBUNG varchar(255),
+    INFO varchar(255)
+);
+CREATE TABLE FELDLISTE (FELDNAME varchar(100), POS integer, EINTRAG varchar(255));
+
+-- Saved search masks (KUERZEL ** = global): search fields and display fields
+CREATE TABLE SYS_SUCHMASKE (
+    MASKNAME varchar(100), KUERZEL varchar(20), FELDNAME varchar(100), POS integer, VALUE varchar(255),
+    IST_DATUM integer, IST_COMBOBOX integer, IST_BAUM integer
+);
+CREATE TABLE SYS_ANZEIGEMASKE (MASKNAME varchar(100), KUERZEL varchar(20), FELDNAME varchar(100), POS integer);
+
+-- Users, group members, user settings
+CREATE TABLE BENUTZER (KUERZEL varchar(20) PRIMARY KEY, NAME varchar(100));
+CREATE TABLE GRPBEN (GRPNAME varchar(50), BENKUERZEL varchar(20));
+CREATE TABLE SYS_USER_PREF (KUERZEL varchar(20), SCHLUESSEL varchar(100), WERT varchar(1000), KOMMENTAR varchar(255));
+
+-- DMS history of documents and the accounting main index of archived documents
+CREATE TABLE SYS_DMS_HISTORY (
+    GUID varchar(40), WF_ID varchar(40), KUERZEL varchar(20), DOC_ID varchar(40), TIME_STEMP timestamp,
+    ANMERKUNG varchar(1000), ENTRYTYPE integer, USERINFO varchar(255), WF_PROCESSTYPE integer
+);
+CREATE TABLE SYS_BUMAIN (DOC_ID varchar(40) PRIMARY KEY, BRUTTO numeric(15, 2), BUTEXT varchar(255), GKONTO varchar(20));
 
 -- 003 capture
 

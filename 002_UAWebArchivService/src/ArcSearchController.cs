@@ -55,10 +55,10 @@ namespace UAWebArchivService
         int.TryParse(msg.Value, out pageSize);
       }
 
-      var from_row = pageIndex;
+      var from_row = pageIndex * pageSize;
       var anz_row = pageSize;
 
-      Console.WriteLine("Von: " + pageIndex + " Bis: " + from_row + anz_row);
+      Console.WriteLine("Von: " + from_row + " Bis: " + (from_row + anz_row));
 
       var mask_param = m_Params.SingleOrDefault(f => f.Key == "col_prof");
       string maskname = mask_param.Value;
@@ -130,7 +130,7 @@ namespace UAWebArchivService
       {
         FelderbeschrBase[] datum_fields = Array.FindAll(m_result_cols, v => v._art == (int)MaskenInputType.eDate || v._art == (int)MaskenInputType.eDateTime);
         FelderbeschrBase[] text_fields = Array.FindAll(m_result_cols, v => v._art == (int)MaskenInputType.eSingle || v._art == (int)MaskenInputType.eMemo || v._art == (int)MaskenInputType.eBlob);
-        m_WhereClause = IgGridResponseHelper.ApplyFilterExpr(m_SearchParams, datum_fields.Select(s => s._externName).ToArray(), text_fields.Select(s => s._externName).ToArray());
+        m_WhereClause = IgGridResponseHelper.ApplyFilterExpr(m_SearchParams, text_fields.Select(s => s._internName).ToArray(), datum_fields.Select(s => s._internName).ToArray());
         m_WhereClause = m_WhereClause.Replace("AROEXT", "ARO");
       }
 
@@ -142,7 +142,7 @@ namespace UAWebArchivService
 
       var m_useSearchRevision = m_SearchParams["searchRevision"] == "true";
 
-      SuchTabTypedPaging m_TabPages = m_ArcSearch.BuildDataTable(pageIndex, pageIndex + pageSize, m_WhereClause, m_OrderbyClause, m_SearchParams, m_useSearchRevision, true, true);
+      SuchTabTypedPaging m_TabPages = m_ArcSearch.BuildDataTable(from_row, from_row + anz_row, m_WhereClause, m_OrderbyClause, m_SearchParams, m_useSearchRevision, true, true);
 
       // Result
       dynamic m_outObj = null;

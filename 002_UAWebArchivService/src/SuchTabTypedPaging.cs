@@ -38,8 +38,8 @@ namespace UAWebArchivService
 		/// <param name="bSearchAllRevisionDocs">Wenn True werden auch ältere Dokumentenversonen durchsucht</param>
 		/// <param name="userContext">Info über eingelogten User</param>
 		/// <param name="igSummeries">igSummeries filter</param>
-		/// <param name="limitFrom">Start index for igLike limit</param>
-		/// <param name="limitTo">End index for igLike limit</param>
+		/// <param name="limitFrom">Rows before the page for igLike limit (pageIndex * pageSize)</param>
+		/// <param name="limitTo">Last row of the page for igLike limit (limitFrom + pageSize)</param>
 		/// <param name="customPagingOrderSQL">custom order for paging</param>
 		/// <param name="bFillDataRows">Wenn True werden die Datenzeilen geladen</param>
 		/// <param name="bFillSummeryRows">Wenn True werden die Aggregationen berechnet</param>
@@ -169,7 +169,7 @@ select * from(
 select num_suchtab.*, ROW_NUMBER() OVER ( {customOrderSQL}) AS RowNum from
 ({innerJoinquery}) as num_suchtab 
 ) as res
-where res.RowNum>{_iLimitFrom} and res.RowNum<{_iLimitTo} order by RowNum asc
+where res.RowNum>{_iLimitFrom} and res.RowNum<={_iLimitTo} order by RowNum asc
 ";
 			return query;
 		}
