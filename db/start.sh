@@ -8,7 +8,7 @@ chmod 755 "$BACKEND_DB_DIR"
 export PGPORT=$(python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 [ "$(id -u)" = 0 ] && chown postgres "$BACKEND_DB_DIR"
-as_pg "$PGBIN/initdb" -D "$BACKEND_DB_DIR/data" -U postgres -A trust -E UTF8 >"$BACKEND_DB_DIR/initdb.log" || return 1
+as_pg "$PGBIN/initdb" -D "$BACKEND_DB_DIR/data" -U postgres -A trust -E UTF8 --locale=C >"$BACKEND_DB_DIR/initdb.log" || return 1
 as_pg "$PGBIN/pg_ctl" -D "$BACKEND_DB_DIR/data" -l "$BACKEND_DB_DIR/server.log" -w \
     -o "-c listen_addresses=127.0.0.1 -p $PGPORT -k $BACKEND_DB_DIR" start >/dev/null || return 1
 psql -h 127.0.0.1 -p "$PGPORT" -U postgres -q -c "CREATE DATABASE backend" || return 1
