@@ -1,12 +1,37 @@
-// Stand-in for UAManagement.BBS (users and groups): user settings (SYS_USER_PREF) and group memberships (GRPBEN).
+// Stand-in for UAManagement.BBS (users and groups): the users are the rows of BENUTZER, user settings
+// (SYS_USER_PREF), group memberships (GRPBEN).
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 
 namespace UAManagement.BBS
 {
+    public class UserInfo
+    {
+        public string Kuerzel { get; set; }
+        public string Name { get; set; }
+        /// <summary>Name and Kürzel as shown to others, e.g. "Anna Berg (ABC)".</summary>
+        public string CombinedUserString { get { return string.IsNullOrEmpty(Name) ? Kuerzel : Name + " (" + Kuerzel + ")"; } }
+        /// <summary>Null when the user was found.</summary>
+        public CManageError Error { get; set; }
+    }
+
     public static class User
     {
+        public static UserInfo GetById(string sKuerzel, OdbcConnection con)
+        {
+            using (OdbcCommand cmd = new OdbcCommand("select KUERZEL, NAME from BENUTZER where KUERZEL = ?", con))
+            {
+                cmd.Parameters.AddWithValue("@KUERZEL", sKuerzel ?? "");
+                using (OdbcDataReader reader = cmd.ExecuteReader())
+                {
+                    if (!reader.Read())
+                        return new UserInfo { Kuerzel = sKuerzel, Error = new CManageError("Benutzer '" + sKuerzel + "' nicht gefunden.") };
+                    return new UserInfo { Kuerzel = reader["KUERZEL"].ToString(), Name = reader["NAME"].ToString() };
+                }
+            }
+        }
+
         /// <summary>Value and comment of the user's setting ("" when not set); true when it is set. Opens a closed connection.</summary>
         public static bool LoadUserSetting(string kuerzel, string key, out string value, out string comment, OdbcConnection con)
         {
