@@ -53,7 +53,7 @@ namespace common_cs
         }
     }
 
-    public static class CHelpers
+    public static partial class CHelpers
     {
         /// <summary>
         /// The amount without sign in the display form of the current culture, e.g. "-1234,5" gives "1.234,50".

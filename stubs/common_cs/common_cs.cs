@@ -56,7 +56,7 @@ namespace common_cs
         }
     }
 
-    public static class CHelpers
+    public static partial class CHelpers
     {
         public const string S2D_MARKER = ":::::~~~~~S2D~~~~~:::::";
 
