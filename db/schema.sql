@@ -101,6 +101,18 @@ CREATE TABLE SYS_DMS_DOC (SYS_ID varchar(40) PRIMARY KEY, PAGE_ID varchar(40), A
 -- 005 management settings
 
 -- 006 workflow
+-- Workflow steps: one row per workflow instance (WF_ID), document, data field (DF_ID) and invited user (KUERZEL);
+-- ASK 0 open, 1 answered. The fields of a template in form order; the data fields (ART 9 list with its entries in
+-- CMB_<ARCFIELD>, 100/101 tall, 102 shows its value; FIELDTYPE 1 hidden; ARCFIELD the archive field it maps to);
+-- the aliases invited into an instance (ALIAS_ID answers for SUBMITTER_ID); the required fields per template.
+CREATE TABLE WFSTEPS (WF_ID varchar(40), DOC_ID varchar(40), DF_ID varchar(40), DF_VALUE varchar(4000), ASK integer,
+    TEMPLATE_ID varchar(40), KUERZEL varchar(20), TIME_STAMP timestamp, EXECUTIONTYP integer);
+CREATE TABLE WFTemplateFields (TEMPLATE_ID varchar(40), FIELD_ID varchar(40), POS integer);
+CREATE TABLE WFDataFields (SYS_ID varchar(40) PRIMARY KEY, ART integer NOT NULL, LABEL varchar(255), NAME varchar(100),
+    FIELDTYPE integer, ARCFIELD varchar(100));
+CREATE TABLE WFINVITED_ALIASES (WF_INSTANCEID varchar(40), ALIAS_ID varchar(20), SUBMITTER_ID varchar(20));
+CREATE TABLE WF_PFLICHTFELDER (TEMPLATE_ID varchar(40), DATAFIELD_ID varchar(40), FELDNAME varchar(100));
+CREATE TABLE CMB_KOSTENSTELLE (ENTRY varchar(255));
 
 -- 001 accounting import
 CREATE TABLE BANKAVENUE_AUSZUEGE (
