@@ -25,6 +25,7 @@ namespace Host
                 Start<UAWebArchivService.Startup>("URL_ARCHIV_SERVICE"),
                 Start<WebApiRessourceSH.Startup>("URL_CAPTURE_VIEWER"),
                 Start<UAWebWorkflowService.Startup>("URL_WORKFLOW_SERVICE"),
+                SignIn.FileTransfer.Serve(ConfigurationManager.AppSettings["URL_SIGNIN_FILETRANSFER"]),
             };
         }
 

@@ -232,4 +232,17 @@ namespace UAManagement.Archiv
         public int YA { get; set; }
         public int YE { get; set; }
     }
+
+    /// <summary>A workflow data field placed on the web question form (ART 9 list, 100/101 tall, 102 shows VALUE).</summary>
+    public class WFFieldInfo : FeldInfo
+    {
+        public string FeldID { get; set; }
+        public string VALUE { get; set; }
+        public string DocID { get; set; }
+        public string ARCFIELD { get; set; }
+        public int DMSFieldTipe { get; set; }
+        public int DMSExecutionType { get; set; }
+        public string[] PflichtFelder { get; set; }
+        public string[] LIST_ENTRIES { get; set; }
+    }
 }

@@ -1,11 +1,12 @@
 // Stand-in for the server registry of the UAManagement.Server library: every server kind runs on this
-// machine, as the plain stand-ins in Uniarchiv/Workflow.cs.
+// machine, as the plain stand-ins in Uniarchiv/Workflow.cs. The approval (workflow) server is named three ways
+// in the code: one server, one value.
 using System.Collections.Generic;
 using System.Data.Odbc;
 
 namespace UAManagement.Server
 {
-    public enum WCFServerType { WCF_Approve_Server }
+    public enum WCFServerType { WCF_Approve_Server, Approve = WCF_Approve_Server, WORKFLOW_SERVER = WCF_Approve_Server }
 
     public class ServerInfo
     {
@@ -17,7 +18,12 @@ namespace UAManagement.Server
     {
         public static List<ServerInfo> GetAllByType(WCFServerType type, OdbcConnection con)
         {
-            return new List<ServerInfo> { new ServerInfo { Type = type, Host = "127.0.0.1" } };
+            return new List<ServerInfo> { GetByType(type, con) };
+        }
+
+        public static ServerInfo GetByType(WCFServerType type, OdbcConnection con)
+        {
+            return new ServerInfo { Type = type, Host = "127.0.0.1" };
         }
     }
 }

@@ -65,7 +65,14 @@ namespace common_cs
             return new StampFileProvider(Path.Combine(ctx.Dirs.DEF_DATA ?? "", "Stempel"));
         }
 
-        public static bool IsPicture(string sExt)
+        /// <summary>The text with only its ASCII letters, digits and underscores, e.g. for a table name.</summary>
+        public static string OnlyASCII(string s)
+        {
+            return new string((s ?? "").Where(c => c < 128 && (char.IsLetterOrDigit(c) || c == '_')).ToArray());
+        }
+
+        /// <summary>True for the extension of an image file, with or without the dot; also as "ext".IsPicture().</summary>
+        public static bool IsPicture(this string sExt)
         {
             switch ((sExt ?? "").Replace(".", "").ToUpper())
             {
