@@ -491,7 +491,7 @@ namespace UAWebWorkflowService.Controller
               {
                 string realAliase = string.Empty;
                 var selectAliasesCmd = new OdbcCommand("", pConnection);
-                selectAliasesCmd.CommandText = "select * from WFINVITED_ALIASES where WF_INSTANCEID=? and SUBMITTER_ID=?";
+                selectAliasesCmd.CommandText = "select * from WFINVITED_ALIASES where WF_INSTANCEID=? and ALIAS_ID=?";
                 selectAliasesCmd.Parameters.AddWithValue("", wfId);
                 selectAliasesCmd.Parameters.AddWithValue("", resAliase);
                 realAliase = resAliase;
@@ -522,7 +522,7 @@ namespace UAWebWorkflowService.Controller
             else
             {
               var selectAliasesCmd = new OdbcCommand("", pConnection);
-              selectAliasesCmd.CommandText = "select * from WFINVITED_ALIASES where WF_INSTANCEID=? and SUBMITTER_ID=?";
+              selectAliasesCmd.CommandText = "select * from WFINVITED_ALIASES where WF_INSTANCEID=? and ALIAS_ID=?";
               selectAliasesCmd.Parameters.AddWithValue("", wfId);
               selectAliasesCmd.Parameters.AddWithValue("", sKennung);
               var realAliase = sKennung;
@@ -803,7 +803,7 @@ order by WFT.POS";
       PrintFunctionInfo.PrintInfo("GetMainIndexFieldDefinition");
       GlobalSettings gSettings = GlobalSettings.GetGlobalSettings();
       FeldInfo[] feldInfoArr = null;
-      if (!WebIndexAccess.GetCapIndexAccess(gSettings.BaseSystemContext).Authorize(this.User, sHeftId, OAuthSettings.GetSecretIDBase64()))
+      if (!WebIndexAccess.GetWFIndexAccess(gSettings.BaseSystemContext).Authorize(this.User, sHeftId, OAuthSettings.GetSecretIDBase64()))
       {
         return this.Unauthorized();
       }

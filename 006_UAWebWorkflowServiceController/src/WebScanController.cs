@@ -151,6 +151,7 @@ namespace UAWebWorkflowService.Controller
                                 Bitmap bmp = (Bitmap)Bitmap.FromFile(fi.FullName);
                                 float[] dewarpRectPoints = JsonConvert.DeserializeObject<float[]>(dewarpRect);
                                 ExtractData ed = webDocAccess.ExtractDataImage(bmp, dewarpRectPoints, false, true, (IMAGE_COLOR_MODE)imageColorMode);
+                                bmp.Dispose(); // frees the photo file, which the PNG replaces and the temp folder removal deletes
                                 if (ed.ResultImage != null)
                                 {
                                     ed.ResultImage.Save(fi.FullName, ImageFormat.Png);

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
 using UAManagement;
+using UAManagement.Context;
 using UAWebCommon.Helpers;
 
 namespace UAWebCommon.IndexAccess
@@ -13,6 +14,7 @@ namespace UAWebCommon.IndexAccess
     public class WebIndexAccess
     {
         private readonly string _sConn;
+        private bool _bWorkflow;
 
         private WebIndexAccess(string sConn)
         {
@@ -27,6 +29,15 @@ namespace UAWebCommon.IndexAccess
         public static WebIndexAccess GetArcIndexAccess()
         {
             return new WebIndexAccess(new CConnectionContext().Init(null, null).ConnStrUD);
+        }
+
+        /// <summary>
+        /// Access to workflow documents: the user has a step in the document's workflow, or was invited into it as
+        /// an alias (WFINVITED_ALIASES.ALIAS_ID).
+        /// </summary>
+        public static WebIndexAccess GetWFIndexAccess(CBaseSystemContext baseSystemContext)
+        {
+            return new WebIndexAccess(baseSystemContext.ConContext.ConnStrUD) { _bWorkflow = true };
         }
 
         /// <summary>
@@ -50,7 +61,7 @@ namespace UAWebCommon.IndexAccess
             }
             else
             {
-                isAuthorized = IsInUserFolder(user.Identity.Name, sDocUID);
+                isAuthorized = _bWorkflow ? IsWorkflowParticipant(user.Identity.Name, sDocUID) : IsInUserFolder(user.Identity.Name, sDocUID);
             }
             if (isAuthorized)
             {
@@ -71,6 +82,20 @@ namespace UAWebCommon.IndexAccess
                 con.Open();
                 cmd.Parameters.AddWithValue("", sDocUID);
                 return cmd.ExecuteScalar() != null;
+            }
+        }
+
+        private bool IsWorkflowParticipant(string sKuerzel, string sDocUID)
+        {
+            using (OdbcConnection con = new OdbcConnection(_sConn))
+            using (OdbcCommand cmd = new OdbcCommand("select count(*) from WFSTEPS S where S.DOC_ID = ? and (S.KUERZEL = ? or exists"
+                + " (select 1 from WFINVITED_ALIASES A where A.WF_INSTANCEID = S.WF_ID and A.ALIAS_ID = ?))", con))
+            {
+                con.Open();
+                cmd.Parameters.AddWithValue("", sDocUID ?? "");
+                cmd.Parameters.AddWithValue("", sKuerzel ?? "");
+                cmd.Parameters.AddWithValue("", sKuerzel ?? "");
+                return (int)cmd.ExecuteScalar() > 0;
             }
         }
     }
