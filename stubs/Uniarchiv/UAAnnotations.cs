@@ -45,7 +45,7 @@ namespace Uniarchiv.UAAnnotations
                     case ANNENUM.ANNENUM_USTAMP:
                         string sStamp = StampName != null && stamps != null ? stamps.GetStampFile(StampName) : null;
                         if (sStamp != null)
-                            using (Image img = Image.FromFile(sStamp))
+                            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(sStamp))))
                                 g.DrawImage(img, r);
                         else
                         {

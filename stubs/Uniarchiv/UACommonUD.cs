@@ -158,11 +158,12 @@ namespace Uniarchiv.UACommonUD
             if (sThmbDir != null && DocFile != null)
             {
                 string sThumb = Path.Combine(sThmbDir, Path.GetFileNameWithoutExtension(DocFile.Data.DATEINAME) + ".png");
-                using (Image img = Image.FromFile(DocFile.DirectAccess().FullName))
+                using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(DocFile.DirectAccess().FullName))))
                 {
                     double scale = Math.Min(200.0 / img.Width, 200.0 / img.Height);
                     using (Bitmap thumb = new Bitmap(img, Math.Max(1, (int)(img.Width * scale)), Math.Max(1, (int)(img.Height * scale))))
-                        thumb.Save(sThumb, ImageFormat.Png);
+                        using (FileStream fs = File.Create(sThumb))
+                            thumb.Save(fs, ImageFormat.Png);
                 }
                 union.fThumbFile = Describe(sThumb);
             }

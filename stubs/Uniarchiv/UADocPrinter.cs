@@ -86,7 +86,7 @@ namespace Uniarchiv.UACommonUD.UADocPrinter
                 File.Copy(sSource, UniqueName(sDir, sName, Path.GetExtension(page.DocFile.Data.DATEINAME)));
                 return true;
             }
-            using (Image img = Image.FromFile(sSource))
+            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(sSource))))
             using (Bitmap bmp = new Bitmap(img.Width, img.Height))
             {
                 using (Graphics g = Graphics.FromImage(bmp))

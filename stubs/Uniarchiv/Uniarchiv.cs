@@ -10,7 +10,12 @@ namespace Uniarchiv
 
     public enum WorkflowProcessType
     {
-        NotSet = 0
+        NotSet = 0,
+        WF_PROCESS_CREATE = 1,
+        WF_PROCESS_UPDATE = 2,
+        WF_PROCESS_PAGE_CREATE_NEW = 3,
+        WF_PROCESS_REBOOT_WORK_IN_PROGRESS = 4,
+        WF_PROCESS_PAGES_DELETE = 5
     }
 
     /// <summary>One entry of a document's DMS/workflow history (SYS_DMS_HISTORY).</summary>

@@ -10,22 +10,6 @@ using Uniarchiv.ApproveService;
 
 namespace Uniarchiv
 {
-    public enum WorkflowProcessType
-    {
-        NotSet = 0,
-        WF_PROCESS_CREATE = 1,
-        WF_PROCESS_UPDATE = 2,
-        WF_PROCESS_PAGE_CREATE_NEW = 3,
-        WF_PROCESS_REBOOT_WORK_IN_PROGRESS = 4,
-        WF_PROCESS_PAGES_DELETE = 5
-    }
-
-    public class CWFHistoryEntry
-    {
-        public string GUID { get; set; }
-        public DateTime TIME_STAMP { get; set; }
-    }
-
     public class WorkflowManagerBase
     {
         public WorkflowManagerBase(CBaseSystemContext ctx)

@@ -2,7 +2,6 @@
 // and the display form of turnover amounts.
 using System;
 using System.Data.Odbc;
-using System.Globalization;
 using System.Linq;
 using Uniarchiv.Context;
 
@@ -50,17 +49,6 @@ namespace common_cs
         public void Dispose()
         {
             Execute("DROP TABLE IF EXISTS " + TableName);
-        }
-    }
-
-    public static class CHelpers
-    {
-        /// <summary>
-        /// The amount without sign in the display form of the current culture, e.g. "-1234,5" gives "1.234,50".
-        /// </summary>
-        public static string NormUmsatz(string value)
-        {
-            return Math.Abs(decimal.Parse(value, CultureInfo.CurrentCulture)).ToString("N2", CultureInfo.CurrentCulture);
         }
     }
 }

@@ -4,6 +4,7 @@
 // "x;y;width;height;word" in pixels of the page image; GetTextFromRectangle reads those word positions.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -59,6 +60,14 @@ namespace common_cs
     public static class CHelpers
     {
         public const string S2D_MARKER = ":::::~~~~~S2D~~~~~:::::";
+
+        /// <summary>
+        /// The amount without sign in the display form of the current culture, e.g. "-1234,5" gives "1.234,50".
+        /// </summary>
+        public static string NormUmsatz(string value)
+        {
+            return Math.Abs(decimal.Parse(value, CultureInfo.CurrentCulture)).ToString("N2", CultureInfo.CurrentCulture);
+        }
 
         public static StampFileProvider CreateStampFileProvider(CBaseSystemContext ctx)
         {

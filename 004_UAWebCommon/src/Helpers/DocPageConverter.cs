@@ -39,7 +39,7 @@ namespace UAWebCommon.Helpers
                 return PageType.PDF;
             try
             {
-                using (Image img = Image.FromFile(sFile))
+                using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(sFile))))
                 {
                     if (img.RawFormat.Equals(ImageFormat.Png)) return PageType.PNG;
                     if (img.RawFormat.Equals(ImageFormat.Jpeg)) return PageType.JPEG;
@@ -77,7 +77,7 @@ namespace UAWebCommon.Helpers
                     return new[] { page };
 
                 List<PAGE_UNION_EXT> result = new List<PAGE_UNION_EXT>();
-                using (Image img = Image.FromFile(doc.strPath))
+                using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(doc.strPath))))
                 {
                     int nFrames = img.FrameDimensionsList.Contains(FrameDimension.Page.Guid) ? img.GetFrameCount(FrameDimension.Page) : 1;
                     for (int i = 0; i < nFrames; i++)
@@ -86,7 +86,8 @@ namespace UAWebCommon.Helpers
                             img.SelectActiveFrame(FrameDimension.Page, i);
                         string sPng = Path.Combine(Path.GetDirectoryName(doc.strPath), Path.GetFileNameWithoutExtension(doc.strPath) + (nFrames > 1 ? "_" + (i + 1) : "") + ".png");
                         using (Bitmap bmp = new Bitmap(img))
-                            bmp.Save(sPng, ImageFormat.Png);
+                            using (FileStream fs = File.Create(sPng))
+                                bmp.Save(fs, ImageFormat.Png);
                         PAGE_UNION_EXT item = page;
                         item.page.fDocFile = new PAGE_FILE { strHash = doc.strHash, strName = Path.GetFileName(sPng), strPath = sPng };
                         result.Add(item);
@@ -106,11 +107,12 @@ namespace UAWebCommon.Helpers
         private static PAGE_FILE SaveAsPng(string sSource, string sName, int nMaxSize)
         {
             string sPng = Path.Combine(Path.GetDirectoryName(sSource), sName);
-            using (Image img = Image.FromFile(sSource))
+            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(sSource))))
             {
                 double scale = nMaxSize > 0 ? Math.Min((double)nMaxSize / img.Width, (double)nMaxSize / img.Height) : 1;
                 using (Bitmap bmp = new Bitmap(img, Math.Max(1, (int)(img.Width * scale)), Math.Max(1, (int)(img.Height * scale))))
-                    bmp.Save(sPng, ImageFormat.Png);
+                    using (FileStream fs = File.Create(sPng))
+                        bmp.Save(fs, ImageFormat.Png);
             }
             return new PAGE_FILE { strName = sName, strPath = sPng };
         }

@@ -27,7 +27,7 @@ namespace UAWebCommon.Helpers
         public static byte[] RenderImageOperation(FileInfo fiSource, string[] operationStack, GdPicture.DocumentFormat outFormat)
         {
             Bitmap bmp;
-            using (Image img = Image.FromFile(fiSource.FullName))
+            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(fiSource.FullName))))
                 bmp = new Bitmap(img);
             try
             {
