@@ -17,6 +17,64 @@ CREATE TABLE SYSPARA_ (
 -- 002 archive
 
 -- 003 capture
+-- Capture stacks, folders and documents (ZIELARO: the archive folder the document goes to; HAS_ALL_DATA: the
+-- mandatory-field check passed); users
+CREATE TABLE SYS_STAPEL (ID varchar(40) PRIMARY KEY, USER_ID varchar(20), NAME varchar(100));
+CREATE TABLE SYS_MAPPEN (ID varchar(40) PRIMARY KEY, STAPEL_ID varchar(40), NAME varchar(100), POS integer);
+CREATE TABLE SYS_DMS_HEFT (ID varchar(40) PRIMARY KEY, MAPPEN_ID varchar(40), NAME varchar(100), POS integer,
+    LOCKED varchar(20), LOCK_TIME timestamp, ZIELARO varchar(30), HAS_ALL_DATA integer DEFAULT 0);
+CREATE TABLE BENUTZER (KUERZEL varchar(20) PRIMARY KEY, NAME varchar(100));
+
+-- Client companies, the users' rights on them and their settings (user-defined fields UDAKTIV_<field> = label);
+-- cost centres
+CREATE TABLE MANDANTEN (MANDNR integer, KANZLEI integer, FIBU integer, BESCHR varchar(100), PRIMARY KEY (MANDNR, KANZLEI, FIBU));
+CREATE TABLE MANDANTENRECHTE (MANDANT integer, KANZLEI integer, FIBU integer, KUERZEL varchar(20));
+CREATE TABLE MANDANTEN_PARA (MANDNR integer, KANZLEI integer, NAME varchar(100), WERT varchar(255));
+CREATE TABLE KOSTENSTELLEN (MANDNR integer, KANZLEI integer, FIBU integer, BETRIEBNR integer, NR varchar(20), KOSTART integer,
+    BEZEICHNUNG varchar(100));
+
+-- Goods receipts of capture documents
+CREATE TABLE SYS_BUWK (ID varchar(40) PRIMARY KEY, HEFT_ID varchar(40), MANDNR integer, KANZLEI integer, BETRIEBNR integer,
+    FIBU integer, WK_TYPE integer, DATUM date, KREDITOR varchar(20), BELEGNR varchar(50), BETRAG double precision);
+
+-- Index fields of the folders' masks (PFLICHT 1: mandatory) and the capture masks of the accounting systems (one
+-- row per field, by ERFASSUNGSNAME: DATEV, Dorrinex, WAC and their ...Split masks); EXT_ART: UAManagement.Helpers.ErfassungsMaskType
+CREATE TABLE FELDER (
+    ID serial PRIMARY KEY,
+    ARO varchar(30),
+    NAME varchar(100),
+    INDEX_BEZ varchar(60),
+    ART integer DEFAULT 0,
+    EXT_ART integer DEFAULT 0,
+    XA integer, XE integer, YA integer, YE integer,
+    APPENDED_FLAG integer DEFAULT 0,
+    BESCHREIBUNG varchar(255),
+    INFO varchar(255),
+    PFLICHT integer DEFAULT 0
+);
+CREATE TABLE FIB_ERFASSUNGSMASKEN (
+    ID serial PRIMARY KEY, ERFASSUNGSNAME varchar(50), NAME varchar(100), INDEX_BEZ varchar(60), ART integer DEFAULT 0,
+    EXT_ART integer DEFAULT 0, XA integer, XE integer, YA integer, YE integer, BESCHREIBUNG varchar(255), INFO varchar(255)
+);
+
+-- Capture index of a document: index values, accounting main index and split lines; DMS history
+CREATE TABLE SYS_INDEX (HEFT_ID varchar(40), FELDNAME varchar(100), WERT varchar(1000));
+CREATE TABLE SYS_BU_MAIN (HEFT_ID varchar(40) PRIMARY KEY, BRUTTO double precision, BUTEXT varchar(255), GKONTO bigint,
+    KOST1 varchar(20), KOST2 varchar(20), KOSTMENGE varchar(20), BELEGFELD1 varchar(50), BELEGFELD2 varchar(50), SL_BU varchar(10));
+CREATE TABLE SYS_BU_SPLIT (
+    BU_SLPIT_GUID varchar(40), HEFT_ID varchar(40), WF_ID varchar(40), POS integer, BUCHFLAG integer,
+    NETTO double precision, BRUTTO double precision, MWST double precision, SH varchar(1), GKONTO bigint, UKNR integer,
+    SL_BU varchar(10), KOST1 varchar(20), KOST2 varchar(20), KOSTMENGE varchar(20), BUTEXT varchar(255), BELEGFELD2 varchar(50),
+    SYS_STRING_01 varchar(255), SYS_STRING_02 varchar(255), SYS_STRING_03 varchar(255), SYS_STRING_04 varchar(255),
+    SYS_STRING_05 varchar(255), SYS_STRING_06 varchar(255), SYS_STRING_07 varchar(255), SYS_STRING_08 varchar(255),
+    SYS_STRING_09 varchar(255), SYS_STRING_10 varchar(255),
+    SYS_DATUM_01 timestamp, SYS_DATUM_02 timestamp, SYS_DATUM_03 timestamp, SYS_DATUM_04 timestamp, SYS_DATUM_05 timestamp,
+    KUERZEL varchar(20), ERSTELLT timestamp
+);
+CREATE TABLE SYS_DMS_HISTORY (
+    GUID varchar(40), WF_ID varchar(40), KUERZEL varchar(20), DOC_ID varchar(40), TIME_STEMP timestamp,
+    ANMERKUNG varchar(1000), ENTRYTYPE integer, USERINFO varchar(255), WF_PROCESSTYPE integer
+);
 
 -- 003 capture stacks
 

@@ -23,6 +23,8 @@ namespace Host
             return new List<IDisposable>
             {
                 Start<UAWebArchivService.Startup>("URL_ARCHIV_SERVICE"),
+                Start<UAWebCaptureService.Startup>("URL_CAPTURE_SERVICE"),
+                Start<WebApiRessourceSH.Startup>("URL_CAPTURE_VIEWER"),
             };
         }
 

@@ -59,8 +59,8 @@ namespace UAWebCommon
                         capCollection.FibuMainIndex.Data.KOST1 = idx.SplitInfos[0].KOST1.ToString();
                         capCollection.FibuMainIndex.Data.KOST2 = idx.SplitInfos[0].KOST2.ToString();
                         capCollection.FibuMainIndex.Data.KOSTMENGE = idx.SplitInfos[0].KOSTMENGE.ToString();
-                        // BELEGFELD1 is filled from the entry's BELEGFELD2.
-                        capCollection.FibuMainIndex.Data.BELEGFELD1 = idx.SplitInfos[0].BELEGFELD2.ToString();
+                        // BELEGFELD2 is filled from the entry's BELEGFELD2.
+                        capCollection.FibuMainIndex.Data.BELEGFELD2 = idx.SplitInfos[0].BELEGFELD2.ToString();
                         capCollection.FibuMainIndex.Data.SL_BU = idx.SplitInfos[0].SL_BU.ToString();
 
                     }

@@ -10,7 +10,7 @@ namespace Uniarchiv.Context
 {
     public enum DBType { MSSQL, Firebird }
 
-    public enum FIBU { KEINE, DATEV, DORRINEX, WAC, Bestellung }
+    public enum FIBU { KEINE, DATEV, DORRINEX, WAC, Bestellung, CLARION = KEINE, WAC_FIBU = WAC }
 }
 
 namespace UAManagement

@@ -20,7 +20,6 @@ using UAManagement.Fibu;
 using UAManagement.Helpers;
 using UAManagement.Wawi;
 using UAWebCommon;
-using UAWebCommon.Filter;
 using UAWebCommon.Helpers;
 using UAWebCommon.IndexAccess;
 using UAWebCommon.Models;
@@ -687,7 +686,7 @@ namespace UAWebCaptureService.Controller
                 using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
                 {
                     sqlConGlobal.Open();
-                    ls.AddRange(WorkflowManager.GetWFHistoryEntrysFromDocId(sHeftId, sqlConGlobal));
+                    ls.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
                 }
                 
                 CapIndexInfoObjects capIdx = new CapIndexInfoObjects();
@@ -769,7 +768,7 @@ namespace UAWebCaptureService.Controller
                     using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
                     {
                         sqlConGlobal.Open();
-                        ls.AddRange(WorkflowManager.GetWFHistoryEntrysFromDocId(sHeftId, sqlConGlobal));
+                        ls.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
                     }
 
                     CapIndexInfoObjects capIdx = new CapIndexInfoObjects();

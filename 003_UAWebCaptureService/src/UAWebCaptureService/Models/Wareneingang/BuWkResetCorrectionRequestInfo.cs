@@ -1,5 +1,5 @@
-using Dralalio.UAComClientWAWI;
-using Dralalio.UACommonDlg.Wawi.BuWkMng;
+using Uniarchiv.UAComClientWAWI;
+using Uniarchiv.UACommonDlg.Wawi.BuWkMng;
 
 namespace UAWebCaptureService.Models.Wareneingang
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
-using Dralalio.UAComClientWAWI;
-using Dralalio.UACommonDlg.Wawi.BuWkMng;
+using Uniarchiv.UAComClientWAWI;
+using Uniarchiv.UACommonDlg.Wawi.BuWkMng;
 
 namespace UAWebCaptureService.Models.Wareneingang
 {

@@ -1,0 +1,114 @@
+// Stand-in for the goods-receipt (WAWI) dialogs of the Uniarchiv library: the goods receipts of capture documents
+// (SYS_BUWK rows, see UAManagement.Wawi) and the processing context the WAWI requests carry.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Odbc;
+using UAManagement.Wawi;
+
+namespace Uniarchiv.UACommonDlg.Wawi.BuWkMng
+{
+    /// <summary>The processing state of a WAWI dialog, handed back and forth by the client as it is.</summary>
+    public class BuWkStateContext
+    {
+    }
+}
+
+namespace Uniarchiv.UAComClientWAWI
+{
+    /// <summary>Details of a goods receipt of the WAWI system.</summary>
+    public class WebExtWeInfo
+    {
+    }
+}
+
+namespace Uniarchiv.UACommonDlg.WaWiOrders
+{
+    public class BuWkMng
+    {
+        /// <summary>The kind of goods receipt (SYS_BUWK.WK_TYPE).</summary>
+        public enum WK_TYPE
+        {
+        }
+    }
+}
+
+namespace Uniarchiv.UACommonDlg.Wawi
+{
+    public class BuWkModel
+    {
+        public BuWkInfo BuWkData { get; private set; }
+
+        /// <summary>
+        /// The goods receipts of the client company and type in the date range (open ends when null) of the supplier
+        /// (all when empty), by date; null when there are none. fillSplitMarkInfo fills SPLIT_MARK.
+        /// </summary>
+        public static BuWkModel[] GetAll(OdbcConnection con, int kanzlei, int mandNr, int betriebNr, int fibu, WaWiOrders.BuWkMng.WK_TYPE type,
+            DateTime? from, DateTime? to, string kreditor, bool fillSplitMarkInfo)
+        {
+            string sql = "select * from SYS_BUWK where KANZLEI=? and MANDNR=? and BETRIEBNR=? and FIBU=? and WK_TYPE=?";
+            var values = new List<object> { kanzlei, mandNr, betriebNr, fibu, (int)type };
+            if (from.HasValue)
+            {
+                sql += " and DATUM >= ?";
+                values.Add(from.Value.Date);
+            }
+            if (to.HasValue)
+            {
+                sql += " and DATUM <= ?";
+                values.Add(to.Value.Date);
+            }
+            if (!string.IsNullOrEmpty(kreditor))
+            {
+                sql += " and KREDITOR = ?";
+                values.Add(kreditor);
+            }
+            return Read(con, sql + " order by DATUM, ID", fillSplitMarkInfo, values.ToArray());
+        }
+
+        /// <summary>The goods receipts linked to the document; null when there are none.</summary>
+        public static BuWkModel[] GetByHeftID(OdbcConnection con, string heftId)
+        {
+            return Read(con, "select * from SYS_BUWK where HEFT_ID=? order by DATUM, ID", false, heftId ?? "");
+        }
+
+        private static BuWkModel[] Read(OdbcConnection con, string sql, bool fillSplitMarkInfo, params object[] values)
+        {
+            if (con.State != ConnectionState.Open)
+                con.Open();
+            var list = new List<BuWkModel>();
+            using (var cmd = new OdbcCommand(sql, con))
+            {
+                foreach (object value in values)
+                    cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
+                using (var r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                        list.Add(new BuWkModel
+                        {
+                            BuWkData = new BuWkInfo
+                            {
+                                ID = r["ID"].ToString(), HEFT_ID = r["HEFT_ID"].ToString(), MANDNR = Convert.ToInt32(r["MANDNR"]),
+                                KANZLEI = Convert.ToInt32(r["KANZLEI"]), BETRIEBNR = Convert.ToInt32(r["BETRIEBNR"]), FIBU = Convert.ToInt32(r["FIBU"]),
+                                WK_TYPE = Convert.ToInt32(r["WK_TYPE"]), DATUM = r["DATUM"] is DBNull ? (DateTime?)null : Convert.ToDateTime(r["DATUM"]),
+                                KREDITOR = r["KREDITOR"] as string ?? "", BELEGNR = r["BELEGNR"] as string ?? "",
+                                BETRAG = r["BETRAG"] is DBNull ? 0 : Convert.ToDouble(r["BETRAG"])
+                            }
+                        });
+                }
+            }
+            if (fillSplitMarkInfo)
+            {
+                foreach (BuWkModel model in list)
+                {
+                    using (var cmd = new OdbcCommand("select count(*) from SYS_BU_SPLIT where HEFT_ID=?", con))
+                    {
+                        cmd.Parameters.AddWithValue("@HEFT_ID", model.BuWkData.HEFT_ID);
+                        model.BuWkData.SPLIT_MARK = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+                    }
+                }
+            }
+            return list.Count == 0 ? null : list.ToArray();
+        }
+    }
+}
