@@ -1,6 +1,7 @@
 // Stand-in for UAManagement.Archiv: the archive search engine (SuchTabTypedExt over SYS_SUCHTAB and the user's
 // folders), field descriptions and list entries (FELDER, FELDLISTE), the custom input-mask file, the folders a
-// user may read (<KUERZEL>_ORDNER).
+// user may read (<KUERZEL>_ORDNER), the capture masks of the accounting systems (FIB_ERFASSUNGSMASKEN, one row per
+// field) and the system invoice folder.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -141,9 +142,19 @@ namespace UAManagement.Archiv
         public string Name { get; set; }
         [XmlAttribute]
         public string Label { get; set; }
+        [XmlAttribute]
+        public int TabIndex { get; set; }
+        [XmlAttribute]
+        public int XA { get; set; }
+        [XmlAttribute]
+        public int XE { get; set; }
+        [XmlAttribute]
+        public int YA { get; set; }
+        [XmlAttribute]
+        public int YE { get; set; }
     }
 
-    /// <summary>Custom web input mask: &lt;FieldInputMaskConfig&gt;&lt;Fields&gt;&lt;FieldElement Name="" Label=""/&gt;…</summary>
+    /// <summary>Custom web input mask: &lt;FieldInputMaskConfig&gt;&lt;Fields&gt;&lt;FieldElement Name="" Label="" TabIndex="" XA="" …/&gt;…</summary>
     public class FieldInputMaskConfig
     {
         public FieldElement[] Fields { get; set; }
@@ -178,6 +189,35 @@ namespace UAManagement.Archiv
                 return null;
             }
         }
+
+        /// <summary>The fields in mask order: top to bottom, then left to right.</summary>
+        public static FeldInfo[] OrderByMaskPosition(FeldInfo[] felder)
+        {
+            return felder.OrderBy(f => f.YA).ThenBy(f => f.XA).ToArray();
+        }
+
+        /// <summary>The index fields of the folder (none for an unknown one). The two flags do not change what is read.</summary>
+        public static FeldInfo[] GetByOrdner(string aro, OdbcConnection con, bool b1, bool b2)
+        {
+            return ArchivDb.ReadFelder(con, "select * from FELDER where ARO=? order by ID", aro ?? "");
+        }
+    }
+
+    public class ErfMaskeInfo
+    {
+        public string ERFASSUNGSNAME { get; set; }
+        public FeldInfo[] Felder { get; set; }
+    }
+
+    public static class ErfMaske
+    {
+        /// <summary>The capture mask of that ERFASSUNGSNAME with its fields; mask null when it has none. The last two arguments do not change what is read.</summary>
+        public static bool GetByName(string maskName, OdbcConnection con, out ErfMaskeInfo mask, bool b = true, int n = 1)
+        {
+            FeldInfo[] felder = ArchivDb.ReadFelder(con, "select FIB_ERFASSUNGSMASKEN.*, '' as ARO from FIB_ERFASSUNGSMASKEN where ERFASSUNGSNAME=? order by ID", maskName ?? "");
+            mask = felder.Length == 0 ? null : new ErfMaskeInfo { ERFASSUNGSNAME = maskName, Felder = felder };
+            return mask != null;
+        }
     }
 
     public class OrdnerInfo
@@ -195,6 +235,14 @@ namespace UAManagement.Archiv
 
     public static class Ordner
     {
+        /// <summary>The ARO of the system's invoice folder, which the installation creates.</summary>
+        public const string SYSTEM_RECHNUNGSORDNER = "SYS_RECHNUNG";
+
+        public static bool IsSystemRechnungsordner(string zielAro)
+        {
+            return string.Equals(zielAro, SYSTEM_RECHNUNGSORDNER, StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>The folders of the user's folder table &lt;KUERZEL&gt;_ORDNER; none for a Kuerzel that is not a plain name.</summary>
         public static OrdnerInfos GetAROByUserWithReadRights(string kuerzel, OdbcConnection openCon, bool b1, bool b2, bool b3)
         {
@@ -218,6 +266,8 @@ namespace UAManagement.Archiv
         public int APPENDED_FLAG { get; set; }
         public string ARO { get; set; }
         public int ART { get; set; }
+        /// <summary>The key of the field in the archive index, if it differs from the name.</summary>
+        public string ArcIdxKey { get; set; }
         public string BESCHREIBUNG { get; set; }
         public string[] DESCRIPTION_LIST_ENTRIES { get; set; }
         public int EXT_ART { get; set; }
@@ -231,5 +281,42 @@ namespace UAManagement.Archiv
         public int XE { get; set; }
         public int YA { get; set; }
         public int YE { get; set; }
+    }
+
+    internal static class ArchivDb
+    {
+        /// <summary>Rows of FELDER or FIB_ERFASSUNGSMASKEN as fields: TAG and Label are the name, ArcIdxKey the INDEX_BEZ.</summary>
+        public static FeldInfo[] ReadFelder(OdbcConnection con, string sql, params object[] values)
+        {
+            if (con.State != ConnectionState.Open)
+                con.Open();
+            var list = new List<FeldInfo>();
+            using (var cmd = new OdbcCommand(sql, con))
+            {
+                foreach (object value in values)
+                    cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
+                using (var r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        string name = r["NAME"] as string ?? "";
+                        list.Add(new FeldInfo
+                        {
+                            Id = Convert.ToInt32(r["ID"]), ARO = r["ARO"] as string ?? "", Name = name, Label = name, TAG = name,
+                            INDEX_BEZ = r["INDEX_BEZ"] as string ?? "", ArcIdxKey = r["INDEX_BEZ"] as string ?? "",
+                            ART = Int(r["ART"]), EXT_ART = Int(r["EXT_ART"]),
+                            XA = Int(r["XA"]), XE = Int(r["XE"]), YA = Int(r["YA"]), YE = Int(r["YE"]),
+                            BESCHREIBUNG = r["BESCHREIBUNG"] as string ?? "", INFO = r["INFO"] as string ?? ""
+                        });
+                    }
+                }
+            }
+            return list.ToArray();
+        }
+
+        private static int Int(object value)
+        {
+            return value is DBNull ? 0 : Convert.ToInt32(value);
+        }
     }
 }

@@ -1,15 +1,16 @@
 // Stand-in for the capture pages of the Uniarchiv.UACommonUD library: a page is a SYS_DMS_PAGES row, its file
 // items are SYS_DMS_DOC rows (ART 0 page image, 1 full text, 4 annotation) whose bytes are kept in the page store
 // DEF_DATA\Pages\<SYS_ID of the item>.<EXTENSION>. The thumbnail of a page is made from its image.
-using System;
+// Stand-in for Uniarchiv.UACommonUD: the state of a capture document after the mandatory-field check.
 using System.Collections.Generic;
 using System.Data.Odbc;
-using System.Drawing;
 using System.Drawing.Imaging;
+using System.Drawing;
 using System.IO;
 using System.Security.Cryptography;
-using common_cs;
+using System;
 using UAManagement.Context;
+using common_cs;
 
 namespace Uniarchiv.UACommonUD
 {
@@ -250,6 +251,8 @@ namespace Uniarchiv.UACommonUD
             return true;
         }
     }
+
+    public enum DocState { Unvollstaendig = 0, Vollstaendig = 1 }
 }
 
 namespace Uniarchiv.UACommonUD.ScanFeldAP

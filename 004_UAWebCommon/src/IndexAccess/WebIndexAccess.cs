@@ -1,37 +1,45 @@
-using System.Data.Odbc;
-using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
-using UAManagement;
+using UAManagement.Context;
+using UAWebCommon.DocAccess;
 using UAWebCommon.Helpers;
 
 namespace UAWebCommon.IndexAccess
 {
     /// <summary>
-    /// Access to the index of one document: after a successful Authorize, DocUID is the document authorized.
+    /// Decides whether a user may see the index of a document, through the page access of its kind (archive,
+    /// capture). After a successful Authorize, DocUID is the authorized document.
     /// </summary>
     public class WebIndexAccess
     {
-        private readonly string _sConn;
+        private readonly DocPageUnionAccessor _pageUnionAccessor;
 
-        private WebIndexAccess(string sConn)
+        private WebIndexAccess(DocPageUnionAccessor pageUnionAccessor)
         {
-            _sConn = sConn;
+            _pageUnionAccessor = pageUnionAccessor;
         }
 
         public string DocUID { get; private set; }
 
         /// <summary>
-        /// Access to archived documents, on the UD connection of a freshly initialised context.
+        /// Access to archived documents: the document lies in a folder of the user's folder table.
         /// </summary>
         public static WebIndexAccess GetArcIndexAccess()
         {
-            return new WebIndexAccess(new CConnectionContext().Init(null, null).ConnStrUD);
+            return new WebIndexAccess(new ArcPageUnionAccessor(null));
+        }
+
+        /// <summary>
+        /// Access to capture documents: the document lies in a stack of the user.
+        /// </summary>
+        public static WebIndexAccess GetCapIndexAccess(CBaseSystemContext baseSystemContext)
+        {
+            return new WebIndexAccess(new CapPageUnionAccessor(baseSystemContext));
         }
 
         /// <summary>
         /// A deep-link token (claim doc_read_right or doc_write_right) gives access to its document only; any other
-        /// user to documents in a folder of his folder table &lt;KUERZEL&gt;_ORDNER.
+        /// user gets access where the page access of the document's kind grants it.
         /// </summary>
         public bool Authorize(IPrincipal user, string sDocUID, string sRessourceServiceSecretKey)
         {
@@ -50,28 +58,13 @@ namespace UAWebCommon.IndexAccess
             }
             else
             {
-                isAuthorized = IsInUserFolder(user.Identity.Name, sDocUID);
+                isAuthorized = _pageUnionAccessor.AuthorizeDocAccess(user.Identity.Name, sDocUID);
             }
             if (isAuthorized)
             {
                 DocUID = sDocUID;
             }
             return isAuthorized;
-        }
-
-        private bool IsInUserFolder(string sKuerzel, string sDocUID)
-        {
-            // The user code becomes part of a table name, so only letters, digits and underscore are accepted.
-            if (string.IsNullOrEmpty(sKuerzel) || !sKuerzel.All(c => char.IsLetterOrDigit(c) || c == '_'))
-                return false;
-
-            using (OdbcConnection con = new OdbcConnection(_sConn))
-            using (OdbcCommand cmd = new OdbcCommand($"select UID_THIS from SYS_SUCHTAB inner join {sKuerzel}_ORDNER on ({sKuerzel}_ORDNER.ARO = SYS_SUCHTAB.ARO) where UID_THIS = ?", con))
-            {
-                con.Open();
-                cmd.Parameters.AddWithValue("", sDocUID);
-                return cmd.ExecuteScalar() != null;
-            }
         }
     }
 }
