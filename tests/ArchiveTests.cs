@@ -50,8 +50,8 @@ namespace Tests
         private static string Doc(string aro, string name, DateTime datum, decimal umsatz, string firma, int alteRevision = 0)
         {
             string uid = Id("D");
-            TestHost.Sql("insert into SYS_SUCHTAB (UID_THIS, ARO, A_NAME, A_DATUM, A_ZEIT, ARCHIVAR, UMSATZ, FIRMA, ALTE_REVISION) values (?, ?, ?, ?, '10:00:00', 'SU', ?, ?, ?)",
-                uid, aro, name, datum, umsatz, firma, alteRevision);
+            TestHost.Sql("insert into SYS_SUCHTAB (UID_THIS, UID_HEFT, ARO, A_NAME, A_DATUM, A_ZEIT, ARCHIVAR, UMSATZ, FIRMA, ALTE_REVISION) values (?, ?, ?, ?, ?, '10:00:00', 'SU', ?, ?, ?)",
+                uid, uid, aro, name, datum, umsatz, firma, alteRevision);
             return uid;
         }
 
@@ -241,7 +241,7 @@ namespace Tests
             string aro = Folder();
             string user = User(aro), stranger = User();
             string doc = Doc(aro, "Rechnung", new DateTime(2022, 5, 1), 99.5m, "Weber"), otherDoc = Doc(aro, "Andere", new DateTime(2022, 5, 2), 1, "X");
-            TestHost.Sql("insert into SYS_BUMAIN (DOC_ID, BRUTTO, BUTEXT, GKONTO) values (?, 99.5, 'Wareneingang', '4711')", doc);
+            TestHost.Sql("insert into SYS_BU_MAIN (HEFT_ID, BRUTTO, BUTEXT, GKONTO) values (?, 99.5, 'Wareneingang', 4711)", doc);
             TestHost.Sql("insert into SYS_DMS_HISTORY (GUID, KUERZEL, DOC_ID, TIME_STEMP, ANMERKUNG, ENTRYTYPE) values (?, ?, ?, ?, 'archiviert', 0)", Id("H"), user, doc, new DateTime(2022, 5, 1, 12, 0, 0));
             string query = "?docUID=" + doc;
 

@@ -69,7 +69,7 @@ namespace UAWebArchivService
     {
       var felder = GetSystemFields().ToDictionary(f => f._externName, StringComparer.OrdinalIgnoreCase);
       using (var con = new OdbcConnection(odbcConnectionString))
-      using (var cmd = new OdbcCommand("select NAME, max(INDEX_BEZ) as INDEX_BEZ, max(ART) as ART from FELDER group by NAME order by NAME", con))
+      using (var cmd = new OdbcCommand("select NAME, max(INDEX_BEZ) as INDEX_BEZ, max(ART) as ART from FELDER where INDEX_BEZ <> '' group by NAME order by NAME", con))
       {
         con.Open();
         using (var reader = cmd.ExecuteReader())

@@ -4,6 +4,7 @@
 // "x;y;width;height;word" in pixels of the page image; GetTextFromRectangle reads those word positions.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -59,6 +60,23 @@ namespace common_cs
     public static partial class CHelpers
     {
         public const string S2D_MARKER = ":::::~~~~~S2D~~~~~:::::";
+
+        /// <summary>"4400" gives account 4400 and sub-account -1; "4400-2" (also "4400/2", "4400.2") gives 4400 and 2.</summary>
+        public static void SplitGKonto(string gkonto, out long konto, out int uknr)
+        {
+            string[] parts = (gkonto ?? "").Trim().Split(new[] { '-', '/', '.' }, 2);
+            long.TryParse(parts[0].Trim(), out konto);
+            if (parts.Length < 2 || !int.TryParse(parts[1].Trim(), out uknr))
+                uknr = -1;
+        }
+
+        /// <summary>
+        /// The amount without sign in the display form of the current culture, e.g. "-1234,5" gives "1.234,50".
+        /// </summary>
+        public static string NormUmsatz(string value)
+        {
+            return Math.Abs(decimal.Parse(value, CultureInfo.CurrentCulture)).ToString("N2", CultureInfo.CurrentCulture);
+        }
 
         public static StampFileProvider CreateStampFileProvider(CBaseSystemContext ctx)
         {

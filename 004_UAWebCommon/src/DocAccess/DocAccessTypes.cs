@@ -1,4 +1,6 @@
+using System.Data.Odbc;
 using common_cs;
+using UAManagement.Helpers;
 using UAManagement.Context;
 using Uniarchiv.Common;
 using Uniarchiv.UACommonUD.UADocPrinter;
@@ -45,6 +47,27 @@ namespace UAWebCommon.DocAccess
         public WFPageUnionAccessor(CBaseSystemContext baseSystemContext)
             : base(baseSystemContext)
         {
+        }
+
+        /// <summary>
+        /// Zugriff hat, wer einen Schritt im Workflow des Dokuments hat oder als Alias dazu eingeladen wurde
+        /// </summary>
+        public override bool AuthorizeDocAccess(string sKuerzel, string docUID)
+        {
+            using (OdbcConnection con = new OdbcConnection(_BaseSystemContext.ConContext.ConnStrUD))
+            using (OdbcCommand cmd = new OdbcCommand("select count(*) from WFSTEPS S where S.DOC_ID = ? and (S.KUERZEL = ? or exists"
+                + " (select 1 from WFINVITED_ALIASES A where A.WF_INSTANCEID = S.WF_ID and A.ALIAS_ID = ?))", con))
+            {
+                con.Open();
+                cmd.Parameters.AddWithValue("", docUID ?? "");
+                cmd.Parameters.AddWithValue("", sKuerzel ?? "");
+                cmd.Parameters.AddWithValue("", sKuerzel ?? "");
+                if (CDbFunctions.ConvertDBValueSafe<int>(cmd.ExecuteScalar(), 0) == 0)
+                    return false;
+            }
+            _sDocUID = docUID;
+            _sKuerzel = sKuerzel;
+            return true;
         }
     }
 
