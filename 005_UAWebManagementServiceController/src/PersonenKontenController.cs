@@ -125,7 +125,7 @@ namespace UAWebManagementService.Controller
             }
             catch (Exception exc)
             {
-                oInfos.Error = new CManageError(exc.ToString());
+                oResult.Error = new CManageError(exc.ToString());
             }
 
             return Ok(oResult);

@@ -92,7 +92,7 @@ namespace UAWebManagementService.Controller
             }
             catch (Exception ex)
             {
-                ktos.Error = new CManageError(ex.ToString());
+                result.Error = new CManageError(ex.ToString());
             }
 
             return Ok(result);
@@ -134,7 +134,7 @@ namespace UAWebManagementService.Controller
 
                         SachKontoInfo sachKonto = SachKonto.GetById(mandNr, kanzlei, (int)globalOptions.BaseSystemContext.ConContext.Fibu, betriebNr, sachKontoID, fbCon);
 
-                        if (UKNr != -1)
+                        if (UKNr != -1 && sachKonto != null)
                         {
                             pkto = sachKonto.Unterkonten.Where(c => c.UKNR == UKNr).Select(c => c.BEZEICHNUNG).FirstOrDefault();
                         }
@@ -854,7 +854,7 @@ where res.RowNum>{1} and res.RowNum<{2}
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
             using (OdbcConnection fbCon = new OdbcConnection(globalOptions.BaseSystemContext.ConContext.ConnStrUD))
             {
-                ObservableResult<SachKontoInfo[]> result = new ObservableResult<SachKontoInfo[]>(false);
+                ObservableResult<SachKontoInfo[]> result = new ObservableResult<SachKontoInfo[]>(true);
 
                 SachKontoInfos sachKonten = SachKonto.GetByMandant(mandNr, kanzlei, (int)globalOptions.BaseSystemContext.ConContext.Fibu, betriebNr, fbCon);
                 if (sachKonten.Error != null)

@@ -1,0 +1,348 @@
+// Stand-in for the accounting part of the UAManagement library (UAManagement.Fibu): client companies and the
+// users' rights on them (MANDANTEN, MANDANTENRECHTE), personal accounts (LIEFERANTEN), ledger accounts (KONTEN)
+// and their sub-accounts (SYS_UKNR). A connection handed over closed is opened.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Odbc;
+
+namespace UAManagement.Fibu
+{
+    public class MandantInfo
+    {
+        public int MANDNR { get; set; }
+        public int KANZLEI { get; set; }
+        public int FIBU { get; set; }
+        public string BESCHR { get; set; }
+        public CManageError Error { get; set; }
+    }
+
+    public static class Mandant
+    {
+        /// <summary>The client company if it exists and the user has a right on it, else null.</summary>
+        public static MandantInfo GetMandById2User(int mandNr, int kanzlei, int fibu, string kuerzel, OdbcConnection con)
+        {
+            MandantInfo info = GetById(mandNr, kanzlei, fibu, con);
+            if (info.Error != null || !FibuDb.Exists(con, "select 1 from MANDANTENRECHTE where MANDANT=? and KANZLEI=? and FIBU=? and KUERZEL=?",
+                mandNr, kanzlei, fibu, kuerzel))
+                return null;
+            return info;
+        }
+
+        /// <summary>Never null: Error is set when the client company does not exist.</summary>
+        public static MandantInfo GetById(int mandNr, int kanzlei, int fibu, OdbcConnection con)
+        {
+            var info = new MandantInfo { MANDNR = mandNr, KANZLEI = kanzlei, FIBU = fibu };
+            using (var r = FibuDb.Read(con, "select BESCHR from MANDANTEN where MANDNR=? and KANZLEI=? and FIBU=?", mandNr, kanzlei, fibu))
+            {
+                if (r.Read())
+                    info.BESCHR = r["BESCHR"] as string ?? "";
+                else
+                    info.Error = new CManageError("Der Mandant " + mandNr + " existiert nicht.");
+            }
+            return info;
+        }
+    }
+
+    public class PersonenKontoInfo
+    {
+        public int MANDNR { get; set; }
+        public int KANZLEI { get; set; }
+        public int FIBU { get; set; }
+        public int BETRIEBNR { get; set; }
+        public long NR { get; set; }
+        public int SA { get; set; }
+        public string BEZEICHNUNG { get; set; }
+        public string KUNDENNR { get; set; }
+        public string WORKFLOWNAME { get; set; }
+        public string WORKFLOWId { get; set; }
+        public int ENABLE_WFNOTES { get; set; }
+        public CManageError Error { get; set; }
+    }
+
+    public class PersonenKontoInfos
+    {
+        public PersonenKontoInfo[] Result { get; set; }
+        public CManageError Error { get; set; }
+    }
+
+    /// <summary>Personal accounts: SA 1 debtors (numbers 10000-69999), SA 2 creditors (70000-99999), one number per Betrieb.</summary>
+    public static class PersonenKonto
+    {
+        private const string Select = "select * from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=?";
+
+        /// <summary>The account of that number and kind, or null. The last argument does not change what is read.</summary>
+        public static PersonenKontoInfo GetById(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, int sa, OdbcConnection con, bool forUpdate)
+        {
+            PersonenKontoInfo info = GetByPrimary(mandNr, kanzlei, fibu, betriebNr, nr, con);
+            return info.Error == null && info.SA == sa ? info : null;
+        }
+
+        /// <summary>Never null: Error is set when the account does not exist.</summary>
+        public static PersonenKontoInfo GetByPrimary(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, OdbcConnection con)
+        {
+            using (var r = FibuDb.Read(con, Select, mandNr, kanzlei, fibu, betriebNr, nr))
+            {
+                if (!r.Read())
+                    return new PersonenKontoInfo { NR = nr, Error = new CManageError("Das Personenkonto '" + nr + "' existiert nicht!") };
+                return new PersonenKontoInfo
+                {
+                    MANDNR = mandNr, KANZLEI = kanzlei, FIBU = fibu, BETRIEBNR = betriebNr, NR = nr,
+                    SA = Convert.ToInt32(r["SA"]),
+                    BEZEICHNUNG = r["BEZEICHNUNG"] as string ?? "",
+                    KUNDENNR = r["KUNDENNR"] as string ?? "",
+                    WORKFLOWNAME = r["WORKFLOWNAME"] as string ?? "",
+                    WORKFLOWId = r["WORKFLOWID"] as string ?? "",
+                    ENABLE_WFNOTES = r["ENABLE_WFNOTES"] is DBNull ? 0 : Convert.ToInt32(r["ENABLE_WFNOTES"])
+                };
+            }
+        }
+
+        /// <summary>The new account, or null when the number is taken.</summary>
+        public static PersonenKontoInfo Create(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, int sa, string bezeichnung, OdbcConnection con)
+        {
+            if (GetByPrimary(mandNr, kanzlei, fibu, betriebNr, nr, con).Error == null)
+                return null;
+            FibuDb.Execute(con, "insert into LIEFERANTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, SA, BEZEICHNUNG, KUNDENNR, ENABLE_WFNOTES) values (?,?,?,?,?,?,?,'',0)",
+                mandNr, kanzlei, fibu, betriebNr, nr, sa, bezeichnung);
+            return GetByPrimary(mandNr, kanzlei, fibu, betriebNr, nr, con);
+        }
+
+        public static BoolResult Update(PersonenKontoInfo info, OdbcConnection con)
+        {
+            int n = FibuDb.Execute(con, "update LIEFERANTEN set BEZEICHNUNG=?, KUNDENNR=? where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=? and SA=?",
+                info.BEZEICHNUNG ?? "", info.KUNDENNR ?? "", info.MANDNR, info.KANZLEI, info.FIBU, info.BETRIEBNR, info.NR, info.SA);
+            return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Personenkonto '" + info.NR + "' existiert nicht!");
+        }
+
+        /// <summary>Null on success, else the error.</summary>
+        public static CManageError Delete(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, int sa, OdbcConnection con)
+        {
+            int n = FibuDb.Execute(con, "delete from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=? and SA=?",
+                mandNr, kanzlei, fibu, betriebNr, nr, sa);
+            return n == 1 ? null : new CManageError("Das Personenkonto '" + nr + "' existiert nicht!");
+        }
+
+        /// <summary>
+        /// first: the lowest unused number of the kind's range from start on; else the number after the highest used one
+        /// of the range. 0 when the range is full.
+        /// </summary>
+        public static long GetNextFreeNumber(int mandNr, int kanzlei, int fibu, int betriebNr, long start, int sa, bool first, OdbcConnection con)
+        {
+            long from = sa == 2 ? 70000 : 10000, to = sa == 2 ? 99999 : 69999;
+            from = Math.Max(from, start);
+            var used = new HashSet<long>();
+            using (var r = FibuDb.Read(con, "select NR from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR>=? and NR<=?",
+                mandNr, kanzlei, fibu, betriebNr, from, to))
+            {
+                while (r.Read())
+                    used.Add(Convert.ToInt64(r["NR"]));
+            }
+            if (!first)
+            {
+                long last = used.Count == 0 ? from : Max(used) + 1;
+                return last <= to ? last : 0;
+            }
+            for (long nr = from; nr <= to; nr++)
+                if (!used.Contains(nr))
+                    return nr;
+            return 0;
+        }
+
+        private static long Max(IEnumerable<long> values)
+        {
+            long max = long.MinValue;
+            foreach (long v in values)
+                max = Math.Max(max, v);
+            return max;
+        }
+    }
+
+    public class SachKontoInfo
+    {
+        public int MANDNR { get; set; }
+        public int KANZLEI { get; set; }
+        public int FIBU { get; set; }
+        public int BETRIEBNR { get; set; }
+        public long NR { get; set; }
+        public string BEZEICHNUNG { get; set; }
+        public string V_ID { get; set; }
+        public UKNRInfo[] Unterkonten { get; set; }
+        public CManageError Error { get; set; }
+    }
+
+    public class SachKontoInfos
+    {
+        public SachKontoInfo[] Result { get; set; }
+        public CManageError Error { get; set; }
+    }
+
+    public static class SachKonto
+    {
+        private const string Keys = " where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=?";
+
+        /// <summary>The account with its sub-accounts, or null.</summary>
+        public static SachKontoInfo GetById(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, OdbcConnection con)
+        {
+            List<SachKontoInfo> list = Read(con, "select * from KONTEN" + Keys + " and NR=?", mandNr, kanzlei, fibu, betriebNr, nr);
+            return list.Count == 0 ? null : list[0];
+        }
+
+        /// <summary>All accounts of the Betrieb, ordered by number.</summary>
+        public static SachKontoInfos GetByMandant(int mandNr, int kanzlei, int fibu, int betriebNr, OdbcConnection con)
+        {
+            return new SachKontoInfos { Result = Read(con, "select * from KONTEN" + Keys + " order by NR", mandNr, kanzlei, fibu, betriebNr).ToArray() };
+        }
+
+        /// <summary>The new account, or null when the number is taken. The two texts after the name are not kept.</summary>
+        public static SachKontoInfo Create(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, string bezeichnung, string text1, string text2, OdbcConnection con)
+        {
+            if (GetById(mandNr, kanzlei, fibu, betriebNr, nr, con) != null)
+                return null;
+            FibuDb.Execute(con, "insert into KONTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, BESCHREIBUNG) values (?,?,?,?,?,?)",
+                mandNr, kanzlei, fibu, betriebNr, nr, bezeichnung);
+            return GetById(mandNr, kanzlei, fibu, betriebNr, nr, con);
+        }
+
+        public static BoolResult Update(SachKontoInfo info, OdbcConnection con)
+        {
+            int n = FibuDb.Execute(con, "update KONTEN set BESCHREIBUNG=?" + Keys + " and NR=?",
+                info.BEZEICHNUNG ?? "", info.MANDNR, info.KANZLEI, info.FIBU, info.BETRIEBNR, info.NR);
+            return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Sachkonto '" + info.NR + "' existiert nicht!");
+        }
+
+        /// <summary>The keyword (V_ID) of the account the info names; null removes it.</summary>
+        public static BoolResult SetV_ID(SachKontoInfo info, string vId, OdbcConnection con)
+        {
+            int n = FibuDb.Execute(con, "update KONTEN set V_ID=?" + Keys + " and NR=?",
+                (object)vId ?? DBNull.Value, info.MANDNR, info.KANZLEI, info.FIBU, info.BETRIEBNR, info.NR);
+            return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Sachkonto '" + info.NR + "' existiert nicht!");
+        }
+
+        /// <summary>Null on success, else the error. The account's sub-accounts go with it.</summary>
+        public static CManageError Delete(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, OdbcConnection con)
+        {
+            if (FibuDb.Execute(con, "delete from KONTEN" + Keys + " and NR=?", mandNr, kanzlei, fibu, betriebNr, nr) != 1)
+                return new CManageError("Das Sachkonto '" + nr + "' existiert nicht!");
+            FibuDb.Execute(con, "delete from SYS_UKNR where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and SK_NR=?", mandNr, kanzlei, fibu, betriebNr, nr);
+            return null;
+        }
+
+        private static List<SachKontoInfo> Read(OdbcConnection con, string sql, params object[] values)
+        {
+            var list = new List<SachKontoInfo>();
+            using (var r = FibuDb.Read(con, sql, values))
+            {
+                while (r.Read())
+                    list.Add(new SachKontoInfo
+                    {
+                        MANDNR = Convert.ToInt32(r["MANDNR"]), KANZLEI = Convert.ToInt32(r["KANZLEI"]), FIBU = Convert.ToInt32(r["FIBU"]),
+                        BETRIEBNR = Convert.ToInt32(r["BETRIEBNR"]), NR = Convert.ToInt64(r["NR"]),
+                        BEZEICHNUNG = r["BESCHREIBUNG"] as string ?? "", V_ID = r["V_ID"] as string
+                    });
+            }
+            foreach (SachKontoInfo info in list)
+                info.Unterkonten = UKNR.GetBySachkonto(info.MANDNR, info.KANZLEI, info.BETRIEBNR, info.FIBU, info.NR, con);
+            return list;
+        }
+    }
+
+    public class UKNRInfo
+    {
+        public int MANDNR { get; set; }
+        public int KANZLEI { get; set; }
+        public int BETRIEBNR { get; set; }
+        public int FIBU { get; set; }
+        public long SK_NR { get; set; }
+        public int UKNR { get; set; }
+        public string BEZEICHNUNG { get; set; }
+    }
+
+    /// <summary>Sub-accounts of a ledger account. Note the argument order: Betrieb before Fibu.</summary>
+    public static class UKNR
+    {
+        private const string Keys = " where MANDNR=? and KANZLEI=? and BETRIEBNR=? and FIBU=? and SK_NR=?";
+
+        /// <summary>The sub-account, or null.</summary>
+        public static UKNRInfo GetById(int mandNr, int kanzlei, int betriebNr, int fibu, long skNr, long uknr, OdbcConnection con)
+        {
+            UKNRInfo[] list = Read(con, "select * from SYS_UKNR" + Keys + " and UKNR=?", mandNr, kanzlei, betriebNr, fibu, skNr, uknr);
+            return list.Length == 0 ? null : list[0];
+        }
+
+        internal static UKNRInfo[] GetBySachkonto(int mandNr, int kanzlei, int betriebNr, int fibu, long skNr, OdbcConnection con)
+        {
+            return Read(con, "select * from SYS_UKNR" + Keys + " order by UKNR", mandNr, kanzlei, betriebNr, fibu, skNr);
+        }
+
+        /// <summary>The new sub-account, or null when the number is taken.</summary>
+        public static UKNRInfo Create(int mandNr, int kanzlei, int betriebNr, int fibu, long skNr, long uknr, string bezeichnung, OdbcConnection con)
+        {
+            if (GetById(mandNr, kanzlei, betriebNr, fibu, skNr, uknr, con) != null)
+                return null;
+            FibuDb.Execute(con, "insert into SYS_UKNR (MANDNR, KANZLEI, BETRIEBNR, FIBU, SK_NR, UKNR, BEZEICHNUNG) values (?,?,?,?,?,?,?)",
+                mandNr, kanzlei, betriebNr, fibu, skNr, (int)uknr, bezeichnung ?? "");
+            return GetById(mandNr, kanzlei, betriebNr, fibu, skNr, uknr, con);
+        }
+
+        public static BoolResult Update(UKNRInfo info, OdbcConnection con)
+        {
+            int n = FibuDb.Execute(con, "update SYS_UKNR set BEZEICHNUNG=?" + Keys + " and UKNR=?",
+                info.BEZEICHNUNG ?? "", info.MANDNR, info.KANZLEI, info.BETRIEBNR, info.FIBU, info.SK_NR, info.UKNR);
+            return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Unterkonto '" + info.UKNR + "' existiert nicht!");
+        }
+
+        public static BoolResult Delete(int mandNr, int kanzlei, int betriebNr, int fibu, long skNr, long uknr, OdbcConnection con)
+        {
+            int n = FibuDb.Execute(con, "delete from SYS_UKNR" + Keys + " and UKNR=?", mandNr, kanzlei, betriebNr, fibu, skNr, uknr);
+            return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Unterkonto '" + uknr + "' existiert nicht!");
+        }
+
+        private static UKNRInfo[] Read(OdbcConnection con, string sql, params object[] values)
+        {
+            var list = new List<UKNRInfo>();
+            using (var r = FibuDb.Read(con, sql, values))
+            {
+                while (r.Read())
+                    list.Add(new UKNRInfo
+                    {
+                        MANDNR = Convert.ToInt32(r["MANDNR"]), KANZLEI = Convert.ToInt32(r["KANZLEI"]),
+                        BETRIEBNR = Convert.ToInt32(r["BETRIEBNR"]), FIBU = Convert.ToInt32(r["FIBU"]),
+                        SK_NR = Convert.ToInt64(r["SK_NR"]), UKNR = Convert.ToInt32(r["UKNR"]), BEZEICHNUNG = r["BEZEICHNUNG"] as string ?? ""
+                    });
+            }
+            return list.ToArray();
+        }
+    }
+
+    /// <summary>Commands with ? parameters on a connection that is opened if it was handed over closed.</summary>
+    internal static class FibuDb
+    {
+        private static OdbcCommand Command(OdbcConnection con, string sql, object[] values)
+        {
+            if (con.State != ConnectionState.Open)
+                con.Open();
+            var cmd = new OdbcCommand(sql, con);
+            foreach (object value in values)
+                cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
+            return cmd;
+        }
+
+        public static OdbcDataReader Read(OdbcConnection con, string sql, params object[] values)
+        {
+            return Command(con, sql, values).ExecuteReader();
+        }
+
+        public static int Execute(OdbcConnection con, string sql, params object[] values)
+        {
+            using (var cmd = Command(con, sql, values))
+                return cmd.ExecuteNonQuery();
+        }
+
+        public static bool Exists(OdbcConnection con, string sql, params object[] values)
+        {
+            using (var r = Read(con, sql, values))
+                return r.Read();
+        }
+    }
+}
