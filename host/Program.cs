@@ -20,11 +20,25 @@ namespace Host
 
         public static List<IDisposable> StartServices()
         {
+            UseApplicationRoot(AppDomain.CurrentDomain.BaseDirectory);
             return new List<IDisposable>
             {
                 Start<UAWebArchivService.Startup>("URL_ARCHIV_SERVICE"),
                 Start<UAWebManagementService.Startup>("URL_MANAGEMENT_SERVICE"),
             };
+        }
+
+        /// <summary>
+        /// Makes the program folder the ASP.NET application root (~/), with the application data that Mono's
+        /// System.Web.Hosting.ApplicationHost gives an application domain, so that HostingEnvironment.MapPath works
+        /// as under the web server (the web framework stand-in gives each action an HttpContext). System.Web then
+        /// reads the settings from Web.config there, which the build copies from App.config.
+        /// </summary>
+        private static void UseApplicationRoot(string folder)
+        {
+            AppDomain.CurrentDomain.SetData(".appPath", folder.EndsWith("/") ? folder : folder + "/");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
         }
 
         private static IDisposable Start<TStartup>(string urlKey) where TStartup : new()

@@ -29,17 +29,17 @@ namespace Tests
                 mandNr, Fibu, nr, sa, name, workflow ?? "", workflow == null ? "" : "WF-" + workflow);
         }
 
-        internal static HttpResponseMessage Send(string user, HttpMethod method, string url, string json = null)
+        internal static HttpResponseMessage Send(string user, HttpMethod method, string url, string json = null, string roles = "members")
         {
             var request = new HttpRequestMessage(method, url);
             if (json != null)
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            return TestHost.Client("URL_MANAGEMENT_SERVICE", TestHost.Token(user)).SendAsync(request).Result;
+            return TestHost.Client("URL_MANAGEMENT_SERVICE", TestHost.Token(user, roles)).SendAsync(request).Result;
         }
 
-        internal static JToken Call(string user, string url, string json = null)
+        internal static JToken Call(string user, string url, string json = null, HttpMethod method = null)
         {
-            var response = Send(user, json == null ? HttpMethod.Get : HttpMethod.Post, url, json);
+            var response = Send(user, method ?? (json == null ? HttpMethod.Get : HttpMethod.Post), url, json);
             string body = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + body);
             return JToken.Parse(body);

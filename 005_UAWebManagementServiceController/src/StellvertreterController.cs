@@ -181,7 +181,9 @@ namespace UAWebManagementService.Controller
 
                     foreach (var id in sArrID)
                     {
-                       deleteError = CStellvertreter.Delete(id, mycon);
+                       var error = CStellvertreter.Delete(id, mycon);
+                       if (string.IsNullOrWhiteSpace(deleteError.ErrorMsg))
+                           deleteError = error;
                     }
 
                     if (!string.IsNullOrWhiteSpace(deleteError.ErrorMsg))

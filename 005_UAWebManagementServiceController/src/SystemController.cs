@@ -516,7 +516,7 @@ namespace UAWebManagementService.Controller
             try
             {
 
-                if (Request.Content.IsMimeMultipartContent() && !Directory.Exists(destPath))
+                if (!Request.Content.IsMimeMultipartContent() || !Directory.Exists(destPath))
                 {
                     return InternalServerError(new Exception("Der Image-Pfad konnte nicht gefunden werden!"));
                 }

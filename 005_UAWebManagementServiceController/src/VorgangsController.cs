@@ -107,7 +107,7 @@ namespace UAWebManagementService.Controller
                     DateTime faellig = DateTime.MinValue;
                     DateTime.TryParse(vorgangRequestInfo.FAELLIG, out faellig);
                     newEntryData.FAELLIG = faellig;
-                    newEntryData.LETZTE_AENDERUNG = faellig.Date;
+                    newEntryData.LETZTE_AENDERUNG = DateTime.Now;
                     newEntryData.FIX = vorgangRequestInfo.FIX;
                     newEntryData.VERLAUF = "";
                     newEntryData.VERSION = 0;

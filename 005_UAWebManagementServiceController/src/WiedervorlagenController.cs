@@ -85,6 +85,7 @@ namespace UAWebManagementService.Controller
                 infos.Result = arrWiedervorlagen;
                 dIndex.SetWiedervorlageInfos(infos);
                 dIndex.Save();
+                retVal.ResultObject = true;
 
             }
             catch (Exception ex)

@@ -309,7 +309,21 @@ namespace Owin
     {
         public static IAppBuilder UseWebApi(this IAppBuilder app, HttpConfiguration configuration)
         {
+            configuration.Filters.Add(new AspNetContextFilter());
             return app.Use(typeof(WebApiMiddleware), new HttpServer(configuration));
+        }
+    }
+
+    /// <summary>
+    /// When the process is an ASP.NET application (the host gave it an application root), each action runs with an
+    /// HttpContext of that application, as under the web server, so that HostingEnvironment.MapPath works.
+    /// </summary>
+    internal class AspNetContextFilter : System.Web.Http.Filters.ActionFilterAttribute
+    {
+        public override void OnActionExecuting(System.Web.Http.Controllers.HttpActionContext actionContext)
+        {
+            if (AppDomain.CurrentDomain.GetData(".appPath") != null)
+                System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("", "", TextWriter.Null));
         }
     }
 

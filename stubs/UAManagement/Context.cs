@@ -1,9 +1,11 @@
 // Stand-in for the connection and system context of the UAManagement library: the settings come from the
-// host's App.config appSettings (ODBC_CONNECTION, DB_TYPE, FIBU, DEF_ROOT, DEF_DATA, DEF_SYNC, DEF_TMP).
+// host's App.config appSettings (ODBC_CONNECTION, DB_TYPE, FIBU, DEF_ROOT, DEF_DATA, DEF_SYNC, DEF_TMP; a relative
+// folder lies in the program folder).
 using System;
 using System.Configuration;
 using System.Data.Odbc;
 using System.Globalization;
+using System.IO;
 using Uniarchiv.Context;
 
 namespace Uniarchiv.Context
@@ -38,10 +40,17 @@ namespace UAManagement.Context
 {
     public class CDirs
     {
-        public string DEF_ROOT { get { return ConfigurationManager.AppSettings["DEF_ROOT"]; } }
-        public string DEF_DATA { get { return ConfigurationManager.AppSettings["DEF_DATA"]; } }
-        public string DEF_SYNC { get { return ConfigurationManager.AppSettings["DEF_SYNC"]; } }
-        public string DEF_TMP { get { return ConfigurationManager.AppSettings["DEF_TMP"]; } }
+        public string DEF_ROOT { get { return Dir("DEF_ROOT"); } }
+        public string DEF_DATA { get { return Dir("DEF_DATA"); } }
+        public string DEF_SYNC { get { return Dir("DEF_SYNC"); } }
+        public string DEF_TMP { get { return Dir("DEF_TMP"); } }
+
+        /// <summary>The folder of the setting; a relative one lies in the program folder.</summary>
+        private static string Dir(string key)
+        {
+            string value = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrEmpty(value) ? value : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value);
+        }
     }
 
     public class CBaseSystemContext

@@ -1,9 +1,8 @@
 // Stand-in for the accounting part of the UAManagement library (UAManagement.Fibu): client companies and the
 // users' rights on them (MANDANTEN, MANDANTENRECHTE), personal accounts (LIEFERANTEN), ledger accounts (KONTEN)
-// and their sub-accounts (SYS_UKNR). A connection handed over closed is opened.
+// and their sub-accounts (SYS_UKNR), the booking main index of a document (SYS_BU_MAIN). A connection handed over closed is opened.
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Odbc;
 
 namespace UAManagement.Fibu
@@ -23,7 +22,7 @@ namespace UAManagement.Fibu
         public static MandantInfo GetMandById2User(int mandNr, int kanzlei, int fibu, string kuerzel, OdbcConnection con)
         {
             MandantInfo info = GetById(mandNr, kanzlei, fibu, con);
-            if (info.Error != null || !FibuDb.Exists(con, "select 1 from MANDANTENRECHTE where MANDANT=? and KANZLEI=? and FIBU=? and KUERZEL=?",
+            if (info.Error != null || !StubDb.Exists(con, "select 1 from MANDANTENRECHTE where MANDANT=? and KANZLEI=? and FIBU=? and KUERZEL=?",
                 mandNr, kanzlei, fibu, kuerzel))
                 return null;
             return info;
@@ -33,7 +32,7 @@ namespace UAManagement.Fibu
         public static MandantInfo GetById(int mandNr, int kanzlei, int fibu, OdbcConnection con)
         {
             var info = new MandantInfo { MANDNR = mandNr, KANZLEI = kanzlei, FIBU = fibu };
-            using (var r = FibuDb.Read(con, "select BESCHR from MANDANTEN where MANDNR=? and KANZLEI=? and FIBU=?", mandNr, kanzlei, fibu))
+            using (var r = StubDb.Read(con, "select BESCHR from MANDANTEN where MANDNR=? and KANZLEI=? and FIBU=?", mandNr, kanzlei, fibu))
             {
                 if (r.Read())
                     info.BESCHR = r["BESCHR"] as string ?? "";
@@ -81,7 +80,7 @@ namespace UAManagement.Fibu
         /// <summary>Never null: Error is set when the account does not exist.</summary>
         public static PersonenKontoInfo GetByPrimary(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, OdbcConnection con)
         {
-            using (var r = FibuDb.Read(con, Select, mandNr, kanzlei, fibu, betriebNr, nr))
+            using (var r = StubDb.Read(con, Select, mandNr, kanzlei, fibu, betriebNr, nr))
             {
                 if (!r.Read())
                     return new PersonenKontoInfo { NR = nr, Error = new CManageError("Das Personenkonto '" + nr + "' existiert nicht!") };
@@ -103,14 +102,14 @@ namespace UAManagement.Fibu
         {
             if (GetByPrimary(mandNr, kanzlei, fibu, betriebNr, nr, con).Error == null)
                 return null;
-            FibuDb.Execute(con, "insert into LIEFERANTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, SA, BEZEICHNUNG, KUNDENNR, ENABLE_WFNOTES) values (?,?,?,?,?,?,?,'',0)",
+            StubDb.Execute(con, "insert into LIEFERANTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, SA, BEZEICHNUNG, KUNDENNR, ENABLE_WFNOTES) values (?,?,?,?,?,?,?,'',0)",
                 mandNr, kanzlei, fibu, betriebNr, nr, sa, bezeichnung);
             return GetByPrimary(mandNr, kanzlei, fibu, betriebNr, nr, con);
         }
 
         public static BoolResult Update(PersonenKontoInfo info, OdbcConnection con)
         {
-            int n = FibuDb.Execute(con, "update LIEFERANTEN set BEZEICHNUNG=?, KUNDENNR=? where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=? and SA=?",
+            int n = StubDb.Execute(con, "update LIEFERANTEN set BEZEICHNUNG=?, KUNDENNR=? where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=? and SA=?",
                 info.BEZEICHNUNG ?? "", info.KUNDENNR ?? "", info.MANDNR, info.KANZLEI, info.FIBU, info.BETRIEBNR, info.NR, info.SA);
             return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Personenkonto '" + info.NR + "' existiert nicht!");
         }
@@ -118,7 +117,7 @@ namespace UAManagement.Fibu
         /// <summary>Null on success, else the error.</summary>
         public static CManageError Delete(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, int sa, OdbcConnection con)
         {
-            int n = FibuDb.Execute(con, "delete from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=? and SA=?",
+            int n = StubDb.Execute(con, "delete from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=? and SA=?",
                 mandNr, kanzlei, fibu, betriebNr, nr, sa);
             return n == 1 ? null : new CManageError("Das Personenkonto '" + nr + "' existiert nicht!");
         }
@@ -132,7 +131,7 @@ namespace UAManagement.Fibu
             long from = sa == 2 ? 70000 : 10000, to = sa == 2 ? 99999 : 69999;
             from = Math.Max(from, start);
             var used = new HashSet<long>();
-            using (var r = FibuDb.Read(con, "select NR from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR>=? and NR<=?",
+            using (var r = StubDb.Read(con, "select NR from LIEFERANTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR>=? and NR<=?",
                 mandNr, kanzlei, fibu, betriebNr, from, to))
             {
                 while (r.Read())
@@ -199,14 +198,14 @@ namespace UAManagement.Fibu
         {
             if (GetById(mandNr, kanzlei, fibu, betriebNr, nr, con) != null)
                 return null;
-            FibuDb.Execute(con, "insert into KONTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, BESCHREIBUNG) values (?,?,?,?,?,?)",
+            StubDb.Execute(con, "insert into KONTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, BESCHREIBUNG) values (?,?,?,?,?,?)",
                 mandNr, kanzlei, fibu, betriebNr, nr, bezeichnung);
             return GetById(mandNr, kanzlei, fibu, betriebNr, nr, con);
         }
 
         public static BoolResult Update(SachKontoInfo info, OdbcConnection con)
         {
-            int n = FibuDb.Execute(con, "update KONTEN set BESCHREIBUNG=?" + Keys + " and NR=?",
+            int n = StubDb.Execute(con, "update KONTEN set BESCHREIBUNG=?" + Keys + " and NR=?",
                 info.BEZEICHNUNG ?? "", info.MANDNR, info.KANZLEI, info.FIBU, info.BETRIEBNR, info.NR);
             return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Sachkonto '" + info.NR + "' existiert nicht!");
         }
@@ -214,7 +213,7 @@ namespace UAManagement.Fibu
         /// <summary>The keyword (V_ID) of the account the info names; null removes it.</summary>
         public static BoolResult SetV_ID(SachKontoInfo info, string vId, OdbcConnection con)
         {
-            int n = FibuDb.Execute(con, "update KONTEN set V_ID=?" + Keys + " and NR=?",
+            int n = StubDb.Execute(con, "update KONTEN set V_ID=?" + Keys + " and NR=?",
                 (object)vId ?? DBNull.Value, info.MANDNR, info.KANZLEI, info.FIBU, info.BETRIEBNR, info.NR);
             return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Sachkonto '" + info.NR + "' existiert nicht!");
         }
@@ -222,16 +221,16 @@ namespace UAManagement.Fibu
         /// <summary>Null on success, else the error. The account's sub-accounts go with it.</summary>
         public static CManageError Delete(int mandNr, int kanzlei, int fibu, int betriebNr, long nr, OdbcConnection con)
         {
-            if (FibuDb.Execute(con, "delete from KONTEN" + Keys + " and NR=?", mandNr, kanzlei, fibu, betriebNr, nr) != 1)
+            if (StubDb.Execute(con, "delete from KONTEN" + Keys + " and NR=?", mandNr, kanzlei, fibu, betriebNr, nr) != 1)
                 return new CManageError("Das Sachkonto '" + nr + "' existiert nicht!");
-            FibuDb.Execute(con, "delete from SYS_UKNR where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and SK_NR=?", mandNr, kanzlei, fibu, betriebNr, nr);
+            StubDb.Execute(con, "delete from SYS_UKNR where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and SK_NR=?", mandNr, kanzlei, fibu, betriebNr, nr);
             return null;
         }
 
         private static List<SachKontoInfo> Read(OdbcConnection con, string sql, params object[] values)
         {
             var list = new List<SachKontoInfo>();
-            using (var r = FibuDb.Read(con, sql, values))
+            using (var r = StubDb.Read(con, sql, values))
             {
                 while (r.Read())
                     list.Add(new SachKontoInfo
@@ -280,28 +279,28 @@ namespace UAManagement.Fibu
         {
             if (GetById(mandNr, kanzlei, betriebNr, fibu, skNr, uknr, con) != null)
                 return null;
-            FibuDb.Execute(con, "insert into SYS_UKNR (MANDNR, KANZLEI, BETRIEBNR, FIBU, SK_NR, UKNR, BEZEICHNUNG) values (?,?,?,?,?,?,?)",
+            StubDb.Execute(con, "insert into SYS_UKNR (MANDNR, KANZLEI, BETRIEBNR, FIBU, SK_NR, UKNR, BEZEICHNUNG) values (?,?,?,?,?,?,?)",
                 mandNr, kanzlei, betriebNr, fibu, skNr, (int)uknr, bezeichnung ?? "");
             return GetById(mandNr, kanzlei, betriebNr, fibu, skNr, uknr, con);
         }
 
         public static BoolResult Update(UKNRInfo info, OdbcConnection con)
         {
-            int n = FibuDb.Execute(con, "update SYS_UKNR set BEZEICHNUNG=?" + Keys + " and UKNR=?",
+            int n = StubDb.Execute(con, "update SYS_UKNR set BEZEICHNUNG=?" + Keys + " and UKNR=?",
                 info.BEZEICHNUNG ?? "", info.MANDNR, info.KANZLEI, info.BETRIEBNR, info.FIBU, info.SK_NR, info.UKNR);
             return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Unterkonto '" + info.UKNR + "' existiert nicht!");
         }
 
         public static BoolResult Delete(int mandNr, int kanzlei, int betriebNr, int fibu, long skNr, long uknr, OdbcConnection con)
         {
-            int n = FibuDb.Execute(con, "delete from SYS_UKNR" + Keys + " and UKNR=?", mandNr, kanzlei, betriebNr, fibu, skNr, uknr);
+            int n = StubDb.Execute(con, "delete from SYS_UKNR" + Keys + " and UKNR=?", mandNr, kanzlei, betriebNr, fibu, skNr, uknr);
             return n == 1 ? new BoolResult(true) : new BoolResult(false, "Das Unterkonto '" + uknr + "' existiert nicht!");
         }
 
         private static UKNRInfo[] Read(OdbcConnection con, string sql, params object[] values)
         {
             var list = new List<UKNRInfo>();
-            using (var r = FibuDb.Read(con, sql, values))
+            using (var r = StubDb.Read(con, sql, values))
             {
                 while (r.Read())
                     list.Add(new UKNRInfo
@@ -315,34 +314,14 @@ namespace UAManagement.Fibu
         }
     }
 
-    /// <summary>Commands with ? parameters on a connection that is opened if it was handed over closed.</summary>
-    internal static class FibuDb
+    /// <summary>The booking main index of a document (SYS_BU_MAIN).</summary>
+    public class SysBuMainInfoBase
     {
-        private static OdbcCommand Command(OdbcConnection con, string sql, object[] values)
-        {
-            if (con.State != ConnectionState.Open)
-                con.Open();
-            var cmd = new OdbcCommand(sql, con);
-            foreach (object value in values)
-                cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
-            return cmd;
-        }
-
-        public static OdbcDataReader Read(OdbcConnection con, string sql, params object[] values)
-        {
-            return Command(con, sql, values).ExecuteReader();
-        }
-
-        public static int Execute(OdbcConnection con, string sql, params object[] values)
-        {
-            using (var cmd = Command(con, sql, values))
-                return cmd.ExecuteNonQuery();
-        }
-
-        public static bool Exists(OdbcConnection con, string sql, params object[] values)
-        {
-            using (var r = Read(con, sql, values))
-                return r.Read();
-        }
+        public long KONTO { get; set; }
+        public string KONTO_BEZ_ { get; set; }
+        public DateTime BELEGDATUM { get; set; }
+        public string BUTEXT { get; set; }
+        public string BELEGFELD1 { get; set; }
+        public double BRUTTO { get; set; }
     }
 }

@@ -1,0 +1,59 @@
+// Stand-in for helpers of the UAManagement library (UAManagement.Helpers): Blowfish string encryption (the cipher
+// from BouncyCastle), the VAT rate file and system parameters.
+using System;
+using System.Collections.Generic;
+using System.Data.Odbc;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+
+namespace UAManagement.Helpers
+{
+    public class Blowfish
+    {
+        private readonly byte[] _key;
+
+        public Blowfish(string key)
+        {
+            _key = Encoding.UTF8.GetBytes(key);
+        }
+
+        /// <summary>Kuerzel and text, Blowfish-encrypted (ECB, zero padded), as upper-case hex.</summary>
+        public string EncryptStr(string kuerzel, string text)
+        {
+            byte[] plain = Encoding.UTF8.GetBytes((kuerzel ?? "") + (text ?? ""));
+            var engine = new BlowfishEngine();
+            engine.Init(true, new KeyParameter(_key));
+            byte[] data = new byte[(plain.Length / 8 + 1) * 8];
+            Array.Copy(plain, data, plain.Length);
+            byte[] cipher = new byte[data.Length];
+            for (int i = 0; i < data.Length; i += 8)
+                engine.ProcessBlock(data, i, cipher, i);
+            return BitConverter.ToString(cipher).Replace("-", "");
+        }
+    }
+
+    public static class CHelpFunctions
+    {
+        public enum SysParaValueType { intvalue }
+
+        /// <summary>The VAT rates of the file MwSt-AT.txt in the folder, one rate a line ("20", "5,5").</summary>
+        public static double[] GetMwstList(string defSyncDir)
+        {
+            var list = new List<double>();
+            foreach (string line in File.ReadAllLines(Path.Combine(defSyncDir, "MwSt-AT.txt")))
+                if (line.Trim().Length > 0)
+                    list.Add(double.Parse(line.Trim().Replace(',', '.'), CultureInfo.InvariantCulture));
+            return list.ToArray();
+        }
+
+        /// <summary>The system parameter's value as text, empty when it is not set.</summary>
+        public static string GetValueFromSysPara(string name, SysParaValueType type, OdbcConnection con)
+        {
+            using (var r = StubDb.Read(con, "select INT_WERT from SYSPARA_ where NAME=?", name))
+                return r.Read() && !(r["INT_WERT"] is DBNull) ? Convert.ToString(r["INT_WERT"]) : "";
+        }
+    }
+}
