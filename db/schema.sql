@@ -96,7 +96,7 @@ CREATE TABLE SYS_INDEX (
 -- Users, their global rights, user and client preferences
 CREATE TABLE BENUTZER (
     KUERZEL varchar(50) PRIMARY KEY,
-    FULLNAME varchar(200),
+    NAME varchar(200),
     PASSWORT varchar(200),
     INAKTIV integer NOT NULL DEFAULT 0,
     STARTMODUL integer NOT NULL DEFAULT 0

@@ -36,7 +36,7 @@ namespace Tests
         {
             foreach (string table in new[] { "BENUTZER", "BENUTZER_RECHTE", "SYS_USER_PREF" })
                 TestHost.Sql("delete from " + table + " where KUERZEL=?", kuerzel);
-            TestHost.Sql("insert into BENUTZER (KUERZEL, FULLNAME, PASSWORT, INAKTIV) values (?, ?, ?, ?)", kuerzel, "Name " + kuerzel,
+            TestHost.Sql("insert into BENUTZER (KUERZEL, NAME, PASSWORT, INAKTIV) values (?, ?, ?, ?)", kuerzel, "Name " + kuerzel,
                 new UAManagement.Helpers.Blowfish("BLOWFISH_KEY_PLACEHOLDER").EncryptStr(kuerzel, passwort), inaktiv);
         }
 
@@ -155,7 +155,7 @@ namespace Tests
             Assert.Contains("DIRA", full.Select(u => (string)u["KUERZEL"]));
             Assert.DoesNotContain("DIRI", full.Select(u => (string)u["KUERZEL"]));
             JToken basic = Call("DIRA", "api/man/User/getallbasic")["ResultObjectCollection"];
-            Assert.Equal("Name DIRI", (string)basic.Single(u => (string)u["KUERZEL"] == "DIRI")["FULLNAME"]);
+            Assert.Equal("Name DIRI", (string)basic.Single(u => (string)u["KUERZEL"] == "DIRI")["Name"]);
         }
 
         [Fact]

@@ -16,13 +16,13 @@ namespace UAManagement.BBS
     public class UserBasicInfo
     {
         public string KUERZEL { get; set; }
-        public string FULLNAME { get; set; }
+        public string Name { get; set; }
     }
 
     public class UserInfo
     {
         public string KUERZEL { get; set; }
-        public string FULLNAME { get; set; }
+        public string Name { get; set; }
         /// <summary>The password as Blowfish.EncryptStr(KUERZEL, password) gives it.</summary>
         public string PASSWORT { get; set; }
         public int INAKTIV { get; set; }
@@ -57,7 +57,7 @@ namespace UAManagement.BBS
         {
             var list = new List<UserBasicInfo>();
             foreach (UserInfo info in Read(con, "select * from BENUTZER order by KUERZEL"))
-                list.Add(new UserBasicInfo { KUERZEL = info.KUERZEL, FULLNAME = info.FULLNAME });
+                list.Add(new UserBasicInfo { KUERZEL = info.KUERZEL, Name = info.Name });
             return list.ToArray();
         }
 
@@ -108,7 +108,7 @@ namespace UAManagement.BBS
                     list.Add(new UserInfo
                     {
                         KUERZEL = (string)r["KUERZEL"],
-                        FULLNAME = r["FULLNAME"] as string ?? "",
+                        Name = r["NAME"] as string ?? "",
                         PASSWORT = r["PASSWORT"] as string ?? "",
                         INAKTIV = Convert.ToInt32(r["INAKTIV"]),
                         STARTMODUL = Convert.ToInt32(r["STARTMODUL"])
