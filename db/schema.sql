@@ -71,9 +71,20 @@ CREATE TABLE SYS_SUCHMASKE (
 CREATE TABLE SYS_ANZEIGEMASKE (MASKNAME varchar(100), KUERZEL varchar(20), FELDNAME varchar(100), POS integer);
 
 -- Users, group members, user settings
-CREATE TABLE BENUTZER (KUERZEL varchar(20) PRIMARY KEY, NAME varchar(100));
+CREATE TABLE BENUTZER (
+    KUERZEL varchar(20) PRIMARY KEY,
+    NAME varchar(100),
+    PASSWORT varchar(200),
+    INAKTIV integer NOT NULL DEFAULT 0,
+    STARTMODUL integer NOT NULL DEFAULT 0
+);
 CREATE TABLE GRPBEN (GRPNAME varchar(50), BENKUERZEL varchar(20));
-CREATE TABLE SYS_USER_PREF (KUERZEL varchar(20), SCHLUESSEL varchar(100), WERT varchar(1000), KOMMENTAR varchar(255));
+CREATE TABLE SYS_USER_PREF (
+    KUERZEL varchar(20),
+    SCHLUESSEL varchar(100),
+    WERT varchar(1000),
+    KOMMENTAR varchar(255)
+);
 
 -- DMS history of documents and the accounting main index of archived documents
 CREATE TABLE SYS_DMS_HISTORY (
@@ -84,15 +95,53 @@ CREATE TABLE SYS_DMS_HISTORY (
 -- 003 capture
 -- Capture stacks, folders and documents (ZIELARO: the archive folder the document goes to; HAS_ALL_DATA: the
 -- mandatory-field check passed)
-CREATE TABLE SYS_STAPEL (ID varchar(40) PRIMARY KEY, USER_ID varchar(20), NAME varchar(100));
-CREATE TABLE SYS_MAPPEN (ID varchar(40) PRIMARY KEY, STAPEL_ID varchar(40), NAME varchar(100), POS integer);
-CREATE TABLE SYS_DMS_HEFT (ID varchar(40) PRIMARY KEY, MAPPEN_ID varchar(40), NAME varchar(100), POS integer,
-    LOCKED varchar(20), LOCK_TIME timestamp, ZIELARO varchar(30), HAS_ALL_DATA integer DEFAULT 0);
+CREATE TABLE SYS_STAPEL (
+    ID varchar(40) PRIMARY KEY,
+    USER_ID varchar(20),
+    NAME varchar(100),
+    MANDNR integer,
+    KANZLEI integer,
+    BETRIEBNR integer,
+    ARO varchar(200)
+);
+CREATE TABLE SYS_MAPPEN (
+    ID varchar(40) PRIMARY KEY,
+    STAPEL_ID varchar(40),
+    NAME varchar(100),
+    POS integer,
+    FOLDERTYPE integer,
+    ERSTELLT timestamp,
+    ERSTELLER varchar(50)
+);
+CREATE TABLE SYS_DMS_HEFT (
+    ID varchar(40) PRIMARY KEY,
+    MAPPEN_ID varchar(40),
+    NAME varchar(100),
+    POS integer,
+    LOCKED varchar(20),
+    LOCK_TIME timestamp,
+    ZIELARO varchar(30),
+    HAS_ALL_DATA integer DEFAULT 0,
+    STAPEL_ID varchar(50),
+    READ_ONLY integer NOT NULL DEFAULT 0,
+    STAT_GESP integer NOT NULL DEFAULT 0
+);
 
 -- Client companies, the users' rights on them and their settings (user-defined fields UDAKTIV_<field> = label);
 -- cost centres
-CREATE TABLE MANDANTEN (MANDNR integer, KANZLEI integer, FIBU integer, BESCHR varchar(100), PRIMARY KEY (MANDNR, KANZLEI, FIBU));
-CREATE TABLE MANDANTENRECHTE (MANDANT integer, KANZLEI integer, FIBU integer, KUERZEL varchar(20));
+CREATE TABLE MANDANTEN (
+    MANDNR integer,
+    KANZLEI integer,
+    FIBU integer,
+    BESCHR varchar(100),
+    PRIMARY KEY (MANDNR, KANZLEI, FIBU)
+);
+CREATE TABLE MANDANTENRECHTE (
+    MANDANT integer,
+    KANZLEI integer,
+    FIBU integer,
+    KUERZEL varchar(20)
+);
 CREATE TABLE MANDANTEN_PARA (MANDNR integer, KANZLEI integer, NAME varchar(100), WERT varchar(255));
 CREATE TABLE KOSTENSTELLEN (MANDNR integer, KANZLEI integer, FIBU integer, BETRIEBNR integer, NR varchar(20), KOSTART integer,
     BEZEICHNUNG varchar(100));
@@ -109,9 +158,26 @@ CREATE TABLE FIB_ERFASSUNGSMASKEN (
 );
 
 -- Capture index of a document: index values, accounting main index and split lines
-CREATE TABLE SYS_INDEX (HEFT_ID varchar(40), FELDNAME varchar(100), WERT varchar(1000));
-CREATE TABLE SYS_BU_MAIN (HEFT_ID varchar(40) PRIMARY KEY, BRUTTO double precision, BUTEXT varchar(255), GKONTO bigint,
-    KOST1 varchar(20), KOST2 varchar(20), KOSTMENGE varchar(20), BELEGFELD1 varchar(50), BELEGFELD2 varchar(50), SL_BU varchar(10));
+CREATE TABLE SYS_INDEX (
+    HEFT_ID varchar(40),
+    FELDNAME varchar(100),
+    WERT varchar(1000)
+);
+CREATE TABLE SYS_BU_MAIN (
+    HEFT_ID varchar(40) PRIMARY KEY,
+    BRUTTO double precision,
+    BUTEXT varchar(255),
+    GKONTO bigint,
+    KOST1 varchar(20),
+    KOST2 varchar(20),
+    KOSTMENGE varchar(20),
+    BELEGFELD1 varchar(50),
+    BELEGFELD2 varchar(50),
+    SL_BU varchar(10),
+    KONTO bigint,
+    KONTO_BEZ_ varchar(200),
+    BELEGDATUM date
+);
 CREATE TABLE SYS_BU_SPLIT (
     BU_SLPIT_GUID varchar(40), HEFT_ID varchar(40), WF_ID varchar(40), POS integer, BUCHFLAG integer,
     NETTO double precision, BRUTTO double precision, MWST double precision, SH varchar(1), GKONTO bigint, UKNR integer,
@@ -133,8 +199,125 @@ CREATE TABLE SYS_DMS_DOC (SYS_ID varchar(40) PRIMARY KEY, PAGE_ID varchar(40), A
     EXTENSION varchar(10), ERSTELLT timestamp, ERSTELLER varchar(20), FILESIZE integer);
 
 -- 005 management accounts
+-- LIKE on a number column (NR like('%12%') in the account paging): compares the number's text.
+CREATE FUNCTION bigint_like(bigint, text) RETURNS boolean AS 'SELECT $1::text LIKE $2' LANGUAGE SQL IMMUTABLE;
+CREATE OPERATOR ~~ (LEFTARG = bigint, RIGHTARG = text, FUNCTION = bigint_like);
+
+-- Personal accounts (debtors SA 1, creditors SA 2)
+CREATE TABLE LIEFERANTEN (
+    MANDNR integer NOT NULL,
+    KANZLEI integer NOT NULL,
+    FIBU integer NOT NULL,
+    BETRIEBNR integer NOT NULL,
+    NR bigint NOT NULL,
+    SA integer NOT NULL,
+    BEZEICHNUNG varchar(200),
+    KUNDENNR varchar(50),
+    WORKFLOWNAME varchar(200),
+    WORKFLOWID varchar(50),
+    ENABLE_WFNOTES integer,
+    PRIMARY KEY (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR)
+);
+
+-- Ledger accounts and their sub-accounts
+CREATE TABLE KONTEN (
+    MANDNR integer NOT NULL,
+    KANZLEI integer NOT NULL,
+    FIBU integer NOT NULL,
+    BETRIEBNR integer NOT NULL,
+    NR bigint NOT NULL,
+    BESCHREIBUNG varchar(200),
+    V_ID varchar(50),
+    PRIMARY KEY (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR)
+);
+
+-- SK_NR is read with an (Int64) cast: under BI=4 bigint comes back as Int32, oid (unsigned 32 bit) as Int64.
+CREATE TABLE SYS_UKNR (
+    MANDNR integer NOT NULL,
+    KANZLEI integer NOT NULL,
+    BETRIEBNR integer NOT NULL,
+    FIBU integer NOT NULL,
+    SK_NR oid NOT NULL,
+    UKNR integer NOT NULL,
+    BEZEICHNUNG varchar(200),
+    PRIMARY KEY (MANDNR, KANZLEI, BETRIEBNR, FIBU, SK_NR, UKNR)
+);
 
 -- 005 management settings
+-- Global rights of the users, client preferences
+CREATE TABLE BENUTZER_RECHTE (
+    KUERZEL varchar(50) NOT NULL,
+    RECHT varchar(100) NOT NULL,
+    PRIMARY KEY (KUERZEL, RECHT)
+);
+
+CREATE TABLE SYS_MAND_PREF (
+    MANDANT integer NOT NULL,
+    KANZLEI integer NOT NULL,
+    SCHLUESSEL varchar(100) NOT NULL,
+    WERT varchar(1000),
+    XML_SETTINGS text,
+    PRIMARY KEY (MANDANT, KANZLEI, SCHLUESSEL)
+);
+
+-- SMTP settings (one row)
+CREATE TABLE SYS_SMTP (
+    ID integer PRIMARY KEY,
+    SMTPHOST varchar(200),
+    SMTPPORT integer,
+    SMTPUSERNAME varchar(200),
+    SMTPPASSWD varchar(200),
+    AUTHTYPE integer,
+    SSLENABLED integer
+);
+
+-- Deputies: NAME stands in for KUERZEL from BEGINDATE to ENDDATE
+CREATE TABLE SYS_BENUTZER_STELLVERTRETER (
+    ID varchar(50) PRIMARY KEY,
+    KUERZEL varchar(50) NOT NULL,
+    NAME varchar(100) NOT NULL,
+    BEGINDATE timestamp NOT NULL,
+    ENDDATE timestamp NOT NULL,
+    BESCHREIBUNG varchar(500),
+    KUERZELFULLNAME varchar(200),
+    STELLVERTRETERFULLNAME varchar(200),
+    STELLVERTRETERTYP integer
+);
+
+-- Resubmission dates of a capture document
+CREATE TABLE SYS_WIEDERVORLAGE (
+    HEFT_ID varchar(50) NOT NULL,
+    UID varchar(50) NOT NULL,
+    WV_DATUM timestamp NOT NULL,
+    PRIMARY KEY (HEFT_ID, UID)
+);
+
+-- Cases (Vorgaenge)
+CREATE TABLE SYS_DMS_INFO2 (
+    U_ID varchar(50) PRIMARY KEY,
+    ARO varchar(200),
+    FOLDER_ID varchar(50),
+    AN varchar(100),
+    ART integer,
+    BETREFF varchar(500),
+    EMPFAENGER_ART integer,
+    ERSTELLER varchar(50),
+    ERSTELLT timestamp,
+    FAELLIG timestamp,
+    LETZTE_AENDERUNG timestamp,
+    FIX varchar(10),
+    VERLAUF text,
+    VERSION integer,
+    WICHTIGKEIT integer,
+    ANSICHT varchar(10),
+    NEU integer,
+    BETRIEBNR integer,
+    KANZLEI integer,
+    MANDANTENNR integer,
+    MANDANTNAME varchar(200),
+    MODUL integer,
+    INFO text
+);
 
 -- 006 workflow
 

@@ -1,14 +1,16 @@
 // Stand-in for the document index part of the Uniarchiv.UACommon library: the index fields of a capture document
-// (SYS_INDEX, one row per field) and its accounting main index (SYS_BU_MAIN, one row per document). A connection
-// handed over closed is opened.
+// (SYS_INDEX, one row per field), its resubmission dates (SYS_WIEDERVORLAGE) and its accounting main index
+// (SYS_BU_MAIN, one row per document). A connection handed over closed is opened.
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Linq;
+using UAManagement;
 using UAManagement.Context;
 using UAManagement.Fibu;
 using UAManagement.Helpers;
+using UAManagement.Wiedervorlage;
 
 namespace Uniarchiv.UACommon
 {
@@ -17,6 +19,7 @@ namespace Uniarchiv.UACommon
         private readonly CBaseSystemContext _ctx;
         private readonly string _docId;
         private readonly Dictionary<string, string> _fields = new Dictionary<string, string>();
+        private SysWiedervorlageInfos _wiedervorlagen;
 
         public SysDocIndex(CBaseSystemContext ctx, string docId)
         {
@@ -24,7 +27,10 @@ namespace Uniarchiv.UACommon
             _docId = docId;
         }
 
-        void ExtendedDocIndex.IExtendedDocIndex.Load()
+        /// <summary>True after a load of a document that exists.</summary>
+        public bool IsLoaded { get; private set; }
+
+        public void Load()
         {
             using (var con = new OdbcConnection(_ctx.ConContext.ConnStrUD))
                 ((ExtendedDocIndex.IExtendedDocIndex)this).Load(con);
@@ -42,6 +48,15 @@ namespace Uniarchiv.UACommon
                 while (r.Read())
                     _fields[(string)r["FELDNAME"]] = r["WERT"] as string ?? "";
             }
+            var list = new List<SysWiedervorlageInfo>();
+            using (OdbcDataReader r = StubDb.Read(con, "select UID, WV_DATUM from SYS_WIEDERVORLAGE where HEFT_ID=? order by WV_DATUM, UID", _docId))
+            {
+                while (r.Read())
+                    list.Add(new SysWiedervorlageInfo { UID = (string)r["UID"], WV_DATUM = (DateTime)r["WV_DATUM"] });
+            }
+            _wiedervorlagen = new SysWiedervorlageInfos { Result = list.ToArray() };
+            using (OdbcDataReader r = StubDb.Read(con, "select ID from SYS_DMS_HEFT where ID=?", _docId))
+                IsLoaded = r.Read();
         }
 
         /// <summary>The field's value, empty when the document has no such field.</summary>
@@ -60,6 +75,31 @@ namespace Uniarchiv.UACommon
         public StringKeyValuePaarInfo[] GetInfoData()
         {
             return _fields.Select(f => new StringKeyValuePaarInfo { DicKey = f.Key, DicValue = f.Value }).ToArray();
+        }
+
+        public SysWiedervorlageInfos GetWiedervorlageInfos()
+        {
+            return _wiedervorlagen;
+        }
+
+        /// <summary>Replaces the resubmissions (written by Save).</summary>
+        public void SetWiedervorlageInfos(SysWiedervorlageInfos infos)
+        {
+            _wiedervorlagen = infos;
+        }
+
+        /// <summary>Writes the document's resubmissions (the index fields cannot be changed here).</summary>
+        public void Save()
+        {
+            using (var con = new OdbcConnection(_ctx.ConContext.ConnStrUD))
+            {
+                con.Open();
+                StubDb.Execute(con, "delete from SYS_WIEDERVORLAGE where HEFT_ID=?", _docId);
+                if (_wiedervorlagen != null && _wiedervorlagen.Result != null)
+                    foreach (SysWiedervorlageInfo wv in _wiedervorlagen.Result)
+                        StubDb.Execute(con, "insert into SYS_WIEDERVORLAGE (HEFT_ID, UID, WV_DATUM) values (?,?,?)",
+                            _docId, string.IsNullOrEmpty(wv.UID) ? Guid.NewGuid().ToString("N") : wv.UID, wv.WV_DATUM);
+            }
         }
 
         /// <summary>Replaces the document's SYS_INDEX rows by the fields in memory.</summary>
