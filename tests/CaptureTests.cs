@@ -122,8 +122,8 @@ namespace Tests
             Assert.Equal(new[] { "Firma", "Datum" }, Values(Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[1])["ResultObject"], "Name"));
             Assert.Equal(HttpStatusCode.Unauthorized, Send("OTHER", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[1]).StatusCode);
 
-            // The layout file decides order, labels and places; its SH entry widens Umsatz, " Splitt" entries are left out.
-            string folder = ConfigurationManager.AppSettings["DEF_DATA"];
+            // The layout file (in the synchronised definition data) decides order, labels and places; its SH entry widens Umsatz, " Splitt" entries are left out.
+            string folder = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings().BaseSystemContext.Dirs.DEF_SYNC;
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "idu_mask.xml"), "<FieldInputMaskConfig><Fields>"
                 + "<FieldElement Name='Umsatz' Label='Umsatz' TabIndex='2' XA='100' XE='200' YA='30' YE='50'/>"
