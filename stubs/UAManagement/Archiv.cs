@@ -274,6 +274,8 @@ namespace UAManagement.Archiv
         public int Id { get; set; }
         public string INDEX_BEZ { get; set; }
         public string INFO { get; set; }
+        /// <summary>The field must be filled in the workflow (WF_PFLICHTFELDER of the template).</summary>
+        public bool IsPflichtField { get; set; }
         public string Name { get; set; }
         public string Label { get; set; }
         public string TAG { get; set; }

@@ -8,7 +8,7 @@ namespace UAWebCommon.Models
 {
     /// <summary>
     /// The capture index of a document for the web client: index values, accounting main index and split lines,
-    /// goods receipts, ZUGFeRD and the WF history. A null section means "not sent" when saving.
+    /// goods receipts, ZUGFeRD, the WF history and the WF field values. A null section means "not sent" when saving.
     /// </summary>
     public class CapIndexInfoObjects
     {
@@ -20,5 +20,6 @@ namespace UAWebCommon.Models
         public BuWkInfoBase[] BuWkInfos { get; set; }
         public ZUGPFeRDIndexInfo ZUGPFeRDIndexInfo { get; set; }
         public CWFHistoryEntry[] WfHistoryInfos { get; set; }
+        public Uniarchiv.UACommon.WFIndexInfo[] WFIndexInfos { get; set; }
     }
 }
