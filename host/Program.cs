@@ -23,6 +23,7 @@ namespace Host
             return new List<IDisposable>
             {
                 Start<UAWebArchivService.Startup>("URL_ARCHIV_SERVICE"),
+                Start<UAWebCaptureService.Startup>("URL_CAPTURE_SERVICE"),
             };
         }
 

@@ -241,7 +241,7 @@ namespace UAWebCommon
                             {
                                 if (infoRequest.END_POS_PAGE > 0)
                                 {
-                                    wherePosClaus = wherePosClaus + "OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) <= " + infoRequest.END_POS_HEFT + ")" +
+                                    wherePosClaus = wherePosClaus + "OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                         " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) <= " + infoRequest.END_POS_PAGE + ")";
                                 }
                                 else
@@ -337,7 +337,7 @@ namespace UAWebCommon
                                 }
                                 else
                                 {
-                                    if (node.HEFT_POS_ID == singleExcludeInfo.DOC_POS.ToString() + ";" + singleExcludeInfo.DOC_POS.ToString())
+                                    if (node.HEFT_POS_ID == singleExcludeInfo.FOLDER_POS.ToString() + ";" + singleExcludeInfo.DOC_POS.ToString())
                                     {
                                         if (singleExcludeInfo.PAGE_POS == -1)
                                         {
@@ -807,7 +807,7 @@ namespace UAWebCommon
         private string BuildSpaceInsensitivSearchStr(string str)
         {
             string retVal = string.Empty;
-            string SpaceInsensitivChars = @"[*][ ]?[ -\\/.><:~]?[ ]?";
+            string SpaceInsensitivChars = @"[*][ ]?[ \-\\/.><:~]?[ ]?";
             char[] chars = str.ToCharArray();
             foreach (var item in chars)
             {
@@ -1816,7 +1816,7 @@ where SYS_DMS_HEFT.ID = ?";
                 UserInfo currentUserInfo = UAManagement.BBS.User.GetByMandant(Mandant.GetById(nMandNr, nKanzlei, (int)_BaseSystemContext.ConContext.Fibu, _OdbcCon), this._OdbcCon).Result.Where(singleInfo => singleInfo.KUERZEL == _sKuerzel).FirstOrDefault();
                 if (currentUserInfo != null)
                 {
-                    string sPassword = new Blowfish("BLOWFISH_KEY_PLACEHOLDER").Decrypt(currentUserInfo.KUERZEL);
+                    string sPassword = new Blowfish("BLOWFISH_KEY_PLACEHOLDER").Decrypt(currentUserInfo.PASSWORT);
 
                     CSystemContext systemContext = new CSystemContext(false);
                     CUserContext userContext = new CUserContext();
@@ -1950,7 +1950,7 @@ where SYS_DMS_HEFT.ID = ?";
                 UserInfo currentUserInfo = UAManagement.BBS.User.GetByMandant(Mandant.GetById(nMandNr, nKanzlei, (int)_BaseSystemContext.ConContext.Fibu, _OdbcCon), this._OdbcCon).Result.Where(singleInfo => singleInfo.KUERZEL == _sKuerzel).FirstOrDefault();
                 if (currentUserInfo != null)
                 {
-                    string sPassword = new Blowfish("BLOWFISH_KEY_PLACEHOLDER").Decrypt(currentUserInfo.KUERZEL);
+                    string sPassword = new Blowfish("BLOWFISH_KEY_PLACEHOLDER").Decrypt(currentUserInfo.PASSWORT);
 
                     CSystemContext systemContext = new CSystemContext(false);
                     CUserContext userContext = new CUserContext();
@@ -2124,7 +2124,7 @@ where SYS_DMS_HEFT.ID = ?";
                 UserInfo currentUserInfo = UAManagement.BBS.User.GetByMandant(Mandant.GetById(nMandNr, nKanzlei, (int)_BaseSystemContext.ConContext.Fibu, _OdbcCon), this._OdbcCon).Result.Where(singleInfo => singleInfo.KUERZEL == _sKuerzel).FirstOrDefault();
                 if (currentUserInfo != null)
                 {
-                    string sPassword = new Blowfish("BLOWFISH_KEY_PLACEHOLDER").Decrypt(currentUserInfo.KUERZEL);
+                    string sPassword = new Blowfish("BLOWFISH_KEY_PLACEHOLDER").Decrypt(currentUserInfo.PASSWORT);
 
                     CSystemContext systemContext = new CSystemContext(false);
                     CUserContext userContext = new CUserContext();
@@ -2621,8 +2621,8 @@ where SYS_DMS_HEFT.ID = ?";
                     string[] PageIDs = UAManagement.Capture.Document.GetPageIDs(SplitDocID, this._OdbcCon);
                     FolderInfo FolderInfo = UAManagement.Capture.Folder.GetById(Dokument.MAPPEN_ID, this._OdbcCon);
 
-                    retVal.Result = new string[PageIDs.Length - 1];
-                    int i = 0;
+                    int i = retVal.Result == null ? 0 : retVal.Result.Length;
+                    retVal.Result = (retVal.Result ?? new string[0]).Concat(new string[Math.Max(PageIDs.Length - 1, 0)]).ToArray();
 
                     foreach (String PageID in PageIDs)
                     {

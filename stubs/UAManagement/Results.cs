@@ -39,6 +39,18 @@ namespace UAManagement
         public bool Result { get; set; }
         public CManageError Error { get; set; }
     }
+
+    public class StringResult
+    {
+        public string Result { get; set; }
+        public CManageError Error { get; set; }
+    }
+
+    public class StringArrayResult
+    {
+        public string[] Result { get; set; }
+        public CManageError Error { get; set; }
+    }
 }
 
 namespace UAManagement.Helpers

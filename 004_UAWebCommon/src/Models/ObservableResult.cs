@@ -8,7 +8,7 @@ namespace UAWebCommon.Models
     /// </summary>
     public class ObservableResult<T>
     {
-        public ObservableResult(bool singleObject)
+        public ObservableResult(bool singleObject = true)
         {
         }
 
