@@ -447,7 +447,6 @@ namespace UAWebCaptureService.Controllers
                         break;
                 }
 
-                obsRes.ResultObject = true;
                 obsRes.Error = null;
             }
             catch (Exception exUA)
