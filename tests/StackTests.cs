@@ -126,6 +126,99 @@ namespace Tests
                 left join SYS_DMS_DOC d on d.PAGE_ID = p.SYS_ID and d.ART = 0 where h.MAPPEN_ID = ? order by h.POS, p.POS", folderId);
         }
 
+        /// <summary>
+        /// Folder 1: document 1 (TwoPages_1, A), document 2 (TwoPages_2, B); folder 2: document 1 (TwoPages_1, C),
+        /// document 2 (TwoPages_2). Returns the folder, document and page IDs in that order.
+        /// </summary>
+        private List<string> Build()
+        {
+            var ids = new List<string>();
+            foreach (string[] names in new[] { new[] { "A", "B" }, new[] { "C" } })
+            {
+                JArray nodes = Upload("", 3, F("TwoPages.tif", TwoPageTiff()));
+                ids.Add((string)nodes[0]["ID"]);
+                for (int i = 0; i < 2; i++)
+                {
+                    string doc = (string)nodes[1 + 2 * i]["ID"];
+                    ids.Add(doc);
+                    ids.Add((string)nodes[2 + 2 * i]["ID"]);
+                    if (i < names.Length)
+                        ids.Add((string)Upload(doc, 1, F(names[i] + ".png", Picture(20, 10, ImageFormat.Png)))[0]["ID"]);
+                }
+            }
+            return ids;
+        }
+
+        private object Window(int endFolder, int endDoc, int endPage, params object[] exclude)
+        {
+            return new
+            {
+                START_POS_MAPPE = 1, END_POS_MAPPE = endFolder, START_POS_HEFT = 0, END_POS_HEFT = endDoc, START_POS_PAGE = 0, END_POS_PAGE = endPage,
+                BETRIEBNR = 1, KANZLEI = 1, MANDNR = _mand, MODUL = 0, USER = _user, STAPEL_ID = _stack, EXCLUDEARRAY = exclude
+            };
+        }
+
+        [Fact]
+        public void BrowseStacksAndTree()
+        {
+            List<string> ids = Build();
+            JToken stacks = Post("getstacks", new { MANDNR = _mand, KANZLEI = 1, BETRIEBNR = 1, MODUL = 0 });
+            Assert.Equal(_stack, (string)stacks.Single()["ID"]);
+
+            JToken rows = Post("getrealnodedata", Window(2, 0, 0));
+            Assert.Equal(new[] { "1;1;1", "1;1;2", "1;2;1", "1;2;2", "2;1;1", "2;1;2", "2;2;1" }, rows.Select(r => (string)r["PAGE_POS_ID"]));
+            Assert.Equal(new[] { "TwoPages_1.tif", "A(png).tif" }, rows.Take(2).Select(r => (string)r["PAGE"]));
+            Assert.Equal(ids[0], (string)rows[0]["MAPPE_ID"]);
+            Assert.False((bool)rows[0]["HAS_FULLTEXT"]);
+
+            Assert.Equal(new[] { "1;1;1", "1;1;2", "1;2;1", "1;2;2", "2;1;1" }, Post("getrealnodedata", Window(2, 1, 1)).Select(r => (string)r["PAGE_POS_ID"]));
+            Assert.Equal(new[] { "1;1;1", "1;1;2", "1;2;1", "2;1;1", "2;1;2", "2;2;1" },
+                Post("getrealnodedata", Window(2, 0, 0, new { FOLDER_POS = 1, DOC_POS = 2, PAGE_POS = -1 })).Select(r => (string)r["PAGE_POS_ID"]));
+            Assert.Equal(new[] { "1;1;1", "2;1;1", "2;1;2", "2;2;1" },
+                Post("getrealnodedata", Window(2, 0, 0, new { FOLDER_POS = 1, DOC_POS = -1, PAGE_POS = -1 })).Select(r => (string)r["PAGE_POS_ID"]));
+
+            Assert.Equal(JTokenType.Null, Call(HttpMethod.Get, "getdummystackrange?sID=" + ids[0] + "&nNodeType=0")["ResultObjectCollection"].Type);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "getrealnodedata", Window(2, 0, 0), "X" + _user).StatusCode);
+        }
+
+        [Fact]
+        public void DescribeNodes()
+        {
+            List<string> ids = Build();
+            JToken page = Get("getpagedescriptions?sPageID=" + ids[3]);
+            Assert.Equal(2, (int)page["POS"]);
+            Assert.Equal("A(png).tif", (string)page["PDOC_NAME"]);
+            Assert.Equal("tif", (string)page["PDOC_EXTENSION"]);
+            Assert.Equal("Erika " + _user, (string)page["PDOC_CREATOR"]);
+            Assert.Equal("Keine", (string)page["PTXT_ID"]);
+            Assert.Equal("Keine", (string)page["PANNO_ID"]);
+
+            JToken doc = Get("getdocdescriptions?sDocID=" + ids[1]);
+            Assert.Equal("Dokument", (string)doc["NAME"]);
+            Assert.Equal(2, (int)doc["PAGE_COUNT"]);
+            Assert.Equal("Keine", (string)doc["ARCHIVE_ID"]);
+            Assert.Equal("Erika " + _user, (string)doc["CREATOR"]);
+
+            JToken folder = Get("getfolderdescriptions?sFolderID=" + ids[0]);
+            Assert.Equal(new[] { 2, 4 }, new[] { (int)folder["DOC_COUNT"], (int)folder["PAGE_COUNT"] });
+
+            JToken stack = Get("getstackdescriptions");
+            Assert.Equal(new object[] { "Eingang", "NORMAL", 2, 4, 7 },
+                new object[] { (string)stack["NAME"], (string)stack["TYPE"], (int)stack["FOLDER_COUNT"], (int)stack["DOC_COUNT"], (int)stack["PAGE_COUNT"] });
+        }
+
+        [Fact]
+        public void StackFilterIsKeptPerUser()
+        {
+            JToken filter = Get("getstackfilter");
+            Assert.Equal(new[] { -1, -1, -1, 0 }, new[] { "ARCHIVING_STATE", "EXPORTING_STATE", "EDITING_STATE", "SIGNALLIGHT_STATE" }.Select(k => (int)filter[k]));
+            Assert.True((bool)Post("setstackfilter", new { ARCHIVING_STATE = 1, EXPORTING_STATE = 0, EDITING_STATE = -1, SIGNALLIGHT_STATE = 0 }));
+            filter = Get("getstackfilter");
+            Assert.Equal(new[] { 1, 0, -1, 0 }, new[] { "ARCHIVING_STATE", "EXPORTING_STATE", "EDITING_STATE", "SIGNALLIGHT_STATE" }.Select(k => (int)filter[k]));
+            string other = Send(HttpMethod.Get, "getstackfilter", null, "X" + _user).Content.ReadAsStringAsync().Result;
+            Assert.Equal(-1, (int)JObject.Parse(other)["ResultObject"]["ARCHIVING_STATE"]);
+        }
+
         [Fact]
         public void ImportIntoStackFolderAndDocument()
         {
