@@ -219,6 +219,108 @@ namespace Tests
             Assert.Equal(-1, (int)JObject.Parse(other)["ResultObject"]["ARCHIVING_STATE"]);
         }
 
+        private static object Move(string target, int targetPos, string source, string sourceParent, int sourcePos)
+        {
+            return new { TargetNodeID = target, TargetPos = targetPos, SourceNodeID = source, SourceNodeParentID = sourceParent, SourcePos = sourcePos };
+        }
+
+        private string Pos(string table, string id)
+        {
+            object[] row = Rows("select NAME, POS from " + table + " where ID = ?", id).Single();
+            return row[0] + "@" + row[1];
+        }
+
+        /// <summary>The page image's stored file.</summary>
+        private static string StoredFile(string pageId)
+        {
+            object[] item = Rows("select SYS_ID, EXTENSION from SYS_DMS_DOC where PAGE_ID = ? and ART = 0", pageId).Single();
+            return "work/data/Pages/" + item[0] + "." + item[1];
+        }
+
+        [Fact]
+        public void RestructureRenameMoveMergeSplit()
+        {
+            List<string> ids = Build();
+            string f3 = (string)Get("createfolder")[0];
+            Assert.Matches("^Mappe .*@3$", Pos("SYS_MAPPEN", f3));
+            Assert.True((bool)Get("renamenode?sUID=" + f3 + "&sNewName=Eingang%20M%C3%A4rz&sNodeType=MAPPE"));
+            Assert.True((bool)Get("renamenode?sUID=" + ids[1] + "&sNewName=Rechnung&sNodeType=HEFTUNG"));
+            Assert.True((bool)Get("renamenode?sUID=" + ids[3] + "&sNewName=Seite%20A&sNodeType=SEITE"));
+            Assert.False((bool)Get("renamenode?sUID=" + _stack + "&sNewName=X&sNodeType=STAPEL"));
+            Assert.Equal(new[] { "Eingang März@3", "Rechnung@1" }, new[] { Pos("SYS_MAPPEN", f3), Pos("SYS_DMS_HEFT", ids[1]) });
+            Assert.Equal("Seite A", Tree(ids[0])[1][4]);
+
+            Assert.True((bool)Post("movesingle", new { MovingParameters = Move(f3, 1, ids[4], ids[0], 2), NodeType = 1 }));
+            Assert.True((bool)Post("movesingle", new { MovingParameters = Move(_stack, 1, ids[7], _stack, 2), NodeType = 2 }));
+            Assert.Equal(new[] { "Dokument@1", "1", "2", "Eingang März@3" }, new[] { Pos("SYS_DMS_HEFT", ids[4]), Pos("SYS_MAPPEN", ids[7]).Split('@')[1], Pos("SYS_MAPPEN", ids[0]).Split('@')[1], Pos("SYS_MAPPEN", f3) });
+            Assert.True((bool)Post("movemulti", new { MovingParameters = new[] { Move(ids[8], 1, ids[2], ids[1], 1), Move(ids[8], 2, ids[3], ids[1], 2) }, NodeType = 0 }));
+            Assert.Equal(new[] { "TwoPages_1.tif", "Seite A", "TwoPages_1.tif", "C(png).tif" }, Tree(ids[7]).Where(r => (string)r[0] == ids[8]).Select(r => (string)r[4]));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Tree(ids[7]).Where(r => (string)r[0] == ids[8]).Select(r => (int)r[3]));
+            Assert.Equal(DBNull.Value, Tree(ids[0]).Single()[2]);
+
+            string merged = (string)Post("mergedocument?sFolderUID=" + f3, new[] { ids[10], ids[6] });
+            Assert.Equal(new[] { "TwoPages_2.tif", "C(png).tif", "B(png).tif" }, Tree(f3).Select(r => (string)r[4]));
+            Assert.Equal("Beleg@2", Pos("SYS_DMS_HEFT", merged));
+
+            JToken split = Post("splitdocumentmulti", new[] { merged, ids[8], ids[1] });
+            Assert.Equal(3, split.Count());
+            Assert.Equal(new[] { "TwoPages_2.tif", "C(png).tif", "B(png).tif" }, Tree(f3).Select(r => (string)r[4]));
+            Assert.Equal(new[] { 1, 2, 3 }, Tree(f3).Select(r => (int)r[1]));
+            Assert.All(Tree(ids[7]), r => Assert.Equal(1, (int)r[3]));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Tree(ids[7]).Select(r => (int)r[1]));
+        }
+
+        [Fact]
+        public void DeletePagesDocumentsAndFolders()
+        {
+            List<string> ids = Build();
+            TestHost.Sql("insert into SYS_INDEX (HEFT_ID, FELDNAME, WERT) values (?, 'Belegfeld 1', 'X')", ids[1]);
+            string first = StoredFile(ids[2]), second = StoredFile(ids[3]);
+            Assert.True((bool)Get("deletepagenode?sPageUID=" + ids[2]));
+            Assert.False(File.Exists(first));
+            Assert.Equal(1, (int)Tree(ids[0])[0][3]);
+            Assert.Equal(new[] { ids[5] }, Post("deletemultiplepagenodes", new[] { ids[5] }).Select(t => (string)t));
+            Assert.Equal(new[] { 1, 1 }, Tree(ids[0]).Select(r => (int)r[3]));
+
+            Assert.True((bool)Get("deletedocnode?sDocUID=" + ids[1]));
+            Assert.False(File.Exists(second));
+            Assert.Empty(Rows("select * from SYS_INDEX where HEFT_ID = ?", ids[1]));
+            Assert.Equal("Dokument@1", Pos("SYS_DMS_HEFT", ids[4]));
+            Assert.Equal(new[] { ids[8] }, Post("deletemultipledocnodes", new[] { ids[8] }).Select(t => (string)t));
+            Assert.Equal("Dokument@1", Pos("SYS_DMS_HEFT", ids[11]));
+
+            Assert.True((bool)Get("deletefoldernode?sFolderUID=" + ids[0]));
+            Assert.EndsWith("@1", Pos("SYS_MAPPEN", ids[7]));
+            Assert.Equal(new[] { ids[7] }, Post("deletemultiplefoldernodes", new[] { ids[7] }).Select(t => (string)t));
+            Assert.Empty(Rows("select * from SYS_DMS_PAGES where HEFT_ID in (?, ?, ?, ?)", ids[1], ids[4], ids[8], ids[11]));
+            Assert.Equal(0, (int)Get("getstackdescriptions")["FOLDER_COUNT"]);
+        }
+
+        [Fact]
+        public void RemoveBlankPagesBySizeLimit()
+        {
+            JArray nodes = Upload("", 3, F("leer.png", Picture(10, 10, ImageFormat.Png)), F("voll.png", Picture(300, 300, ImageFormat.Png)));
+            string small = (string)nodes[2]["ID"], big = (string)nodes[4]["ID"];
+            long limit = new FileInfo(StoredFile(small)).Length + 1;
+            Assert.True(limit < new FileInfo(StoredFile(big)).Length);
+            TestHost.Sql("insert into SYS_MAND_PREF (MANDANT, SCHLUESSEL, WERT) values (?, 'LEERDOK', '-1')", _mand);
+            TestHost.Sql("insert into SYS_USER_PREF (KUERZEL, SCHLUESSEL, WERT) values (?, 'LEERDOK_TIF', ?)", _user, limit.ToString());
+            Assert.True((bool)Post("removeblankpages?nMandNr=" + _mand, new[] { (string)nodes[1]["ID"], (string)nodes[3]["ID"] }));
+            Assert.Equal(new[] { big }, Tree((string)nodes[0]["ID"]).Where(r => r[2] != DBNull.Value).Select(r => (string)r[2]));
+        }
+
+        [Fact]
+        public void RotateAndDeskewPages()
+        {
+            string page = (string)Upload("", 3, F("quer.png", Picture(40, 10, ImageFormat.Png)))[2]["ID"];
+            Assert.True((bool)Post("rotateandsavepages?nDirection=1", new[] { page }));
+            using (Image img = Image.FromFile(StoredFile(page)))
+                Assert.Equal(new Size(10, 40), img.Size);
+            Assert.Equal(new FileInfo(StoredFile(page)).Length, (long)(int)Rows("select FILESIZE from SYS_DMS_DOC where PAGE_ID = ?", page)[0][0]);
+            Assert.True((bool)Post("rotateandsavepages?nDirection=0", new[] { page }));
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, "rotateandsavepages?nDirection=2", new[] { page, "nix" }).StatusCode);
+        }
+
         [Fact]
         public void ImportIntoStackFolderAndDocument()
         {
