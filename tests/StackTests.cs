@@ -321,6 +321,84 @@ namespace Tests
             Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, "rotateandsavepages?nDirection=2", new[] { page, "nix" }).StatusCode);
         }
 
+        private static string[] Strings(JToken token)
+        {
+            return token.Select(t => (string)t).ToArray();
+        }
+
+        [Fact]
+        public void DocumentStatesDuplicatesAndInvoiceNumber()
+        {
+            JArray nodes = Upload("", 3, F("RE-4711.png", Picture(20, 10, ImageFormat.Png)), F("RE-4X7Y11.png", Picture(20, 10, ImageFormat.Png)), F("Kopie.png", Picture(20, 10, ImageFormat.Png)));
+            string a = (string)nodes[1]["ID"], b = (string)nodes[3]["ID"], c = (string)nodes[5]["ID"];
+            Assert.Equal(new[] { b, c }, Strings(Post("setDocStateMulti?bNewStateArc=&bNewStateFibu=true&bNewStateDms=&bNewStateGesp=", new[] { b, c })));
+            Assert.Equal(new[] { b, c }, Strings(Post("setDocStateMulti?bNewStateArc=true&bNewStateFibu=&bNewStateDms=&bNewStateGesp=false", new[] { b, c })));
+            Assert.Equal(new object[] { 1, 1, 0, 0 }, Rows("select STAT_ARC, STAT_EXP_FIBU, STAT_EXP_DMS, STAT_GESP from SYS_DMS_HEFT where ID = ?", b).Single());
+            Assert.Equal(0, (int)Rows("select STAT_ARC from SYS_DMS_HEFT where ID = ?", a)[0][0]);
+
+            foreach (string doc in new[] { a, b, c })
+            {
+                TestHost.Sql("insert into SYS_INDEX (HEFT_ID, FELDNAME, WERT) values (?, 'Belegfeld 1', 'RE4711')", doc);
+                TestHost.Sql("insert into SYS_INDEX (HEFT_ID, FELDNAME, WERT) values (?, 'Datum', '01.03.2024')", doc);
+                TestHost.Sql("insert into SYS_INDEX (HEFT_ID, FELDNAME, WERT) values (?, 'Umsatz', ?)", doc, doc == c ? "120,00" : "119,00");
+            }
+            Assert.Equal(new[] { b }, Get("checkfordoublettes?sDocID=" + a).Select(d => (string)d["HEFT_ID"]));
+
+            Assert.True((bool)Get("checkinvoicenumber?sDocID=" + a));
+            Assert.False((bool)Get("checkinvoicenumber?sDocID=" + b));
+            Assert.Equal(1, Rows("select * from SYS_DMS_DOC d join SYS_DMS_PAGES p on p.SYS_ID = d.PAGE_ID where p.HEFT_ID = ? and d.ART = 1", a).Count);
+        }
+
+        [Fact]
+        public void OcrCreateAndDelete()
+        {
+            string page = (string)Upload("", 3, F("Seite.png", Picture(30, 20, ImageFormat.Png)))[2]["ID"];
+            Assert.Equal(new[] { page }, Strings(Post("startocr", new[] { page })));
+            string text = (string)Get("getpagedescriptions?sPageID=" + page)["PTXT_ID"];
+            Assert.Contains("0;0;30;20;Seite(png)", File.ReadAllText("work/data/Pages/" + text + ".txt"));
+            Assert.True((bool)Post("getrealnodedata", Window(1, 0, 0))[0]["HAS_FULLTEXT"]);
+            Assert.Equal(new[] { page }, Strings(Post("delocr", new[] { page })));
+            Assert.Empty(Post("delocr", new[] { page }));
+            Assert.Equal("Keine", (string)Get("getpagedescriptions?sPageID=" + page)["PTXT_ID"]);
+        }
+
+        [Fact]
+        public void TemplatesSaveListAndAttach()
+        {
+            string name = "Vorlage" + _user, dir = "work/data/Vorlagen/" + name + "/";
+            JArray nodes = Upload("", 3, F("Brief.png", Picture(30, 20, ImageFormat.Png)), F("Rechnung.png", Picture(30, 20, ImageFormat.Png)));
+            string page = (string)nodes[2]["ID"], doc = (string)nodes[3]["ID"];
+            Post("startocr", new[] { page });
+            Assert.True((bool)Get("saveasattachment?sPageID=" + page + "&sAttachmentName=" + name));
+            Assert.Contains(name + ".vlg", Strings(Get("getattachments")));
+            Assert.True(File.Exists(dir + name + ".tif") && File.Exists(dir + name + ".txt"));
+            File.WriteAllText(dir + name + ".ann", "<Annotations Version=\"1.6.1.2\" />");
+
+            string added = (string)Get("addattachmenttodoc?sAttachmentName=" + name + ".vlg&sDocID=" + doc);
+            Assert.Equal(new[] { 0, 1, 2, 4 }, Rows("select ART from SYS_DMS_DOC where PAGE_ID = ? order by ART", added).Select(r => (int)r[0]));
+            Assert.Equal(new[] { "Rechnung(png).tif", name + ".tif" }, Tree((string)nodes[0]["ID"]).Where(r => (string)r[0] == doc).Select(r => (string)r[4]));
+            Assert.Contains("Version=\"1.7\"", File.ReadAllText(dir + name + ".ann"));
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Get, "addattachmenttodoc?sAttachmentName=..%2F..%2FApp.vlg&sDocID=" + doc).StatusCode);
+        }
+
+        [Fact]
+        public void ArchivingStopsAtTheLicenceGate()
+        {
+            string doc = (string)Upload("", 3, F("Beleg.png", Picture(20, 10, ImageFormat.Png)))[1]["ID"];
+            string route = "startarchivedocuments?nNodeType=1&nMandNr=" + _mand + "&nKanzlei=1&nBetriebsNr=1&nCompleteMessageType=5";
+            var access = new UAWebCommon.CapStackAccess(UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Assert.True(access.Authorize(_user, _stack, UAWebCommon.Helpers.OAuthSettings.GetSecretIDBase64()));
+
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, route, new[] { doc }).StatusCode);
+            Assert.Equal("Der aufrufende Nutzer konnte nicht autorisiert werden!", access.DoArchiveDocuments(new[] { doc }, 1, 0, _mand, 1, 1, "t", "u", 5).Single().Error.ErrorMsg);
+
+            TestHost.Sql("insert into MANDANTEN (MANDNR, KANZLEI, FIBU, BESCHR) values (?, 1, 1, 'Test')", _mand);
+            TestHost.Sql("insert into MANDANTENRECHTE (MANDANT, KANZLEI, FIBU, KUERZEL) values (?, 1, 1, ?)", _mand, _user);
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, route, new[] { doc }).StatusCode);
+            Assert.Null(access.DoArchiveDocuments(new[] { doc }, 1, 0, _mand, 1, 1, "t", "u", 5));
+            Assert.Equal(0, (int)Rows("select STAT_ARC from SYS_DMS_HEFT where ID = ?", doc)[0][0]);
+        }
+
         [Fact]
         public void ImportIntoStackFolderAndDocument()
         {
