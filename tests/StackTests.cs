@@ -394,6 +394,7 @@ namespace Tests
 
             TestHost.Sql("insert into MANDANTEN (MANDNR, KANZLEI, FIBU, BESCHR) values (?, 1, 1, 'Test')", _mand);
             TestHost.Sql("insert into MANDANTENRECHTE (MANDANT, KANZLEI, FIBU, KUERZEL) values (?, 1, 1, ?)", _mand, _user);
+            TestHost.Sql("update BENUTZER set PASSWORT = '21E2FA5FC80C776CFFF88BD4C5763C3F' where KUERZEL = ?", _user);
             Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, route, new[] { doc }).StatusCode);
             Assert.Null(access.DoArchiveDocuments(new[] { doc }, 1, 0, _mand, 1, 1, "t", "u", 5));
             Assert.Equal(0, (int)Rows("select STAT_ARC from SYS_DMS_HEFT where ID = ?", doc)[0][0]);

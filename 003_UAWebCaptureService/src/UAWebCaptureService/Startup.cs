@@ -8,7 +8,7 @@ using UAWebCommon.Helpers;
 namespace UAWebCaptureService
 {
 	/// <summary>
-	/// Startup of the capture service (api/cap/...), as the archive service's.
+	/// Startup of the capture service API (api/cap/CapIndex, mandanten, wareneingang, stack), as the archive service's.
 	/// </summary>
 	public class Startup
 	{
