@@ -130,7 +130,7 @@ namespace Tests
                 + "<FieldElement Name='SH' Label='S/H' TabIndex='3' XA='200' XE='260' YA='30' YE='50'/>"
                 + "<FieldElement Name='Gegenkonto' Label='Konto' TabIndex='1' XA='10' XE='60' YA='5' YE='25'/>"
                 + "<FieldElement Name='Umsatz Splitt' Label='Betrag' TabIndex='0' XA='1' XE='2' YA='3' YE='4'/></Fields></FieldInputMaskConfig>");
-            TestHost.Sql("insert into SYSPARA_ (NAME, CHAR_WERT) values ('StaticCustomMask', 'idu_mask.xml')");
+            TestHost.SysPara("StaticCustomMask", null, "idu_mask.xml");
             try
             {
                 JToken custom = Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[0])["ResultObject"];
@@ -184,7 +184,7 @@ namespace Tests
             Assert.Equal(new[] { "A", "B" }, Values(Call("SPU", "api/cap/CapIndex/GetIndexFieldData/" + docs[0])["ResultObject"]["SplitInfos"], "BELEGFELD2"));
 
             // With WFAutoSplit one line goes onto the main index: its Belegfeld 2 there, the invoice number stays.
-            TestHost.Sql("insert into SYSPARA_ (NAME, INT_WERT) values ('WFAutoSplit', 1)");
+            TestHost.SysPara("WFAutoSplit", 1);
             try
             {
                 Assert.True((bool)Call("SPU", save, new { SplitInfos = new[] { split("C", 119, 1) } })["ResultObject"]["Result"]["Result"]);

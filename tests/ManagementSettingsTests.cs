@@ -26,11 +26,6 @@ namespace Tests
             }
         }
 
-        private static void SysPara(string name, int value)
-        {
-            TestHost.Sql("delete from SYSPARA_ where NAME=?", name);
-            TestHost.Sql("insert into SYSPARA_ (NAME, INT_WERT) values (?, ?)", name, value);
-        }
 
         private static void Benutzer(string kuerzel, string passwort, int inaktiv = 0)
         {
@@ -43,11 +38,11 @@ namespace Tests
         [Fact]
         public void WebClientSettingsComeFromTheSystemAndUserRows()
         {
-            SysPara("ApendedFieldsInMask", 1);
-            SysPara("WFAutoSplit", 0);
-            SysPara("NoKontoKosStDescription", 1);
-            SysPara("SHOW_WARENEINGANG_WF", 1);
-            SysPara("WF_RejectWithNotice", 1);
+            TestHost.SysPara("ApendedFieldsInMask", 1);
+            TestHost.SysPara("WFAutoSplit", 0);
+            TestHost.SysPara("NoKontoKosStDescription", 1);
+            TestHost.SysPara("SHOW_WARENEINGANG_WF", 1);
+            TestHost.SysPara("WF_RejectWithNotice", 1);
             TestHost.Sql("delete from SYS_MAND_PREF where MANDANT=5201");
             TestHost.Sql("insert into SYS_MAND_PREF (MANDANT, KANZLEI, SCHLUESSEL, WERT) values (5201, 1, 'UDTEXT_AUSWAHL', '2')");
             Benutzer("SETU", "x");

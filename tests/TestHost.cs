@@ -41,9 +41,16 @@ namespace Tests
             {
                 con.Open();
                 foreach (object value in values)
-                    cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
+                    cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>Sets the system parameter (row of SYSPARA_) to the values.</summary>
+        public static void SysPara(string name, int? intWert, string charWert = null)
+        {
+            Sql("delete from SYSPARA_ where NAME = ?", name);
+            Sql("insert into SYSPARA_ (NAME, INT_WERT, CHAR_WERT) values (?, ?, ?)", name, intWert, charWert);
         }
     }
 }

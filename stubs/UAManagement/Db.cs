@@ -1,5 +1,6 @@
 // Shared by the UAManagement stand-ins: commands with ? parameters on the connection the caller hands over,
 // opened first if it was handed over closed.
+using System;
 using System.Data;
 using System.Data.Odbc;
 
@@ -13,7 +14,7 @@ namespace UAManagement
                 con.Open();
             var cmd = new OdbcCommand(sql, con);
             foreach (object value in values)
-                cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
+                cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value ?? DBNull.Value);
             return cmd;
         }
 

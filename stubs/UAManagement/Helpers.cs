@@ -1,15 +1,12 @@
 // Stand-in for UAManagement.Helpers: kinds of input-mask elements (FELDER.EXT_ART, FIB_ERFASSUNGSMASKEN.EXT_ART);
 // the FeldNNNN kinds are the booking fields of that number.
-// Stand-in for helpers of the UAManagement library (UAManagement.Helpers): Blowfish string encryption (the cipher
-// from BouncyCastle), the VAT rate file and system parameters.
+// Stand-in for helpers of the UAManagement library (UAManagement.Helpers): the VAT rate file and system parameters.
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Globalization;
 using System.IO;
 using System.Text;
 using System;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Parameters;
 
 namespace UAManagement.Helpers
 {
@@ -22,30 +19,6 @@ namespace UAManagement.Helpers
         Feld3504 = 3504, Feld3604 = 3604, Feld3704 = 3704, Feld3804 = 3804, Feld3904 = 3904, Feld4014 = 4014, Feld4114 = 4114,
         Feld4204 = 4204, Feld4304 = 4304, Feld4404 = 4404, Feld4514 = 4514, Feld4605 = 4605, Feld4704 = 4704, Feld4804 = 4804,
         Feld4905 = 4905, Feld5004 = 5004, Feld5104 = 5104, Feld5204 = 5204
-    }
-
-    public class Blowfish
-    {
-        private readonly byte[] _key;
-
-        public Blowfish(string key)
-        {
-            _key = Encoding.UTF8.GetBytes(key);
-        }
-
-        /// <summary>Kuerzel and text, Blowfish-encrypted (ECB, zero padded), as upper-case hex.</summary>
-        public string EncryptStr(string kuerzel, string text)
-        {
-            byte[] plain = Encoding.UTF8.GetBytes((kuerzel ?? "") + (text ?? ""));
-            var engine = new BlowfishEngine();
-            engine.Init(true, new KeyParameter(_key));
-            byte[] data = new byte[(plain.Length / 8 + 1) * 8];
-            Array.Copy(plain, data, plain.Length);
-            byte[] cipher = new byte[data.Length];
-            for (int i = 0; i < data.Length; i += 8)
-                engine.ProcessBlock(data, i, cipher, i);
-            return BitConverter.ToString(cipher).Replace("-", "");
-        }
     }
 
     public static class CHelpFunctions

@@ -8,7 +8,14 @@ using System;
 
 namespace UAManagement.Server
 {
-    public enum WCFServerType { WCF_Approve_Server }
+    /// <summary>The kinds of servers; the approval (workflow) server is named three ways.</summary>
+    public enum WCFServerType
+    {
+        JOB,
+        Approve,
+        WCF_Approve_Server = Approve,
+        WORKFLOW_SERVER = Approve
+    }
 
     public class ServerInfo
     {

@@ -1,5 +1,7 @@
 // Stand-in for the goods-receipt part of the UAManagement library (UAManagement.Wawi): the goods receipts of the
-// capture documents (SYS_BUWK rows) and the goods-receipt index of a document.
+// capture documents (SYS_BUWK rows) and the goods-receipt index of a document. A connection handed over closed is
+// opened.
+using System.Data.Odbc;
 using System;
 
 namespace UAManagement.Wawi
@@ -28,5 +30,13 @@ namespace UAManagement.Wawi
     /// <summary>An entry of the goods-receipt index of a document; this stand-in keeps no such index.</summary>
     public class WareneingangInfo
     {
+    }
+
+    public static class BuWk
+    {
+        public static void DeleteByDocUID(string docId, OdbcConnection con)
+        {
+            StubDb.Execute(con, "delete from SYS_BUWK where HEFT_ID=?", docId ?? "");
+        }
     }
 }

@@ -13,7 +13,7 @@ using UAManagement.Context;
 
 namespace common_cs
 {
-    public enum UniarchModul { ARC, CAP }
+    public enum UniarchModul { ARC, CAP, CptManagement, WEBCAPTURE_SERVICE }
 
     /// <summary>One file of a page: an empty strPath means "not present".</summary>
     public struct PAGE_FILE
