@@ -99,10 +99,14 @@ CREATE TABLE SYS_STAPEL (
     ID varchar(40) PRIMARY KEY,
     USER_ID varchar(20),
     NAME varchar(100),
-    MANDNR integer,
-    KANZLEI integer,
-    BETRIEBNR integer,
-    ARO varchar(200)
+    MANDNR integer DEFAULT 0,
+    KANZLEI integer DEFAULT 0,
+    BETRIEBNR integer DEFAULT 0,
+    ARO varchar(200),
+    MODUL integer DEFAULT 0,
+    ERSTELLT timestamp,
+    ERSTELLER varchar(50),
+    ART integer DEFAULT 0
 );
 CREATE TABLE SYS_MAPPEN (
     ID varchar(40) PRIMARY KEY,
@@ -111,7 +115,10 @@ CREATE TABLE SYS_MAPPEN (
     POS integer,
     FOLDERTYPE integer,
     ERSTELLT timestamp,
-    ERSTELLER varchar(50)
+    ERSTELLER varchar(50),
+    PROJEKTNR varchar(50),
+    ZIELARO varchar(200),
+    WORKING_JOB_ID varchar(50)
 );
 CREATE TABLE SYS_DMS_HEFT (
     ID varchar(40) PRIMARY KEY,
@@ -124,7 +131,18 @@ CREATE TABLE SYS_DMS_HEFT (
     HAS_ALL_DATA integer DEFAULT 0,
     STAPEL_ID varchar(50),
     READ_ONLY integer NOT NULL DEFAULT 0,
-    STAT_GESP integer NOT NULL DEFAULT 0
+    STAT_GESP integer NOT NULL DEFAULT 0,
+    STAT_ARC integer,
+    STAT_EXP_FIBU integer,
+    STAT_EXP_DMS integer,
+    FROM_MULTITIFF integer,
+    ERSTELLT timestamp,
+    ERSTELLER varchar(50),
+    ERROR_FLAG integer,
+    SIGNAL_STATE integer,
+    ARCHIVID varchar(50),
+    PROJEKTNR varchar(50),
+    WORKING_JOB_ID varchar(50)
 );
 
 -- Client companies, the users' rights on them and their settings (user-defined fields UDAKTIV_<field> = label);
@@ -147,8 +165,19 @@ CREATE TABLE KOSTENSTELLEN (MANDNR integer, KANZLEI integer, FIBU integer, BETRI
     BEZEICHNUNG varchar(100));
 
 -- Goods receipts of capture documents
-CREATE TABLE SYS_BUWK (ID varchar(40) PRIMARY KEY, HEFT_ID varchar(40), MANDNR integer, KANZLEI integer, BETRIEBNR integer,
-    FIBU integer, WK_TYPE integer, DATUM date, KREDITOR varchar(20), BELEGNR varchar(50), BETRAG double precision);
+CREATE TABLE SYS_BUWK (
+    ID varchar(40) PRIMARY KEY,
+    HEFT_ID varchar(40),
+    MANDNR integer,
+    KANZLEI integer,
+    BETRIEBNR integer,
+    FIBU integer,
+    WK_TYPE integer,
+    DATUM date,
+    KREDITOR varchar(20),
+    BELEGNR varchar(50),
+    BETRAG double precision
+);
 
 -- Capture masks of the accounting systems (one row per field, by ERFASSUNGSNAME: DATEV, Dorrinex, WAC and their
 -- ...Split masks); EXT_ART: UAManagement.Helpers.ErfassungsMaskType; FELDER.PFLICHT 1: a mandatory field
@@ -179,24 +208,91 @@ CREATE TABLE SYS_BU_MAIN (
     BELEGDATUM date
 );
 CREATE TABLE SYS_BU_SPLIT (
-    BU_SLPIT_GUID varchar(40), HEFT_ID varchar(40), WF_ID varchar(40), POS integer, BUCHFLAG integer,
-    NETTO double precision, BRUTTO double precision, MWST double precision, SH varchar(1), GKONTO bigint, UKNR integer,
-    SL_BU varchar(10), KOST1 varchar(20), KOST2 varchar(20), KOSTMENGE varchar(20), BUTEXT varchar(255), BELEGFELD2 varchar(50),
-    SYS_STRING_01 varchar(255), SYS_STRING_02 varchar(255), SYS_STRING_03 varchar(255), SYS_STRING_04 varchar(255),
-    SYS_STRING_05 varchar(255), SYS_STRING_06 varchar(255), SYS_STRING_07 varchar(255), SYS_STRING_08 varchar(255),
-    SYS_STRING_09 varchar(255), SYS_STRING_10 varchar(255),
-    SYS_DATUM_01 timestamp, SYS_DATUM_02 timestamp, SYS_DATUM_03 timestamp, SYS_DATUM_04 timestamp, SYS_DATUM_05 timestamp,
-    KUERZEL varchar(20), ERSTELLT timestamp
+    BU_SLPIT_GUID varchar(40),
+    HEFT_ID varchar(40),
+    WF_ID varchar(40),
+    POS integer,
+    BUCHFLAG integer,
+    NETTO double precision,
+    BRUTTO double precision,
+    MWST double precision,
+    SH varchar(1),
+    GKONTO bigint,
+    UKNR integer,
+    SL_BU varchar(10),
+    KOST1 varchar(20),
+    KOST2 varchar(20),
+    KOSTMENGE varchar(20),
+    BUTEXT varchar(255),
+    BELEGFELD2 varchar(50),
+    SYS_STRING_01 varchar(255),
+    SYS_STRING_02 varchar(255),
+    SYS_STRING_03 varchar(255),
+    SYS_STRING_04 varchar(255),
+    SYS_STRING_05 varchar(255),
+    SYS_STRING_06 varchar(255),
+    SYS_STRING_07 varchar(255),
+    SYS_STRING_08 varchar(255),
+    SYS_STRING_09 varchar(255),
+    SYS_STRING_10 varchar(255),
+    SYS_DATUM_01 timestamp,
+    SYS_DATUM_02 timestamp,
+    SYS_DATUM_03 timestamp,
+    SYS_DATUM_04 timestamp,
+    SYS_DATUM_05 timestamp,
+    KUERZEL varchar(20),
+    ERSTELLT timestamp,
+    SPLITNR integer,
+    GKONTO_BEZ_ varchar(200),
+    KST varchar(20)
 );
 
 -- 003 capture stacks
+-- Stacks, folders, documents and pages of the capture; page files (ART 0 image, 1 full text, 2 formatted, 4 annotation)
+
+
+
+CREATE TABLE SYS_DMS_PAGES (
+    SYS_ID varchar(50) PRIMARY KEY,
+    HEFT_ID varchar(50),
+    POS integer
+);
+
+CREATE TABLE SYS_DMS_DOC (
+    SYS_ID varchar(50) PRIMARY KEY,
+    PAGE_ID varchar(50),
+    ART integer,
+    DATEINAME varchar(200),
+    EXTENSION varchar(20),
+    ERSTELLT timestamp,
+    FILESIZE integer,
+    ERSTELLER varchar(50)
+);
+
+-- Users, their full names and their rights on client companies
+
+CREATE VIEW BEN_FULLNAME AS SELECT KUERZEL, NAME AS FULLNAME FROM BENUTZER;
+
+
+
+-- Index, booking and goods-receipt data of a capture document
+
+
+
+
+-- Preferences per client company and per user
+CREATE TABLE SYS_MAND_PREF (
+    MANDANT integer NOT NULL,
+    SCHLUESSEL varchar(100) NOT NULL,
+    WERT varchar(1000),
+    KANZLEI integer NOT NULL,
+    XML_SETTINGS text
+);
+
 
 -- 003 document viewer
 -- Capture stacks, folders, documents and pages (CapPageUnionAccessor); page file items (stand-in CPage: ART 0 page
 -- image, 1 full text, 4 annotation; the bytes lie in DEF_DATA\Pages\<SYS_ID>.<EXTENSION>)
-CREATE TABLE SYS_DMS_PAGES (SYS_ID varchar(40) PRIMARY KEY, HEFT_ID varchar(40), POS integer);
-CREATE TABLE SYS_DMS_DOC (SYS_ID varchar(40) PRIMARY KEY, PAGE_ID varchar(40), ART integer, DATEINAME varchar(255),
-    EXTENSION varchar(10), ERSTELLT timestamp, ERSTELLER varchar(20), FILESIZE integer);
 
 -- 005 management accounts
 -- LIKE on a number column (NR like('%12%') in the account paging): compares the number's text.
@@ -251,14 +347,6 @@ CREATE TABLE BENUTZER_RECHTE (
     PRIMARY KEY (KUERZEL, RECHT)
 );
 
-CREATE TABLE SYS_MAND_PREF (
-    MANDANT integer NOT NULL,
-    KANZLEI integer NOT NULL,
-    SCHLUESSEL varchar(100) NOT NULL,
-    WERT varchar(1000),
-    XML_SETTINGS text,
-    PRIMARY KEY (MANDANT, KANZLEI, SCHLUESSEL)
-);
 
 -- SMTP settings (one row)
 CREATE TABLE SYS_SMTP (

@@ -275,7 +275,7 @@ namespace Tests
             Field(aro, "Hinweis", "BELEGNR", 0, 1, 10, 50, 100, 150, 0);
             Field(aro, "Anhang", "BELEGNR", 0, 0, 0, 50, 45, 55, 1);
             TestHost.Sql("delete from SYSPARA_ where NAME = 'ApendedFieldsInMask'");
-            TestHost.Sql("insert into SYSPARA_ (NAME, INT_WERT) values ('ApendedFieldsInMask', 1)");
+            TestHost.SysPara("ApendedFieldsInMask", 1);
             try
             {
                 var fields = Get(user, "ArcIndex/GetIndexFieldDefinition?docUID=" + doc)["ResultObject"];

@@ -1,10 +1,11 @@
 // Stand-in for the users part of the UAManagement library (UAManagement.BBS): users and their global rights
-// (BENUTZER, BENUTZER_RECHTE), user settings (SYS_USER_PREF), group memberships (GRPBEN) and deputies
-// (SYS_BENUTZER_STELLVERTRETER).
+// (BENUTZER, BENUTZER_RECHTE), their rights on client companies (MANDANTENRECHTE), user settings (SYS_USER_PREF),
+// group memberships (GRPBEN) and deputies (SYS_BENUTZER_STELLVERTRETER).
 // A connection handed over closed is opened.
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
+using UAManagement.Fibu;
 
 namespace UAManagement.BBS
 {
@@ -48,6 +49,13 @@ namespace UAManagement.BBS
             foreach (UserInfo info in Read(con, "select * from BENUTZER where KUERZEL=?", kuerzel))
                 return info;
             return new UserInfo { KUERZEL = kuerzel, Error = new CManageError("Der Benutzer '" + kuerzel + "' existiert nicht!") };
+        }
+
+        /// <summary>The users with a right on the client company.</summary>
+        public static UserInfos GetByMandant(MandantInfo mandant, OdbcConnection con)
+        {
+            return new UserInfos { Result = Read(con, @"select b.* from BENUTZER b join MANDANTENRECHTE r on r.KUERZEL = b.KUERZEL
+                where r.MANDANT=? and r.KANZLEI=? and r.FIBU=? order by b.KUERZEL", mandant.MANDNR, mandant.KANZLEI, mandant.FIBU).ToArray() };
         }
 
         /// <summary>All users, the inactive ones too, ordered by Kuerzel.</summary>

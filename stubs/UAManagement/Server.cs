@@ -1,6 +1,5 @@
 // Stand-in for the server registry of the UAManagement.Server library: every server kind runs on this
-// machine, as the plain stand-ins in Uniarchiv/Workflow.cs. The approval (workflow) server is named three ways
-// in the code: one server, one value.
+// machine, as the plain stand-ins in Uniarchiv/Workflow.cs.
 // Stand-in for the server settings of the UAManagement library (UAManagement.Server): the SMTP settings (SYS_SMTP,
 // one row). Mail itself is not sent here.
 using System.Collections.Generic;
@@ -9,7 +8,14 @@ using System;
 
 namespace UAManagement.Server
 {
-    public enum WCFServerType { WCF_Approve_Server, Approve = WCF_Approve_Server, WORKFLOW_SERVER = WCF_Approve_Server }
+    /// <summary>The kinds of servers; the approval (workflow) server is named three ways.</summary>
+    public enum WCFServerType
+    {
+        JOB,
+        Approve,
+        WCF_Approve_Server = Approve,
+        WORKFLOW_SERVER = Approve
+    }
 
     public class ServerInfo
     {

@@ -89,6 +89,12 @@ namespace Uniarchiv.UACommon.ExtendedDocIndex
         private readonly string _docId;
         private readonly bool _bLoadAll, _bLoadBuWk, _bLoadDocIndex, _bLoadFibuMain, _bLoadFibuSplit;
 
+        /// <summary>Deletes the capture index fields of the document.</summary>
+        public static void DeleteAll(string docId, CBaseSystemContext ctx, OdbcConnection con)
+        {
+            IndexDb.Execute(con, "delete from SYS_INDEX where HEFT_ID=?", docId ?? "");
+        }
+
         /// <summary>
         /// bLoadAll loads every part; otherwise the flags name the parts: goods receipts (WawiOrders), ZUGFeRD,
         /// goods-receipt index, extended index, document index, main index, split lines (with the main index).

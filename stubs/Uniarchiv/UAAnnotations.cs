@@ -1,6 +1,6 @@
 // Stand-in for the annotation library Uniarchiv.UAAnnotations: the notes of a page (rectangle, box, note,
 // highlight, text note, stamp, free drawing) with author and time, kept in an .ann file (XML: root UAANNO with
-// the format Version, one Note element a note), and drawn with System.Drawing.
+// the format Version, one Note element a note; Save writes the current format 1.7), and drawn with System.Drawing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -13,6 +13,8 @@ using UAManagement.Interfaces;
 
 namespace Uniarchiv.UAAnnotations
 {
+    public enum ANNO_XMLFORMAT { UNKNOWN, UAANNO1_6_1_2, UAANNO1_6_1_3, UAANNO1_7 }
+
     public class Layer
     {
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
@@ -140,6 +142,26 @@ namespace Uniarchiv.UAAnnotations
             }
             Manager.Notes.Add(layer);
             return layer;
+        }
+
+        /// <summary>The format of the file by the Version attribute of its root; Save writes the current one (1.7).</summary>
+        public static ANNO_XMLFORMAT GetAnnoXMLFormat(string sFile)
+        {
+            using (FileStream fs = File.OpenRead(sFile))
+            {
+                switch ((string)XDocument.Load(fs).Root.Attribute("Version"))
+                {
+                    case "1.6.1.2": return ANNO_XMLFORMAT.UAANNO1_6_1_2;
+                    case "1.6.1.3": return ANNO_XMLFORMAT.UAANNO1_6_1_3;
+                    case "1.7": return ANNO_XMLFORMAT.UAANNO1_7;
+                }
+            }
+            return ANNO_XMLFORMAT.UNKNOWN;
+        }
+
+        public bool Load(string sFile, IntPtr hWnd)
+        {
+            return Load(sFile);
         }
 
         public bool Load(string sAnnFile)

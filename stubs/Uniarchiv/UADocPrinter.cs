@@ -96,7 +96,8 @@ namespace Uniarchiv.UACommonUD.UADocPrinter
                         foreach (Layer note in annos.Manager.Notes)
                             note.Draw(g, annos.StampProvider);
                 }
-                bmp.Save(UniqueName(sDir, sName, ".png"), ImageFormat.Png);
+                using (FileStream fs = File.Create(UniqueName(sDir, sName, ".png")))
+                    bmp.Save(fs, ImageFormat.Png);
             }
             return true;
         }
