@@ -1,8 +1,14 @@
 using System;
+using System.Configuration;
+using System.Data.Odbc;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -156,6 +162,57 @@ namespace Tests
             Assert.Equal(new[] { "Kosten", "Belegdatum" }, Values(kosten, "Name"));
             Assert.Equal(new object[] { 118, 238, "SYS_RECHNUNG" }, new object[] { (int)kosten[0]["XA"], (int)kosten[0]["XE"], (string)kosten[0]["ARO"] });
             Assert.Equal(new[] { "Zwei", "Eins" }, Values(Call(invoice.B, $"GetMaskIndexFieldDefinition?docUID={invoice.Doc}&sMaskName=WFT_Mask"), "Name"));
+        }
+
+        [Fact]
+        public void PhotoFromThePairedScanAppAddedAsPage()
+        {
+            Wf wf = NewWorkflow();
+            string session = Guid.NewGuid().ToString("N"), box = "api/auth/FileTransfer/";
+            HttpClient web = TestHost.Client("URL_WORKFLOW_SERVICE", TestHost.Token(wf.B));
+            HttpClient app = TestHost.Client("URL_WORKFLOW_SERVICE", TestHost.Token(wf.B, "web_scan_app_confirmed"));
+            byte[] photo;
+            using (Bitmap bmp = new Bitmap(400, 300))
+            using (MemoryStream ms = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(Color.DarkSlateGray);
+                    g.FillRectangle(Brushes.White, 100, 60, 200, 180);
+                }
+                bmp.Save(ms, ImageFormat.Png);
+                photo = ms.ToArray();
+            }
+            var form = new MultipartFormDataContent { { new ByteArrayContent(photo), "file", "foto.png" } };
+
+            // The paired web client answers the app's upload request with the workflow and document.
+            Task<HttpResponseMessage> upload = app.PostAsync($"api/wf/webscan/AddFile2WorkflowMobile?clientSession={session}&dewarpRect=[]&imageColorMode=0", form);
+            JToken request = JToken.Parse(web.GetStringAsync(box + $"GetMessage?clientSession={session}&lastMsgUID=0").Result);
+            Assert.Equal("UPLOAD_REQUEST", (string)request["message"]);
+            web.GetAsync(box + $"PutMessage?clientSession={session}&message=" + Uri.EscapeDataString($"sWfID={wf.Id}&sDocID={wf.Doc}")).Wait();
+            HttpResponseMessage response = upload.Result;
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.Content.ReadAsStringAsync().Result);
+            Assert.True((bool)JToken.Parse(response.Content.ReadAsStringAsync().Result)["ResultObject"]);
+            JToken completed = JToken.Parse(web.GetStringAsync(box + $"GetMessage?clientSession={session}&lastMsgUID={request["msgUID"]}").Result);
+            Assert.Equal("UPLOAD_COMPLETED", (string)completed["message"]);
+
+            // The sheet, straightened out of the photo, is the document's new page as TIFF.
+            var ctx = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings().BaseSystemContext;
+            string[] pages;
+            using (var con = new OdbcConnection(ConfigurationManager.AppSettings["ODBC_CONNECTION"]))
+            {
+                con.Open();
+                pages = UAManagement.Capture.Document.GetPageIDs(wf.Doc, con);
+            }
+            var file = Uniarchiv.UACommonUD.CPage.GetFromId(ctx, pages.Single()).DocFile;
+            Assert.Equal("foto(png).tif", file.Data.DATEINAME);
+            using (Image page = Image.FromFile(file.DirectAccess().FullName))
+                Assert.Equal(new[] { ImageFormat.Tiff.Guid.ToString(), "True" }, new[] { page.RawFormat.Guid.ToString(), (page.Width < 300 && page.Height < 250).ToString() });
+
+            // Without a file there is nothing to add.
+            HttpResponseMessage empty = app.PostAsync($"api/wf/webscan/AddFile2WorkflowMobile?clientSession={session}&dewarpRect=[]&imageColorMode=0", new StringContent("")).Result;
+            Assert.False((bool)JToken.Parse(empty.Content.ReadAsStringAsync().Result)["ResultObject"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, web.PostAsync($"api/wf/webscan/AddFile2WorkflowMobile?clientSession={session}&dewarpRect=[]&imageColorMode=0", form).Result.StatusCode);
         }
     }
 }

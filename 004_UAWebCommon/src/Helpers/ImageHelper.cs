@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace UAWebCommon.Helpers
 {
@@ -123,6 +124,30 @@ namespace UAWebCommon.Helpers
             using (Bitmap page = Draw(img, bGreyscale ? AdjustColorType.GreyStage : AdjustColorType.None))
                 using (FileStream fs = File.Create(sDest))
                     page.Save(fs, ImageFormat.Tiff);
+        }
+
+        /// <summary>
+        /// Schreibt das Bild schwarz-weiß als TIFF: Pixel mit einer Helligkeit unter der halben Skala werden schwarz, die übrigen weiß
+        /// </summary>
+        public static void Convert2BitonalHThreshTIFF(string sSource, string sDest)
+        {
+            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(sSource))))
+            using (Bitmap page = Draw(img, AdjustColorType.GreyStage))
+            {
+                BitmapData data = page.LockBits(new Rectangle(0, 0, page.Width, page.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                byte[] row = new byte[page.Width * 3];
+                for (int y = 0; y < page.Height; y++)
+                {
+                    IntPtr line = data.Scan0 + y * data.Stride;
+                    Marshal.Copy(line, row, 0, row.Length);
+                    for (int i = 0; i < row.Length; i++)
+                        row[i] = row[i] < 128 ? (byte)0 : (byte)255;
+                    Marshal.Copy(row, 0, line, row.Length);
+                }
+                page.UnlockBits(data);
+                using (FileStream fs = File.Create(sDest))
+                    page.Save(fs, ImageFormat.Tiff);
+            }
         }
 
         private static Bitmap Draw(Image img, AdjustColorType colorType)
