@@ -74,7 +74,7 @@ namespace UAManagement.Capture
         private static StapelInfo[] Read(OdbcConnection con, string sql, params object[] values)
         {
             var list = new List<StapelInfo>();
-            using (OdbcDataReader r = CaptureDb.Read(con, sql, values))
+            using (OdbcDataReader r = StubDb.Read(con, sql, values))
             {
                 while (r.Read())
                     list.Add(new StapelInfo
@@ -124,7 +124,7 @@ namespace UAManagement.Capture
         /// <summary>The folder, or null.</summary>
         public static FolderInfo GetById(string id, OdbcConnection con)
         {
-            using (OdbcDataReader r = CaptureDb.Read(con, "select * from SYS_MAPPEN where ID=?", id ?? ""))
+            using (OdbcDataReader r = StubDb.Read(con, "select * from SYS_MAPPEN where ID=?", id ?? ""))
             {
                 if (!r.Read())
                     return null;
@@ -140,7 +140,7 @@ namespace UAManagement.Capture
         /// <summary>Writes stack, name, position, type, target ARO and project number as given.</summary>
         public static BoolResult Modify(FolderInfo info, OdbcConnection con)
         {
-            int n = CaptureDb.Execute(con, "update SYS_MAPPEN set STAPEL_ID=?, NAME=?, POS=?, FolderType=?, ZIELARO=?, PROJEKTNR=? where ID=?",
+            int n = StubDb.Execute(con, "update SYS_MAPPEN set STAPEL_ID=?, NAME=?, POS=?, FolderType=?, ZIELARO=?, PROJEKTNR=? where ID=?",
                 info.STAPEL_ID ?? "", info.NAME ?? "", info.POS, info.FolderType, info.ARO ?? "", info.PROJECTNR ?? "", info.ID ?? "");
             return new BoolResult(n == 1, n == 1 ? null : "Die Mappe '" + info.ID + "' existiert nicht!");
         }
@@ -154,10 +154,10 @@ namespace UAManagement.Capture
                 {
                     foreach (PageInfo page in Page.GetAllByHeftID(docId, con))
                         Page.Delete(page, con);
-                    CaptureDb.Execute(con, "delete from SYS_DMS_HEFT where ID=?", docId);
+                    StubDb.Execute(con, "delete from SYS_DMS_HEFT where ID=?", docId);
                 }
             }
-            int n = CaptureDb.Execute(con, "delete from SYS_MAPPEN where ID=?", info.ID ?? "");
+            int n = StubDb.Execute(con, "delete from SYS_MAPPEN where ID=?", info.ID ?? "");
             return new BoolResult(n == 1, n == 1 ? null : "Die Mappe '" + info.ID + "' existiert nicht!");
         }
 
@@ -188,7 +188,7 @@ namespace UAManagement.Capture
         /// <summary>The document, or null.</summary>
         public static CDocumentData GetById(string docId, OdbcConnection con)
         {
-            using (OdbcDataReader r = CaptureDb.Read(con, "select * from SYS_DMS_HEFT where ID=?", docId ?? ""))
+            using (OdbcDataReader r = StubDb.Read(con, "select * from SYS_DMS_HEFT where ID=?", docId ?? ""))
             {
                 if (!r.Read())
                     return null;
@@ -205,7 +205,7 @@ namespace UAManagement.Capture
         /// <summary>Stores name, read-only and locked state; returns the document.</summary>
         public static CDocumentData Modify(CDocumentData doc, OdbcConnection con)
         {
-            CaptureDb.Execute(con, "update SYS_DMS_HEFT set NAME=?, READ_ONLY=?, STAT_GESP=? where ID=?", doc.NAME ?? "", doc.READ_ONLY ? 1 : 0, doc.STAT_GESP, doc.ID);
+            StubDb.Execute(con, "update SYS_DMS_HEFT set NAME=?, READ_ONLY=?, STAT_GESP=? where ID=?", doc.NAME ?? "", doc.READ_ONLY ? 1 : 0, doc.STAT_GESP, doc.ID);
             return doc;
         }
 
@@ -215,7 +215,7 @@ namespace UAManagement.Capture
             FolderInfo folder = Folder.GetById(folderId, con);
             doc.MAPPEN_ID = folderId;
             doc.STAPEL_ID = folder == null ? "" : folder.STAPEL_ID;
-            return CaptureDb.Execute(con, "update SYS_DMS_HEFT set MAPPEN_ID=?, STAPEL_ID=? where ID=?", doc.MAPPEN_ID, doc.STAPEL_ID, doc.ID) == 1;
+            return StubDb.Execute(con, "update SYS_DMS_HEFT set MAPPEN_ID=?, STAPEL_ID=? where ID=?", doc.MAPPEN_ID, doc.STAPEL_ID, doc.ID) == 1;
         }
 
         /// <summary>The IDs of the document's pages in position order.</summary>
@@ -235,9 +235,9 @@ namespace UAManagement.Capture
             if (nPos <= 0)
                 nPos = CaptureDb.NextPos(con, "select MAX(POS) from SYS_DMS_HEFT where MAPPEN_ID=?", mappenId);
             else
-                CaptureDb.Execute(con, "update SYS_DMS_HEFT set POS=POS+1 where MAPPEN_ID=? and POS>=?", mappenId, nPos);
+                StubDb.Execute(con, "update SYS_DMS_HEFT set POS=POS+1 where MAPPEN_ID=? and POS>=?", mappenId, nPos);
             string id = Guid.NewGuid().ToString("N");
-            CaptureDb.Execute(con, @"insert into SYS_DMS_HEFT (ID, STAPEL_ID, MAPPEN_ID, NAME, POS, STAT_ARC, STAT_EXP_FIBU, STAT_EXP_DMS, STAT_GESP,
+            StubDb.Execute(con, @"insert into SYS_DMS_HEFT (ID, STAPEL_ID, MAPPEN_ID, NAME, POS, STAT_ARC, STAT_EXP_FIBU, STAT_EXP_DMS, STAT_GESP,
                 FROM_MULTITIFF, HAS_ALL_DATA, ERSTELLT, ERSTELLER, ERROR_FLAG, SIGNAL_STATE, ARCHIVID, ZIELARO, PROJEKTNR, READ_ONLY, LOCKED, LOCK_TIME)
                 values (?,'',?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)",
                 id, mappenId, name, nPos, statArc, statExpFibu, statExpDms, statGesp, fromMultiTiff, hasAllData, erstellt, ersteller,
@@ -272,7 +272,7 @@ namespace UAManagement.Capture
         /// <summary>Writes document and position as given.</summary>
         public static BoolResult Modify(PageInfo info, OdbcConnection con)
         {
-            int n = CaptureDb.Execute(con, "update SYS_DMS_PAGES set HEFT_ID=?, POS=? where SYS_ID=?", info.HEFT_ID ?? "", info.POS, info.SYS_ID ?? "");
+            int n = StubDb.Execute(con, "update SYS_DMS_PAGES set HEFT_ID=?, POS=? where SYS_ID=?", info.HEFT_ID ?? "", info.POS, info.SYS_ID ?? "");
             return new BoolResult(n == 1, n == 1 ? null : "Die Seite '" + info.SYS_ID + "' existiert nicht!");
         }
 
@@ -284,15 +284,15 @@ namespace UAManagement.Capture
                 return false;
             foreach (CFileItem item in CFileItem.GetAll(new CBaseSystemContext(), current.SYS_ID, con))
                 item.Delete(con);
-            CaptureDb.Execute(con, "delete from SYS_DMS_PAGES where SYS_ID=?", current.SYS_ID);
-            CaptureDb.Execute(con, "update SYS_DMS_PAGES set POS=POS-1 where HEFT_ID=? and POS>?", current.HEFT_ID, current.POS);
+            StubDb.Execute(con, "delete from SYS_DMS_PAGES where SYS_ID=?", current.SYS_ID);
+            StubDb.Execute(con, "update SYS_DMS_PAGES set POS=POS-1 where HEFT_ID=? and POS>?", current.HEFT_ID, current.POS);
             return true;
         }
 
         private static PageInfo[] Read(OdbcConnection con, string sql, params object[] values)
         {
             var list = new List<PageInfo>();
-            using (OdbcDataReader r = CaptureDb.Read(con, sql, values))
+            using (OdbcDataReader r = StubDb.Read(con, sql, values))
             {
                 while (r.Read())
                     list.Add(new PageInfo { SYS_ID = r["SYS_ID"].ToString(), HEFT_ID = r["HEFT_ID"].ToString(), POS = Convert.ToInt32(r["POS"]) });
@@ -301,23 +301,13 @@ namespace UAManagement.Capture
         }
     }
 
-    /// <summary>Id lists and next positions, on top of the shared commands of the stand-ins.</summary>
+    /// <summary>Id lists and next positions, with the shared commands of the stand-ins.</summary>
     internal static class CaptureDb
     {
-        public static OdbcDataReader Read(OdbcConnection con, string sql, params object[] values)
-        {
-            return StubDb.Read(con, sql, values);
-        }
-
-        public static int Execute(OdbcConnection con, string sql, params object[] values)
-        {
-            return StubDb.Execute(con, sql, values);
-        }
-
         public static string[] Ids(OdbcConnection con, string sql, params object[] values)
         {
             var ids = new List<string>();
-            using (OdbcDataReader r = Read(con, sql, values))
+            using (OdbcDataReader r = StubDb.Read(con, sql, values))
             {
                 while (r.Read())
                     ids.Add(r[0].ToString());
@@ -328,7 +318,7 @@ namespace UAManagement.Capture
         /// <summary>MAX(POS) + 1 of the query, 1 when empty.</summary>
         public static int NextPos(OdbcConnection con, string sql, params object[] values)
         {
-            using (OdbcDataReader r = Read(con, sql, values))
+            using (OdbcDataReader r = StubDb.Read(con, sql, values))
                 return !r.Read() || r[0] is DBNull ? 1 : Convert.ToInt32(r[0]) + 1;
         }
     }

@@ -101,7 +101,7 @@ namespace Uniarchiv.UACommonUD
         /// <summary>Renames the item (its name, not its stored file).</summary>
         public void Rename(string sNewName, OdbcConnection con)
         {
-            CaptureDb.Execute(con, "update SYS_DMS_DOC set DATEINAME = ? where SYS_ID = ?", sNewName, Data.SYS_ID);
+            StubDb.Execute(con, "update SYS_DMS_DOC set DATEINAME = ? where SYS_ID = ?", sNewName, Data.SYS_ID);
             Data.DATEINAME = sNewName;
         }
 
@@ -110,13 +110,13 @@ namespace Uniarchiv.UACommonUD
         {
             File.WriteAllBytes(DirectAccess().FullName, bytes);
             Data.FILESIZE = bytes.Length;
-            CaptureDb.Execute(con, "update SYS_DMS_DOC set FILESIZE = ? where SYS_ID = ?", bytes.Length, Data.SYS_ID);
+            StubDb.Execute(con, "update SYS_DMS_DOC set FILESIZE = ? where SYS_ID = ?", bytes.Length, Data.SYS_ID);
         }
 
         internal static List<CFileItem> GetAll(CBaseSystemContext ctx, string sPageId, OdbcConnection con)
         {
             var items = new List<CFileItem>();
-            using (OdbcDataReader reader = CaptureDb.Read(con, "select SYS_ID, ART, DATEINAME, EXTENSION, ERSTELLT, ERSTELLER, FILESIZE from SYS_DMS_DOC where PAGE_ID = ?", sPageId ?? ""))
+            using (OdbcDataReader reader = StubDb.Read(con, "select SYS_ID, ART, DATEINAME, EXTENSION, ERSTELLT, ERSTELLER, FILESIZE from SYS_DMS_DOC where PAGE_ID = ?", sPageId ?? ""))
             {
                 while (reader.Read())
                     items.Add(new CFileItem(ctx, new CFileItemData
@@ -137,7 +137,7 @@ namespace Uniarchiv.UACommonUD
         /// <summary>Deletes the row and the stored file.</summary>
         internal void Delete(OdbcConnection con)
         {
-            CaptureDb.Execute(con, "delete from SYS_DMS_DOC where SYS_ID = ?", Data.SYS_ID);
+            StubDb.Execute(con, "delete from SYS_DMS_DOC where SYS_ID = ?", Data.SYS_ID);
             File.Delete(DirectAccess().FullName);
         }
 
@@ -205,9 +205,9 @@ namespace Uniarchiv.UACommonUD
                 if (nPos <= 0)
                     nPos = CaptureDb.NextPos(con, "select MAX(POS) from SYS_DMS_PAGES where HEFT_ID = ?", sHeftId);
                 else
-                    CaptureDb.Execute(con, "update SYS_DMS_PAGES set POS = POS+1 where HEFT_ID = ? and POS >= ?", sHeftId, nPos);
+                    StubDb.Execute(con, "update SYS_DMS_PAGES set POS = POS+1 where HEFT_ID = ? and POS >= ?", sHeftId, nPos);
                 CPageData data = new CPageData { SYS_ID = Guid.NewGuid().ToString("N"), HEFT_ID = sHeftId, POS = nPos };
-                CaptureDb.Execute(con, "insert into SYS_DMS_PAGES (SYS_ID, HEFT_ID, POS) values (?, ?, ?)", data.SYS_ID, sHeftId, nPos);
+                StubDb.Execute(con, "insert into SYS_DMS_PAGES (SYS_ID, HEFT_ID, POS) values (?, ?, ?)", data.SYS_ID, sHeftId, nPos);
                 return new CPage(ctx, data);
             }
         }
@@ -270,7 +270,7 @@ namespace Uniarchiv.UACommonUD
             Directory.CreateDirectory(Path.GetDirectoryName(sPath));
             File.WriteAllBytes(sPath, file.FileBytes);
             using (OdbcConnection con = new OdbcConnection(_ctx.ConContext.ConnStrUD))
-                CaptureDb.Execute(con, "insert into SYS_DMS_DOC (SYS_ID, PAGE_ID, ART, DATEINAME, EXTENSION, ERSTELLT, ERSTELLER, FILESIZE) values (?, ?, ?, ?, ?, ?, ?, ?)",
+                StubDb.Execute(con, "insert into SYS_DMS_DOC (SYS_ID, PAGE_ID, ART, DATEINAME, EXTENSION, ERSTELLT, ERSTELLER, FILESIZE) values (?, ?, ?, ?, ?, ?, ?, ?)",
                     data.SYS_ID, data.PAGE_ID, data.ART, data.DATEINAME, data.EXTENSION, data.ERSTELLT, data.ERSTELLER ?? "", (int)data.FILESIZE);
             _items[art] = new CFileItem(_ctx, data);
         }
@@ -311,9 +311,9 @@ namespace Uniarchiv.UACommonUD
         /// <summary>Moves the page into the document at position nPos; the positions in both documents follow.</summary>
         public bool ChangeHeftung(string sNewHeftId, int nPos, OdbcConnection con)
         {
-            CaptureDb.Execute(con, "update SYS_DMS_PAGES set POS = POS-1 where HEFT_ID = ? and POS > ?", Data.HEFT_ID, Data.POS);
-            CaptureDb.Execute(con, "update SYS_DMS_PAGES set POS = POS+1 where HEFT_ID = ? and POS >= ?", sNewHeftId, nPos);
-            if (CaptureDb.Execute(con, "update SYS_DMS_PAGES set HEFT_ID = ?, POS = ? where SYS_ID = ?", sNewHeftId, nPos, Data.SYS_ID) != 1)
+            StubDb.Execute(con, "update SYS_DMS_PAGES set POS = POS-1 where HEFT_ID = ? and POS > ?", Data.HEFT_ID, Data.POS);
+            StubDb.Execute(con, "update SYS_DMS_PAGES set POS = POS+1 where HEFT_ID = ? and POS >= ?", sNewHeftId, nPos);
+            if (StubDb.Execute(con, "update SYS_DMS_PAGES set HEFT_ID = ?, POS = ? where SYS_ID = ?", sNewHeftId, nPos, Data.SYS_ID) != 1)
                 return false;
             Data.HEFT_ID = sNewHeftId;
             Data.POS = nPos;
@@ -407,7 +407,7 @@ namespace Uniarchiv.UACommonUD
         public static DOUBLETTE[] SucheDoubletten(string belegfeld1, DateTime datum, double umsatz, string kuerzel, OdbcConnection con)
         {
             var candidates = new Dictionary<string, DOUBLETTE>();
-            using (OdbcDataReader r = CaptureDb.Read(con, @"select h.ID, h.NAME, i.FELDNAME, i.WERT from SYS_INDEX i
+            using (OdbcDataReader r = StubDb.Read(con, @"select h.ID, h.NAME, i.FELDNAME, i.WERT from SYS_INDEX i
                 join SYS_DMS_HEFT h on h.ID = i.HEFT_ID join SYS_MAPPEN m on m.ID = h.MAPPEN_ID join SYS_STAPEL s on s.ID = m.STAPEL_ID
                 where s.USER_ID = ? and h.STAT_ARC = 1 and h.ID in (select HEFT_ID from SYS_INDEX where FELDNAME = 'Belegfeld 1' and WERT = ?)",
                 kuerzel, belegfeld1 ?? ""))
@@ -497,7 +497,7 @@ namespace Uniarchiv.UACommonUD
             try
             {
                 using (var con = new OdbcConnection(_Context.ConContext.ConnStrUD))
-                using (OdbcDataReader r = CaptureDb.Read(con, "select WERT from SYS_USER_PREF where KUERZEL=? and SCHLUESSEL=?", _sKuerzel, Key))
+                using (OdbcDataReader r = StubDb.Read(con, "select WERT from SYS_USER_PREF where KUERZEL=? and SCHLUESSEL=?", _sKuerzel, Key))
                 {
                     if (r.Read())
                     {
@@ -523,8 +523,8 @@ namespace Uniarchiv.UACommonUD
                 string value = string.Join(";", (int)ArchivingState, (int)ExportingState, (int)EditingState, (int)SignalLightState);
                 using (var con = new OdbcConnection(_Context.ConContext.ConnStrUD))
                 {
-                    CaptureDb.Execute(con, "delete from SYS_USER_PREF where KUERZEL=? and SCHLUESSEL=?", _sKuerzel, Key);
-                    CaptureDb.Execute(con, "insert into SYS_USER_PREF (KUERZEL, SCHLUESSEL, WERT) values (?,?,?)", _sKuerzel, Key, value);
+                    StubDb.Execute(con, "delete from SYS_USER_PREF where KUERZEL=? and SCHLUESSEL=?", _sKuerzel, Key);
+                    StubDb.Execute(con, "insert into SYS_USER_PREF (KUERZEL, SCHLUESSEL, WERT) values (?,?,?)", _sKuerzel, Key, value);
                 }
                 return new BoolResult(true);
             }
