@@ -84,13 +84,19 @@ namespace Tests
             return rows;
         }
 
-        private static byte[] Picture(int width, int height, ImageFormat format)
+        /// <summary>A grey picture, or a white page with the text printed at (40, 60) in 36 pt.</summary>
+        private static byte[] Picture(int width, int height, ImageFormat format, string text = null)
         {
             using (var bmp = new Bitmap(width, height))
             using (var ms = new MemoryStream())
             {
                 using (Graphics g = Graphics.FromImage(bmp))
-                    g.Clear(Color.LightGray);
+                using (var font = new Font("DejaVu Sans", 36))
+                {
+                    g.Clear(text == null ? Color.LightGray : Color.White);
+                    if (text != null)
+                        g.DrawString(text, font, Brushes.Black, 40, 60);
+                }
                 bmp.Save(ms, format);
                 return ms.ToArray();
             }
@@ -330,7 +336,7 @@ namespace Tests
         [Fact]
         public void DocumentStatesDuplicatesAndInvoiceNumber()
         {
-            JArray nodes = Upload("", 3, F("RE-4711.png", Picture(20, 10, ImageFormat.Png)), F("RE-4X7Y11.png", Picture(20, 10, ImageFormat.Png)), F("Kopie.png", Picture(20, 10, ImageFormat.Png)));
+            JArray nodes = Upload("", 3, F("A.png", Picture(700, 200, ImageFormat.Png, "Rechnung RE-4711")), F("B.png", Picture(700, 200, ImageFormat.Png, "Rechnung RE-4X7Y11")), F("Kopie.png", Picture(20, 10, ImageFormat.Png)));
             string a = (string)nodes[1]["ID"], b = (string)nodes[3]["ID"], c = (string)nodes[5]["ID"];
             Assert.Equal(new[] { b, c }, Strings(Post("setDocStateMulti?bNewStateArc=&bNewStateFibu=true&bNewStateDms=&bNewStateGesp=", new[] { b, c })));
             Assert.Equal(new[] { b, c }, Strings(Post("setDocStateMulti?bNewStateArc=true&bNewStateFibu=&bNewStateDms=&bNewStateGesp=false", new[] { b, c })));
@@ -353,10 +359,14 @@ namespace Tests
         [Fact]
         public void OcrCreateAndDelete()
         {
-            string page = (string)Upload("", 3, F("Seite.png", Picture(30, 20, ImageFormat.Png)))[2]["ID"];
+            string page = (string)Upload("", 3, F("Seite.png", Picture(700, 200, ImageFormat.Png, "Rechnung RE-4711")))[2]["ID"];
             Assert.Equal(new[] { page }, Strings(Post("startocr", new[] { page })));
             string text = (string)Get("getpagedescriptions?sPageID=" + page)["PTXT_ID"];
-            Assert.Contains("0;0;30;20;Seite(png)", File.ReadAllText(DefData + "/Pages/" + text + ".txt"));
+            string[] lines = File.ReadAllLines(DefData + "/Pages/" + text + ".txt");
+            Assert.Equal("Rechnung RE-4711", lines[0]);
+            int[] box = lines.Single(l => l.EndsWith(";Rechnung")).Split(';').Take(4).Select(int.Parse).ToArray();
+            Assert.InRange(box[0], 40, 55);
+            Assert.InRange(box[1], 60, 80);
             Assert.True((bool)Post("getrealnodedata", Window(1, 0, 0))[0]["HAS_FULLTEXT"]);
             Assert.Equal(new[] { page }, Strings(Post("delocr", new[] { page })));
             Assert.Empty(Post("delocr", new[] { page }));

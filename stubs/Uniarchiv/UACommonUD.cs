@@ -1,15 +1,16 @@
 // Stand-in for the capture document library (Uniarchiv.UACommonUD): a page (CPage) is a SYS_DMS_PAGES row, its file
 // items are SYS_DMS_DOC rows (ART 0 page image, 1 full text, 2 formatted image, 4 annotation) whose bytes are kept
 // in the page store DEF_DATA\Pages\<SYS_ID of the item>.<EXTENSION>; the thumbnail of a page is made from its
-// image. Templates ("Vorlagen") are files under DEF_DATA\Vorlagen. The OCR engine is a plain stand-in: the text it yields for a page is the name of the page
-// image (without extension), then the line ":::::~~~~~S2D~~~~~:::::" and the word line "x;y;width;height;word"
-// over the whole image. Deskewing is a plain stand-in too: the image stays as it is. Rotation is done on the image
+// image. Templates ("Vorlagen") are files under DEF_DATA\Vorlagen. OCR hands on to Debian's tesseract (German): the
+// text it yields for a page is the recognised words line by line, then the line ":::::~~~~~S2D~~~~~:::::" and a word
+// line "x;y;width;height;word" for each word in pixels of the page image. Deskewing is a plain stand-in too: the image stays as it is. Rotation is done on the image
 // (System.Drawing). Also the duplicate search (archived capture documents with the same number, date and amount),
 // the user's stack filter (kept in SYS_USER_PREF) and the plain stand-ins of the job server client (UAWCF, never
 // alive) and of the system stack lookup.
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -320,19 +321,40 @@ namespace Uniarchiv.UACommonUD
             return true;
         }
 
-        /// <summary>OCR stand-in (see the file head): replaces the page's full text; false when the page has no image.</summary>
+        /// <summary>OCR by tesseract (see the file head): replaces the page's full text; false when the page has no image.</summary>
         public bool CreateOCRText(string sKuerzel, OdbcConnection con, byte nOptions)
         {
             CFileItem image = DocFile;
             if (image == null)
                 return false;
-            Size size;
-            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(image.DirectAccess().FullName))))
-                size = img.Size;
-            string word = Path.GetFileNameWithoutExtension(image.Data.DATEINAME);
-            string text = word + "\r\n" + S2D_MARKER + "\r\n0;0;" + size.Width + ";" + size.Height + ";" + word + "\r\n";
+            var start = new ProcessStartInfo("tesseract", "\"" + image.DirectAccess().FullName + "\" stdout -l deu tsv")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8
+            };
+            string tsv;
+            using (Process tesseract = Process.Start(start))
+            {
+                tsv = tesseract.StandardOutput.ReadToEnd();
+                tesseract.WaitForExit();
+            }
+            // tsv columns: level, page, block, paragraph, line, word, left, top, width, height, conf, text; level 5 is a word
+            StringBuilder text = new StringBuilder(), words = new StringBuilder();
+            string line = null;
+            foreach (string row in tsv.Split('\n'))
+            {
+                string[] c = row.TrimEnd('\r').Split('\t');
+                if (c.Length < 12 || c[0] != "5" || c[11].Trim() == "")
+                    continue;
+                string key = c[2] + "." + c[3] + "." + c[4];
+                if (line != null)
+                    text.Append(key == line ? " " : "\r\n");
+                line = key;
+                text.Append(c[11]);
+                words.Append(c[6] + ";" + c[7] + ";" + c[8] + ";" + c[9] + ";" + c[11] + "\r\n");
+            }
+            string name = Path.GetFileNameWithoutExtension(image.Data.DATEINAME) + ".txt";
             DeleteFileItem(DOK_ART.OCR, con);
-            AddFileItem(new UA_BYTEFILE { FileBytes = Encoding.Default.GetBytes(text), Extension = "txt", Name = word + ".txt" }, DOK_ART.OCR, sKuerzel);
+            AddFileItem(new UA_BYTEFILE { FileBytes = Encoding.Default.GetBytes(text + "\r\n" + S2D_MARKER + "\r\n" + words), Extension = "txt", Name = name }, DOK_ART.OCR, sKuerzel);
             return true;
         }
 
