@@ -39,7 +39,7 @@ namespace Tests
         {
             TestHost.Sql("insert into SYS_STAPEL (ID, USER_ID, NAME) values (?, ?, 'Stapel')", kuerzel + "_S", kuerzel);
             TestHost.Sql("insert into SYS_MAPPEN (ID, STAPEL_ID, NAME, POS) values (?, ?, 'Mappe', 1)", kuerzel + "_M", kuerzel + "_S");
-            TestHost.Sql("insert into SYS_DMS_HEFT (ID, MAPPEN_ID, NAME, POS, ZIELARO) values (?, ?, 'Rechnung', 1, 'SYS_RECHNUNG')", kuerzel + "_RE", kuerzel + "_M");
+            TestHost.Sql("insert into SYS_DMS_HEFT (ID, MAPPEN_ID, NAME, POS, ZIELARO) values (?, ?, 'Rechnung', 1, 'MANDANTEN:00004711:RECHNUNGEN')", kuerzel + "_RE", kuerzel + "_M");
             TestHost.Sql("insert into SYS_DMS_HEFT (ID, MAPPEN_ID, NAME, POS, ZIELARO) values (?, ?, 'Brief', 2, ?)", kuerzel + "_BR", kuerzel + "_M", aro);
             Field("FELDER", "ARO", aro, "Datum", 0, 10, 40, 1);
             Field("FELDER", "ARO", aro, "Firma", 0, 10, 10, 0);
@@ -118,7 +118,7 @@ namespace Tests
             JToken invoice = Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[0])["ResultObject"];
             Assert.Equal(new[] { "Belegfeld 1", "Umsatz", "Gegenkonto" }, Values(invoice, "Name"));
             Assert.Equal(new[] { 118, 32, 10 }, new[] { (int)invoice[1]["XA"], (int)invoice[1]["YE"], (int)invoice[1]["YA"] });
-            Assert.Equal("SYS_RECHNUNG", (string)invoice[1]["ARO"]);
+            Assert.Equal("MANDANTEN:00004711:RECHNUNGEN", (string)invoice[1]["ARO"]);
             Assert.Equal(new[] { "Firma", "Datum" }, Values(Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[1])["ResultObject"], "Name"));
             Assert.Equal(HttpStatusCode.Unauthorized, Send("OTHER", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[1]).StatusCode);
 
@@ -126,7 +126,7 @@ namespace Tests
             string folder = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings().BaseSystemContext.Dirs.DEF_SYNC;
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "idu_mask.xml"), "<FieldInputMaskConfig><Fields>"
-                + "<FieldElement Name='Umsatz' Label='Umsatz' TabIndex='2' XA='100' XE='200' YA='30' YE='50'/>"
+                + "<FieldElement Name='Umsatz' Label='Bruttobetrag' TabIndex='2' XA='100' XE='200' YA='30' YE='50'/>"
                 + "<FieldElement Name='SH' Label='S/H' TabIndex='3' XA='200' XE='260' YA='30' YE='50'/>"
                 + "<FieldElement Name='Gegenkonto' Label='Konto' TabIndex='1' XA='10' XE='60' YA='5' YE='25'/>"
                 + "<FieldElement Name='Umsatz Splitt' Label='Betrag' TabIndex='0' XA='1' XE='2' YA='3' YE='4'/></Fields></FieldInputMaskConfig>");
@@ -134,7 +134,7 @@ namespace Tests
             try
             {
                 JToken custom = Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[0])["ResultObject"];
-                Assert.Equal(new[] { "Konto", "Umsatz" }, Values(custom, "Label"));
+                Assert.Equal(new[] { "Konto", "Bruttobetrag" }, Values(custom, "Label"));
                 Assert.Equal(new[] { 10, 260, 30 }, new[] { (int)custom[0]["XA"], (int)custom[1]["XE"], (int)custom[1]["YA"] });
                 Assert.Equal(new[] { "Umsatz" }, Values(Call("IDU", "api/cap/CapIndex/GetSplitIndexFieldDefinition/" + docs[0])["ResultObject"], "TAG"));
             }
@@ -157,7 +157,8 @@ namespace Tests
             Assert.Equal(0, (int)missing["DocumentState"]);
             JToken complete = Call("SVU", save + docs[1], new { DocIndexInfos = new[] { new { DicKey = "Firma", DicValue = "ACME" }, new { DicKey = "Datum", DicValue = "02.05.2024" } } });
             Assert.Equal(1, (int)complete["ResultObject"]["DocumentState"]);
-            Call("SVU", save + docs[0], new { DocIndexInfos = new[] { new { DicKey = "Umsatz", DicValue = "119,50" }, new { DicKey = "Belegfeld 1", DicValue = "R-7" } } });
+            Call("SVU", save + docs[0], new { DocIndexInfos = new[] { new { DicKey = "Umsatz", DicValue = "119,50" }, new { DicKey = "Belegfeld 1", DicValue = "R-7" },
+                new { DicKey = "Datum", DicValue = "03.05.2024" }, new { DicKey = "Konto", DicValue = "70001" } } });
 
             JToken plain = Call("SVU", "api/cap/CapIndex/GetIndexFieldData/" + docs[1])["ResultObject"];
             Assert.Equal("02.05.2024", plain["DocIndexInfos"].Single(t => (string)t["DicKey"] == "Datum")["DicValue"]);
@@ -166,6 +167,7 @@ namespace Tests
             JToken both = Call("SVU", "api/cap/CapIndex/GetMultipleIndexFieldData", docs)["ResultObjectCollection"];
             Assert.Equal(119.5, (double)both[0]["BuMainInfoBase"]["BRUTTO"]);
             Assert.Equal("R-7", (string)both[0]["BuMainInfoBase"]["BELEGFELD1"]);
+            Assert.Equal(new object[] { new DateTime(2024, 5, 3), 70001L }, new object[] { (DateTime)both[0]["BuMainInfoBase"]["BELEGDATUM"], (long)both[0]["BuMainInfoBase"]["KONTO"] });
             Assert.Equal(HttpStatusCode.Unauthorized, Send("SVU", "api/cap/CapIndex/GetMultipleIndexFieldData", new[] { docs[0], "FOREIGN" }).StatusCode);
         }
 

@@ -29,7 +29,7 @@ namespace Tests
 
         private static string Id(string p) => p + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpper();
 
-        private static Wf NewWorkflow(string aro = "SYS_RECHNUNG")
+        private static Wf NewWorkflow(string aro = "MANDANTEN:00004711:RECHNUNGEN")
         {
             var wf = new Wf { Doc = Id("WD"), Id = Id("WF"), A = Id("A"), B = Id("B") };
             string template = Id("T");
@@ -103,6 +103,7 @@ namespace Tests
 
             Assert.Equal(4, Call(alias, $"GetIndexFieldDefinition?sHeftId={wf.Doc}&sKennung={Kennung(alias)}").Count());
             Assert.Equal(4, Call(alias, $"GetIndexFieldDefinition?sHeftId={wf.Doc}&sKennung={Kennung("NOBODY," + alias)}").Count());
+            Assert.Equal(5, Call(alias, $"GetIndexFieldData?sHeftId={wf.Doc}&sKennung={Kennung(alias)}")["WFIndexInfos"].Count());
         }
 
         [Fact]
@@ -160,7 +161,7 @@ namespace Tests
             Assert.Equal(new[] { "Umsatz", "Gegenkonto" }, Values(Call(invoice.B, "GetSplitIndexFieldDefinition/" + invoice.Doc), "TAG"));
             JToken kosten = Call(invoice.B, "GetBelegkostenErfassungSplitIndexFieldDefinition/" + invoice.Doc);
             Assert.Equal(new[] { "Kosten", "Belegdatum" }, Values(kosten, "Name"));
-            Assert.Equal(new object[] { 118, 238, "SYS_RECHNUNG" }, new object[] { (int)kosten[0]["XA"], (int)kosten[0]["XE"], (string)kosten[0]["ARO"] });
+            Assert.Equal(new object[] { 118, 238, "MANDANTEN:00004711:RECHNUNGEN" }, new object[] { (int)kosten[0]["XA"], (int)kosten[0]["XE"], (string)kosten[0]["ARO"] });
             Assert.Equal(new[] { "Zwei", "Eins" }, Values(Call(invoice.B, $"GetMaskIndexFieldDefinition?docUID={invoice.Doc}&sMaskName=WFT_Mask"), "Name"));
         }
 

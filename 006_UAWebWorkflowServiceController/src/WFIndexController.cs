@@ -345,7 +345,7 @@ namespace UAWebWorkflowService.Controller
                 {
                   if (fieldName == "SH")
                   {
-                    element = info.Where(c => c.Name.ToUpper() == "UMSATZ").FirstOrDefault();
+                    element = info.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
                     if (element != null)
                     {
                       element.XE = f.XE;

@@ -8,6 +8,7 @@ using System.Data;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using common_cs;
 using Uniarchiv.Context;
@@ -235,12 +236,10 @@ namespace UAManagement.Archiv
 
     public static class Ordner
     {
-        /// <summary>The ARO of the system's invoice folder, which the installation creates.</summary>
-        public const string SYSTEM_RECHNUNGSORDNER = "SYS_RECHNUNG";
-
+        /// <summary>True for the invoice folder of a client company, MANDANTEN:&lt;client number, 8 digits&gt;:RECHNUNGEN.</summary>
         public static bool IsSystemRechnungsordner(string zielAro)
         {
-            return string.Equals(zielAro, SYSTEM_RECHNUNGSORDNER, StringComparison.OrdinalIgnoreCase);
+            return Regex.IsMatch(zielAro ?? "", @"^MANDANTEN:\d{8}:RECHNUNGEN$", RegexOptions.IgnoreCase);
         }
 
         /// <summary>The folders of the user's folder table &lt;KUERZEL&gt;_ORDNER; none for a Kuerzel that is not a plain name.</summary>

@@ -144,7 +144,7 @@ namespace Uniarchiv.UACommon
 
         /// <summary>
         /// Sets the booking fields from the document index values of fields named like them ("Belegfeld 1", "Kost 1",
-        /// …, and Umsatz, Gegenkonto, Buchungstext); amounts in the culture of the context.
+        /// …, and Umsatz, Gegenkonto, Buchungstext, Datum, Konto); amounts and dates in the culture of the context.
         /// </summary>
         public void SetFromDocIndex(SysDocIndex docIndex)
         {
@@ -169,6 +169,14 @@ namespace Uniarchiv.UACommon
                         break;
                     case "BUCHUNGSTEXT":
                     case "BUTEXT": Data.BUTEXT = value; break;
+                    case "DATUM":
+                        DateTime datum;
+                        Data.BELEGDATUM = DateTime.TryParse(value, _ctx.CurrentCultureInfo, System.Globalization.DateTimeStyles.None, out datum) ? datum : DateTime.MinValue;
+                        break;
+                    case "KONTO":
+                        long nKonto;
+                        Data.KONTO = long.TryParse(value, out nKonto) ? nKonto : 0;
+                        break;
                     case "KOST1": Data.KOST1 = value; break;
                     case "KOST2": Data.KOST2 = value; break;
                     case "KOSTMENGE": Data.KOSTMENGE = value; break;

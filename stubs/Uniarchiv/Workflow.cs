@@ -99,8 +99,8 @@ namespace Uniarchiv
         }
 
         /// <summary>
-        /// The workflow data fields of the document's steps for the user code(s) (comma list), in form order;
-        /// sVendorId is the step's user code.
+        /// The workflow data fields of the document's steps for the user code(s) (comma list), in form order; an invited
+        /// alias (WFINVITED_ALIASES) stands for its submitter. sVendorId is the step's user code.
         /// </summary>
         public WFIndexInfo[] GetIndexFieldDataByHeftId(string sDocUID, string sKennung)
         {
@@ -111,12 +111,16 @@ namespace Uniarchiv
             using (OdbcConnection con = new OdbcConnection(_sConn))
             using (OdbcCommand cmd = new OdbcCommand("select S.WF_ID, S.DF_ID, S.DF_VALUE, S.KUERZEL, S.EXECUTIONTYP, F.ART, F.NAME, F.FIELDTYPE, F.ARCFIELD"
                 + " from WFSTEPS S join WFDataFields F on (F.SYS_ID = S.DF_ID) left join WFTemplateFields T on (T.TEMPLATE_ID = S.TEMPLATE_ID and T.FIELD_ID = S.DF_ID)"
-                + " where S.DOC_ID = ? and S.KUERZEL in (" + string.Join(",", users.Select(u => "?")) + ") order by T.POS", con))
+                + " where S.DOC_ID = ? and S.KUERZEL in (" + string.Join(",", users.Select(u => "coalesce((select max(A.SUBMITTER_ID) from WFINVITED_ALIASES A where A.WF_INSTANCEID = S.WF_ID and A.ALIAS_ID = ?), ?)"))
+                + ") order by T.POS", con))
             {
                 con.Open();
                 cmd.Parameters.AddWithValue("@DOC_ID", sDocUID ?? "");
                 foreach (string user in users)
+                {
+                    cmd.Parameters.AddWithValue("@ALIAS_ID", user);
                     cmd.Parameters.AddWithValue("@KUERZEL", user);
+                }
                 using (OdbcDataReader reader = cmd.ExecuteReader())
                     while (reader.Read())
                         result.Add(new WFIndexInfo

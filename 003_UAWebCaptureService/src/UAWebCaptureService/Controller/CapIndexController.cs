@@ -921,7 +921,7 @@ namespace UAWebCaptureService.Controller
                                     // earlier in tab order. The SH width is taken unscaled.
                                     if (fieldName == "SH")
                                     {
-                                        fields = tmpFelderList.Where(c => c.Name.ToUpper() == "UMSATZ").FirstOrDefault();
+                                        fields = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
                                         if (fields != null)
                                             fields.XE = fieldConfig.XE;
                                     }
@@ -1110,7 +1110,7 @@ namespace UAWebCaptureService.Controller
                                 {
                                     if (fieldName == "SH")
                                     {
-                                        fields = tmpFelderList.Where(c => c.Name.ToUpper() == "UMSATZ").FirstOrDefault();
+                                        fields = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
                                         if (fields != null)
                                             fields.XE = fieldConfig.XE;
                                     }
