@@ -1,8 +1,4 @@
-using System.Collections.Generic;
-using System.Web.Http;
-using Microsoft.Owin.Cors;
 using Owin;
-using UAWebCommon;
 using UAWebCommon.Helpers;
 
 namespace WebApiRessourceSH
@@ -14,26 +10,7 @@ namespace WebApiRessourceSH
 	{
 		public void Configuration(IAppBuilder app)
 		{
-			app.UseCors(CorsOptions.AllowAll);
-			app.Use<OwinExceptionHandling>();
-
-			List<string> audienceIDs = new List<string>(OAuthSettings.GetStdUniarchivAudienceIDs());
-			audienceIDs.AddRange(OAuthSettings.GetDeepLinkAudienceIDs());
-			app.UseOAuthBearerAuthentication(new Microsoft.Owin.Security.OAuth.OAuthBearerAuthenticationOptions
-			{
-				AuthenticationMode = Microsoft.Owin.Security.AuthenticationMode.Active,
-				AccessTokenFormat = new CustomJwtFormat(OAuthSettings.GetIssuer(), audienceIDs.ToArray(), OAuthSettings.GetSecretID()),
-				Provider = new QueryStringOAuthBearerProvider("access_token")
-			});
-
-			var config = new HttpConfiguration();
-			config.Filters.Add(new UnhandledExceptionFilterAttribute());
-			config.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerTypeResolver),
-				new TypedHttpControllerTypeResolver<Startup>());
-			config.MapHttpAttributeRoutes(new TypedDirectRouteProvider<Startup>());
-			config.Formatters.JsonFormatter.SerializerSettings = new Newtonsoft.Json.JsonSerializerSettings();
-			config.Filters.Add(new System.Web.Http.AuthorizeAttribute());
-			app.UseWebApi(config);
+			ServicePipeline.Configure<Startup>(app);
 		}
 	}
 }
