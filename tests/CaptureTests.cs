@@ -149,6 +149,7 @@ namespace Tests
         {
             string[] docs = MakeDocuments("SVU", "SVU_ARO");
             TestHost.Sql("insert into BENUTZER (KUERZEL, NAME) values ('SVU', 'Sven Voss')");
+            TestHost.Sql("insert into LIEFERANTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, SA, BEZEICHNUNG) values (0, 0, 1, 0, 70001, 2, 'Kontor Nord')");
             TestHost.Sql("insert into SYS_DMS_HISTORY (GUID, KUERZEL, DOC_ID, TIME_STEMP, ANMERKUNG, ENTRYTYPE, WF_PROCESSTYPE) values ('H1', 'SVU', ?, '2024-05-02 10:00', 'geprüft', 0, 1)", docs[1]);
             string save = "api/cap/CapIndex/SaveCapIndex?mandNr=1&kanzlei=1&betriebNr=0&DocId=";
 
@@ -167,7 +168,8 @@ namespace Tests
             JToken both = Call("SVU", "api/cap/CapIndex/GetMultipleIndexFieldData", docs)["ResultObjectCollection"];
             Assert.Equal(119.5, (double)both[0]["BuMainInfoBase"]["BRUTTO"]);
             Assert.Equal("R-7", (string)both[0]["BuMainInfoBase"]["BELEGFELD1"]);
-            Assert.Equal(new object[] { new DateTime(2024, 5, 3), 70001L }, new object[] { (DateTime)both[0]["BuMainInfoBase"]["BELEGDATUM"], (long)both[0]["BuMainInfoBase"]["KONTO"] });
+            Assert.Equal(new object[] { new DateTime(2024, 5, 3), 70001L, "Kontor Nord", "" },
+                new[] { "BELEGDATUM", "KONTO", "KONTO_BEZ_", "BUTEXT" }.Select(k => both[0]["BuMainInfoBase"][k].ToObject<object>()));
             Assert.Equal(HttpStatusCode.Unauthorized, Send("SVU", "api/cap/CapIndex/GetMultipleIndexFieldData", new[] { docs[0], "FOREIGN" }).StatusCode);
         }
 

@@ -189,6 +189,7 @@ namespace Tests
             TestHost.Sql("insert into SYS_STAPEL (ID, NAME, MANDNR, KANZLEI, BETRIEBNR, ARO) values ('ST5202', 'Eingang', 5202, 1, 1, 'A1:R1:O1')");
             TestHost.Sql("insert into SYS_DMS_HEFT (ID, STAPEL_ID, MAPPEN_ID, NAME) values ('VG5202A', 'ST5202', '', 'A'), ('VG5202B', 'ST5202', '', 'B')");
             TestHost.Sql("insert into SYS_BU_MAIN (HEFT_ID, KONTO, KONTO_BEZ_, BELEGDATUM, BUTEXT, BELEGFELD1, BRUTTO) values ('VG5202A', 70001, 'Lieferant', '2024-05-02', 'Ware', 'RE-17', 119.5)");
+            TestHost.Sql("insert into SYS_BU_MAIN (HEFT_ID, KONTO, BELEGDATUM, BRUTTO) values ('VG5202B', 70002, '2024-05-03', 20)");
 
             string vorgang = "{\"IS_FOLDER\":false,\"FIX\":\"1\",\"BETREFF\":\"Rechnung Mai\",\"DOC_UIDS\":[\"VG5202A\",\"VG5202B\"],\"AN\":\"PKU\",\"EMPFAENGERART\":0,"
                 + "\"ERSTELLER\":\"VGU\",\"ERSTELLT\":\"01.05.2024\",\"FAELLIG\":\"15.05.2024\"}";
@@ -197,7 +198,7 @@ namespace Tests
             string folder = (string)Scalar("select FOLDER_ID from SYS_DMS_INFO2 where MANDANTENNR=5202");
             Assert.Equal("A1:R1:O1", (string)Scalar("select ARO from SYS_DMS_INFO2 where MANDANTENNR=5202"));
             Assert.Equal("Mandant 5202", (string)Scalar("select MANDANTNAME from SYS_DMS_INFO2 where MANDANTENNR=5202"));
-            Assert.Equal("70001\tLieferant\t02.05.2024 00:00:00\tWare\tRE-17\t119,5\n", (string)Scalar("select INFO from SYS_DMS_INFO2 where MANDANTENNR=5202"));
+            Assert.Equal("70001\tLieferant\t02.05.2024 00:00:00\tWare\tRE-17\t119,5\n70002\t\t03.05.2024 00:00:00\t\t\t20\n", (string)Scalar("select INFO from SYS_DMS_INFO2 where MANDANTENNR=5202"));
             Assert.Equal(DateTime.Today, ((DateTime)Scalar("select LETZTE_AENDERUNG from SYS_DMS_INFO2 where MANDANTENNR=5202")).Date);
             Assert.Equal(new DateTime(2024, 5, 15), (DateTime)Scalar("select FAELLIG from SYS_DMS_INFO2 where MANDANTENNR=5202"));
             Assert.Equal("Rechnung Mai", (string)Scalar("select NAME from SYS_MAPPEN where ID=? and FOLDERTYPE=2", folder));

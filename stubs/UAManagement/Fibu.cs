@@ -347,22 +347,21 @@ namespace UAManagement.Fibu
         }
     }
 
-    /// <summary>The booking main index of a document (SYS_BU_MAIN).</summary>
     /// <summary>The accounting main index of a document: one SYS_BU_MAIN row.</summary>
     public class SysBuMainInfoBase
     {
         public string HEFT_ID { get; set; }
         public double BRUTTO { get; set; }
-        public string BUTEXT { get; set; }
+        public string BUTEXT { get; set; } = "";
         public long GKONTO { get; set; }
         public string KOST1 { get; set; }
         public string KOST2 { get; set; }
         public string KOSTMENGE { get; set; }
-        public string BELEGFELD1 { get; set; }
+        public string BELEGFELD1 { get; set; } = "";
         public string BELEGFELD2 { get; set; }
         public string SL_BU { get; set; }
         public long KONTO { get; set; }
-        public string KONTO_BEZ_ { get; set; }
+        public string KONTO_BEZ_ { get; set; } = "";
         public DateTime BELEGDATUM { get; set; }
     }
 

@@ -187,13 +187,19 @@ namespace Uniarchiv.UACommon
             }
         }
 
-        /// <summary>Replaces the document's SYS_BU_MAIN row by Data (none when Data is null).</summary>
+        /// <summary>
+        /// Replaces the document's SYS_BU_MAIN row by Data (none when Data is null), with the name of the personal account
+        /// KONTO of the document's stack client (empty when there is none).
+        /// </summary>
         public void Save(OdbcConnection con)
         {
             IndexDb.Execute(con, "delete from SYS_BU_MAIN where HEFT_ID=?", _docId);
             if (Data != null)
             {
                 Data.HEFT_ID = _docId;
+                using (var r = StubDb.Read(con, @"select l.BEZEICHNUNG from SYS_DMS_HEFT h join SYS_MAPPEN m on m.ID = h.MAPPEN_ID join SYS_STAPEL s on s.ID = m.STAPEL_ID
+                    join LIEFERANTEN l on l.MANDNR = s.MANDNR and l.KANZLEI = s.KANZLEI and l.BETRIEBNR = s.BETRIEBNR where h.ID = ? and l.FIBU = ? and l.NR = ?", _docId, (int)_ctx.ConContext.Fibu, Data.KONTO))
+                    Data.KONTO_BEZ_ = r.Read() ? r["BEZEICHNUNG"] as string ?? "" : "";
                 IndexDb.Insert(con, "SYS_BU_MAIN", Data);
             }
         }
