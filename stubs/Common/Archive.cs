@@ -13,22 +13,17 @@ namespace Common
         {
             var entries = new List<CWFHistoryEntry>();
             using (var con = new OdbcConnection(connStr))
-            using (var cmd = new OdbcCommand("select SYS_DMS_HISTORY.*, BENUTZER.NAME as FULLNAME from SYS_DMS_HISTORY "
-                + "left join BENUTZER on BENUTZER.KUERZEL = SYS_DMS_HISTORY.KUERZEL where DOC_ID = ? order by TIME_STEMP", con))
-            {
-                con.Open();
-                cmd.Parameters.AddWithValue("", docUID);
-                using (var r = cmd.ExecuteReader())
-                    while (r.Read())
-                        entries.Add(new CWFHistoryEntry
-                        {
-                            GUID = r["GUID"].ToString(), KUERZEL = r["KUERZEL"].ToString(), Fullname = r["FULLNAME"].ToString(),
-                            DOC_ID = r["DOC_ID"].ToString(), TEXT = r["ANMERKUNG"].ToString(), UserInfo = r["USERINFO"].ToString(),
-                            TIME_STAMP = r["TIME_STEMP"] is DateTime ? (DateTime)r["TIME_STEMP"] : new DateTime(1900, 1, 1),
-                            EntryType = (WFHistoryEntryType)Convert.ToInt32(r["ENTRYTYPE"] is DBNull ? 0 : r["ENTRYTYPE"]),
-                            WF_ProcessType = (WorkflowProcessType)Convert.ToInt32(r["WF_PROCESSTYPE"] is DBNull ? 0 : r["WF_PROCESSTYPE"])
-                        });
-            }
+            using (var r = UAManagement.StubDb.Read(con, "select SYS_DMS_HISTORY.*, BENUTZER.NAME as FULLNAME from SYS_DMS_HISTORY "
+                + "left join BENUTZER on BENUTZER.KUERZEL = SYS_DMS_HISTORY.KUERZEL where DOC_ID = ? order by TIME_STEMP", docUID))
+                while (r.Read())
+                    entries.Add(new CWFHistoryEntry
+                    {
+                        GUID = r["GUID"].ToString(), KUERZEL = r["KUERZEL"].ToString(), Fullname = r["FULLNAME"].ToString(),
+                        DOC_ID = r["DOC_ID"].ToString(), TEXT = r["ANMERKUNG"].ToString(), UserInfo = r["USERINFO"].ToString(),
+                        TIME_STAMP = r["TIME_STEMP"] is DateTime ? (DateTime)r["TIME_STEMP"] : new DateTime(1900, 1, 1),
+                        EntryType = (WFHistoryEntryType)Convert.ToInt32(r["ENTRYTYPE"] is DBNull ? 0 : r["ENTRYTYPE"]),
+                        WF_ProcessType = (WorkflowProcessType)Convert.ToInt32(r["WF_PROCESSTYPE"] is DBNull ? 0 : r["WF_PROCESSTYPE"])
+                    });
             return entries.ToArray();
         }
     }

@@ -30,19 +30,15 @@ namespace UAManagement.Archiv.AROFieldFunction
             using (var con = new OdbcConnection(connStr))
             {
                 con.Open();
-                using (var cmd = new OdbcCommand("select * from FELDER where ARO = ? order by YA, XA", con))
-                {
-                    cmd.Parameters.AddWithValue("", aro);
-                    using (var r = cmd.ExecuteReader())
-                        while (r.Read())
-                            fields.Add(new Feldbeschreibung
-                            {
-                                ID = Int(r["ID"]), szName = r["NAME"].ToString(), InternName = r["INDEX_BEZ"].ToString(),
-                                art = Int(r["ART"]), ExtArt = Int(r["EXT_ART"]), Appended_Flag = Int(r["APPENDED_FLAG"]),
-                                szBeschreibung = r["BESCHREIBUNG"].ToString(), szInfo = r["INFO"].ToString(),
-                                xa = Int(r["XA"]), xe = Int(r["XE"]), ya = Int(r["YA"]), ye = Int(r["YE"])
-                            });
-                }
+                using (var r = StubDb.Read(con, "select * from FELDER where ARO = ? order by YA, XA", aro))
+                    while (r.Read())
+                        fields.Add(new Feldbeschreibung
+                        {
+                            ID = Int(r["ID"]), szName = r["NAME"].ToString(), InternName = r["INDEX_BEZ"].ToString(),
+                            art = Int(r["ART"]), ExtArt = Int(r["EXT_ART"]), Appended_Flag = Int(r["APPENDED_FLAG"]),
+                            szBeschreibung = r["BESCHREIBUNG"].ToString(), szInfo = r["INFO"].ToString(),
+                            xa = Int(r["XA"]), xe = Int(r["XE"]), ya = Int(r["YA"]), ye = Int(r["YE"])
+                        });
                 foreach (var field in fields)
                     field.DescriptionListItems = Feld.GetListFieldEntries(con, field.szName);
             }

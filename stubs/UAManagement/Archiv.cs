@@ -167,13 +167,9 @@ namespace UAManagement.Archiv
         public static string[] GetListFieldEntries(OdbcConnection openCon, string fieldName)
         {
             var entries = new List<string>();
-            using (var cmd = new OdbcCommand("select EINTRAG from FELDLISTE where FELDNAME = ? order by POS", openCon))
-            {
-                cmd.Parameters.AddWithValue("", fieldName);
-                using (var reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                        entries.Add(reader["EINTRAG"].ToString());
-            }
+            using (var reader = StubDb.Read(openCon, "select EINTRAG from FELDLISTE where FELDNAME = ? order by POS", fieldName))
+                while (reader.Read())
+                    entries.Add(reader["EINTRAG"].ToString());
             return entries.ToArray();
         }
 
@@ -250,8 +246,7 @@ namespace UAManagement.Archiv
             {
                 string sql = "select ORDNER.ARO, ORDNER.ANAME, ORDNER.RNAME, ORDNER.BESCHR from " + kuerzel + "_ORDNER join ORDNER on ORDNER.ARO = "
                     + kuerzel + "_ORDNER.ARO order by ORDNER.ARO";
-                using (var cmd = new OdbcCommand(sql, openCon))
-                using (var reader = cmd.ExecuteReader())
+                using (var reader = StubDb.Read(openCon, sql))
                     while (reader.Read())
                         result.Add(new OrdnerInfo { ARO = reader["ARO"].ToString(), ANAME = reader["ANAME"].ToString(), RNAME = reader["RNAME"].ToString(), BESCHR = reader["BESCHR"].ToString() });
             }
@@ -302,27 +297,20 @@ namespace UAManagement.Archiv
         /// <summary>Rows of FELDER or FIB_ERFASSUNGSMASKEN as fields: TAG and Label are the name, ArcIdxKey the INDEX_BEZ.</summary>
         public static FeldInfo[] ReadFelder(OdbcConnection con, string sql, params object[] values)
         {
-            if (con.State != ConnectionState.Open)
-                con.Open();
             var list = new List<FeldInfo>();
-            using (var cmd = new OdbcCommand(sql, con))
+            using (var r = StubDb.Read(con, sql, values))
             {
-                foreach (object value in values)
-                    cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
-                using (var r = cmd.ExecuteReader())
+                while (r.Read())
                 {
-                    while (r.Read())
+                    string name = r["NAME"] as string ?? "";
+                    list.Add(new FeldInfo
                     {
-                        string name = r["NAME"] as string ?? "";
-                        list.Add(new FeldInfo
-                        {
-                            Id = Convert.ToInt32(r["ID"]), ARO = r["ARO"] as string ?? "", Name = name, Label = name, TAG = name,
-                            INDEX_BEZ = r["INDEX_BEZ"] as string ?? "", ArcIdxKey = r["INDEX_BEZ"] as string ?? "",
-                            ART = Int(r["ART"]), EXT_ART = Int(r["EXT_ART"]),
-                            XA = Int(r["XA"]), XE = Int(r["XE"]), YA = Int(r["YA"]), YE = Int(r["YE"]),
-                            BESCHREIBUNG = r["BESCHREIBUNG"] as string ?? "", INFO = r["INFO"] as string ?? ""
-                        });
-                    }
+                        Id = Convert.ToInt32(r["ID"]), ARO = r["ARO"] as string ?? "", Name = name, Label = name, TAG = name,
+                        INDEX_BEZ = r["INDEX_BEZ"] as string ?? "", ArcIdxKey = r["INDEX_BEZ"] as string ?? "",
+                        ART = Int(r["ART"]), EXT_ART = Int(r["EXT_ART"]),
+                        XA = Int(r["XA"]), XE = Int(r["XE"]), YA = Int(r["YA"]), YE = Int(r["YE"]),
+                        BESCHREIBUNG = r["BESCHREIBUNG"] as string ?? "", INFO = r["INFO"] as string ?? ""
+                    });
                 }
             }
             return list.ToArray();

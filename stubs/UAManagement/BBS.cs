@@ -155,13 +155,9 @@ namespace UAManagement.BBS
         public static GruppeInfos GetByUser(string kuerzel, bool b, OdbcConnection openCon)
         {
             var groups = new List<GruppeInfo>();
-            using (var cmd = new OdbcCommand("select GRPNAME from GRPBEN where BENKUERZEL = ?", openCon))
-            {
-                cmd.Parameters.AddWithValue("", kuerzel);
-                using (var reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                        groups.Add(new GruppeInfo { NAME = reader["GRPNAME"].ToString() });
-            }
+            using (var reader = StubDb.Read(openCon, "select GRPNAME from GRPBEN where BENKUERZEL = ?", kuerzel))
+                while (reader.Read())
+                    groups.Add(new GruppeInfo { NAME = reader["GRPNAME"].ToString() });
             return new GruppeInfos { Result = groups.ToArray() };
         }
     }

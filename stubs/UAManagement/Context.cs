@@ -72,12 +72,8 @@ namespace UAManagement.Context
         /// <summary>INT_WERT of the system parameter, or the default when the row or value is missing.</summary>
         public static int LoadSysPara(string name, int defaultValue, OdbcConnection con)
         {
-            using (var cmd = new OdbcCommand("select INT_WERT from SYSPARA_ where NAME = ?", con))
-            {
-                cmd.Parameters.AddWithValue("@NAME", name);
-                object value = cmd.ExecuteScalar();
-                return value == null || value is DBNull ? defaultValue : Convert.ToInt32(value);
-            }
+            object value = StubDb.Scalar(con, "select INT_WERT from SYSPARA_ where NAME = ?", name);
+            return value == null || value is DBNull ? defaultValue : Convert.ToInt32(value);
         }
     }
 }

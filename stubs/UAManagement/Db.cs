@@ -29,6 +29,13 @@ namespace UAManagement
                 return cmd.ExecuteNonQuery();
         }
 
+        /// <summary>The first column of the first row; null when there is none.</summary>
+        public static object Scalar(OdbcConnection con, string sql, params object[] values)
+        {
+            using (var cmd = Command(con, sql, values))
+                return cmd.ExecuteScalar();
+        }
+
         public static bool Exists(OdbcConnection con, string sql, params object[] values)
         {
             using (var r = Read(con, sql, values))

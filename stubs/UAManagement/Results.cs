@@ -77,8 +77,7 @@ namespace UAManagement.Helpers
         /// <summary>The database server's current time, or null when it cannot be read.</summary>
         public static DateTime? GetDBTime(Uniarchiv.Context.DBType dbType, System.Data.Odbc.OdbcConnection con)
         {
-            using (var cmd = new System.Data.Odbc.OdbcCommand("select CURRENT_TIMESTAMP", con))
-                return cmd.ExecuteScalar() as DateTime?;
+            return StubDb.Scalar(con, "select CURRENT_TIMESTAMP") as DateTime?;
         }
     }
 }

@@ -129,28 +129,16 @@ namespace UAMaskSearch
         {
             var result = new List<T>();
             using (var con = new OdbcConnection(connStr))
-            using (var cmd = new OdbcCommand(sql, con))
-            {
-                con.Open();
-                foreach (object value in values)
-                    cmd.Parameters.AddWithValue("", value);
-                using (var reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                        result.Add(read(reader));
-            }
+            using (var reader = UAManagement.StubDb.Read(con, sql, values))
+                while (reader.Read())
+                    result.Add(read(reader));
             return result.ToArray();
         }
 
         private static int Execute(string connStr, string sql, params object[] values)
         {
             using (var con = new OdbcConnection(connStr))
-            using (var cmd = new OdbcCommand(sql, con))
-            {
-                con.Open();
-                foreach (object value in values)
-                    cmd.Parameters.AddWithValue("", value);
-                return cmd.ExecuteNonQuery();
-            }
+                return UAManagement.StubDb.Execute(con, sql, values);
         }
     }
 }

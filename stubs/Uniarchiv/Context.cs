@@ -5,7 +5,6 @@
 // user-defined field is enabled when a row <prefix><field> has a label in WERT.
 using System.Configuration;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Odbc;
 using UAManagement.Context;
 using UAManagement;
@@ -74,21 +73,14 @@ namespace Uniarchiv.Context
         /// <summary>Reads the client's fields of the prefix at once, so the connection may be closed afterwards.</summary>
         public CUDFeldContext(string prefix, int mandNr, int kanzlei, CBaseSystemContext ctx, OdbcConnection con)
         {
-            if (con.State != ConnectionState.Open)
-                con.Open();
-            using (var cmd = new OdbcCommand("select NAME, WERT from MANDANTEN_PARA where MANDNR=? and KANZLEI=? order by NAME", con))
+            using (var r = StubDb.Read(con, "select NAME, WERT from MANDANTEN_PARA where MANDNR=? and KANZLEI=? order by NAME", mandNr, kanzlei))
             {
-                cmd.Parameters.AddWithValue("@p0", mandNr);
-                cmd.Parameters.AddWithValue("@p1", kanzlei);
-                using (var r = cmd.ExecuteReader())
+                while (r.Read())
                 {
-                    while (r.Read())
-                    {
-                        string name = r["NAME"].ToString();
-                        string label = r["WERT"] as string ?? "";
-                        if (name.StartsWith(prefix) && label.Trim().Length > 0)
-                            _items.Add(new KeyValuePair<string, string>(name.Substring(prefix.Length), label));
-                    }
+                    string name = r["NAME"].ToString();
+                    string label = r["WERT"] as string ?? "";
+                    if (name.StartsWith(prefix) && label.Trim().Length > 0)
+                        _items.Add(new KeyValuePair<string, string>(name.Substring(prefix.Length), label));
                 }
             }
         }

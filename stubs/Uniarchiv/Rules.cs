@@ -2,7 +2,6 @@
 // rules, rule matching on OCR text, barcodes. A plain stand-in: masks hold no rules and nothing is matched. Also
 // the ledger account names (Uniarchiv.UACommonUD.Konten) from KONTEN.
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Odbc;
 using UAManagement.Context;
 
@@ -116,16 +115,8 @@ namespace Uniarchiv.UACommonUD.Konten
         public static string GetSachkontoDescription(CBaseSystemContext ctx, long gkonto, int uknr, int mandNr, int kanzlei, int betriebNr)
         {
             using (var con = new OdbcConnection(ctx.ConContext.ConnStrUD))
-            {
-                con.Open();
-                var cmd = new OdbcCommand("select BESCHREIBUNG from KONTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=?", con);
-                cmd.Parameters.AddWithValue("@p0", mandNr);
-                cmd.Parameters.AddWithValue("@p1", kanzlei);
-                cmd.Parameters.AddWithValue("@p2", (int)ctx.ConContext.Fibu);
-                cmd.Parameters.AddWithValue("@p3", betriebNr);
-                cmd.Parameters.AddWithValue("@p4", gkonto);
-                return cmd.ExecuteScalar() as string ?? "";
-            }
+                return UAManagement.StubDb.Scalar(con, "select BESCHREIBUNG from KONTEN where MANDNR=? and KANZLEI=? and FIBU=? and BETRIEBNR=? and NR=?",
+                    mandNr, kanzlei, (int)ctx.ConContext.Fibu, betriebNr, gkonto) as string ?? "";
         }
     }
 }

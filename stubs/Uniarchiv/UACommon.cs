@@ -39,12 +39,8 @@ namespace Uniarchiv.UACommon
 
         void ExtendedDocIndex.IExtendedDocIndex.Load(OdbcConnection con)
         {
-            if (con.State != ConnectionState.Open)
-                con.Open();
             _fields.Clear();
-            var cmd = new OdbcCommand("select FELDNAME, WERT from SYS_INDEX where HEFT_ID=?", con);
-            cmd.Parameters.AddWithValue("@HEFT_ID", _docId);
-            using (OdbcDataReader r = cmd.ExecuteReader())
+            using (OdbcDataReader r = StubDb.Read(con, "select FELDNAME, WERT from SYS_INDEX where HEFT_ID=?", _docId))
             {
                 while (r.Read())
                     _fields[(string)r["FELDNAME"]] = r["WERT"] as string ?? "";

@@ -281,14 +281,8 @@ namespace Uniarchiv.UACommonUD
         {
             CFileItem item = Item(art);
             File.Copy(file.FullName, item.DirectAccess().FullName, true);
-            using (OdbcCommand cmd = new OdbcCommand("update SYS_DMS_DOC set FILESIZE = ?, ERSTELLER = ?, ERSTELLT = ? where SYS_ID = ?", con))
-            {
-                cmd.Parameters.AddWithValue("@FILESIZE", (int)file.Length);
-                cmd.Parameters.AddWithValue("@ERSTELLER", sKuerzel ?? "");
-                cmd.Parameters.AddWithValue("@ERSTELLT", DateTime.Now);
-                cmd.Parameters.AddWithValue("@SYS_ID", item.Data.SYS_ID);
-                cmd.ExecuteNonQuery();
-            }
+            StubDb.Execute(con, "update SYS_DMS_DOC set FILESIZE = ?, ERSTELLER = ?, ERSTELLT = ? where SYS_ID = ?",
+                (int)file.Length, sKuerzel ?? "", DateTime.Now, item.Data.SYS_ID);
         }
 
         /// <summary>Deletes the item of that kind and its file; false when the page has none.</summary>

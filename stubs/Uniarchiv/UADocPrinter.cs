@@ -105,11 +105,8 @@ namespace Uniarchiv.UACommonUD.UADocPrinter
         private string DocumentFolderName(string sHeftId)
         {
             using (OdbcConnection con = new OdbcConnection(_ctx.ConContext.ConnStrUD))
-            using (OdbcCommand cmd = new OdbcCommand("select NAME from SYS_DMS_HEFT where ID = ?", con))
             {
-                con.Open();
-                cmd.Parameters.AddWithValue("@ID", sHeftId);
-                string sName = Convert.ToString(cmd.ExecuteScalar());
+                string sName = Convert.ToString(UAManagement.StubDb.Scalar(con, "select NAME from SYS_DMS_HEFT where ID = ?", sHeftId));
                 foreach (char c in Path.GetInvalidFileNameChars())
                     sName = sName.Replace(c, '_');
                 return string.IsNullOrWhiteSpace(sName) ? sHeftId : sName;

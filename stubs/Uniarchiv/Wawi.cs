@@ -4,9 +4,9 @@
 // (SYS_BUWK rows, see UAManagement.Wawi) and the processing context the WAWI requests carry.
 using System.Collections.Generic;
 using System.Data.Odbc;
-using System.Data;
 using System.Drawing;
 using System;
+using UAManagement;
 using UAManagement.Wawi;
 
 namespace Uniarchiv.UACommonDlg.Wawi.BuWkMng
@@ -115,39 +115,26 @@ namespace Uniarchiv.UACommonDlg.Wawi
 
         private static BuWkModel[] Read(OdbcConnection con, string sql, bool fillSplitMarkInfo, params object[] values)
         {
-            if (con.State != ConnectionState.Open)
-                con.Open();
             var list = new List<BuWkModel>();
-            using (var cmd = new OdbcCommand(sql, con))
+            using (var r = StubDb.Read(con, sql, values))
             {
-                foreach (object value in values)
-                    cmd.Parameters.AddWithValue("@p" + cmd.Parameters.Count, value);
-                using (var r = cmd.ExecuteReader())
-                {
-                    while (r.Read())
-                        list.Add(new BuWkModel
+                while (r.Read())
+                    list.Add(new BuWkModel
+                    {
+                        BuWkData = new BuWkInfo
                         {
-                            BuWkData = new BuWkInfo
-                            {
-                                ID = r["ID"].ToString(), HEFT_ID = r["HEFT_ID"].ToString(), MANDNR = Convert.ToInt32(r["MANDNR"]),
-                                KANZLEI = Convert.ToInt32(r["KANZLEI"]), BETRIEBNR = Convert.ToInt32(r["BETRIEBNR"]), FIBU = Convert.ToInt32(r["FIBU"]),
-                                WK_TYPE = Convert.ToInt32(r["WK_TYPE"]), DATUM = r["DATUM"] is DBNull ? (DateTime?)null : Convert.ToDateTime(r["DATUM"]),
-                                KREDITOR = r["KREDITOR"] as string ?? "", BELEGNR = r["BELEGNR"] as string ?? "",
-                                BETRAG = r["BETRAG"] is DBNull ? 0 : Convert.ToDouble(r["BETRAG"])
-                            }
-                        });
-                }
+                            ID = r["ID"].ToString(), HEFT_ID = r["HEFT_ID"].ToString(), MANDNR = Convert.ToInt32(r["MANDNR"]),
+                            KANZLEI = Convert.ToInt32(r["KANZLEI"]), BETRIEBNR = Convert.ToInt32(r["BETRIEBNR"]), FIBU = Convert.ToInt32(r["FIBU"]),
+                            WK_TYPE = Convert.ToInt32(r["WK_TYPE"]), DATUM = r["DATUM"] is DBNull ? (DateTime?)null : Convert.ToDateTime(r["DATUM"]),
+                            KREDITOR = r["KREDITOR"] as string ?? "", BELEGNR = r["BELEGNR"] as string ?? "",
+                            BETRAG = r["BETRAG"] is DBNull ? 0 : Convert.ToDouble(r["BETRAG"])
+                        }
+                    });
             }
             if (fillSplitMarkInfo)
             {
                 foreach (BuWkModel model in list)
-                {
-                    using (var cmd = new OdbcCommand("select count(*) from SYS_BU_SPLIT where HEFT_ID=?", con))
-                    {
-                        cmd.Parameters.AddWithValue("@HEFT_ID", model.BuWkData.HEFT_ID);
-                        model.BuWkData.SPLIT_MARK = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
-                    }
-                }
+                    model.BuWkData.SPLIT_MARK = StubDb.Exists(con, "select HEFT_ID from SYS_BU_SPLIT where HEFT_ID=?", model.BuWkData.HEFT_ID);
             }
             return list.Count == 0 ? null : list.ToArray();
         }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using UAManagement;
 using UAManagement.Context;
 using UAManagement.Server;
 using Uniarchiv.ApproveService;
@@ -27,13 +28,9 @@ namespace Uniarchiv
         {
             var fields = new List<string>();
             using (OdbcConnection con = new OdbcConnection(_sConn))
-            using (OdbcCommand cmd = new OdbcCommand("select distinct NAME from FELDER order by NAME", con))
-            {
-                con.Open();
-                using (OdbcDataReader reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                        fields.Add(reader["NAME"].ToString());
-            }
+            using (OdbcDataReader reader = StubDb.Read(con, "select distinct NAME from FELDER order by NAME"))
+                while (reader.Read())
+                    fields.Add(reader["NAME"].ToString());
             return fields.ToArray();
         }
 
@@ -41,11 +38,8 @@ namespace Uniarchiv
         public string GetTemplateIdFromDocId(string sDocUID)
         {
             using (OdbcConnection con = new OdbcConnection(_sConn))
-            using (OdbcCommand cmd = new OdbcCommand("select TEMPLATE_ID from WFSTEPS where DOC_ID = ? order by ASK", con))
             {
-                con.Open();
-                cmd.Parameters.AddWithValue("@DOC_ID", sDocUID ?? "");
-                object value = cmd.ExecuteScalar();
+                object value = StubDb.Scalar(con, "select TEMPLATE_ID from WFSTEPS where DOC_ID = ? order by ASK", sDocUID ?? "");
                 return value == null || value is DBNull ? null : value.ToString();
             }
         }
@@ -84,18 +78,11 @@ namespace Uniarchiv
         public CWFHistoryEntry GetLastWFHistoryEntryFromDocId(string sDocUID, WorkflowProcessType[] types)
         {
             using (OdbcConnection con = new OdbcConnection(_sConn))
-            using (OdbcCommand cmd = new OdbcCommand("select GUID, TIME_STEMP from SYS_DMS_HISTORY where DOC_ID = ? and WF_PROCESSTYPE in ("
-                + string.Join(",", types.Select(t => "?")) + ") order by TIME_STEMP desc", con))
-            {
-                con.Open();
-                cmd.Parameters.AddWithValue("@DOC_ID", sDocUID);
-                foreach (WorkflowProcessType t in types)
-                    cmd.Parameters.AddWithValue("@T", (int)t);
-                using (OdbcDataReader reader = cmd.ExecuteReader())
-                    return reader.Read()
-                        ? new CWFHistoryEntry { GUID = reader["GUID"].ToString(), TIME_STAMP = (DateTime)reader["TIME_STEMP"] }
-                        : new CWFHistoryEntry { GUID = "EMPTY_HISTORY_ENTRIES" };
-            }
+            using (OdbcDataReader reader = StubDb.Read(con, "select GUID, TIME_STEMP from SYS_DMS_HISTORY where DOC_ID = ? and WF_PROCESSTYPE in ("
+                + string.Join(",", types.Select(t => "?")) + ") order by TIME_STEMP desc", new object[] { sDocUID }.Concat(types.Select(t => (object)(int)t)).ToArray()))
+                return reader.Read()
+                    ? new CWFHistoryEntry { GUID = reader["GUID"].ToString(), TIME_STAMP = (DateTime)reader["TIME_STEMP"] }
+                    : new CWFHistoryEntry { GUID = "EMPTY_HISTORY_ENTRIES" };
         }
 
         /// <summary>
@@ -109,35 +96,25 @@ namespace Uniarchiv
             if (users.Length == 0)
                 return result.ToArray();
             using (OdbcConnection con = new OdbcConnection(_sConn))
-            using (OdbcCommand cmd = new OdbcCommand("select S.WF_ID, S.DF_ID, S.DF_VALUE, S.KUERZEL, S.EXECUTIONTYP, F.ART, F.NAME, F.FIELDTYPE, F.ARCFIELD"
+            using (OdbcDataReader reader = StubDb.Read(con, "select S.WF_ID, S.DF_ID, S.DF_VALUE, S.KUERZEL, S.EXECUTIONTYP, F.ART, F.NAME, F.FIELDTYPE, F.ARCFIELD"
                 + " from WFSTEPS S join WFDataFields F on (F.SYS_ID = S.DF_ID) left join WFTemplateFields T on (T.TEMPLATE_ID = S.TEMPLATE_ID and T.FIELD_ID = S.DF_ID)"
                 + " where S.DOC_ID = ? and S.KUERZEL in (" + string.Join(",", users.Select(u => "coalesce((select max(A.SUBMITTER_ID) from WFINVITED_ALIASES A where A.WF_INSTANCEID = S.WF_ID and A.ALIAS_ID = ?), ?)"))
-                + ") order by T.POS", con))
-            {
-                con.Open();
-                cmd.Parameters.AddWithValue("@DOC_ID", sDocUID ?? "");
-                foreach (string user in users)
-                {
-                    cmd.Parameters.AddWithValue("@ALIAS_ID", user);
-                    cmd.Parameters.AddWithValue("@KUERZEL", user);
-                }
-                using (OdbcDataReader reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                        result.Add(new WFIndexInfo
-                        {
-                            ARCFIELD = reader["ARCFIELD"].ToString(),
-                            DMSExecutionType = reader["EXECUTIONTYP"] is DBNull ? 0 : Convert.ToInt32(reader["EXECUTIONTYP"]),
-                            DMSFIELDTYPE = reader["FIELDTYPE"] is DBNull ? 0 : Convert.ToInt32(reader["FIELDTYPE"]),
-                            DocID = sDocUID,
-                            EXT_ART = Convert.ToInt32(reader["ART"]),
-                            FELDART = Convert.ToInt32(reader["ART"]),
-                            FeldID = reader["DF_ID"].ToString(),
-                            Name = reader["NAME"].ToString(),
-                            VALUE = reader["DF_VALUE"].ToString(),
-                            sWF_ID = reader["WF_ID"].ToString(),
-                            sVendorId = reader["KUERZEL"].ToString()
-                        });
-            }
+                + ") order by T.POS", new object[] { sDocUID ?? "" }.Concat(users.SelectMany(u => new object[] { u, u })).ToArray()))
+                while (reader.Read())
+                    result.Add(new WFIndexInfo
+                    {
+                        ARCFIELD = reader["ARCFIELD"].ToString(),
+                        DMSExecutionType = reader["EXECUTIONTYP"] is DBNull ? 0 : Convert.ToInt32(reader["EXECUTIONTYP"]),
+                        DMSFIELDTYPE = reader["FIELDTYPE"] is DBNull ? 0 : Convert.ToInt32(reader["FIELDTYPE"]),
+                        DocID = sDocUID,
+                        EXT_ART = Convert.ToInt32(reader["ART"]),
+                        FELDART = Convert.ToInt32(reader["ART"]),
+                        FeldID = reader["DF_ID"].ToString(),
+                        Name = reader["NAME"].ToString(),
+                        VALUE = reader["DF_VALUE"].ToString(),
+                        sWF_ID = reader["WF_ID"].ToString(),
+                        sVendorId = reader["KUERZEL"].ToString()
+                    });
             return result.ToArray();
         }
 
@@ -155,27 +132,10 @@ namespace Uniarchiv
             string sPageId = Guid.NewGuid().ToString("N");
             using (OdbcConnection con = new OdbcConnection(_sConn))
             {
-                con.Open();
-                using (OdbcCommand cmd = new OdbcCommand("select count(*) from WFSTEPS where WF_ID = ? and DOC_ID = ?", con))
-                {
-                    cmd.Parameters.AddWithValue("@WF_ID", info.WorkflowId ?? "");
-                    cmd.Parameters.AddWithValue("@DOC_ID", info.DocId ?? "");
-                    if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
-                        return new UploadResult { Result = false };
-                }
-                int nPos;
-                using (OdbcCommand cmd = new OdbcCommand("select ISNULL(max(POS), 0) from SYS_DMS_PAGES where HEFT_ID = ?", con))
-                {
-                    cmd.Parameters.AddWithValue("@HEFT_ID", info.DocId);
-                    nPos = Convert.ToInt32(cmd.ExecuteScalar()) + 1;
-                }
-                using (OdbcCommand cmd = new OdbcCommand("insert into SYS_DMS_PAGES (SYS_ID, HEFT_ID, POS) values (?, ?, ?)", con))
-                {
-                    cmd.Parameters.AddWithValue("@SYS_ID", sPageId);
-                    cmd.Parameters.AddWithValue("@HEFT_ID", info.DocId);
-                    cmd.Parameters.AddWithValue("@POS", nPos);
-                    cmd.ExecuteNonQuery();
-                }
+                if (!StubDb.Exists(con, "select WF_ID from WFSTEPS where WF_ID = ? and DOC_ID = ?", info.WorkflowId ?? "", info.DocId ?? ""))
+                    return new UploadResult { Result = false };
+                StubDb.Execute(con, "insert into SYS_DMS_PAGES (SYS_ID, HEFT_ID, POS) values (?, ?, ?)", sPageId, info.DocId,
+                    UAManagement.Capture.CaptureDb.NextPos(con, "select max(POS) from SYS_DMS_PAGES where HEFT_ID = ?", info.DocId));
             }
             UACommonUD.CPage.GetFromId(_ctx, sPageId).AddFileItem(new UACommonUD.UA_BYTEFILE
             {

@@ -38,12 +38,7 @@ namespace common_cs
 
         private void Execute(string sql, params object[] values)
         {
-            using (var cmd = new OdbcCommand(sql, _con))
-            {
-                foreach (object value in values)
-                    cmd.Parameters.AddWithValue("", value);
-                cmd.ExecuteNonQuery();
-            }
+            UAManagement.StubDb.Execute(_con, sql, values);
         }
 
         public void Dispose()
