@@ -193,9 +193,8 @@ namespace Uniarchiv.UACommon
             if (Data != null)
             {
                 Data.HEFT_ID = _docId;
-                using (var r = StubDb.Read(con, @"select l.BEZEICHNUNG from SYS_DMS_HEFT h join SYS_MAPPEN m on m.ID = h.MAPPEN_ID join SYS_STAPEL s on s.ID = m.STAPEL_ID
-                    join LIEFERANTEN l on l.MANDNR = s.MANDNR and l.KANZLEI = s.KANZLEI and l.BETRIEBNR = s.BETRIEBNR where h.ID = ? and l.FIBU = ? and l.NR = ?", _docId, (int)_ctx.ConContext.Fibu, Data.KONTO))
-                    Data.KONTO_BEZ_ = r.Read() ? r["BEZEICHNUNG"] as string ?? "" : "";
+                Data.KONTO_BEZ_ = StubDb.Scalar(con, @"select l.BEZEICHNUNG from SYS_DMS_HEFT h join SYS_MAPPEN m on m.ID = h.MAPPEN_ID join SYS_STAPEL s on s.ID = m.STAPEL_ID
+                    join LIEFERANTEN l on l.MANDNR = s.MANDNR and l.KANZLEI = s.KANZLEI and l.BETRIEBNR = s.BETRIEBNR where h.ID = ? and l.FIBU = ? and l.NR = ?", _docId, (int)_ctx.ConContext.Fibu, Data.KONTO) as string ?? "";
                 IndexDb.Insert(con, "SYS_BU_MAIN", Data);
             }
         }
