@@ -35,6 +35,12 @@ namespace Tests
                 new UAManagement.Helpers.Blowfish("BLOWFISH_KEY_PLACEHOLDER").EncryptStr(kuerzel, passwort), inaktiv);
         }
 
+        private static void Admin(string kuerzel)
+        {
+            TestHost.Sql("delete from GRPBEN where BENKUERZEL=?", kuerzel);
+            TestHost.Sql("insert into GRPBEN (GRPNAME, BENKUERZEL) values ('Administratoren', ?)", kuerzel);
+        }
+
         [Fact]
         public void WebClientSettingsComeFromTheSystemAndUserRows()
         {
@@ -74,11 +80,17 @@ namespace Tests
         public void SmtpSettingsAreWrittenAndReadBack()
         {
             string smtp = "{\"SMTPHOST\":\"mail.test\",\"SMTPPORT\":587,\"SMTPUSERNAME\":\"bot\",\"SMTPPASSWD\":\"geheim\",\"AuthType\":1,\"SSLEnabled\":true}";
+            Admin("SMU");
             Assert.Equal("mail.test", (string)Call("SMU", "api/man/system/updatesmtp", smtp)["ResultObject"]["SMTPHOST"]);
             JToken read = Call("SMU", "api/man/system/getsmtp")["ResultObject"];
             Assert.Equal(587, (int)read["SMTPPORT"]);
             Assert.Equal("geheim", (string)read["SMTPPASSWD"]);
             Assert.True((bool)read["SSLEnabled"]);
+
+            // Only an administrator may change them.
+            var refused = Send("SMD", HttpMethod.Post, "api/man/system/updatesmtp", smtp.Replace("mail.test", "other.test"), "deep_link_wf_view");
+            Assert.NotNull((string)JToken.Parse(refused.Content.ReadAsStringAsync().Result)["Error"]["ErrorMsg"]);
+            Assert.Equal("mail.test", (string)Call("SMU", "api/man/system/getsmtp")["ResultObject"]["SMTPHOST"]);
         }
 
         [Fact]
@@ -88,7 +100,9 @@ namespace Tests
             File.Delete(Path.Combine(settings, "SelectedTheme.txt"));
             Assert.Equal("Styles/Blue/dist/UniWebNg_BLUE.css", (string)Call("THU", "api/man/system/getGlobalUserTheme")["ResultObject"]);
             Assert.True(File.Exists(Path.Combine(settings, "SelectedTheme.txt")));
+            Admin("THU");
             Assert.True((bool)Call("THU", "api/man/system/saveGlobalUserTheme?sThemePath=Styles/Red/red.css", "")["ResultObject"]);
+            Assert.False((bool)Call("THX", "api/man/system/saveGlobalUserTheme?sThemePath=Styles/Green/green.css", "")["ResultObject"]);
             Assert.Equal("Styles/Red/red.css", (string)Call("THU", "api/man/system/getGlobalUserTheme")["ResultObject"]);
 
             Benutzer("THU", "x");
@@ -176,6 +190,14 @@ namespace Tests
             Assert.Empty(Call("SVU", "api/man/SV/getallstellvertreter")["ResultObjectCollection"]);
             id1 = (string)Call("SVU", "api/man/SV/addstellvertreter", sv("", 1, 10))["ResultObject"]["ID"];
             Assert.True((bool)Call("SVU", "api/man/SV/deletestellvertreter", "[\"" + id1 + "\"]"));
+
+            // Another user's entry is neither deleted nor overwritten; a new entry belongs to the caller.
+            TestHost.Sql("delete from SYS_BENUTZER_STELLVERTRETER where ID='SVX1' or KUERZEL='SVX'");
+            TestHost.Sql("insert into SYS_BENUTZER_STELLVERTRETER (ID, KUERZEL, NAME, BEGINDATE, ENDDATE) values ('SVX1', 'SVX', 'X', '2031-01-01', '2031-02-01')");
+            Assert.False((bool)Call("SVU", "api/man/SV/deletestellvertreter", "[\"SVX1\"]"));
+            Assert.NotNull((string)Call("SVU", "api/man/SV/editstellvertreter", sv("SVX1", 1, 10))["Error"]["ErrorMsg"]);
+            Assert.Equal("SVX", (string)Scalar("select KUERZEL from SYS_BENUTZER_STELLVERTRETER where ID='SVX1'"));
+            Assert.Equal("SVU", (string)Call("SVU", "api/man/SV/addstellvertreter", sv("", 1, 10).Replace("\"SVU\"", "\"SVX\""))["ResultObject"]["KUERZEL"]);
         }
 
         [Fact]

@@ -93,6 +93,7 @@ namespace Tests
             Assert.Equal(10004L, (long)Call("PKU", string.Format(q, "personenkontogetlastfree", 1))["ResultObject"]);
             Assert.Equal(70000L, (long)Call("PKU", string.Format(q, "personenkontogetfirstfree", 2))["ResultObject"]);
             Assert.Equal(70000L, (long)Call("PKU", string.Format(q, "personenkontogetlastfree", 2))["ResultObject"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Get, string.Format(q, "personenkontogetfirstfree", 1)).StatusCode);
         }
 
         [Fact]
@@ -147,6 +148,7 @@ namespace Tests
             Assert.Contains("kein Workflow", (string)res[1]["Error"]["ErrorMsg"]);
             Assert.Equal(-1L, (long)res[2]["KONTO"]);
             Assert.NotNull(res[2]["Error"]["ErrorMsg"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Post, "api/man/personenkonten/personenkontocheckworkflowmulti?nMandNr=5104&nKanzlei=1&nBetriebNr=1", "[\"MT5104A\"]").StatusCode);
         }
 
         [Fact]
@@ -167,6 +169,10 @@ namespace Tests
             Assert.Equal(new[] { 1200L, 4400L }, all.Select(k => (long)k["NR"]));
             Assert.Equal(JTokenType.Null, Call("PKU", "api/man/konten/setschlagwortv_id?mandNr=5105&kanzlei=1&id=SW7", all[1].ToString())["Error"].Type);
             Assert.Equal("SW7", (string)Call("PKU", url("getbyid"))["ResultObject"][1]["V_ID"]);
+            // The account posted must belong to the client company the right was checked on.
+            TestHost.Sql("delete from KONTEN where MANDNR=5195");
+            TestHost.Sql("insert into KONTEN (MANDNR, KANZLEI, FIBU, BETRIEBNR, NR, BESCHREIBUNG) values (5195, 1, ?, 1, 4400, 'Fremd')", Fibu);
+            Assert.NotNull((string)Call("PKU", "api/man/konten/setschlagwortv_id?mandNr=5105&kanzlei=1&id=SW8", all[1].ToString().Replace("5105", "5195"))["Error"]["ErrorMsg"]);
 
             Call("PKU", url("unterkontoadd") + "nr=4400&uknr=3&beschreibung=Inland");
             Assert.Equal("Erloese 19%", (string)Call("PKU", url("getsachkontodescription") + "gkonto=4400"));
@@ -177,6 +183,8 @@ namespace Tests
             Assert.False((bool)Call("PKU", url("sachkontoexists") + "nr=4400")["ResultObject"]);
             Assert.False((bool)Call("PKU", url("sachkontodelete") + "nr=4400")["ResultObject"]["Result"]);
             Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Get, url("getsachkonten") + "filter=").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Get, url("getbyid")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Get, url("sachkontoexists") + "nr=1200").StatusCode);
         }
 
         [Fact]
@@ -198,6 +206,7 @@ namespace Tests
             Assert.False((bool)Call("PKU", url("unterkontoexists") + "uknr=1")["ResultObject"]["Result"]);
             Assert.Equal(HttpStatusCode.InternalServerError, Send("PKU", HttpMethod.Get, url("unterkontodelete") + "uknr=1").StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Get, url("unterkontoadd") + "uknr=5&beschreibung=X").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("NORIGHT", HttpMethod.Get, url("getunterkonten")).StatusCode);
         }
     }
 }
