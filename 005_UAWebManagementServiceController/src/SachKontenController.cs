@@ -473,6 +473,13 @@ where res.RowNum>{1} and res.RowNum<{2}
 
             try
             {
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(globalOptions.BaseSystemContext).Authorize(User.Identity.Name, mandNr, kanzlei, betriebNr, UAWebCommon.Helpers.OAuthSettings.GetSecretIDBase64());
+
+                if (!mandantAccess.Result)
+                {
+                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
+                }
+
                 using (OdbcConnection fbCon = new OdbcConnection(globalOptions.BaseSystemContext.ConContext.ConnStrUD))
                 {
                     fbCon.Open();
