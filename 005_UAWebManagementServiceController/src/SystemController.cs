@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
@@ -208,6 +209,12 @@ namespace UAWebManagementService.Controller
                 using (var mycon = new OdbcConnection(mySystemContext.ConContext.ConnStrUD))
                 {
                     mycon.Open();
+
+                    if (Gruppe.GetByUser(this.User.Identity.Name, false, mycon).Result.Where(c => c.NAME.ToUpper() == "ADMINISTRATOREN").FirstOrDefault() == null)
+                    {
+                        obsRes.Error = new CManageError("Die Zugriffsrechte sind unzureichend.");
+                        return Ok(obsRes);
+                    }
 
                     result = SMTPSettings.Update(smtpInfo.SMTPHOST, smtpInfo.SMTPPORT, smtpInfo.SMTPUSERNAME, smtpInfo.SMTPPASSWD, smtpInfo.AuthType, smtpInfo.SSLEnabled, mycon);
 
