@@ -691,6 +691,13 @@ where res.RowNum>{1} and res.RowNum<{2}
 
                 ObservableResult<bool> result = new ObservableResult<bool>(true);
 
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(globalOptions.BaseSystemContext).Authorize(User.Identity.Name, mandNr, kanzlei, betriebNr, UAWebCommon.Helpers.OAuthSettings.GetSecretIDBase64());
+
+                if (!mandantAccess.Result)
+                {
+                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
+                }
+
                 using (OdbcConnection fbCon = new OdbcConnection(globalOptions.BaseSystemContext.ConContext.ConnStrUD))
                 {
                     fbCon.Open();
@@ -859,6 +866,14 @@ where res.RowNum>{1} and res.RowNum<{2}
         public IHttpActionResult GetById(int mandNr, int kanzlei, int betriebNr)
         {
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
+
+            BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(globalOptions.BaseSystemContext).Authorize(User.Identity.Name, mandNr, kanzlei, betriebNr, UAWebCommon.Helpers.OAuthSettings.GetSecretIDBase64());
+
+            if (!mandantAccess.Result)
+            {
+                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
+            }
+
             using (OdbcConnection fbCon = new OdbcConnection(globalOptions.BaseSystemContext.ConContext.ConnStrUD))
             {
                 ObservableResult<SachKontoInfo[]> result = new ObservableResult<SachKontoInfo[]>(true);
