@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web.Http;
 using UAManagement;
 using UAManagement.BBS;
@@ -178,10 +179,11 @@ namespace UAWebManagementService.Controller
                 {
                     mycon.Open();
                     var deleteError = new CManageError();
+                    CStellvertreter.GetStellvertreterForUser(User.Identity.Name.ToUpper(), out CStellvertreterInfo[] ownEntries, mycon);
 
                     foreach (var id in sArrID)
                     {
-                       var error = CStellvertreter.Delete(id, mycon);
+                       var error = ownEntries.Any(sv => sv.ID == id) ? CStellvertreter.Delete(id, mycon) : new CManageError("Der Stellvertreter '" + id + "' existiert nicht oder die Zugriffsrechte sind unzureichend.");
                        if (string.IsNullOrWhiteSpace(deleteError.ErrorMsg))
                            deleteError = error;
                     }
