@@ -492,6 +492,18 @@ namespace UAWebManagementService.Controller
 
             try
             {
+                using (var mycon = new OdbcConnection(mySystemContext.ConContext.ConnStrUD))
+                {
+                    mycon.Open();
+                    if (Gruppe.GetByUser(this.User.Identity.Name, false, mycon).Result.Where(c => c.NAME.ToUpper() == "ADMINISTRATOREN").FirstOrDefault() == null
+                        || string.IsNullOrWhiteSpace(sThemePath) || sThemePath.Contains("..") || sThemePath.Contains(":") || sThemePath.StartsWith("/") || sThemePath.StartsWith("\\"))
+                    {
+                        obsRes.ResultObject = false;
+                        obsRes.Error = new CManageError("Die Zugriffsrechte sind unzureichend oder der Pfad ist ungültig.");
+                        return Ok(obsRes);
+                    }
+                }
+
                 var path = Path.Combine(HostingEnvironment.MapPath("~/Content"), "Settings", "SelectedTheme.txt");
 
 
