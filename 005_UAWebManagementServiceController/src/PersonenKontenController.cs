@@ -407,6 +407,11 @@ namespace UAWebManagementService.Controller
 
             try
             {
+                BoolResult b = WebMandantAccess.GetKontoAccess(oBaseSystem).Authorize(this.User.Identity.Name, nMandNr, nKanzlei, nBetriebNr, OAuthSettings.GetSecretIDBase64());
+
+                if (b.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+
                 using (OdbcConnection con = new OdbcConnection(oBaseSystem.ConContext.ConnStrUD))
                 {
                     foreach (var docid in sArrDocID)
