@@ -349,6 +349,11 @@ namespace UAWebManagementService.Controller
 
                 ObservableResult<long> oResult = new ObservableResult<long>(true);
 
+                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+
+                if (b.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+
                 using (OdbcConnection con = new OdbcConnection(oGlobSettings.BaseSystemContext.ConContext.ConnStrUD))
                 {
                     con.Open();
@@ -378,6 +383,11 @@ namespace UAWebManagementService.Controller
                 var oGlobSettings = GlobalSettings.GetGlobalSettings();
 
                 ObservableResult<long> oResult = new ObservableResult<long>(true);
+
+                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+
+                if (b.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
 
                 using (OdbcConnection con = new OdbcConnection(oGlobSettings.BaseSystemContext.ConContext.ConnStrUD))
                 {
