@@ -30,7 +30,7 @@ namespace UAWebManagementService.Controller
                 {
                     ID = Guid.NewGuid().ToString("N").ToUpper(),
                     Description = newStellvertreterInfo.Description,
-                    KUERZEL = newStellvertreterInfo.KUERZEL,
+                    KUERZEL = User.Identity.Name,
                     KuerzelFullname = newStellvertreterInfo.KuerzelFullname,
                     StellvertreterFullname = newStellvertreterInfo.StellvertreterFullname,
                     StellvertreterIdentifier = newStellvertreterInfo.StellvertreterIdentifier,
@@ -105,7 +105,7 @@ namespace UAWebManagementService.Controller
                 {
                     ID = stellvertreterInfo.ID,
                     Description = stellvertreterInfo.Description,
-                    KUERZEL = stellvertreterInfo.KUERZEL,
+                    KUERZEL = User.Identity.Name,
                     KuerzelFullname = stellvertreterInfo.KuerzelFullname,
                     StellvertreterFullname = stellvertreterInfo.StellvertreterFullname,
                     StellvertreterIdentifier = stellvertreterInfo.StellvertreterIdentifier,
@@ -141,6 +141,13 @@ namespace UAWebManagementService.Controller
                 using (var mycon = new OdbcConnection(mySystemContext.ConContext.ConnStrUD))
                 {
                     mycon.Open();
+                    CStellvertreter.GetStellvertreterForUser(User.Identity.Name.ToUpper(), out CStellvertreterInfo[] ownEntries, mycon);
+                    if (!ownEntries.Any(sv => sv.ID == sStellvertreterInfo.ID))
+                    {
+                        obsRes.ResultObject = null;
+                        obsRes.Error = new CManageError("Der Stellvertreter existiert nicht oder die Zugriffsrechte sind unzureichend.");
+                        return Ok(obsRes);
+                    }
                     sStellvertreterInfo = CStellvertreter.CreateOrUpdateStellvertreterEntry(sStellvertreterInfo, mycon);
 
                     if (sStellvertreterInfo.Error != null)
