@@ -37,7 +37,7 @@ namespace UAWebManagementService.Controller
 
                 MandantInfo mandant = Mandant.GetMandById2User(mandNr, kanzlei, (int)globalOptions.BaseSystemContext.ConContext.Fibu, User.Identity.Name, fbCon);
 
-                if (mandant == null)
+                if (mandant == null || skinfo.MANDNR != mandNr || skinfo.KANZLEI != kanzlei || skinfo.FIBU != (int)globalOptions.BaseSystemContext.ConContext.Fibu)
                 {
                     result.Error = new CManageError("Der Mandant existiert nicht oder die Zugriffsrechte sind unzureichend.");
                 }
