@@ -53,7 +53,7 @@ namespace UAWebManagementService.Controller
                     return Ok(obsRes);
                 }
 
-                if (beginDateTime < DateTime.Now || endDateTime <= DateTime.Now)
+                if (beginDateTime < DateTime.Today || endDateTime <= DateTime.Now)
                 {
                     obsRes.ResultObject = null;
                     obsRes.Error = new CManageError("Weder Start- noch Enddatum dürfen in der Vergangenheit liegen!");
@@ -128,7 +128,7 @@ namespace UAWebManagementService.Controller
                     return Ok(obsRes);
                 }
 
-                if (beginDateTime < DateTime.Now || endDateTime <= DateTime.Now)
+                if (beginDateTime < DateTime.Today || endDateTime <= DateTime.Now)
                 {
                     obsRes.ResultObject = null;
                     obsRes.Error = new CManageError("Weder Start- noch Enddatum dürfen in der Vergangenheit liegen!");
