@@ -60,6 +60,13 @@ namespace UAWebManagementService.Controller
                     return Ok(obsRes);
                 }
 
+                if (endDateTime < beginDateTime)
+                {
+                    obsRes.ResultObject = null;
+                    obsRes.Error = new CManageError("Das Enddatum darf nicht vor dem Startdatum liegen!");
+                    return Ok(obsRes);
+                }
+
                 sNewStellvertreterInfo.BeginDateTime = beginDateTime;
                 sNewStellvertreterInfo.EndDateTime = endDateTime;
 
@@ -132,6 +139,13 @@ namespace UAWebManagementService.Controller
                 {
                     obsRes.ResultObject = null;
                     obsRes.Error = new CManageError("Weder Start- noch Enddatum dürfen in der Vergangenheit liegen!");
+                    return Ok(obsRes);
+                }
+
+                if (endDateTime < beginDateTime)
+                {
+                    obsRes.ResultObject = null;
+                    obsRes.Error = new CManageError("Das Enddatum darf nicht vor dem Startdatum liegen!");
                     return Ok(obsRes);
                 }
 
