@@ -558,6 +558,7 @@ namespace UAWebManagementService.Controller
 
                 if (filenames.Count > 1)
                 {
+                    filenames.ForEach(f => f.Delete());
                     return InternalServerError(new Exception("Es wurden zu viele Dateien übertragen!\nEs darf maximal eine Datei übertragen werden!"));
                 }
 
