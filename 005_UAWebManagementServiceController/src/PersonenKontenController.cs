@@ -69,7 +69,9 @@ namespace UAWebManagementService.Controller
                                 personenkonto = PersonenKonto.GetById(mandNr, kanzlei, (int)oGlobSettings.BaseSystemContext.ConContext.Fibu, betriebNr, nr, 1, con, false);
                             }
 
-                            if (personenkonto != null && personenkonto.Error != null)
+                            if (personenkonto == null)
+                                oResult.Error = new CManageError("Personenkonto nicht vorhanden!");
+                            else if (personenkonto.Error != null)
                                 oResult.Error = new CManageError(personenkonto.Error.ErrorMsg);
                             else
                             {
