@@ -937,7 +937,7 @@ where res.RowNum>{1} and res.RowNum<{2}
 
             foreach (String key in queryString.Keys)
             {
-                if (!string.IsNullOrEmpty(key) && key.StartsWith(sortKey))
+                if (!string.IsNullOrEmpty(key) && key.StartsWith(sortKey) && key.Contains("("))
                 {
                     SortExpression se = new SortExpression();
                     se.Key = key.Substring(key.IndexOf("(")).Replace("(", "").Replace(")", "");
