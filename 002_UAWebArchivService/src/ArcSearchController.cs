@@ -855,7 +855,7 @@ order by NAME
         }
         else { isAdmin = true; }
         CUASearchMaskHeaderInfo maskheader = CUASearchMask.GetMaskByName(sMaskName, m_Settings.BaseSystemContext.ConContext.ConnStrUD);
-        if (maskheader != null)
+        if (maskheader != null && isAdmin)
         {
           kuerzel = maskheader.Owner;
         }
