@@ -304,6 +304,7 @@ namespace UAWebArchivService
       if (string.IsNullOrEmpty(maskName))
       {
         m_result_cols = ArcSearch.GetSystemFields();
+        m_tab_fields = m_result_cols;
       }
       else
       {
