@@ -172,7 +172,7 @@ namespace UAWebArchivService
 					bool flag = false;
 					if (Array.Exists<string>(dateFieldsNames, (string v) => {
 						return v.ToUpper() == str.ToUpper();
-					}) && !string.IsNullOrEmpty(expr))
+					}) && !string.IsNullOrEmpty(expr) && Array.IndexOf(new[] { "on", "noton", "after", "before" }, condition.ToLower()) < 0)
 					{
 						try
 						{
