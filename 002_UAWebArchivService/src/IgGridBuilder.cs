@@ -361,7 +361,7 @@ namespace UAWebArchivService
 							int year = now.Year;
 							now = DateTime.Now;
 							now = new DateTime(year, now.Month, 1);
-							stringBuilder.Append(string.Concat(str, " >= '", now.ToString("yyyy-MM-dd"), "'"));
+							stringBuilder.Append(string.Concat(str, " >= '", now.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "lastmonth":
@@ -371,7 +371,7 @@ namespace UAWebArchivService
 							now = DateTime.Now;
 							now = new DateTime(year1, now.Month, 1);
 							DateTime dateTime4 = now.AddMonths(-1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime4.ToString("yyyy-MM-dd"), "'"));
+							stringBuilder.Append(string.Concat(str, " >= '", dateTime4.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "nextmonth":
@@ -381,14 +381,14 @@ namespace UAWebArchivService
 							now = DateTime.Now;
 							now = new DateTime(year2, now.Month, 1);
 							DateTime dateTime5 = now.AddMonths(1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime5.ToString("yyyy-MM-dd"), "'"));
+							stringBuilder.Append(string.Concat(str, " >= '", dateTime5.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime5.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "thisyear":
 						{
 							now = DateTime.Now;
 							DateTime dateTime6 = new DateTime(now.Year, 1, 1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime6.ToString("yyyy-MM-dd"), "'"));
+							stringBuilder.Append(string.Concat(str, " >= '", dateTime6.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime6.AddYears(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "lastyear":
@@ -396,7 +396,7 @@ namespace UAWebArchivService
 							now = DateTime.Now;
 							now = new DateTime(now.Year, 1, 1);
 							DateTime dateTime7 = now.AddYears(-1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime7.ToString("yyyy-MM-dd"), "'"));
+							stringBuilder.Append(string.Concat(str, " >= '", dateTime7.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "nextyear":
@@ -404,7 +404,7 @@ namespace UAWebArchivService
 							now = DateTime.Now;
 							now = new DateTime(now.Year, 1, 1);
 							DateTime dateTime8 = now.AddYears(1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime8.ToString("yyyy-MM-dd"), "'"));
+							stringBuilder.Append(string.Concat(str, " >= '", dateTime8.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime8.AddYears(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 					}
