@@ -104,6 +104,7 @@ namespace Tests
             Assert.False((bool)columns.Single(c => (string)c["key"] == "FIRMA")["hidden"]);
             Assert.True((bool)columns.Single(c => (string)c["key"] == "ARCHIVAR")["hidden"]);
             Assert.False((bool)columns.Single(c => (string)c["key"] == "FULLNAME")["sortable"]);
+            Assert.Equal(5, (int)Get(user, "ArcSearch/GetColumnProfil?maskName=&filter=")["ArcTotalCount"]);
 
             // page 1 of 2 rows in the standard order (newest first): documents 3 and 2
             var page = Get(user, "ArcSearch/GetData?pageIndex=1&pageSize=2&col_prof=" + mask + "&summaries(UMSATZ)=sum,count");
@@ -129,6 +130,11 @@ namespace Tests
             Doc(aro, "Dritter", new DateTime(2021, 3, 2), 3, "Schmidt");
             Doc(aro, "Vierter", new DateTime(2021, 3, 4), 4, "Weber");
             Doc(other, "Fremd", new DateTime(2021, 3, 2), 5, "Müller GmbH");
+            DateTime month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            Doc(aro, "Vormonat", month.AddMonths(-1), 6, "X");
+            Doc(aro, "Vorjahr", month.AddYears(-1), 7, "X");
+            Doc(aro, "Heute", DateTime.Today, 8, "X");
+            Doc(aro, "Später", month.AddYears(2), 9, "X");
             Func<string, string[]> names = query => Get(user, "ArcSearch/GetData?pageIndex=0&pageSize=10&" + query)["Records"]
                 .Select(r => (string)r["A_NAME"]).OrderBy(n => n).ToArray();
 
@@ -137,6 +143,13 @@ namespace Tests
             Assert.Equal(new[] { "Neu" }, names("col_prof=" + mask + "&filter(FIRMA)=contains(ller)"));
             Assert.Equal(new[] { "Dritter", "Neu" }, names("col_prof=" + mask + "&filter(A_DATUM)=equals(2.3.2021)"));
             Assert.Equal(new[] { "Vierter" }, names("col_prof=" + mask + "&filter(A_DATUM)=equals(4.3.2021) OR equals(5.3.2021)"));
+            // the grid's day filters send the local midnight (here of 2.3.2021) as UTC milliseconds; periods end where they should
+            string q = "col_prof=" + mask + "&filter(A_DATUM)=";
+            Assert.Equal(new[] { "Dritter", "Neu" }, names(q + "on(" + (new DateTime(2021, 3, 1, 23, 0, 0) - new DateTime(1970, 1, 1)).TotalMilliseconds + ")"));
+            Assert.Equal(new[] { "Vormonat" }, names(q + "lastMonth()"));
+            Assert.Contains("Vorjahr", names(q + "lastYear()"));
+            Assert.DoesNotContain("Heute", names(q + "lastYear()"));
+            Assert.DoesNotContain("Später", new[] { "thisMonth()", "nextMonth()", "thisYear()", "nextYear()" }.SelectMany(f => names(q + f)));
 
             // search values: the user's (ANSI Base64 of the client) before the mask's stored ones; older revisions only if asked
             string filter = Base64(new[] { new { _dicKey = "Firma", _dicValue = "Müller*" } });
@@ -185,7 +198,7 @@ namespace Tests
         [Fact]
         public void MasksAreSavedCopiedPublishedAndDeletedByOwnerAndAdmin()
         {
-            string user = User(), admin = User();
+            string user = User(), admin = User(), other = User();
             TestHost.Sql("insert into GRPBEN (GRPNAME, BENKUERZEL) values ('Administratoren', ?)", admin);
             string mask = Id("M"), copy = Id("C"), global = Id("G");
             Func<string, object> definition = owner => new
@@ -206,6 +219,8 @@ namespace Tests
             var header = new { Name = mask, Owner = user };
             Assert.True((bool)post(user, "CopyMask?sNewName=" + copy, header)["ResultObject"]["Result"]);
             Assert.Contains(copy + "/" + user, masks(user));
+            Get(other, "ArcSearch/DeleteSearchMask?sMaskName=" + mask); // a non-admin deletes only his own mask
+            Assert.Contains(mask + "/" + user, masks(user));
 
             // publishing is for admins: under a new name the mask moves to the global owner **
             Assert.Null((string)post(user, "PublishMask?sNewName=" + global, header)["ResultObject"]);
