@@ -215,9 +215,8 @@ where SYS_SUCHTAB.UID_THIS = ?",connection);
                 if (appendedSectionInMask)
                 {
                     // Uses the largest bottom edge (ye) of the main fields, even though the
-                    // variable is named for YA. Max throws on an empty sequence, and the catch
-                    // below turns that into a 500.
-                    maxYaMainPart = fieldbescr.Where(y => y.Appended_Flag == 0).Select(x => x.ye).Max();
+                    // variable is named for YA; 0 when there are no main fields.
+                    maxYaMainPart = fieldbescr.Where(y => y.Appended_Flag == 0).Select(x => x.ye).DefaultIfEmpty(0).Max();
                 }
 
                 // Vertical scale factor for the web form. It matches the 1.2 used for X.
