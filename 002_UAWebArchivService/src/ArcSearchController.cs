@@ -763,6 +763,7 @@ order by NAME
           }
         }
 
+        m_query.Transaction = oativmConnection.BeginTransaction();
         m_query.Parameters.Clear();
         m_query.Parameters.AddWithValue("", searchMaskDefinition.MaskName);
         m_query.Parameters.AddWithValue("", owner);
@@ -805,6 +806,7 @@ order by NAME
           m_query.Parameters.AddWithValue("", si.Pos);
           m_query.ExecuteNonQuery();
         }
+        m_query.Transaction.Commit();
       }
       catch (Exception)
       {
