@@ -304,6 +304,7 @@ namespace UAWebArchivService
       if (string.IsNullOrEmpty(maskName))
       {
         m_result_cols = ArcSearch.GetSystemFields();
+        m_tab_fields = m_result_cols;
       }
       else
       {
@@ -762,6 +763,7 @@ order by NAME
           }
         }
 
+        m_query.Transaction = oativmConnection.BeginTransaction();
         m_query.Parameters.Clear();
         m_query.Parameters.AddWithValue("", searchMaskDefinition.MaskName);
         m_query.Parameters.AddWithValue("", owner);
@@ -804,6 +806,7 @@ order by NAME
           m_query.Parameters.AddWithValue("", si.Pos);
           m_query.ExecuteNonQuery();
         }
+        m_query.Transaction.Commit();
       }
       catch (Exception)
       {
@@ -855,7 +858,7 @@ order by NAME
         }
         else { isAdmin = true; }
         CUASearchMaskHeaderInfo maskheader = CUASearchMask.GetMaskByName(sMaskName, m_Settings.BaseSystemContext.ConContext.ConnStrUD);
-        if (maskheader != null)
+        if (maskheader != null && isAdmin)
         {
           kuerzel = maskheader.Owner;
         }
