@@ -103,7 +103,10 @@ namespace Tests
 
             Assert.Equal(4, Call(alias, $"GetIndexFieldDefinition?sHeftId={wf.Doc}&sKennung={Kennung(alias)}").Count());
             Assert.Equal(4, Call(alias, $"GetIndexFieldDefinition?sHeftId={wf.Doc}&sKennung={Kennung("NOBODY," + alias)}").Count());
-            Assert.Equal(5, Call(alias, $"GetIndexFieldData?sHeftId={wf.Doc}&sKennung={Kennung(alias)}")["WFIndexInfos"].Count());
+            JToken infos = Call(alias, $"GetIndexFieldData?sHeftId={wf.Doc}&sKennung={Kennung(alias)}")["WFIndexInfos"];
+            Assert.Equal(5, infos.Count());
+            Call(alias, "SaveCapIndex/" + wf.Doc, new JObject { ["WFIndexInfos"] = infos });
+            Assert.Empty(Call(wf.B, $"GetIndexFieldDefinition?sHeftId={wf.Doc}&sKennung={Kennung(wf.B)}"));
         }
 
         [Fact]
@@ -119,7 +122,11 @@ namespace Tests
             Assert.Equal("gestartet", (string)before["WfHistoryInfos"][0]["TEXT"]);
             JArray answers = (JArray)before["WFIndexInfos"];
             answers[0]["VALUE"] = "erledigt";
-            JToken saved = Call(wf.B, "SaveCapIndex/" + wf.Doc, new JObject { ["DocIndexInfos"] = JArray.FromObject(new[] { new { DicKey = "Firma", DicValue = "ACME" } }), ["WFIndexInfos"] = answers });
+            var idx = new JObject { ["DocIndexInfos"] = JArray.FromObject(new[] { new { DicKey = "Firma", DicValue = "ACME" } }), ["WFIndexInfos"] = answers };
+            // Another participant posting B's answers does not answer B's steps.
+            Call(wf.A, "SaveCapIndex/" + wf.Doc, idx);
+            Assert.Equal(4, Call(wf.B, $"GetIndexFieldDefinition?sHeftId={wf.Doc}&sKennung={Kennung(wf.B)}").Count());
+            JToken saved = Call(wf.B, "SaveCapIndex/" + wf.Doc, idx);
             Assert.True((bool)saved["Result"], saved.ToString());
 
             JToken after = Call(wf.B, data);
@@ -156,6 +163,8 @@ namespace Tests
             Assert.Equal(new[] { "Firma", "Datum" }, Values(main, "Name"));
             Assert.Equal(new[] { true, false }, main.Select(f => (bool)f["IsPflichtField"]).ToArray());
             Assert.Equal(HttpStatusCode.Unauthorized, Send("OUTSIDER", "GetMainIndexFieldDefinition/" + plain.Doc).StatusCode);
+            Wf bare = NewWorkflow(Id("ARO"));
+            Assert.Empty(Call(bare.B, "GetMainIndexFieldDefinition/" + bare.Doc));
 
             Assert.Equal(new[] { "Umsatz", "Gegenkonto" }, Values(Call(invoice.B, "GetRechnungsErfassungSplitIndexFieldDefinition/" + invoice.Doc), "Name"));
             Assert.Equal(new[] { "Umsatz", "Gegenkonto" }, Values(Call(invoice.B, "GetSplitIndexFieldDefinition/" + invoice.Doc), "TAG"));

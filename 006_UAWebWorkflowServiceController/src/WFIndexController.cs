@@ -757,7 +757,7 @@ order by WFT.POS";
       {
         result.ResultObject = CIndexDataHelper.UpdateIndex(DocId, idx, gSettings.BaseSystemContext);
 
-        string query = "UPDATE WFSTEPS set DF_VALUE = ?, ASK = ?, TIME_STAMP = ? WHERE WF_ID = ? AND DOC_ID = ? AND ASK = 0 AND DF_ID = ? AND KUERZEL=?";
+        string query = "UPDATE WFSTEPS set DF_VALUE = ?, ASK = ?, TIME_STAMP = ? WHERE WF_ID = ? AND DOC_ID = ? AND ASK = 0 AND DF_ID = ? AND KUERZEL=? AND (KUERZEL=? OR KUERZEL IN (select SUBMITTER_ID from WFINVITED_ALIASES where WF_INSTANCEID=? and ALIAS_ID=?))";
 
         using (OdbcConnection con = new OdbcConnection(gSettings.BaseSystemContext.ConContext.ConnStrUD))
         {
@@ -765,7 +765,7 @@ order by WFT.POS";
 
           using (OdbcCommand cmd = new OdbcCommand(query, con))
           {
-            cmd.CommandText = "UPDATE WFSTEPS set DF_VALUE = ?, ASK = ?, TIME_STAMP = ? WHERE WF_ID = ? AND DOC_ID = ? AND ASK = 0 AND DF_ID = ? AND KUERZEL=?";
+            cmd.CommandText = "UPDATE WFSTEPS set DF_VALUE = ?, ASK = ?, TIME_STAMP = ? WHERE WF_ID = ? AND DOC_ID = ? AND ASK = 0 AND DF_ID = ? AND KUERZEL=? AND (KUERZEL=? OR KUERZEL IN (select SUBMITTER_ID from WFINVITED_ALIASES where WF_INSTANCEID=? and ALIAS_ID=?))";
             int ask = 1;
             foreach (var inf in idx.WFIndexInfos)
             {
@@ -777,6 +777,9 @@ order by WFT.POS";
               cmd.Parameters.AddWithValue("", DocId);
               cmd.Parameters.AddWithValue("", inf.FeldID);
               cmd.Parameters.AddWithValue("", inf.sVendorId);
+              cmd.Parameters.AddWithValue("", this.User.Identity.Name);
+              cmd.Parameters.AddWithValue("", inf.sWF_ID);
+              cmd.Parameters.AddWithValue("", this.User.Identity.Name);
               cmd.ExecuteNonQuery();
           }
         }
@@ -802,7 +805,7 @@ order by WFT.POS";
     {
       PrintFunctionInfo.PrintInfo("GetMainIndexFieldDefinition");
       GlobalSettings gSettings = GlobalSettings.GetGlobalSettings();
-      FeldInfo[] feldInfoArr = null;
+      FeldInfo[] feldInfoArr = new FeldInfo[0];
       if (!WebIndexAccess.GetWFIndexAccess(gSettings.BaseSystemContext).Authorize(this.User, sHeftId, OAuthSettings.GetSecretIDBase64()))
       {
         return this.Unauthorized();
