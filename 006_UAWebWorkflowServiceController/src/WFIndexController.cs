@@ -184,8 +184,19 @@ namespace UAWebWorkflowService.Controller
 
           string sErr;
           var client = WorkflowManager.GetApproveService(Server.GetAllByType(WCFServerType.Approve, sqlCon)[0], out sErr);
-          wfIndexInfos = client.GetIndexFieldDataByHeftId(sHeftId, sKennung);
-          WorkflowManager.Disconnect(client);
+          if (!string.IsNullOrWhiteSpace(sErr))
+          {
+            throw new Exception(sErr);
+          }
+
+          try
+          {
+            wfIndexInfos = client.GetIndexFieldDataByHeftId(sHeftId, sKennung);
+          }
+          finally
+          {
+            WorkflowManager.Disconnect(client);
+          }
         }
 
         var indexfielddata = new List<Uniarchiv.UACommon.WFIndexInfo>();

@@ -114,6 +114,7 @@ namespace UAWebWorkflowService.Controller
                                     Task<HttpResponseMessage> response2 = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/GetMessage?clientSession={0}&lastMsgUID=ONLY_NEW", sClientSessionParam));
                                     Task<HttpResponseMessage> response = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/PutMessage?clientSession={0}&message=UPLOAD_REQUEST", sClientSessionParam));
 
+                                    await response;
                                     HttpResponseMessage result = await response2;
 
                                     if (result.IsSuccessStatusCode)
@@ -137,7 +138,7 @@ namespace UAWebWorkflowService.Controller
                             }
                             catch (Exception ex)
                             {
-                                return await Task.FromResult(InternalServerError());
+                                return await Task.FromResult(InternalServerError(ex));
                             }
 
 
