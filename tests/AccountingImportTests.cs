@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Common.Business.Rechnungswesen.AOCBankingTools;
 using Dorrinex.Business.ReWe;
 using Dorrinex.Business.ReWe.Base;
@@ -60,6 +62,14 @@ namespace Tests
             return new AOCPayPalTurnoversProcessor(root, root + "paypal.log", "0").Convert(ref errors);
         }
 
+        private static void InCulture(string name, Action action)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try { action(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         private static string[] ImportFile(string root, string monat)
         {
             string file = root + @"Import\" + new AOCPayPalTurnoversProcessor(root, root + "x.log", "0").GetSHA1String(Konto) + "_" + monat + ".txt";
@@ -106,11 +116,11 @@ namespace Tests
 
             // A later fetch of March is added after the written one, whose lines (with its fee line) stay once;
             // a fetch without dates keeps its columns; a fetch starting in April gets its own file; a file
-            // that is no fetch is left where it is.
+            // that is no fetch is left where it is; the written amounts read back the same under an English culture.
             WriteFetch(root, "b.bin", 2, "", "", 89.65, 108.77, "2024-03-20;Kunde;20;-0,88");
             WriteFetch(root, "c.bin", 3, "2024-04-01T00:00:00Z[UTC]", "2024-04-30T00:00:00Z[UTC]", 108.77, 98.77, "2024-04-02;April;-10;0");
             File.WriteAllBytes(root + @"Orgabrufe PayPal\kaputt.bin", new byte[] { 0x0F, 0x01 });
-            Assert.True(Merge(root, out errors));
+            InCulture("en-US", () => Assert.True(Merge(root, out errors)));
             string[] march = ImportFile(root, "032024");
             Assert.Equal(first, march.Take(4));
             Assert.Equal(8, march.Length);
@@ -123,6 +133,14 @@ namespace Tests
             WriteFetch(root, "d.bin", 4, "2024-03-25T00:00:00Z[UTC]", "2024-03-31T00:00:00Z[UTC]", 108.77, 108.77, "2024-03-26;Null;0;0");
             Assert.True(Merge(root, out errors));
             Assert.Equal(march, ImportFile(root, "032024").Take(8));
+
+            // An original whose older backup of the same name cannot be overwritten stays; a file whose first fetch is number 0 is read back.
+            WriteFetch(root, "a.bin", 0, "", "", 0, 0, "2024-05-02;Mai;-10;0");
+            using (File.Open(root + @"Sicherung\a.bin", FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.True(Merge(root, out errors));
+            Assert.Contains("konnte nicht nach", errors);
+            Assert.True(File.Exists(root + @"Orgabrufe PayPal\a.bin"));
+            Assert.True(Merge(root, out errors));
         }
 
         private static string[] RzLines(params string[] lines)
@@ -147,7 +165,8 @@ namespace Tests
                 "02.04.2024;02.04.2024;Kunde;20,00;EUR;Gutschrift;U2;AB1;051;Gutschrift;5;1010,15",
                 "zu kurz"), Encoding.GetEncoding(1252));
 
-            new AOCRZUmsatzConverter(folder + "rz.csv", folder + "out", folder + "rz.log").Convert();
+            // The German amounts are read as such under an English culture too.
+            InCulture("en-US", () => new AOCRZUmsatzConverter(folder + "rz.csv", folder + "out", folder + "rz.log").Convert());
 
             Assert.Equal(new[] { "DE02120300000000202051_032024_5.proto", "DE02120300000000202051_032024_5.xml",
                                  "DE02120300000000202051_042024_5.proto", "DE02120300000000202051_042024_5.xml" },

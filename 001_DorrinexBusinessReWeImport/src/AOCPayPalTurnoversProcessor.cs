@@ -649,23 +649,28 @@ namespace Dorrinex.Business.ReWe.Import
                 string fallback = this._payPalTurnoversRootPath;
                 fallback += @"Orgabrufe PayPal\";
                 outputFullPath = outputFullPath.Replace(fallback, "");
+                Exception copyError = null;
                 try
                 {
                     // The copy overwrites an existing backup of the same name.
                     File.Copy(filePath, outputFullPath, true);
                 }
+                catch (Exception ex)
+                {
+                    copyError = ex;
+                }
                 finally
                 {
-                    // The original is deleted only when the backup file exists. Leaving it in the
+                    // The original is deleted only when the copy succeeded. Leaving it in the
                     // originals folder would import its turnovers a second time on the next run,
                     // which is why the error message asks for a manual move.
-                    if (File.Exists(outputFullPath))
+                    if (copyError == null)
                     {
                         File.Delete(filePath);
                     }
                     else
                     {
-                        this._tracer.TraceError("Die Abrufdatei " + filePath + " konnte nicht nach " + outputFullPath + " verschoben werden, stellen Sie sicher, dass die Datei vor dem erneuten Aufruf des PayPal-Imports verschoben wird!");
+                        this._tracer.TraceError(copyError, "Die Abrufdatei " + filePath + " konnte nicht nach " + outputFullPath + " verschoben werden, stellen Sie sicher, dass die Datei vor dem erneuten Aufruf des PayPal-Imports verschoben wird!");
                     }
                 }
             }
