@@ -116,7 +116,7 @@ namespace Dorrinex.Business.ReWe.Import
                             double betrag = 0;
                             // If the amount cannot be parsed it stays 0 and the line is still
                             // imported.
-                            Double.TryParse(betragString, out betrag);
+                            Double.TryParse(betragString, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out betrag);
 
                             string strBuchungsdatum = tokens[_fieldConfiguration.GetFieldPosition("Buchungsdatum")];
                             _tracer.TraceInfo("Buchungsdatum wurde von Stelle " + _fieldConfiguration.GetFieldPosition("Buchungsdatum") + " gelesen.");
@@ -179,7 +179,7 @@ namespace Dorrinex.Business.ReWe.Import
                                 {
                                     // An unparsable balance becomes 0.
                                     double _saldo = 0;
-                                    Double.TryParse(oldSaldo, out _saldo);
+                                    Double.TryParse(oldSaldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out _saldo);
                                     bankkontoUmsaetze.bankkontoAbruf.endsaldo = _saldo;
                                     bankkontoUmsaetze.bankkontoAbruf.hasEndsaldo = true;
                                     bankkontoUmsaetze.bankkontoAbruf.datumBisUtc = oldDate.ToString(TIMESTAMPFORMAT);
@@ -196,7 +196,7 @@ namespace Dorrinex.Business.ReWe.Import
                                 double _anfangssaldo = 0;
                                 // The opening balance is the balance column of the first line of
                                 // the group, whether that is a balance row or a transaction.
-                                Double.TryParse(saldo, out _anfangssaldo);
+                                Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out _anfangssaldo);
                                 bankkontoAbruf.anfangssaldo = _anfangssaldo;
                                 bankkontoAbruf.datumVonUtc = curDate.ToString(TIMESTAMPFORMAT);
                                 bankkontoAbruf.hasAnfangssaldo = true;
@@ -257,7 +257,7 @@ namespace Dorrinex.Business.ReWe.Import
                                 newUmsatz.waehrungskuerzel = waehrungsKuerzel;
 
                                 double saldo1 = 0;
-                                Double.TryParse(saldo, out saldo1);
+                                Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out saldo1);
                                 newUmsatz.saldo = saldo1;
                                 newUmsatz.hasSaldo = true;
 
@@ -282,7 +282,7 @@ namespace Dorrinex.Business.ReWe.Import
                     if (bankkontoUmsaetze != null)
                     {
                         double _saldo = 0;
-                        Double.TryParse(saldo, out _saldo);
+                        Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out _saldo);
                         bankkontoUmsaetze.bankkontoAbruf.endsaldo = _saldo;
                         bankkontoUmsaetze.bankkontoAbruf.hasEndsaldo = true;                        
                         bankkontoUmsaetze.bankkontoAbruf.datumBisUtc = curDate.ToString(TIMESTAMPFORMAT);
