@@ -277,7 +277,7 @@ namespace Dorrinex.Business.ReWe.Import
                                             // Column 13 is filled only on ANFANGSSALDO and
                                             // ENDSALDO lines. On turnover lines TryParse fails and
                                             // leaves balance at 0.
-                                            double.TryParse(parts[13], out balance);
+                                            double.TryParse(parts[13], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
 
                                             int.TryParse(parts[3], out fetch);
                                             // A new fetch starts whenever the fetch number changes
@@ -318,7 +318,7 @@ namespace Dorrinex.Business.ReWe.Import
                                             {
                                                 PayPalTurnover payPalTurnover = new PayPalTurnover();
                                                 double amount = 0;
-                                                double.TryParse(parts[5], out amount);
+                                                double.TryParse(parts[5], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out amount);
                                                 payPalTurnover.amount = amount;
                                                 if (parts[1].Length > 0)
                                                 {
