@@ -280,11 +280,11 @@ namespace Dorrinex.Business.ReWe.Import
                                             double.TryParse(parts[13], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
 
                                             int.TryParse(parts[3], out fetch);
-                                            // A new fetch starts whenever the fetch number changes
+                                            // A new fetch starts on the first line and whenever the fetch number changes
                                             // from the previous line. Lines of one fetch are
                                             // therefore expected to be contiguous, which holds for
                                             // files this class writes after sorting.
-                                            if (fetch != fetchCheck)
+                                            if (payPalTurnovers == null || fetch != fetchCheck)
                                             {
                                                 payPalTurnovers = new PayPalTurnovers();
                                                 payPalTurnovers.bankaccount = new BankAccount();
