@@ -169,7 +169,7 @@ namespace Dorrinex.Business.ReWe.Import
                 result = AnalyzeExistingFiles();
                 if (result)
                 {
-                    WriteFiles();
+                    result = WriteFiles();
                 }
             }
             else
