@@ -180,6 +180,8 @@ namespace Dorrinex.Business.ReWe.Import
         {
             try
             {
+                // Rows of an earlier call are dropped first, so a failed read returns none.
+                _resultDataSet.AuszugTable.Clear();
                 // The container reads the statement file itself; the table is filled only once it
                 // reports ReadyForDruck.
                 KontierungsContainer.FillDataListFromFile(MdNr, File, ConfigFile, FibuKontoNr);
@@ -190,7 +192,7 @@ namespace Dorrinex.Business.ReWe.Import
             {
                 Static.Trace.TraceInformation("Could not GetAuszugDataSet.\n" + ex);
             }
-            // Returned even after an error, so it may hold rows from an earlier call or none.
+            // Returned even after an error, then without rows.
             return _resultDataSet;
         }
 
