@@ -169,7 +169,7 @@ namespace Dorrinex.Business.ReWe.Import
                 result = AnalyzeExistingFiles();
                 if (result)
                 {
-                    WriteFiles();
+                    result = WriteFiles();
                 }
             }
             else
@@ -277,14 +277,14 @@ namespace Dorrinex.Business.ReWe.Import
                                             // Column 13 is filled only on ANFANGSSALDO and
                                             // ENDSALDO lines. On turnover lines TryParse fails and
                                             // leaves balance at 0.
-                                            double.TryParse(parts[13], out balance);
+                                            double.TryParse(parts[13], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
 
                                             int.TryParse(parts[3], out fetch);
-                                            // A new fetch starts whenever the fetch number changes
+                                            // A new fetch starts on the first line and whenever the fetch number changes
                                             // from the previous line. Lines of one fetch are
                                             // therefore expected to be contiguous, which holds for
                                             // files this class writes after sorting.
-                                            if (fetch != fetchCheck)
+                                            if (payPalTurnovers == null || fetch != fetchCheck)
                                             {
                                                 payPalTurnovers = new PayPalTurnovers();
                                                 payPalTurnovers.bankaccount = new BankAccount();
@@ -318,7 +318,7 @@ namespace Dorrinex.Business.ReWe.Import
                                             {
                                                 PayPalTurnover payPalTurnover = new PayPalTurnover();
                                                 double amount = 0;
-                                                double.TryParse(parts[5], out amount);
+                                                double.TryParse(parts[5], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out amount);
                                                 payPalTurnover.amount = amount;
                                                 if (parts[1].Length > 0)
                                                 {
@@ -649,23 +649,28 @@ namespace Dorrinex.Business.ReWe.Import
                 string fallback = this._payPalTurnoversRootPath;
                 fallback += @"Orgabrufe PayPal\";
                 outputFullPath = outputFullPath.Replace(fallback, "");
+                Exception copyError = null;
                 try
                 {
                     // The copy overwrites an existing backup of the same name.
                     File.Copy(filePath, outputFullPath, true);
                 }
+                catch (Exception ex)
+                {
+                    copyError = ex;
+                }
                 finally
                 {
-                    // The original is deleted only when the backup file exists. Leaving it in the
+                    // The original is deleted only when the copy succeeded. Leaving it in the
                     // originals folder would import its turnovers a second time on the next run,
                     // which is why the error message asks for a manual move.
-                    if (File.Exists(outputFullPath))
+                    if (copyError == null)
                     {
                         File.Delete(filePath);
                     }
                     else
                     {
-                        this._tracer.TraceError("Die Abrufdatei " + filePath + " konnte nicht nach " + outputFullPath + " verschoben werden, stellen Sie sicher, dass die Datei vor dem erneuten Aufruf des PayPal-Imports verschoben wird!");
+                        this._tracer.TraceError(copyError, "Die Abrufdatei " + filePath + " konnte nicht nach " + outputFullPath + " verschoben werden, stellen Sie sicher, dass die Datei vor dem erneuten Aufruf des PayPal-Imports verschoben wird!");
                     }
                 }
             }
