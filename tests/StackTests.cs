@@ -254,6 +254,7 @@ namespace Tests
             Assert.True((bool)Get("renamenode?sUID=" + ids[1] + "&sNewName=Rechnung&sNodeType=HEFTUNG"));
             Assert.True((bool)Get("renamenode?sUID=" + ids[3] + "&sNewName=Seite%20A&sNodeType=SEITE"));
             Assert.False((bool)Get("renamenode?sUID=" + _stack + "&sNewName=X&sNodeType=STAPEL"));
+            Assert.False((bool)Get("renamenode?sUID=" + f3 + "&sNewName=" + new string('x', 101) + "&sNodeType=MAPPE"));
             Assert.Equal(new[] { "Eingang März@3", "Rechnung@1" }, new[] { Pos("SYS_MAPPEN", f3), Pos("SYS_DMS_HEFT", ids[1]) });
             Assert.Equal("Seite A", Tree(ids[0])[1][4]);
 
