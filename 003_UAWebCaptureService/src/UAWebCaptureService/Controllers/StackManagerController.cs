@@ -1088,11 +1088,12 @@ namespace UAWebCaptureService.Controllers
                         first = false;
                 }
 
+                bool bRes = true;
                 for (int i = 0; i < movingMultiRequest.MovingParameters.Length; i++)
                 {
-                    bool bRes = capStackAccess.MoveNode(movingMultiRequest.MovingParameters[i], movingMultiRequest.NodeType);
+                    bRes &= capStackAccess.MoveNode(movingMultiRequest.MovingParameters[i], movingMultiRequest.NodeType);
                 }
-                obsRes.ResultObject = true;
+                obsRes.ResultObject = bRes;
                 obsRes.Error = null;
                 return Ok(obsRes);
             }
