@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -107,6 +108,7 @@ namespace Tests
             Assert.Equal("Es konnten keine Wareneingänge gefunden werden!", (string)none["Error"]["ErrorMsg"]);
 
             Assert.Equal(new[] { "WK1", "WK3" }, Values(Call("WKU", "api/cap/wareneingang/getbyheftid?sHeftID=WKDOC1")["ResultObjectCollection"], "ID"));
+            Assert.Equal("{\"Result\":false,\"ErrorMsg\":\"x\"}", JsonConvert.SerializeObject(new UAWebCaptureService.Models.Wareneingang.WebBoolResult(false, "x")));
         }
 
         [Fact]
@@ -121,6 +123,8 @@ namespace Tests
             Assert.Equal("MANDANTEN:00004711:RECHNUNGEN", (string)invoice[1]["ARO"]);
             Assert.Equal(new[] { "Firma", "Datum" }, Values(Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[1])["ResultObject"], "Name"));
             Assert.Equal(HttpStatusCode.Unauthorized, Send("OTHER", "api/cap/CapIndex/GetIndexFieldDefinition/" + docs[1]).StatusCode);
+            TestHost.Sql("insert into SYS_DMS_HEFT (ID, MAPPEN_ID, NAME, POS, ZIELARO) values ('IDU_LE', 'IDU_M', 'Leer', 3, 'IDU_LEER')");
+            Assert.Empty(Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/IDU_LE")["ResultObject"]);
 
             // The layout file (in the synchronised definition data) decides order, labels and places; its SH entry widens Umsatz, " Splitt" entries are left out.
             string folder = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings().BaseSystemContext.Dirs.DEF_SYNC;
@@ -137,6 +141,7 @@ namespace Tests
                 Assert.Equal(new[] { "Konto", "Bruttobetrag" }, Values(custom, "Label"));
                 Assert.Equal(new[] { 10, 260, 30 }, new[] { (int)custom[0]["XA"], (int)custom[1]["XE"], (int)custom[1]["YA"] });
                 Assert.Equal(new[] { "Umsatz" }, Values(Call("IDU", "api/cap/CapIndex/GetSplitIndexFieldDefinition/" + docs[0])["ResultObject"], "TAG"));
+                Assert.Empty(Call("IDU", "api/cap/CapIndex/GetIndexFieldDefinition/IDU_LE")["ResultObject"]);
             }
             finally
             {
@@ -243,6 +248,19 @@ namespace Tests
 
             JToken rest = Call("CSU", "api/cap/CapIndex/CalcSumRest?mainBrutto=119,00", new[] { new { BRUTTO = 50.0 }, new { BRUTTO = -1.0 } });
             Assert.Equal(new[] { "S", "70,00" }, new[] { (string)rest["SH"], (string)rest["Umsatz"] });
+
+            // A server thread with another culture than the configured (German) one: 119.00 is gross, its net 100.
+            JObject english = (JObject)SplitInput("119.00", "S");
+            english["mainBrutto"] = "119.00";
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                Assert.Equal(100.0, (double)Call("CSU", path, english)["ResultObject"]["NETTO"]);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             JObject noText = (JObject)SplitInput("1,00", "S");
             noText.Remove("sys_string_05");

@@ -70,11 +70,11 @@ namespace UAWebCaptureService.Controller
 
                 string init_width = "120px";
 
-                // The lookup result is used without a null check, so a missing mask for the chosen
-                // name fails here.
-                fibuMask.Felder = Feld.OrderByMaskPosition(fibuMask.Felder);
+                // A missing mask for the chosen name gives no columns.
+                if (fibuMask != null)
+                    fibuMask.Felder = Feld.OrderByMaskPosition(fibuMask.Felder);
 
-                if (fibuMask.Felder.Length > 0)
+                if (fibuMask != null && fibuMask.Felder.Length > 0)
                 {
                     DynamicColumnDefinition splitIdColumnDefinition = new DynamicColumnDefinition();
                     splitIdColumnDefinition.header = "BU_SLPIT_GUID";
@@ -424,7 +424,7 @@ namespace UAWebCaptureService.Controller
                     // and 100.004 becomes (Int32)(10000.9) / 100 = 100.00. A negative amount from
                     // the client would round toward zero rather than away from it.
                     nettoD = (Int32)(nettoD * 100 + 0.5) / 100.0;
-                    if (!double.TryParse(nettoD.ToString("F02", ci), out nettoD))
+                    if (!double.TryParse(nettoD.ToString("F02", ci), NumberStyles.Float, ci, out nettoD))
                         nettoD = 0.0;
                 }
                 else
@@ -433,9 +433,8 @@ namespace UAWebCaptureService.Controller
                     bruttoD = nettoD * mwstFaktor;
                     bruttoD = (Int32)(bruttoD * 100 + 0.5) / 100.0;
                     // This parse and format pair uses the current thread culture on both sides, so
-                    // the value survives it unchanged. The net branch above formats with the
-                    // system culture but parses with the thread culture. If the two differ in
-                    // decimal separator, the parse can fail and set the amount to 0.
+                    // the value survives it unchanged. The net branch above formats and parses
+                    // with the system culture.
                     if (!double.TryParse(bruttoD.ToString("F02"), out bruttoD))
                         bruttoD = 0.0;
                 }
@@ -800,7 +799,7 @@ namespace UAWebCaptureService.Controller
         public IHttpActionResult GetIndexFieldDefinition(String sHeftId)
         {
             GlobalSettings settings = GlobalSettings.GetGlobalSettings();
-            FeldInfo[] felderInfoArray = null;
+            FeldInfo[] felderInfoArray = new FeldInfo[0];
             
             if (!WebIndexAccess.GetCapIndexAccess(settings.BaseSystemContext).Authorize(User, sHeftId, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized();
@@ -910,8 +909,8 @@ namespace UAWebCaptureService.Controller
                             foreach (var fieldConfig in fieldsFromFile)
                             {
                                 string fieldName = fieldConfig.Name;
-                                // felderInfoArray stays null for a non-invoice folder without
-                                // fields or when the mask is missing, and then this lookup throws.
+                                // felderInfoArray stays empty for a non-invoice folder without
+                                // fields or when the mask is missing, and then nothing is found.
                                 FeldInfo fields = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
 
                                 if (fields == null)

@@ -9,7 +9,9 @@ namespace UAWebCaptureService.Models.Wareneingang
     [DataContract]
     public class WebBoolResult
     {
+        [DataMember]
         public bool Result { get; set; }
+        [DataMember]
         public string ErrorMsg { get; set; }
 
         /// <summary>
