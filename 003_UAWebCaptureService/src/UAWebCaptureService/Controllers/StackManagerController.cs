@@ -282,17 +282,17 @@ namespace UAWebCaptureService.Controllers
 
             CustomMultipartFormDataStreamProvider streamProvider = new CustomMultipartFormDataStreamProvider(sTempPath);
 
-            await Request.Content.ReadAsMultipartAsync(streamProvider);
-
-            List<FileInfo> lstFiles = new List<FileInfo>();
-
-            foreach (MultipartFileData eachFile in streamProvider.FileData)
-            {
-                lstFiles.Add(new FileInfo(eachFile.LocalFileName));
-            }
-
             try
             {
+                await Request.Content.ReadAsMultipartAsync(streamProvider);
+
+                List<FileInfo> lstFiles = new List<FileInfo>();
+
+                foreach (MultipartFileData eachFile in streamProvider.FileData)
+                {
+                    lstFiles.Add(new FileInfo(eachFile.LocalFileName));
+                }
+
                 obsRes.ResultObjectCollection = capStackAccess.AddNewFiles(sDestID, lstFiles, (NodeType)addFileDestination);
                 obsRes.Error = null;
             }
