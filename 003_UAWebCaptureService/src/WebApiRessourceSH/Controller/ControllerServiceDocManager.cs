@@ -17,8 +17,7 @@ namespace WebApiRessourceSH.Controller
         {
             List<string> lstDOcPath = new List<string>();
             OdbcDataReader msR = null;
-            // Any database error ends reading, and the ids collected up to that point are
-            // returned, possibly none.
+            // Any database error is handed on to the caller; the reader is closed either way.
             try
             {
                 OdbcCommand pageCommand =
@@ -35,7 +34,12 @@ namespace WebApiRessourceSH.Controller
             }
             catch
             {
-                // ignored
+                throw;
+            }
+            finally
+            {
+                if (msR != null)
+                    msR.Close();
             }
 
             return lstDOcPath.ToArray();
