@@ -282,17 +282,17 @@ namespace UAWebCaptureService.Controllers
 
             CustomMultipartFormDataStreamProvider streamProvider = new CustomMultipartFormDataStreamProvider(sTempPath);
 
-            await Request.Content.ReadAsMultipartAsync(streamProvider);
-
-            List<FileInfo> lstFiles = new List<FileInfo>();
-
-            foreach (MultipartFileData eachFile in streamProvider.FileData)
-            {
-                lstFiles.Add(new FileInfo(eachFile.LocalFileName));
-            }
-
             try
             {
+                await Request.Content.ReadAsMultipartAsync(streamProvider);
+
+                List<FileInfo> lstFiles = new List<FileInfo>();
+
+                foreach (MultipartFileData eachFile in streamProvider.FileData)
+                {
+                    lstFiles.Add(new FileInfo(eachFile.LocalFileName));
+                }
+
                 obsRes.ResultObjectCollection = capStackAccess.AddNewFiles(sDestID, lstFiles, (NodeType)addFileDestination);
                 obsRes.Error = null;
             }
@@ -1088,11 +1088,12 @@ namespace UAWebCaptureService.Controllers
                         first = false;
                 }
 
+                bool bRes = true;
                 for (int i = 0; i < movingMultiRequest.MovingParameters.Length; i++)
                 {
-                    bool bRes = capStackAccess.MoveNode(movingMultiRequest.MovingParameters[i], movingMultiRequest.NodeType);
+                    bRes &= capStackAccess.MoveNode(movingMultiRequest.MovingParameters[i], movingMultiRequest.NodeType);
                 }
-                obsRes.ResultObject = true;
+                obsRes.ResultObject = bRes;
                 obsRes.Error = null;
                 return Ok(obsRes);
             }
