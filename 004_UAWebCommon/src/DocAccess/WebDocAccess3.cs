@@ -43,8 +43,11 @@ namespace UAWebCommon.DocAccess
             if (imgData == null)
                 return new ExtractDataImageResult();
             var base64image = FixBase64ForImage(imgData.base64Image);
-            Bitmap image = new Bitmap(Image.FromStream(new MemoryStream(Convert.FromBase64String(base64image))));
-            ExtractData extractData = this.ExtractDataImage(image, imgData.dewarpRect, imgData.ceateOverlayImage, imgData.dewarpImage, (IMAGE_COLOR_MODE)imgData.imageColorMode);
+            ExtractData extractData;
+            using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(base64image)))
+            using (Image decoded = Image.FromStream(stream))
+            using (Bitmap image = new Bitmap(decoded))
+                extractData = this.ExtractDataImage(image, imgData.dewarpRect, imgData.ceateOverlayImage, imgData.dewarpImage, (IMAGE_COLOR_MODE)imgData.imageColorMode);
 
             ExtractDataImageResult result = new ExtractDataImageResult();
 
