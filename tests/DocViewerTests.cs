@@ -135,10 +135,15 @@ namespace Tests
             Assert.Equal(new Size(800, 500), ImageSize(FromDataUrl(page["DOC"], PNG)));
             Assert.Equal("Rechnung 4711\nSeite 2\n", Encoding.UTF8.GetString(FromDataUrl(page["FULLTEXT"], TEXT)));
 
+            // The page files fetched for the stream and an OCR zone leave no temp folder behind
+            string tmp = GlobalSettings.GetValue<string>("FILE_TMP_FOLDER");
+            int folders = Directory.GetDirectories(tmp).Length;
             var stream = client.GetAsync($"api/cap/CapDocViewer/StreamDocItem?docUID={doc.Id}&pageUID={doc.Pages[0]}").Result;
             Assert.Equal("application/octet-stream", stream.Content.Headers.ContentType.MediaType);
             Assert.Equal("scan1.tif", stream.Content.Headers.ContentDisposition.FileName);
             Assert.Equal(doc.Images[0], stream.Content.ReadAsByteArrayAsync().Result);
+            Post(client, "CapDocViewer/ExtractOCRTextFromPage", new { PageUID = doc.Pages[0], X = 0, Y = 0, Width = 600, Height = 800 });
+            Assert.Equal(folders, Directory.GetDirectories(tmp).Length);
         }
 
         [Fact]

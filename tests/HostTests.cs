@@ -15,6 +15,19 @@ namespace UAWebArchivService.TestProbe
         {
             return User.Identity.Name;
         }
+
+        [Route("api/arc/probe/unwritable")]
+        public Unwritable GetUnwritable()
+        {
+            return new Unwritable();
+        }
+    }
+
+    /// <summary>A result whose writing fails after the action, in the pipeline.</summary>
+    public class Unwritable
+    {
+        public static readonly string Marker = System.Guid.NewGuid().ToString();
+        public string Text { get { throw new System.InvalidOperationException(Marker); } }
     }
 }
 
@@ -53,6 +66,13 @@ namespace Tests
             Assert.Equal(HttpStatusCode.Unauthorized, Get(TestHost.Token("ABC", minutes: -5)).StatusCode);
             string token = TestHost.Token("ABC");
             Assert.Equal(HttpStatusCode.Unauthorized, Get(token.Substring(0, token.Length - 2) + "xx").StatusCode);
+        }
+
+        [Fact]
+        public void PipelineAnswersAFailureWithServerErrorAndLogsIt()
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, TestHost.Client("URL_ARCHIV_SERVICE", TestHost.Token("ABC")).GetAsync("api/arc/probe/unwritable").Result.StatusCode);
+            Assert.Contains(UAWebArchivService.TestProbe.Unwritable.Marker, System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "UAWebOwinMiddleware.log")));
         }
 
         [Fact]

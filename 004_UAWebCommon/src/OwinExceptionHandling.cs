@@ -38,12 +38,14 @@ namespace UAWebCommon
         {
             try
             {
-                // Exceptions from later middleware are swallowed here, so the request ends without
-                // the exception reaching the host.
+                // Exceptions from later middleware are logged here and passed on to the host, which
+                // answers the request with a server error.
                 await Next.Invoke(context);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogPool.Get(ProductName.UAWebOwinMiddleware, "").WriteLogEntry(LogEntryType.Error, "Unhandled-Owin-Exception: " + ex.ToString());
+                throw;
             }
         }
     }
