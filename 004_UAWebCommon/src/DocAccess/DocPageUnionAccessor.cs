@@ -198,10 +198,11 @@ namespace UAWebCommon.DocAccess
                         do
                         {
                             var nSeite = Convert.ToInt16(reader["SEITE"].ToString());
-                            // When all pages are requested, a row whose SEITE is one past the
-                            // current page closes the current union and starts the next one. Rows
-                            // 1,1,2,2 therefore give two unions.
-                            if (_PageIndex == 0 && nPageAdd + 1 == nSeite && nPageAdd >= 0)
+                            // When all pages are requested, a row whose SEITE is past the current
+                            // page closes the current union and starts the next one, with an empty
+                            // union for each page between that has no rows. Rows 1,1,2,2 therefore
+                            // give two unions, rows 1,3 three.
+                            while (_PageIndex == 0 && nPageAdd < nSeite && nPageAdd >= 0)
                             {
                                 nPageAdd++;
                                 pageList.Add(page_union);
