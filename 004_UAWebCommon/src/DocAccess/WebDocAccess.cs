@@ -281,21 +281,26 @@ namespace UAWebCommon.DocAccess
         public System.IO.FileInfo GetDocumentItem(int pageIndex)
         {
             _pageUnionAccessor.SetDocPageAccess(pageIndex);
-            return GetDocumentItem(_pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            return GetDocumentItem(_pageUnionAccessor, out sTmpFileDir, true, false, false, false);
         }
         public System.IO.FileInfo GetDocumentItem(string pageUID)
         {
             _pageUnionAccessor.SetDocPageAccess(pageUID);
-            return GetDocumentItem(_pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            return GetDocumentItem(_pageUnionAccessor, out sTmpFileDir, true, false, false, false);
         }
 
         #region get doc files
 
-        private System.IO.FileInfo GetDocumentItem(DocPageUnionAccessor docPageUnionAccessor, bool bDocDir = true, bool bVTDir = false, bool bThmbDir = false, bool bAnnoDir = false)
+        /// <summary>
+        /// The file lies in the new temp folder sTmpFileDir, which the caller deletes when it no longer needs the file.
+        /// </summary>
+        private System.IO.FileInfo GetDocumentItem(DocPageUnionAccessor docPageUnionAccessor, out string sTmpFileDir, bool bDocDir = true, bool bVTDir = false, bool bThmbDir = false, bool bAnnoDir = false)
         {
             this.ThrowIfNotAuthorized(true, false);
 
-            String sTmpFileDir = CreateTmpFolder();
+            sTmpFileDir = CreateTmpFolder();
 
             PAGE_UNION_EXT[] pages;
             ReadDocPageResult readPageUnionResult = this.ReadDocPages(out pages, docPageUnionAccessor, sTmpFileDir, bDocDir, bVTDir, bThmbDir, bAnnoDir);
@@ -319,6 +324,17 @@ namespace UAWebCommon.DocAccess
             string sTmpFileDir = System.IO.Path.Combine(GlobalSettings.GetValue<string>("FILE_TMP_FOLDER"), Guid.NewGuid().ToString());
             System.IO.Directory.CreateDirectory(sTmpFileDir);
             return sTmpFileDir;
+        }
+
+        private static void DeleteTmpFolder(string sTmpFileDir)
+        {
+            try
+            {
+                Directory.Delete(sTmpFileDir, true);
+            }
+            catch
+            {
+            }
         }
 
         private DOC_PAGE_BASE64 GetDocumentPageItems(DocPageUnionAccessor pageUnionAccessor, bool bDocDir, bool bVTDir, bool bThmbDir, bool bAnnoDir)
@@ -541,7 +557,8 @@ namespace UAWebCommon.DocAccess
         private System.Net.Http.HttpResponseMessage StreamDocItem(DocPageUnionAccessor pageUnionAccessor, System.Net.Http.HttpResponseMessage response)
         {
 
-            FileInfo fi = GetDocumentItem(pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            FileInfo fi = GetDocumentItem(pageUnionAccessor, out sTmpFileDir, true, false, false, false);
             response.Content = new PushStreamContent(async (outputStream, content, context) =>
             {
                 try
@@ -562,6 +579,7 @@ namespace UAWebCommon.DocAccess
                 }
                 finally
                 {
+                    DeleteTmpFolder(sTmpFileDir);
                     outputStream.Close();
                 }
             });
@@ -647,10 +665,12 @@ namespace UAWebCommon.DocAccess
 
             // Get FileInfo
             this._pageUnionAccessor.SetDocPageAccess(pageUID);
-            System.IO.FileInfo fi = GetDocumentItem(this._pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            System.IO.FileInfo fi = GetDocumentItem(this._pageUnionAccessor, out sTmpFileDir, true, false, false, false);
 
             //// Read File and render from operation stack
             byte[] imgBytes = ImageHelper.RenderImageOperation(fi, operationStack, GdPicture.DocumentFormat.DocumentPNG);
+            DeleteTmpFolder(sTmpFileDir);
 
             return new FILE_ITEM_BASE64
             {
@@ -666,15 +686,20 @@ namespace UAWebCommon.DocAccess
 
             // Get FileInfo
             this._pageUnionAccessor.SetDocPageAccess(pageUID);
-            System.IO.FileInfo fullfi = GetDocumentItem(this._pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            System.IO.FileInfo fullfi = GetDocumentItem(this._pageUnionAccessor, out sTmpFileDir, true, false, false, false);
 
             if (!fullfi.Extension.ToUpper().EndsWith("TIF"))
+            {
+                DeleteTmpFolder(sTmpFileDir);
                 throw new Exception(String.Format("Das Dokument hat die Dateiendung '{0}'. Es wurde eine TIF-Datei erwartet.", fullfi.Extension));
+            }
 
             UA_BYTEFILE tifFile = new UA_BYTEFILE();
 
             //// Read File and render from operation stack
             tifFile.FileBytes = ImageHelper.RenderImageOperation(fullfi, operationStack, GdPicture.DocumentFormat.DocumentTIFF);
+            DeleteTmpFolder(sTmpFileDir);
             tifFile.Extension = "tif";
             tifFile.Name = fullfi.Name;
 
@@ -694,11 +719,16 @@ namespace UAWebCommon.DocAccess
             _pageUnionAccessor.SetDocPageAccess(zone.PageUID);
             OcrTextExtractionResult result = new OcrTextExtractionResult();
             result.PageUID = zone.PageUID;
-            System.IO.FileInfo fi = GetDocumentItem(_pageUnionAccessor, /*bDocDir:*/false, /*bVTDir:*/true, /*bThmbDir:*/false, /*bAnnoDir:*/false);
+            string sTmpFileDir;
+            System.IO.FileInfo fi = GetDocumentItem(_pageUnionAccessor, out sTmpFileDir, /*bDocDir:*/false, /*bVTDir:*/true, /*bThmbDir:*/false, /*bAnnoDir:*/false);
             if (fi == null)
+            {
+                DeleteTmpFolder(sTmpFileDir);
                 return null; ;
+            }
             var sb = new StringBuilder(256);
             CHelpers.GetTextFromRectangle(fi.FullName, null, zone.X, zone.Y, zone.Width, zone.Height, sb, 255);
+            DeleteTmpFolder(sTmpFileDir);
             result.Text = sb.ToString().Trim();
             return result;
         }
