@@ -559,6 +559,12 @@ namespace UAWebCommon.DocAccess
 
             string sTmpFileDir;
             FileInfo fi = GetDocumentItem(pageUnionAccessor, out sTmpFileDir, true, false, false, false);
+            if (fi == null)
+            {
+                DeleteTmpFolder(sTmpFileDir);
+                response.StatusCode = HttpStatusCode.NotFound;
+                return response;
+            }
             response.Content = new PushStreamContent(async (outputStream, content, context) =>
             {
                 try
