@@ -455,9 +455,10 @@ namespace UAWebCommon.DocAccess
             int iAllConvertedPages = this.GetAllPageCount();
             var l_pPages = new List<PAGE_UNION>();
             string fullPath = null;
+            string sTmpFileDir = null;
             try
             {
-                string sTmpFileDir = CreateTmpFolder();
+                sTmpFileDir = CreateTmpFolder();
                 for (int iSeite = 0; iSeite < iAllConvertedPages; iSeite++)
                 {
                     _pageUnionAccessor.SetDocPageAccess(iSeite + 1);
@@ -485,9 +486,12 @@ namespace UAWebCommon.DocAccess
                         }
                     });
                 }
+                else
+                    DeleteTmpFolder(sTmpFileDir);
             }
             catch (Exception)
             {
+                DeleteTmpFolder(sTmpFileDir);
             }
             return result;
         }
