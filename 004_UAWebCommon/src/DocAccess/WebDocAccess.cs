@@ -192,6 +192,8 @@ namespace UAWebCommon.DocAccess
                         OdbcCommand getLockedByCmd = new OdbcCommand("select LOCKED, LOCK_TIME, BENUTZER.NAME from SYS_DMS_HEFT left join BENUTZER on SYS_DMS_HEFT.LOCKED=BENUTZER.KUERZEL where ID=?", conUD);
                         getLockedByCmd.Parameters.AddWithValue("", this._DocUID);
                         string sLocked;
+                        string sName;
+                        DateTime sLockTime;
                         using (OdbcDataReader reader = getLockedByCmd.ExecuteReader())
                         {
 
@@ -203,8 +205,8 @@ namespace UAWebCommon.DocAccess
                                 result.Error = null;
                                 return result;
                             }
-                            string sName = reader["NAME"].ToString();
-                            DateTime sLockTime = (DateTime)reader["LOCK_TIME"];
+                            sName = reader["NAME"].ToString();
+                            sLockTime = (DateTime)reader["LOCK_TIME"];
 
                         }
                         getLockedByCmd.Dispose();
@@ -223,6 +225,13 @@ namespace UAWebCommon.DocAccess
                             result.Result = false;
                             result.Error = new CManageError(String.Format("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
                                                 "Bitte warten Sie, bis der Vorgang abgeschlossen ist!"));
+                        }
+                        else
+                        {
+                            result.Result = false;
+                            result.Error = new CManageError(string.IsNullOrWhiteSpace(sName)
+                                                ? String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} in Bearbeitung.", sLockTime)
+                                                : String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} von {2} ({1}) in Bearbeitung.", sLockTime, sLocked, sName));
                         }
 
                     }
