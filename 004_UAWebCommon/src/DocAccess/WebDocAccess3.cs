@@ -87,7 +87,7 @@ namespace UAWebCommon.DocAccess
             }
             catch 
             {
-             
+                throw;
             }
             if (result == null)
                 return new ExtractData();
