@@ -177,6 +177,8 @@ namespace UAWebCommon.DocAccess
                     genTypes += "0";
                 if (!string.IsNullOrEmpty(sVTDir))
                     genTypes += $"{(genTypes != "" ? "," : "")}1";
+                if (nVersion == 1 && !string.IsNullOrEmpty(sIdxDir))
+                    genTypes += $"{(genTypes != "" ? "," : "")}2";
                 if (!string.IsNullOrEmpty(sThmbDir))
                     genTypes += $"{(genTypes != "" ? "," : "")}3";
                 if (!string.IsNullOrEmpty(sAnnoDir))
