@@ -58,20 +58,25 @@ namespace UAWebCommon.DocAccess
 
 
 
-                                        CWFHistoryEntry lastHistoryEntry = _WF_Service.GetLastWFHistoryEntryFromDocId(_DocUID, allowedProcessTypes.ToArray());
-                                        if (lastHistoryEntry.GUID == ("EMPTY_HISTORY_ENTRIES"))
+                                        try
                                         {
-                                            result.Result = false;
-                                            result.Error = null;
-                                        }
+                                            CWFHistoryEntry lastHistoryEntry = _WF_Service.GetLastWFHistoryEntryFromDocId(_DocUID, allowedProcessTypes.ToArray());
+                                            if (lastHistoryEntry.GUID == ("EMPTY_HISTORY_ENTRIES"))
+                                            {
+                                                result.Result = false;
+                                                result.Error = null;
+                                            }
 
-                                        if (page.DocFile.Data.ERSTELLT <= lastHistoryEntry.TIME_STAMP)
+                                            if (page.DocFile.Data.ERSTELLT <= lastHistoryEntry.TIME_STAMP)
+                                            {
+                                                result.Result = false;
+                                                result.Error = null;
+                                            }
+                                        }
+                                        finally
                                         {
-                                            result.Result = false;
-                                            result.Error = null;
+                                            WorkflowManager.Disconnect(_WF_Service);
                                         }
-
-                                        WorkflowManager.Disconnect(_WF_Service);
 
                                     }
                                     else
