@@ -150,15 +150,25 @@ namespace UAWebCommon.DocAccess
                 {
                     // The native fetch runs on its own thread with a 4 MB stack (1024 * 4096 =
                     // 4,194,304 bytes). Join keeps the lock until the files have been written, so
-                    // the reads below see them.
+                    // the reads below see them. An exception of the fetch is thrown again after Join.
                     lock (SEG_ACCESS)
                     {
+                        Exception fetchException = null;
                         var t = new Thread(() =>
                         {
-                            v0HoleDokSilent(_DocHeftUID, _PageIndex, sDocDir, sVTDir, sThmbDir, sAnnoDir, sIdxDir, 1);
+                            try
+                            {
+                                v0HoleDokSilent(_DocHeftUID, _PageIndex, sDocDir, sVTDir, sThmbDir, sAnnoDir, sIdxDir, 1);
+                            }
+                            catch (Exception ex)
+                            {
+                                fetchException = ex;
+                            }
                         }, 1024 * 4096);
                         t.Start();
                         t.Join();
+                        if (fetchException != null)
+                            throw fetchException;
                     }
                 }
                 catch (Exception)
