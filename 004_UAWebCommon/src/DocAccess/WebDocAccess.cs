@@ -989,8 +989,7 @@ namespace UAWebCommon.DocAccess
                 }
                 return layers.ToArray();
             }
-            catch { }
-            return new Layer[0];
+            catch { throw; }
         }
 
         private static Size GetImageDeminsions(string sFile)
