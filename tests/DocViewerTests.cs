@@ -275,5 +275,15 @@ namespace Tests
             Assert.Empty(manager.GetAllFulltextPages("no-such-doc", dir));
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void DocumentIsLockedAndUnlocked()
+        {
+            Doc doc = NewDoc();
+            var user = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, doc.User) }, "test"));
+            var access = WebDocAccess.GetCapWebDocAccess(user, doc.Id, OAuthSettings.GetSecretIDBase64());
+            Assert.True(access.SetDocEditLockedState(true).Result);
+            Assert.True(access.SetDocEditLockedState(false).Result);
+        }
     }
 }

@@ -214,7 +214,7 @@ namespace UAWebCommon.DocAccess
                         {
                             getLockedByCmd = new OdbcCommand("UPDATE SYS_DMS_HEFT SET LOCKED=?, LOCK_TIME=? WHERE ID=?", conUD);
                             getLockedByCmd.Parameters.AddWithValue("", "");
-                            getLockedByCmd.Parameters.AddWithValue("", "");
+                            getLockedByCmd.Parameters.AddWithValue("", DBNull.Value);
                             getLockedByCmd.Parameters.AddWithValue("", this._DocUID);
                             getLockedByCmd.ExecuteNonQuery();
                             result.Result = true;
