@@ -150,15 +150,25 @@ namespace UAWebCommon.DocAccess
                 {
                     // The native fetch runs on its own thread with a 4 MB stack (1024 * 4096 =
                     // 4,194,304 bytes). Join keeps the lock until the files have been written, so
-                    // the reads below see them.
+                    // the reads below see them. An exception of the fetch is thrown again after Join.
                     lock (SEG_ACCESS)
                     {
+                        Exception fetchException = null;
                         var t = new Thread(() =>
                         {
-                            v0HoleDokSilent(_DocHeftUID, _PageIndex, sDocDir, sVTDir, sThmbDir, sAnnoDir, sIdxDir, 1);
+                            try
+                            {
+                                v0HoleDokSilent(_DocHeftUID, _PageIndex, sDocDir, sVTDir, sThmbDir, sAnnoDir, sIdxDir, 1);
+                            }
+                            catch (Exception ex)
+                            {
+                                fetchException = ex;
+                            }
                         }, 1024 * 4096);
                         t.Start();
                         t.Join();
+                        if (fetchException != null)
+                            throw fetchException;
                     }
                 }
                 catch (Exception)
@@ -177,6 +187,8 @@ namespace UAWebCommon.DocAccess
                     genTypes += "0";
                 if (!string.IsNullOrEmpty(sVTDir))
                     genTypes += $"{(genTypes != "" ? "," : "")}1";
+                if (nVersion == 1 && !string.IsNullOrEmpty(sIdxDir))
+                    genTypes += $"{(genTypes != "" ? "," : "")}2";
                 if (!string.IsNullOrEmpty(sThmbDir))
                     genTypes += $"{(genTypes != "" ? "," : "")}3";
                 if (!string.IsNullOrEmpty(sAnnoDir))
@@ -198,10 +210,11 @@ namespace UAWebCommon.DocAccess
                         do
                         {
                             var nSeite = Convert.ToInt16(reader["SEITE"].ToString());
-                            // When all pages are requested, a row whose SEITE is one past the
-                            // current page closes the current union and starts the next one. Rows
-                            // 1,1,2,2 therefore give two unions.
-                            if (_PageIndex == 0 && nPageAdd + 1 == nSeite && nPageAdd >= 0)
+                            // When all pages are requested, a row whose SEITE is past the current
+                            // page closes the current union and starts the next one, with an empty
+                            // union for each page between that has no rows. Rows 1,1,2,2 therefore
+                            // give two unions, rows 1,3 three.
+                            while (_PageIndex == 0 && nPageAdd < nSeite && nPageAdd >= 0)
                             {
                                 nPageAdd++;
                                 pageList.Add(page_union);

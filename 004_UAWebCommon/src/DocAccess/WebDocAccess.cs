@@ -192,6 +192,8 @@ namespace UAWebCommon.DocAccess
                         OdbcCommand getLockedByCmd = new OdbcCommand("select LOCKED, LOCK_TIME, BENUTZER.NAME from SYS_DMS_HEFT left join BENUTZER on SYS_DMS_HEFT.LOCKED=BENUTZER.KUERZEL where ID=?", conUD);
                         getLockedByCmd.Parameters.AddWithValue("", this._DocUID);
                         string sLocked;
+                        string sName;
+                        DateTime sLockTime;
                         using (OdbcDataReader reader = getLockedByCmd.ExecuteReader())
                         {
 
@@ -203,8 +205,8 @@ namespace UAWebCommon.DocAccess
                                 result.Error = null;
                                 return result;
                             }
-                            string sName = reader["NAME"].ToString();
-                            DateTime sLockTime = (DateTime)reader["LOCK_TIME"];
+                            sName = reader["NAME"].ToString();
+                            sLockTime = (DateTime)reader["LOCK_TIME"];
 
                         }
                         getLockedByCmd.Dispose();
@@ -212,7 +214,7 @@ namespace UAWebCommon.DocAccess
                         {
                             getLockedByCmd = new OdbcCommand("UPDATE SYS_DMS_HEFT SET LOCKED=?, LOCK_TIME=? WHERE ID=?", conUD);
                             getLockedByCmd.Parameters.AddWithValue("", "");
-                            getLockedByCmd.Parameters.AddWithValue("", "");
+                            getLockedByCmd.Parameters.AddWithValue("", DBNull.Value);
                             getLockedByCmd.Parameters.AddWithValue("", this._DocUID);
                             getLockedByCmd.ExecuteNonQuery();
                             result.Result = true;
@@ -223,6 +225,13 @@ namespace UAWebCommon.DocAccess
                             result.Result = false;
                             result.Error = new CManageError(String.Format("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
                                                 "Bitte warten Sie, bis der Vorgang abgeschlossen ist!"));
+                        }
+                        else
+                        {
+                            result.Result = false;
+                            result.Error = new CManageError(string.IsNullOrWhiteSpace(sName)
+                                                ? String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} in Bearbeitung.", sLockTime)
+                                                : String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} von {2} ({1}) in Bearbeitung.", sLockTime, sLocked, sName));
                         }
 
                     }
@@ -281,21 +290,26 @@ namespace UAWebCommon.DocAccess
         public System.IO.FileInfo GetDocumentItem(int pageIndex)
         {
             _pageUnionAccessor.SetDocPageAccess(pageIndex);
-            return GetDocumentItem(_pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            return GetDocumentItem(_pageUnionAccessor, out sTmpFileDir, true, false, false, false);
         }
         public System.IO.FileInfo GetDocumentItem(string pageUID)
         {
             _pageUnionAccessor.SetDocPageAccess(pageUID);
-            return GetDocumentItem(_pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            return GetDocumentItem(_pageUnionAccessor, out sTmpFileDir, true, false, false, false);
         }
 
         #region get doc files
 
-        private System.IO.FileInfo GetDocumentItem(DocPageUnionAccessor docPageUnionAccessor, bool bDocDir = true, bool bVTDir = false, bool bThmbDir = false, bool bAnnoDir = false)
+        /// <summary>
+        /// The file lies in the new temp folder sTmpFileDir, which the caller deletes when it no longer needs the file.
+        /// </summary>
+        private System.IO.FileInfo GetDocumentItem(DocPageUnionAccessor docPageUnionAccessor, out string sTmpFileDir, bool bDocDir = true, bool bVTDir = false, bool bThmbDir = false, bool bAnnoDir = false)
         {
             this.ThrowIfNotAuthorized(true, false);
 
-            String sTmpFileDir = CreateTmpFolder();
+            sTmpFileDir = CreateTmpFolder();
 
             PAGE_UNION_EXT[] pages;
             ReadDocPageResult readPageUnionResult = this.ReadDocPages(out pages, docPageUnionAccessor, sTmpFileDir, bDocDir, bVTDir, bThmbDir, bAnnoDir);
@@ -319,6 +333,17 @@ namespace UAWebCommon.DocAccess
             string sTmpFileDir = System.IO.Path.Combine(GlobalSettings.GetValue<string>("FILE_TMP_FOLDER"), Guid.NewGuid().ToString());
             System.IO.Directory.CreateDirectory(sTmpFileDir);
             return sTmpFileDir;
+        }
+
+        private static void DeleteTmpFolder(string sTmpFileDir)
+        {
+            try
+            {
+                Directory.Delete(sTmpFileDir, true);
+            }
+            catch
+            {
+            }
         }
 
         private DOC_PAGE_BASE64 GetDocumentPageItems(DocPageUnionAccessor pageUnionAccessor, bool bDocDir, bool bVTDir, bool bThmbDir, bool bAnnoDir)
@@ -439,9 +464,10 @@ namespace UAWebCommon.DocAccess
             int iAllConvertedPages = this.GetAllPageCount();
             var l_pPages = new List<PAGE_UNION>();
             string fullPath = null;
+            string sTmpFileDir = null;
             try
             {
-                string sTmpFileDir = CreateTmpFolder();
+                sTmpFileDir = CreateTmpFolder();
                 for (int iSeite = 0; iSeite < iAllConvertedPages; iSeite++)
                 {
                     _pageUnionAccessor.SetDocPageAccess(iSeite + 1);
@@ -469,9 +495,12 @@ namespace UAWebCommon.DocAccess
                         }
                     });
                 }
+                else
+                    DeleteTmpFolder(sTmpFileDir);
             }
             catch (Exception)
             {
+                DeleteTmpFolder(sTmpFileDir);
             }
             return result;
         }
@@ -541,7 +570,14 @@ namespace UAWebCommon.DocAccess
         private System.Net.Http.HttpResponseMessage StreamDocItem(DocPageUnionAccessor pageUnionAccessor, System.Net.Http.HttpResponseMessage response)
         {
 
-            FileInfo fi = GetDocumentItem(pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            FileInfo fi = GetDocumentItem(pageUnionAccessor, out sTmpFileDir, true, false, false, false);
+            if (fi == null)
+            {
+                DeleteTmpFolder(sTmpFileDir);
+                response.StatusCode = HttpStatusCode.NotFound;
+                return response;
+            }
             response.Content = new PushStreamContent(async (outputStream, content, context) =>
             {
                 try
@@ -562,6 +598,7 @@ namespace UAWebCommon.DocAccess
                 }
                 finally
                 {
+                    DeleteTmpFolder(sTmpFileDir);
                     outputStream.Close();
                 }
             });
@@ -647,10 +684,12 @@ namespace UAWebCommon.DocAccess
 
             // Get FileInfo
             this._pageUnionAccessor.SetDocPageAccess(pageUID);
-            System.IO.FileInfo fi = GetDocumentItem(this._pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            System.IO.FileInfo fi = GetDocumentItem(this._pageUnionAccessor, out sTmpFileDir, true, false, false, false);
 
             //// Read File and render from operation stack
             byte[] imgBytes = ImageHelper.RenderImageOperation(fi, operationStack, GdPicture.DocumentFormat.DocumentPNG);
+            DeleteTmpFolder(sTmpFileDir);
 
             return new FILE_ITEM_BASE64
             {
@@ -666,15 +705,20 @@ namespace UAWebCommon.DocAccess
 
             // Get FileInfo
             this._pageUnionAccessor.SetDocPageAccess(pageUID);
-            System.IO.FileInfo fullfi = GetDocumentItem(this._pageUnionAccessor, true, false, false, false);
+            string sTmpFileDir;
+            System.IO.FileInfo fullfi = GetDocumentItem(this._pageUnionAccessor, out sTmpFileDir, true, false, false, false);
 
             if (!fullfi.Extension.ToUpper().EndsWith("TIF"))
+            {
+                DeleteTmpFolder(sTmpFileDir);
                 throw new Exception(String.Format("Das Dokument hat die Dateiendung '{0}'. Es wurde eine TIF-Datei erwartet.", fullfi.Extension));
+            }
 
             UA_BYTEFILE tifFile = new UA_BYTEFILE();
 
             //// Read File and render from operation stack
             tifFile.FileBytes = ImageHelper.RenderImageOperation(fullfi, operationStack, GdPicture.DocumentFormat.DocumentTIFF);
+            DeleteTmpFolder(sTmpFileDir);
             tifFile.Extension = "tif";
             tifFile.Name = fullfi.Name;
 
@@ -694,11 +738,16 @@ namespace UAWebCommon.DocAccess
             _pageUnionAccessor.SetDocPageAccess(zone.PageUID);
             OcrTextExtractionResult result = new OcrTextExtractionResult();
             result.PageUID = zone.PageUID;
-            System.IO.FileInfo fi = GetDocumentItem(_pageUnionAccessor, /*bDocDir:*/false, /*bVTDir:*/true, /*bThmbDir:*/false, /*bAnnoDir:*/false);
+            string sTmpFileDir;
+            System.IO.FileInfo fi = GetDocumentItem(_pageUnionAccessor, out sTmpFileDir, /*bDocDir:*/false, /*bVTDir:*/true, /*bThmbDir:*/false, /*bAnnoDir:*/false);
             if (fi == null)
+            {
+                DeleteTmpFolder(sTmpFileDir);
                 return null; ;
+            }
             var sb = new StringBuilder(256);
             CHelpers.GetTextFromRectangle(fi.FullName, null, zone.X, zone.Y, zone.Width, zone.Height, sb, 255);
+            DeleteTmpFolder(sTmpFileDir);
             result.Text = sb.ToString().Trim();
             return result;
         }
@@ -940,8 +989,7 @@ namespace UAWebCommon.DocAccess
                 }
                 return layers.ToArray();
             }
-            catch { }
-            return new Layer[0];
+            catch { throw; }
         }
 
         private static Size GetImageDeminsions(string sFile)
