@@ -185,6 +185,12 @@ namespace Tests
                 Post("getrealnodedata", Window(2, 0, 0, new { FOLDER_POS = 1, DOC_POS = -1, PAGE_POS = -1 })).Select(r => (string)r["PAGE_POS_ID"]));
 
             Assert.Equal(JTokenType.Null, Call(HttpMethod.Get, "getdummystackrange?sID=" + ids[0] + "&nNodeType=0")["ResultObjectCollection"].Type);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            int open = (int)Rows("select count(*) from pg_stat_activity where datname = current_database()")[0][0];
+            for (int i = 0; i < 3; i++)
+                Get("getstackdescriptions");
+            Assert.True((int)Rows("select count(*) from pg_stat_activity where datname = current_database()")[0][0] < open + 3, "connections left open");
             Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "getrealnodedata", Window(2, 0, 0), "X" + _user).StatusCode);
         }
 

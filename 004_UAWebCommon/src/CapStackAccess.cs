@@ -36,7 +36,7 @@ using Newtonsoft.Json;
 
 namespace UAWebCommon
 {
-    public class CapStackAccess
+    public class CapStackAccess : IDisposable
     {
         private bool _bIsAuthorized;
         private string _sStackUID;
@@ -49,6 +49,11 @@ namespace UAWebCommon
         {
             _BaseSystemContext = baseSystemContext;
             _OdbcCon = new OdbcConnection(baseSystemContext.ConContext.ConnStrUD);
+        }
+
+        public void Dispose()
+        {
+            _OdbcCon.Dispose();
         }
 
         protected void ThrowIfNotAuthorized()

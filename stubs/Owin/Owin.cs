@@ -375,6 +375,7 @@ namespace Owin
                     await listenerResponse.OutputStream.WriteAsync(body, 0, body.Length);
                 }
             }
+            request.DisposeRequestResources();
         }
     }
 }

@@ -26,6 +26,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult PostGetStackInfos(StackNodeRequestInfo info)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, info.STAPEL_ID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -54,6 +55,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetDummyStack(string sStackID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -79,6 +81,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetDummyStackRange(string sStackID, string sID, int nNodeType)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -114,6 +117,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetStacks(StackInfoRequest infoRequest)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -147,6 +151,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetPageDescriptions(string sStackID, string sPageID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -173,6 +178,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetDocDescriptions(string sStackID, string sDocID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -199,6 +205,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetStackDescriptions(string sStackID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -225,6 +232,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetFolderDescriptions(string sStackID, string sFolderID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -252,6 +260,7 @@ namespace UAWebCaptureService.Controllers
         {
             //Access-Helper für den Stapel
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStapelID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -314,6 +323,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult SetDocStateMulti(string sStackID, bool? bNewStateArc, bool? bNewStateFibu, bool? bNewStateDms, bool? bNewStateGesp, string[] sArrDocID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -381,6 +391,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult RotateAndSavePages(string sStackID, int nDirection, string[] arrPageUIDs)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -417,6 +428,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult RenameNode(string sStackID, string sUID, string sNewName, string sNodeType)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -467,6 +479,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeleteMultiplePageNodes(string sStackID, string[] sArrPageUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -502,6 +515,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult CheckForDoublettes(string sStackID, string sDocID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -527,6 +541,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult CheckInvoiceNumber(string sStackID, string sDocID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -552,6 +567,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeletePageNode(string sStackID, string sPageUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -581,6 +597,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeleteMultipleDocNodes(string sStackID, string[] sArrDocUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -616,6 +633,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeleteDocNode(string sStackID, string sDocUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -645,6 +663,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeleteMultipleFolderNodes(string sStackID, string[] sArrFolderUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -680,6 +699,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeleteFolderNode(string sStackID, string sFolderUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -709,6 +729,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult StartOcr(string sStackID, string[] sArrPageID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -735,6 +756,7 @@ namespace UAWebCaptureService.Controllers
             int nKanzlei, int nBetriebsNr, int nCompleteMessageType)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -779,6 +801,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult DeleteOCR(string sStackID, string[] sArrPageID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -808,6 +831,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetAttachments(string sAttachmentName, string sDocID, string sStackID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -833,6 +857,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult GetAttachments(string sStackID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -858,6 +883,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult SaveAsAttachment(string sStackID, string sPageID, string sAttachmentName)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -887,6 +913,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult SplitDocumentMulti(string sStackID, string[] sArrDocUID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -924,6 +951,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult CreateFolder(string sStackID)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -957,6 +985,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult MergeDocument(string sStackID, string sFolderUID, string[] arrPageUIDs)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -992,6 +1021,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult RemoveBlankPages(string sStackID, int nMandNr, string[] docIDs)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -1019,6 +1049,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult MoveSingleNode(string sStackID, MovingSingleRequest movingSingleRequest)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
@@ -1044,6 +1075,7 @@ namespace UAWebCaptureService.Controllers
         public IHttpActionResult MoveMultiNode(string sStackID, MovingMultiRequest movingMultiRequest)
         {
             CapStackAccess capStackAccess = new CapStackAccess(GlobalSettings.GetGlobalSettings().BaseSystemContext);
+            Request.RegisterForDispose(capStackAccess);
             if (!capStackAccess.Authorize(User.Identity.Name, sStackID, OAuthSettings.GetSecretIDBase64()))
                 return Unauthorized(new AuthenticationHeaderValue[] { Request.Headers.Authorization });
 
