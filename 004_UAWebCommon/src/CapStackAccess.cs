@@ -693,15 +693,16 @@ namespace UAWebCommon
         private string[] GetDocumentIdsFromFolderId(string FolderId)
         {
             List<string> listDocIds = new List<string>();
-            OdbcDataReader reader = null;
             try
             {
                 OdbcCommand command = new OdbcCommand("SELECT ID FROM SYS_DMS_HEFT WHERE MAPPEN_ID = ?", _OdbcCon);
                 command.Parameters.AddWithValue("", FolderId ?? string.Empty);
-                reader = command.ExecuteReader();
-                while (reader.Read())
+                using (OdbcDataReader reader = command.ExecuteReader())
                 {
-                    listDocIds.Add(reader["ID"].ToString());
+                    while (reader.Read())
+                    {
+                        listDocIds.Add(reader["ID"].ToString());
+                    }
                 }
             }
             catch
@@ -938,15 +939,16 @@ namespace UAWebCommon
         public string[] GetPageIdsFromDocumentId(string sDocumentId)
         {
             List<string> listDocIds = new List<string>();
-            OdbcDataReader reader = null;
             try
             {
                 OdbcCommand command = new OdbcCommand("SELECT SYS_ID FROM SYS_DMS_PAGES WHERE HEFT_ID = ? order by POS", _OdbcCon);
                 command.Parameters.AddWithValue("", sDocumentId ?? string.Empty);
-                reader = command.ExecuteReader();
-                while (reader.Read())
+                using (OdbcDataReader reader = command.ExecuteReader())
                 {
-                    listDocIds.Add(reader["SYS_ID"].ToString());
+                    while (reader.Read())
+                    {
+                        listDocIds.Add(reader["SYS_ID"].ToString());
+                    }
                 }
             }
             catch
