@@ -1494,6 +1494,7 @@ where sm.ID = ?
             }
             catch (Exception)
             {
+                return null;
             }
             return retVal;
         }
