@@ -502,7 +502,7 @@ namespace UAWebCommon
                 }
             }
 
-            return newPage.Data.SYS_ID;
+            return newPage?.Data.SYS_ID;
         }
 
         public string[] GetAttachments()
@@ -1230,7 +1230,7 @@ where sm.ID = ?
                             foreach (FileInfo finalFile in finalFilenames)
                             {
                                 Uniarchiv.UACommonUD.CPage newPage = Uniarchiv.UACommonUD.CPage.AddNew(this._BaseSystemContext, sDestID, -1, null);
-                                newPage.AddFileItem(finalFile, DOK_ART.ROHSCAN, _sKuerzel);
+                                newPage?.AddFileItem(finalFile, DOK_ART.ROHSCAN, _sKuerzel);
                                 if (newPage != null)
                                 {
                                     PageTreeNode newTreeNode = new PageTreeNode()
@@ -1288,7 +1288,7 @@ where sm.ID = ?
                                     newTreeNodes.Add(newTreeNode);
 
                                     Uniarchiv.UACommonUD.CPage newPage = Uniarchiv.UACommonUD.CPage.AddNew(this._BaseSystemContext, newHeftung.Id, 1, null);
-                                    newPage.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
+                                    newPage?.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
                                     if (newPage != null)
                                     {
                                         PageTreeNode newPageNode = new PageTreeNode()
@@ -1368,7 +1368,7 @@ where sm.ID = ?
                                         newTreeNodes.Add(newHeftungNode);
 
                                         Uniarchiv.UACommonUD.CPage newPage = Uniarchiv.UACommonUD.CPage.AddNew(this._BaseSystemContext, newHeftung.Id, 1, null);
-                                        newPage.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
+                                        newPage?.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
                                         if (newPage != null)
                                         {
                                             PageTreeNode newPageNode = new PageTreeNode()
