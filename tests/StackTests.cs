@@ -187,10 +187,11 @@ namespace Tests
             Assert.Equal(JTokenType.Null, Call(HttpMethod.Get, "getdummystackrange?sID=" + ids[0] + "&nNodeType=0")["ResultObjectCollection"].Type);
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            int open = (int)Rows("select count(*) from pg_stat_activity where datname = current_database()")[0][0];
+            string connections = "select count(*) from pg_stat_activity where datname = current_database()";
+            int open = (int)Rows(connections)[0][0];
             for (int i = 0; i < 3; i++)
                 Get("getstackdescriptions");
-            Assert.True((int)Rows("select count(*) from pg_stat_activity where datname = current_database()")[0][0] < open + 3, "connections left open");
+            Assert.True((int)Rows(connections)[0][0] < open + 3, "connections left open");
             Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "getrealnodedata", Window(2, 0, 0), "X" + _user).StatusCode);
         }
 
