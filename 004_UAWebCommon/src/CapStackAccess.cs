@@ -36,7 +36,7 @@ using Newtonsoft.Json;
 
 namespace UAWebCommon
 {
-    public class CapStackAccess
+    public class CapStackAccess : IDisposable
     {
         private bool _bIsAuthorized;
         private string _sStackUID;
@@ -49,6 +49,11 @@ namespace UAWebCommon
         {
             _BaseSystemContext = baseSystemContext;
             _OdbcCon = new OdbcConnection(baseSystemContext.ConContext.ConnStrUD);
+        }
+
+        public void Dispose()
+        {
+            _OdbcCon.Dispose();
         }
 
         protected void ThrowIfNotAuthorized()
@@ -497,7 +502,7 @@ namespace UAWebCommon
                 }
             }
 
-            return newPage.Data.SYS_ID;
+            return newPage?.Data.SYS_ID;
         }
 
         public string[] GetAttachments()
@@ -688,15 +693,16 @@ namespace UAWebCommon
         private string[] GetDocumentIdsFromFolderId(string FolderId)
         {
             List<string> listDocIds = new List<string>();
-            OdbcDataReader reader = null;
             try
             {
                 OdbcCommand command = new OdbcCommand("SELECT ID FROM SYS_DMS_HEFT WHERE MAPPEN_ID = ?", _OdbcCon);
                 command.Parameters.AddWithValue("", FolderId ?? string.Empty);
-                reader = command.ExecuteReader();
-                while (reader.Read())
+                using (OdbcDataReader reader = command.ExecuteReader())
                 {
-                    listDocIds.Add(reader["ID"].ToString());
+                    while (reader.Read())
+                    {
+                        listDocIds.Add(reader["ID"].ToString());
+                    }
                 }
             }
             catch
@@ -933,15 +939,16 @@ namespace UAWebCommon
         public string[] GetPageIdsFromDocumentId(string sDocumentId)
         {
             List<string> listDocIds = new List<string>();
-            OdbcDataReader reader = null;
             try
             {
                 OdbcCommand command = new OdbcCommand("SELECT SYS_ID FROM SYS_DMS_PAGES WHERE HEFT_ID = ? order by POS", _OdbcCon);
                 command.Parameters.AddWithValue("", sDocumentId ?? string.Empty);
-                reader = command.ExecuteReader();
-                while (reader.Read())
+                using (OdbcDataReader reader = command.ExecuteReader())
                 {
-                    listDocIds.Add(reader["SYS_ID"].ToString());
+                    while (reader.Read())
+                    {
+                        listDocIds.Add(reader["SYS_ID"].ToString());
+                    }
                 }
             }
             catch
@@ -1223,7 +1230,7 @@ where sm.ID = ?
                             foreach (FileInfo finalFile in finalFilenames)
                             {
                                 Uniarchiv.UACommonUD.CPage newPage = Uniarchiv.UACommonUD.CPage.AddNew(this._BaseSystemContext, sDestID, -1, null);
-                                newPage.AddFileItem(finalFile, DOK_ART.ROHSCAN, _sKuerzel);
+                                newPage?.AddFileItem(finalFile, DOK_ART.ROHSCAN, _sKuerzel);
                                 if (newPage != null)
                                 {
                                     PageTreeNode newTreeNode = new PageTreeNode()
@@ -1281,7 +1288,7 @@ where sm.ID = ?
                                     newTreeNodes.Add(newTreeNode);
 
                                     Uniarchiv.UACommonUD.CPage newPage = Uniarchiv.UACommonUD.CPage.AddNew(this._BaseSystemContext, newHeftung.Id, 1, null);
-                                    newPage.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
+                                    newPage?.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
                                     if (newPage != null)
                                     {
                                         PageTreeNode newPageNode = new PageTreeNode()
@@ -1361,7 +1368,7 @@ where sm.ID = ?
                                         newTreeNodes.Add(newHeftungNode);
 
                                         Uniarchiv.UACommonUD.CPage newPage = Uniarchiv.UACommonUD.CPage.AddNew(this._BaseSystemContext, newHeftung.Id, 1, null);
-                                        newPage.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
+                                        newPage?.AddFileItem(singleFile, DOK_ART.ROHSCAN, _sKuerzel);
                                         if (newPage != null)
                                         {
                                             PageTreeNode newPageNode = new PageTreeNode()
@@ -1487,6 +1494,7 @@ where sm.ID = ?
             }
             catch (Exception)
             {
+                return null;
             }
             return retVal;
         }
