@@ -2499,7 +2499,7 @@ where SYS_DMS_HEFT.ID = ?";
                                         dNetto = dBrutto / dMultiplier;
                                         dNetto = (Int32)((dNetto * 100) + (0.5 * dCreditDebitMultiplicator * dSign)) / 100.0;
 
-                                        if (!Double.TryParse(dNetto.ToString("F02", _BaseSystemContext.CurrentCultureInfo), out dNetto))
+                                        if (!Double.TryParse(dNetto.ToString("F02", _BaseSystemContext.CurrentCultureInfo), System.Globalization.NumberStyles.Float, _BaseSystemContext.CurrentCultureInfo, out dNetto))
                                         {
                                             dNetto = 0.00;
                                         }
@@ -2519,7 +2519,7 @@ where SYS_DMS_HEFT.ID = ?";
                                         dBrutto = dNetto * dMultiplier;
                                         dBrutto = (Int32)((dBrutto * 100) + (0.5 * dCreditDebitMultiplicator * dSign)) / 100.0;
 
-                                        if (!Double.TryParse(dBrutto.ToString("F02", _BaseSystemContext.CurrentCultureInfo), out dBrutto))
+                                        if (!Double.TryParse(dBrutto.ToString("F02", _BaseSystemContext.CurrentCultureInfo), System.Globalization.NumberStyles.Float, _BaseSystemContext.CurrentCultureInfo, out dBrutto))
                                         {
                                             dBrutto = 0.00;
                                         }
