@@ -183,7 +183,12 @@ namespace UAWebWorkflowService.Controller
           sqlCon.Open();
 
           string sErr;
-          var client = WorkflowManager.GetApproveService(Server.GetAllByType(WCFServerType.Approve, sqlCon)[0], out sErr);
+          var approveServers = Server.GetAllByType(WCFServerType.Approve, sqlCon);
+          if (approveServers.Count == 0)
+          {
+            throw new Exception("Es ist kein Freigabe-Server eingerichtet!");
+          }
+          var client = WorkflowManager.GetApproveService(approveServers[0], out sErr);
           if (!string.IsNullOrWhiteSpace(sErr))
           {
             throw new Exception(sErr);

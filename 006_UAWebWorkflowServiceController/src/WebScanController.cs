@@ -122,7 +122,7 @@ namespace UAWebWorkflowService.Controller
                                         var jsonResult = JsonConvert.DeserializeObject<dynamic>(await result.Content.ReadAsStringAsync());
                                         if (jsonResult == null)
                                         {
-                                            throw new Exception();
+                                            throw new Exception("Die Sitzungsnachricht enthält keine Daten!");
                                         }
                                         NameValueCollection list = HttpUtility.ParseQueryString((string)jsonResult.message);
 
@@ -133,7 +133,7 @@ namespace UAWebWorkflowService.Controller
 
                                 if (string.IsNullOrEmpty(sWfID) || string.IsNullOrEmpty(sDocID))
                                 {
-                                    throw new Exception();
+                                    throw new Exception("Die Sitzungsnachricht enthält keine Workflow- oder Dokument-ID!");
                                 }
                             }
                             catch (Exception ex)

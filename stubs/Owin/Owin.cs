@@ -84,6 +84,7 @@ namespace Microsoft.Owin
         NameValueCollection IOwinResponse.Headers { get { return _ctx.Response.Headers; } }
         Stream IOwinResponse.Body { get { return _ctx.Response.OutputStream; } }
         public HttpListenerResponse ListenerResponse { get { return _ctx.Response; } }
+        public bool IsLocal { get { return _ctx.Request.IsLocal; } }
     }
 
     /// <summary>Ends the pipeline: a request nothing answered gets a 404.</summary>
@@ -331,10 +332,12 @@ namespace Owin
     internal class WebApiMiddleware : OwinMiddleware
     {
         private readonly HttpMessageInvoker _invoker;
+        private readonly HttpConfiguration _configuration;
 
         public WebApiMiddleware(OwinMiddleware next, HttpServer server) : base(next)
         {
             _invoker = new HttpMessageInvoker(server);
+            _configuration = server.Configuration;
         }
 
         public override async Task Invoke(IOwinContext context)
@@ -351,6 +354,10 @@ namespace Owin
             request.SetRequestContext(new System.Web.Http.Controllers.HttpRequestContext
             {
                 Principal = context.Request.User,
+                IsLocal = ((OwinContext)context).IsLocal,
+                // As Web API's hosts decide it: the default policy shows a failure's details to local callers only.
+                IncludeErrorDetail = _configuration.IncludeErrorDetailPolicy == IncludeErrorDetailPolicy.Always
+                    || (_configuration.IncludeErrorDetailPolicy != IncludeErrorDetailPolicy.Never && ((OwinContext)context).IsLocal),
                 Url = new System.Web.Http.Routing.UrlHelper(request)
             });
 

@@ -150,15 +150,17 @@ namespace UAWebCommon.DocAccess
                 {
                     // The native fetch runs on its own thread with a 4 MB stack (1024 * 4096 =
                     // 4,194,304 bytes). Join keeps the lock until the files have been written, so
-                    // the reads below see them. An exception of the fetch is thrown again after Join.
+                    // the reads below see them. An exception of the fetch is thrown again after Join,
+                    // and a return code other than 0 reports a failed fetch.
                     lock (SEG_ACCESS)
                     {
                         Exception fetchException = null;
+                        int nFetchResult = 0;
                         var t = new Thread(() =>
                         {
                             try
                             {
-                                v0HoleDokSilent(_DocHeftUID, _PageIndex, sDocDir, sVTDir, sThmbDir, sAnnoDir, sIdxDir, 1);
+                                nFetchResult = v0HoleDokSilent(_DocHeftUID, _PageIndex, sDocDir, sVTDir, sThmbDir, sAnnoDir, sIdxDir, 1);
                             }
                             catch (Exception ex)
                             {
@@ -169,6 +171,8 @@ namespace UAWebCommon.DocAccess
                         t.Join();
                         if (fetchException != null)
                             throw fetchException;
+                        if (nFetchResult != 0)
+                            return ReadDocPageResult.SEG_ACCESS_ERROR;
                     }
                 }
                 catch (Exception)

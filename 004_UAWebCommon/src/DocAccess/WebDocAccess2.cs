@@ -41,7 +41,14 @@ namespace UAWebCommon.DocAccess
                                     {
                                         IApproveService _WF_Service;
                                         String strServer;
-                                        _WF_Service = WorkflowManager.GetApproveService(Server.GetAllByType(WCFServerType.WCF_Approve_Server, conn_ud)[0], out strServer);
+                                        var approveServers = Server.GetAllByType(WCFServerType.WCF_Approve_Server, conn_ud);
+                                        if (approveServers.Count == 0)
+                                        {
+                                            result.Result = false;
+                                            result.Error = new CManageError("Es ist kein Freigabe-Server eingerichtet!");
+                                            return result;
+                                        }
+                                        _WF_Service = WorkflowManager.GetApproveService(approveServers[0], out strServer);
                                         if (!string.IsNullOrWhiteSpace(strServer))
                                         {
                                             result.Result = false;
