@@ -351,13 +351,14 @@ namespace Owin
                 if (!request.Headers.TryAddWithoutValidation(name, value) && request.Content != null)
                     request.Content.Headers.TryAddWithoutValidation(name, value);
             }
+            bool isLocal = ((OwinContext)context).IsLocal;
             request.SetRequestContext(new System.Web.Http.Controllers.HttpRequestContext
             {
                 Principal = context.Request.User,
-                IsLocal = ((OwinContext)context).IsLocal,
+                IsLocal = isLocal,
                 // As Web API's hosts decide it: the default policy shows a failure's details to local callers only.
                 IncludeErrorDetail = _configuration.IncludeErrorDetailPolicy == IncludeErrorDetailPolicy.Always
-                    || (_configuration.IncludeErrorDetailPolicy != IncludeErrorDetailPolicy.Never && ((OwinContext)context).IsLocal),
+                    || (_configuration.IncludeErrorDetailPolicy != IncludeErrorDetailPolicy.Never && isLocal),
                 Url = new System.Web.Http.Routing.UrlHelper(request)
             });
 

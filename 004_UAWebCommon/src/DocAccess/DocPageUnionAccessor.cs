@@ -150,8 +150,8 @@ namespace UAWebCommon.DocAccess
                 {
                     // The native fetch runs on its own thread with a 4 MB stack (1024 * 4096 =
                     // 4,194,304 bytes). Join keeps the lock until the files have been written, so
-                    // the reads below see them. An exception of the fetch is thrown again after Join,
-                    // and a return code other than 0 reports a failed fetch.
+                    // the reads below see them. A fetch that throws, or returns a code other than 0,
+                    // gives SEG_ACCESS_ERROR.
                     lock (SEG_ACCESS)
                     {
                         Exception fetchException = null;
@@ -169,9 +169,7 @@ namespace UAWebCommon.DocAccess
                         }, 1024 * 4096);
                         t.Start();
                         t.Join();
-                        if (fetchException != null)
-                            throw fetchException;
-                        if (nFetchResult != 0)
+                        if (fetchException != null || nFetchResult != 0)
                             return ReadDocPageResult.SEG_ACCESS_ERROR;
                     }
                 }
