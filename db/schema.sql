@@ -14,7 +14,7 @@ CREATE TABLE SYSPARA_ (
     CHAR_WERT varchar(1000)
 );
 
--- 002 archive
+-- archive
 -- LEN over the non-text columns the grid summaries count
 CREATE FUNCTION LEN(integer) RETURNS integer AS 'SELECT length($1::text)' LANGUAGE SQL IMMUTABLE;
 CREATE FUNCTION LEN(numeric) RETURNS integer AS 'SELECT length($1::text)' LANGUAGE SQL IMMUTABLE;
@@ -92,7 +92,7 @@ CREATE TABLE SYS_DMS_HISTORY (
     ANMERKUNG varchar(1000), ENTRYTYPE integer, USERINFO varchar(255), WF_PROCESSTYPE integer
 );
 
--- 003 capture
+-- capture
 -- Capture stacks, folders and documents (ZIELARO: the archive folder the document goes to; HAS_ALL_DATA: the
 -- mandatory-field check passed)
 CREATE TABLE SYS_STAPEL (
@@ -247,7 +247,7 @@ CREATE TABLE SYS_BU_SPLIT (
     KST varchar(20)
 );
 
--- 003 capture stacks
+-- capture stacks
 -- Stacks, folders, documents and pages of the capture; page files (ART 0 image, 1 full text, 2 formatted, 4 annotation)
 
 
@@ -290,11 +290,11 @@ CREATE TABLE SYS_MAND_PREF (
 );
 
 
--- 003 document viewer
+-- document viewer
 -- Capture stacks, folders, documents and pages (CapPageUnionAccessor); page file items (stand-in CPage: ART 0 page
 -- image, 1 full text, 4 annotation; the bytes lie in DEF_DATA\Pages\<SYS_ID>.<EXTENSION>)
 
--- 005 management accounts
+-- management accounts
 -- LIKE on a number column (NR like('%12%') in the account paging): compares the number's text.
 CREATE FUNCTION bigint_like(bigint, text) RETURNS boolean AS 'SELECT $1::text LIKE $2' LANGUAGE SQL IMMUTABLE;
 CREATE OPERATOR ~~ (LEFTARG = bigint, RIGHTARG = text, FUNCTION = bigint_like);
@@ -339,7 +339,7 @@ CREATE TABLE SYS_UKNR (
     PRIMARY KEY (MANDNR, KANZLEI, BETRIEBNR, FIBU, SK_NR, UKNR)
 );
 
--- 005 management settings
+-- management settings
 -- Global rights of the users, client preferences
 CREATE TABLE BENUTZER_RECHTE (
     KUERZEL varchar(50) NOT NULL,
@@ -407,7 +407,7 @@ CREATE TABLE SYS_DMS_INFO2 (
     INFO text
 );
 
--- 006 workflow
+-- workflow
 -- Workflow steps: one row per workflow instance (WF_ID), document, data field (DF_ID) and invited user (KUERZEL);
 -- ASK 0 open, 1 answered. The fields of a template in form order; the data fields (ART 9 list with its entries in
 -- CMB_<ARCFIELD>, 100/101 tall, 102 shows its value; FIELDTYPE 1 hidden; ARCFIELD the archive field it maps to);
@@ -421,7 +421,7 @@ CREATE TABLE WFINVITED_ALIASES (WF_INSTANCEID varchar(40), ALIAS_ID varchar(20),
 CREATE TABLE WF_PFLICHTFELDER (TEMPLATE_ID varchar(40), DATAFIELD_ID varchar(40), FELDNAME varchar(100));
 CREATE TABLE CMB_KOSTENSTELLE (ENTRY varchar(255));
 
--- 001 accounting import
+-- accounting import
 CREATE TABLE BANKAVENUE_AUSZUEGE (
     ID serial PRIMARY KEY,
     IBAN varchar(34),

@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The accounting import library (001): PayPal merge, RZ conversion, statement data, statement view.
+    /// The accounting import library: PayPal merge, RZ conversion, statement data, statement view.
     /// </summary>
     public class AccountingImportTests : IDisposable
     {
