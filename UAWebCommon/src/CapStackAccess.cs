@@ -762,7 +762,7 @@ namespace UAWebCommon
                     {
                         try
                         {
-                            fulltextPage.CreateOCRText(_sKuerzel, _OdbcCon, (byte)0);
+                            fulltextPage.CreateOCRText(_sKuerzel, _OdbcCon, 0);
                         }
                         catch (Exception)
                         {
@@ -1757,7 +1757,7 @@ where SYS_DMS_HEFT.ID = ?";
             {
                 Uniarchiv.UACommonUD.CPage Page = Uniarchiv.UACommonUD.CPage.GetFromId(this._BaseSystemContext, sel);
 
-                bool ret = Page.CreateOCRText(this._sKuerzel, this._OdbcCon, (byte)0);
+                bool ret = Page.CreateOCRText(this._sKuerzel, this._OdbcCon, 0);
                 if (ret == true)
                 {
                     OCRDeletedPages.Add(sel);
@@ -1898,7 +1898,7 @@ where SYS_DMS_HEFT.ID = ?";
                         CCapUDDocument myCurrentDoc = stack.GetDocumentFromID(singleGuid);
                         if (myCurrentDoc != null)
                         {
-                            CCapUDDocument.ArchivierenInternResult result = (CCapUDDocument.ArchivierenInternResult)myCurrentDoc.Archivieren();
+                            CCapUDDocument.ArchivierenInternResult result = myCurrentDoc.Archivieren();
                             if (result == CCapUDDocument.ArchivierenInternResult.OKHEFT)
                             {
                                 archiveDocumentFinishedEventArgs.bResult = true;
@@ -1943,7 +1943,7 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd).ToString(), Encoding.UTF8, "application/json");
+                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
                     await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
                 }
             }
@@ -2117,7 +2117,7 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd).ToString(), Encoding.UTF8, "application/json");
+                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
                     await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
                 }
             }
@@ -2230,7 +2230,7 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd).ToString(), Encoding.UTF8, "application/json");
+                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
                     await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
                 }
             }
@@ -2288,7 +2288,7 @@ where SYS_DMS_HEFT.ID = ?";
                         Uniarchiv.UACommonUD.CPage tmpPage = Uniarchiv.UACommonUD.CPage.GetFromId(_BaseSystemContext, singlePage.Id);
                         if (tmpPage.FullTextFile == null)
                         {
-                            tmpPage.CreateOCRText(_sKuerzel, _OdbcCon, (byte)0);
+                            tmpPage.CreateOCRText(_sKuerzel, _OdbcCon, 0);
                         }
                         if (tmpPage.FullTextFile != null)
                         {
@@ -2438,7 +2438,7 @@ where SYS_DMS_HEFT.ID = ?";
                 Uniarchiv.UACommonUD.CPage Page = Uniarchiv.UACommonUD.CPage.GetFromId(_BaseSystemContext, singlePageInfo.Id);
                 if (Page.FullTextFile == null)
                 {
-                    Page.CreateOCRText(this._sKuerzel, conn, (byte)0);
+                    Page.CreateOCRText(this._sKuerzel, conn, 0);
                 }
                 string ocrFilePath = Page.FullTextFile != null ? Path.Combine(OcrDir.FullName, Page.FullTextFile.Data.SYS_ID + ".txt") : string.Empty;
                 if (Page.FullTextFile != null && !File.Exists(ocrFilePath))
