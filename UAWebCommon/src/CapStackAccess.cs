@@ -202,7 +202,7 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                string wherePosClaus = "";
+                string wherePosClause = "";
                 bool isFirstPos = true;
                 for (int i = infoRequest.START_POS_MAPPE; i <= infoRequest.END_POS_MAPPE; i++)
                 {
@@ -214,25 +214,25 @@ namespace UAWebCommon
                             {
                                 if (infoRequest.END_POS_PAGE > 0)
                                 {
-                                    wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
+                                    wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) > " + infoRequest.START_POS_HEFT + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) <= " + infoRequest.END_POS_PAGE + ")";
                                 }
                                 else
                                 {
-                                    wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
+                                    wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) > " + infoRequest.START_POS_HEFT + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) = 0)";
                                 }
                             }
                             else
                             {
-                                wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + ")";
+                                wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + ")";
                             }
                         }
                         else
                         {
-                            wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
+                            wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
                             " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) > " + infoRequest.START_POS_HEFT + ")";
                         }
 
@@ -246,23 +246,23 @@ namespace UAWebCommon
                             {
                                 if (infoRequest.END_POS_PAGE > 0)
                                 {
-                                    wherePosClaus = wherePosClaus + "OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
+                                    wherePosClause = wherePosClause + "OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                         " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) <= " + infoRequest.END_POS_PAGE + ")";
                                 }
                                 else
                                 {
-                                    wherePosClaus = wherePosClaus + " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
+                                    wherePosClause = wherePosClause + " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                         " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) = 0)";
                                 }
                             }
                             else
                             {
-                                wherePosClaus = wherePosClaus + " OR (ISNULL(SM.POS, 0) = " + i + ")";
+                                wherePosClause = wherePosClause + " OR (ISNULL(SM.POS, 0) = " + i + ")";
                             }
                         }
                         else
                         {
-                            wherePosClaus = wherePosClaus + "OR (ISNULL(SM.POS, 0) = " + i + ")";
+                            wherePosClause = wherePosClause + "OR (ISNULL(SM.POS, 0) = " + i + ")";
                         }
                     }
                 }
@@ -274,9 +274,9 @@ namespace UAWebCommon
                               LEFT JOIN SYS_DMS_PAGES AS SDP ON DMH.ID = SDP.HEFT_ID
                               LEFT JOIN SYS_DMS_DOC AS SDD ON SDp.SYS_ID = SDD.PAGE_ID
                               WHERE (SP.BETRIEBNR = ? AND SP.KANZLEI = ? AND SP.MANDNR = ? AND SP.MODUL = ? AND SP.USER_ID=? AND (SDD.ART = 0 OR SDD.ART IS NULL) AND SP.ID = ?)";
-                if (!String.IsNullOrWhiteSpace(wherePosClaus))
+                if (!String.IsNullOrWhiteSpace(wherePosClause))
                 {
-                    sqlQ = sqlQ + " AND(" + wherePosClaus + ")";
+                    sqlQ = sqlQ + " AND(" + wherePosClause + ")";
                 }
                 sqlQ += " ORDER BY M_POS, H_POS, P_POS";
                 OdbcCommand Cmd = new OdbcCommand(sqlQ, _OdbcCon);
@@ -394,19 +394,19 @@ namespace UAWebCommon
 
         private string BuildPagePosIdFromReader(OdbcDataReader odbcReader)
         {
-            string headingPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
+            string heftPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
             string pagePos = odbcReader["P_POS"] == System.DBNull.Value ? "0" : odbcReader["P_POS"].ToString();
             string mappePos = odbcReader["M_POS"] == System.DBNull.Value ? "0" : odbcReader["M_POS"].ToString();
 
-            return mappePos + ";" + headingPos + ";" + pagePos;
+            return mappePos + ";" + heftPos + ";" + pagePos;
         }
 
         private string BuildHeftPosIdFromReader(OdbcDataReader odbcReader)
         {
-            string headingPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
+            string heftPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
             string mappePos = odbcReader["M_POS"] == System.DBNull.Value ? "0" : odbcReader["M_POS"].ToString();
 
-            return mappePos + ";" + headingPos;
+            return mappePos + ";" + heftPos;
         }
 
         private string BuildMappePosIdFromReader(OdbcDataReader odbcReader)
@@ -1499,7 +1499,7 @@ where sm.ID = ?
             return retVal;
         }
 
-        public string[] EditDocumentStateMultiple(string[] sArrDocumentID, int nLocked, int nExpotedFibu, int nExportedDms, int nArchived)
+        public string[] EditDocumentStateMultiple(string[] sArrDocumentID, int nLocked, int nExportedFibu, int nExportedDms, int nArchived)
         {
             ThrowIfNotAuthorized();
             if (this._OdbcCon.State != ConnectionState.Open)
@@ -1519,8 +1519,8 @@ where sm.ID = ?
             if (nLocked > -1)
                 sSetString += " STAT_GESP = " + nLocked + ",";
 
-            if (nExpotedFibu > -1)
-                sSetString += " STAT_EXP_FIBU = " + nExpotedFibu + ",";
+            if (nExportedFibu > -1)
+                sSetString += " STAT_EXP_FIBU = " + nExportedFibu + ",";
 
             if (nExportedDms > -1)
                 sSetString += " STAT_EXP_DMS = " + nExportedDms + ",";
@@ -1544,7 +1544,7 @@ where sm.ID = ?
             return sArrDocumentID;
         }
 
-        public bool EditDocumentState(string sDocumentId, int nLocked, int nExpotedFibu, int nExportedDms, int nArchived)
+        public bool EditDocumentState(string sDocumentId, int nLocked, int nExportedFibu, int nExportedDms, int nArchived)
         {
             ThrowIfNotAuthorized();
             if (string.IsNullOrEmpty(sDocumentId)) return false;
@@ -1559,7 +1559,7 @@ where sm.ID = ?
                 command.CommandText = "update SYS_DMS_HEFT set STAT_GESP = ?, STAT_EXP_FIBU = ?, STAT_EXP_DMS =?, STAT_ARC = ?    WHERE ID = ?";
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", nLocked);
-                command.Parameters.AddWithValue("", nExpotedFibu);
+                command.Parameters.AddWithValue("", nExportedFibu);
                 command.Parameters.AddWithValue("", nExportedDms);
                 command.Parameters.AddWithValue("", nArchived);
                 command.Parameters.AddWithValue("", sDocumentId);
