@@ -1796,12 +1796,12 @@ where SYS_DMS_HEFT.ID = ?";
                     if (JobInfo.Status == JobStatus.FINISHED)
                     {
                         string analyseFolder = JobInfo.FolderID;
-                        FolderInfo fi = UAManagement.Capture.Folder.GetById(analyseFolder, Conn);
-                        FolderInfo fi2 = UAManagement.Capture.Folder.GetById(sJobID, Conn);
-                        fi.STAPEL_ID = this._sStackUID;
-                        fi.POS = fi2.POS;
-                        UAManagement.Capture.Folder.Modify(fi, Conn);
-                        UAManagement.Capture.Folder.Delete(fi2, Conn, false);
+                        FolderInfo analyseFolderInfo = UAManagement.Capture.Folder.GetById(analyseFolder, Conn);
+                        FolderInfo jobFolderInfo = UAManagement.Capture.Folder.GetById(sJobID, Conn);
+                        analyseFolderInfo.STAPEL_ID = this._sStackUID;
+                        analyseFolderInfo.POS = jobFolderInfo.POS;
+                        UAManagement.Capture.Folder.Modify(analyseFolderInfo, Conn);
+                        UAManagement.Capture.Folder.Delete(jobFolderInfo, Conn, false);
                         statusJob.JobDelete(sJobID);
 
                         retVal.Error = null;
@@ -1943,8 +1943,8 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
-                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
+                    var content = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
+                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", content);
                 }
             }
             return true;
@@ -2117,8 +2117,8 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
-                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
+                    var content = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
+                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", content);
                 }
             }
             return true;
@@ -2230,8 +2230,8 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
-                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
+                    var content = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
+                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", content);
                 }
             }
             return true;
@@ -2452,7 +2452,7 @@ where SYS_DMS_HEFT.ID = ?";
                     return false;
                 }
                 List<RuleMatchResult> results = rp.MatchRuleTypeToPage(24, mask, false, new OCRPageRuleInfo(ocrFilePath));
-                int n = 0;
+                int nSplitNr = 0;
                 if (results != null)
                 {
                     foreach (RuleMatchResult singleResult in results)
@@ -2594,13 +2594,13 @@ where SYS_DMS_HEFT.ID = ?";
                                 cmdDelSplit.Parameters.AddWithValue("", dBrutto);
                                 cmdDelSplit.Parameters.AddWithValue("", dNetto);
                                 cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.MW);
-                                cmdDelSplit.Parameters.AddWithValue("", n);
+                                cmdDelSplit.Parameters.AddWithValue("", nSplitNr);
                                 cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.UKNR);
                                 cmdDelSplit.Parameters.AddWithValue("", sSachkontentext);
                                 cmdDelSplit.Parameters.AddWithValue("", System.Guid.NewGuid().ToString("N"));
                                 cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.BetragTyp.ToString());
                                 cmdDelSplit.ExecuteNonQuery();
-                                n++;
+                                nSplitNr++;
                             }
                         }
                         catch
