@@ -1748,7 +1748,7 @@ where SYS_DMS_HEFT.ID = ?";
         public string[] PageOcr(string[] sArrPageID)
         {
             ThrowIfNotAuthorized();
-            List<string> OCRDeletedPages = new List<string>();
+            List<string> OCRCreatedPages = new List<string>();
 
             if (this._OdbcCon.State != ConnectionState.Open)
                 this._OdbcCon.Open();
@@ -1760,10 +1760,10 @@ where SYS_DMS_HEFT.ID = ?";
                 bool ret = Page.CreateOCRText(this._sKuerzel, this._OdbcCon, 0);
                 if (ret == true)
                 {
-                    OCRDeletedPages.Add(sel);
+                    OCRCreatedPages.Add(sel);
                 }
             }
-            return OCRDeletedPages.ToArray();
+            return OCRCreatedPages.ToArray();
         }
 
         public StringResult GetAnalyseJob(string sJobID)
@@ -2158,8 +2158,8 @@ where SYS_DMS_HEFT.ID = ?";
                             listAnalysedFolders.Add(new StringResult() { Error = null, Result = singleNodeId });
                         }
 
-                        Thread analysisFolder = new Thread(() => AnalyseFolder(listAnalysedFolders, currentStack, sFolderIDs, sBearerToken, sInstanceServiceUri, nCompleteMessageType), 16000000);
-                        analysisFolder.Start();
+                        Thread analysestart = new Thread(() => AnalyseFolder(listAnalysedFolders, currentStack, sFolderIDs, sBearerToken, sInstanceServiceUri, nCompleteMessageType), 16000000);
+                        analysestart.Start();
                     }
                     else
                     {
@@ -2390,14 +2390,14 @@ where SYS_DMS_HEFT.ID = ?";
             if (conn.State != ConnectionState.Open)
                 conn.Open();
 
-            OdbcCommand cmdDelSplit = new OdbcCommand();
-            cmdDelSplit.Connection = conn;
+            OdbcCommand cmdSplit = new OdbcCommand();
+            cmdSplit.Connection = conn;
 
             try
             {
-                cmdDelSplit.CommandText = "DELETE FROM SYS_BU_SPLIT WHERE HEFT_ID = ?";
-                cmdDelSplit.Parameters.AddWithValue("", docInfo.Id ?? string.Empty);
-                cmdDelSplit.ExecuteNonQuery();
+                cmdSplit.CommandText = "DELETE FROM SYS_BU_SPLIT WHERE HEFT_ID = ?";
+                cmdSplit.Parameters.AddWithValue("", docInfo.Id ?? string.Empty);
+                cmdSplit.ExecuteNonQuery();
             }
             catch
             {
@@ -2583,23 +2583,23 @@ where SYS_DMS_HEFT.ID = ?";
                         {
                             if (Math.Abs(dBrutto) > 0.005)  // wenn der Betrag nicht 0 bzw NULL ist
                             {
-                                cmdDelSplit.Parameters.Clear();
-                                cmdDelSplit.CommandText = sInsertQry;
-                                cmdDelSplit.Parameters.AddWithValue("", docInfo.Id);
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.BU > -1 ? ruleDataSplit.BU.ToString("00") : "");
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.GKonto);
-                                cmdDelSplit.Parameters.AddWithValue("", "");
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.Kost1 ?? "");
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.Kost2 ?? "");
-                                cmdDelSplit.Parameters.AddWithValue("", dBrutto);
-                                cmdDelSplit.Parameters.AddWithValue("", dNetto);
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.MW);
-                                cmdDelSplit.Parameters.AddWithValue("", nSplitNr);
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.UKNR);
-                                cmdDelSplit.Parameters.AddWithValue("", sSachkontentext);
-                                cmdDelSplit.Parameters.AddWithValue("", System.Guid.NewGuid().ToString("N"));
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.BetragTyp.ToString());
-                                cmdDelSplit.ExecuteNonQuery();
+                                cmdSplit.Parameters.Clear();
+                                cmdSplit.CommandText = sInsertQry;
+                                cmdSplit.Parameters.AddWithValue("", docInfo.Id);
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.BU > -1 ? ruleDataSplit.BU.ToString("00") : "");
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.GKonto);
+                                cmdSplit.Parameters.AddWithValue("", "");
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.Kost1 ?? "");
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.Kost2 ?? "");
+                                cmdSplit.Parameters.AddWithValue("", dBrutto);
+                                cmdSplit.Parameters.AddWithValue("", dNetto);
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.MW);
+                                cmdSplit.Parameters.AddWithValue("", nSplitNr);
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.UKNR);
+                                cmdSplit.Parameters.AddWithValue("", sSachkontentext);
+                                cmdSplit.Parameters.AddWithValue("", System.Guid.NewGuid().ToString("N"));
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.BetragTyp.ToString());
+                                cmdSplit.ExecuteNonQuery();
                                 nSplitNr++;
                             }
                         }
