@@ -1429,7 +1429,7 @@ where sm.ID = ?
                 retVal.FROM_MULTITIFF = 0;
                 retVal.HAS_ALL_DATA = 0;
                 retVal.ERROR_FLAG = 0;
-                retVal.SIGNAL_STATE = 1;
+                retVal.SIGNAL_STATE = (int)ThumbSLightState.INACTIVE;
                 retVal.ARCHIVID = "";
 
                 int mandantNrVal = 0;
