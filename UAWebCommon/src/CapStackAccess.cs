@@ -2243,10 +2243,8 @@ where SYS_DMS_HEFT.ID = ?";
             if (this._OdbcCon.State != ConnectionState.Open)
                 this._OdbcCon.Open();
             CBaseSystemContext baseSystemContext = GlobalSettings.GetGlobalSettings().BaseSystemContext;
-            string kurzel = this._sKuerzel;
             UAManagement.Capture.Stapel.GetById(this._sStackUID, _OdbcCon);
-            string tmpDirName = string.Empty;
-            tmpDirName = baseSystemContext.Dirs.DEF_TMP + @"\" + kurzel + @"\" + Guid.NewGuid().ToString("N");
+            string tmpDirName = baseSystemContext.Dirs.DEF_TMP + @"\" + _sKuerzel + @"\" + Guid.NewGuid().ToString("N");
             if (!System.IO.Directory.Exists(tmpDirName))
             {
                 System.IO.Directory.CreateDirectory(tmpDirName);
@@ -2254,7 +2252,7 @@ where SYS_DMS_HEFT.ID = ?";
             List<string> OCRFiles = new List<string>();
 
             List<Uniarchiv.UACommonUD.RuleData> arrRuleDatas = null;
-            Uniarchiv.UACommonUD.Mask betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateMandGlbMask(baseSystemContext.ConContext.ConnStrUD, kurzel, nMandNr, nKanzlei, false);
+            Uniarchiv.UACommonUD.Mask betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateMandGlbMask(baseSystemContext.ConContext.ConnStrUD, _sKuerzel, nMandNr, nKanzlei, false);
             if (betrMaske != null)
             {
                 betrMaske.LoadRulesFromDB(baseSystemContext.ConContext.ConnStrUD);
@@ -2262,7 +2260,7 @@ where SYS_DMS_HEFT.ID = ?";
 
                 if (arrRuleDatas == null || arrRuleDatas.Count == 0)
                 {
-                    betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateGlbMask(baseSystemContext.ConContext.ConnStrUD, kurzel, false);
+                    betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateGlbMask(baseSystemContext.ConContext.ConnStrUD, _sKuerzel, false);
                     if (betrMaske != null)
                     {
                         betrMaske.LoadRulesFromDB(baseSystemContext.ConContext.ConnStrUD);
