@@ -648,11 +648,9 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                OdbcCommand command = new OdbcCommand();
-                command.Connection = _OdbcCon;
                 int iPos = 1;
 
-                command = new OdbcCommand("SELECT STAPEL_ID, POS  FROM SYS_MAPPEN WHERE ID = ?", _OdbcCon);
+                OdbcCommand command = new OdbcCommand("SELECT STAPEL_ID, POS  FROM SYS_MAPPEN WHERE ID = ?", _OdbcCon);
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", sFolderID);
                 reader = command.ExecuteReader();
@@ -831,9 +829,7 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                OdbcCommand command = new OdbcCommand();
-                command.Connection = _OdbcCon;
-                command = new OdbcCommand("SELECT POS, MAPPEN_ID FROM SYS_DMS_HEFT WHERE ID = ? ", _OdbcCon);
+                OdbcCommand command = new OdbcCommand("SELECT POS, MAPPEN_ID FROM SYS_DMS_HEFT WHERE ID = ? ", _OdbcCon);
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", sDocID);
                 int iPos = 1;
@@ -911,9 +907,7 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                OdbcCommand command = new OdbcCommand();
-                command.Connection = _OdbcCon;
-                command = new OdbcCommand("DELETE FROM SYS_INDEX WHERE HEFT_ID = ?", _OdbcCon);
+                OdbcCommand command = new OdbcCommand("DELETE FROM SYS_INDEX WHERE HEFT_ID = ?", _OdbcCon);
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", DocId);
                 command.ExecuteNonQuery();
