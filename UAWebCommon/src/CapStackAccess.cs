@@ -808,11 +808,11 @@ namespace UAWebCommon
             return retVal;
         }
 
-        private string BuildSpaceInsensitivSearchStr(string str)
+        private string BuildSpaceInsensitivSearchStr(string sSearchText)
         {
             string retVal = string.Empty;
             string SpaceInsensitivChars = @"[*][ ]?[ \-\\/.><:~]?[ ]?";
-            char[] chars = str.ToCharArray();
+            char[] chars = sSearchText.ToCharArray();
             foreach (var item in chars)
             {
                 retVal = retVal + SpaceInsensitivChars.Replace('*', item);
@@ -932,7 +932,7 @@ namespace UAWebCommon
 
         public string[] GetPageIdsFromDocumentId(string sDocumentId)
         {
-            List<string> listDocIds = new List<string>();
+            List<string> listPageIds = new List<string>();
             try
             {
                 OdbcCommand command = new OdbcCommand("SELECT SYS_ID FROM SYS_DMS_PAGES WHERE HEFT_ID = ? order by POS", _OdbcCon);
@@ -941,7 +941,7 @@ namespace UAWebCommon
                 {
                     while (reader.Read())
                     {
-                        listDocIds.Add(reader["SYS_ID"].ToString());
+                        listPageIds.Add(reader["SYS_ID"].ToString());
                     }
                 }
             }
@@ -949,7 +949,7 @@ namespace UAWebCommon
             {
             }
 
-            return listDocIds.ToArray();
+            return listPageIds.ToArray();
         }
 
         public string[] GetDocUnlockedPageIdsFromFolderId(OdbcConnection con, string sFolderId)
@@ -959,7 +959,7 @@ namespace UAWebCommon
                 return null;
             }
 
-            List<string> listDocIds = new List<string>();
+            List<string> listPageIds = new List<string>();
             OdbcDataReader reader = null;
             try
             {
@@ -979,7 +979,7 @@ where sm.ID = ?
                 reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    listDocIds.Add(reader["SYS_ID"].ToString());
+                    listPageIds.Add(reader["SYS_ID"].ToString());
                 }
             }
             catch (Exception)
@@ -999,7 +999,7 @@ where sm.ID = ?
             }
 
 
-            return listDocIds.ToArray();
+            return listPageIds.ToArray();
         }
 
         public bool DeletePage(string sPageID)
