@@ -1784,9 +1784,9 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     Conn.Open();
 
-                    var statusJob = new Uniarchiv.JobManager(SInfo);
+                    var jobManager = new Uniarchiv.JobManager(SInfo);
 
-                    Uniarchiv.UAServiceLib.JobInstanceInfo JobInfo = statusJob.GetJobInstanceInfo(sJobID);
+                    Uniarchiv.UAServiceLib.JobInstanceInfo JobInfo = jobManager.GetJobInstanceInfo(sJobID);
                     if (JobInfo.Status == JobStatus.FINISHED)
                     {
                         string analyseFolder = JobInfo.FolderID;
@@ -1796,7 +1796,7 @@ where SYS_DMS_HEFT.ID = ?";
                         analyseFolderInfo.POS = jobFolderInfo.POS;
                         UAManagement.Capture.Folder.Modify(analyseFolderInfo, Conn);
                         UAManagement.Capture.Folder.Delete(jobFolderInfo, Conn, false);
-                        statusJob.JobDelete(sJobID);
+                        jobManager.JobDelete(sJobID);
 
                         retVal.Error = null;
                         retVal.Result = analyseFolder;
@@ -2794,19 +2794,19 @@ where SYS_DMS_HEFT.ID = ?";
 
                 OdbcCommand command = new OdbcCommand("SELECT WERT FROM SYS_MAND_PREF WHERE MANDANT = ? AND SCHLUESSEL = 'LEERDOK'", this._OdbcCon);
                 command.Parameters.AddWithValue("MANDANT", nMandNr);
-                object o = command.ExecuteScalar();
-                if (o != null)
+                object val = command.ExecuteScalar();
+                if (val != null)
                 {
-                    long.TryParse(o.ToString(), out FileLimit);
+                    long.TryParse(val.ToString(), out FileLimit);
                 }
                 if (FileLimit == -1)
                 {
                     command = new OdbcCommand("SELECT WERT FROM SYS_USER_PREF WHERE KUERZEL = ? AND SCHLUESSEL = 'LEERDOK_TIF'", this._OdbcCon);
                     command.Parameters.AddWithValue("", this._sKuerzel);
-                    o = command.ExecuteScalar();
-                    if (o != null)
+                    val = command.ExecuteScalar();
+                    if (val != null)
                     {
-                        long.TryParse(o.ToString(), out FileLimit);
+                        long.TryParse(val.ToString(), out FileLimit);
                     }
                 }
 
