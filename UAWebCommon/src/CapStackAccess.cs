@@ -202,7 +202,7 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                string wherePosClaus = "";
+                string wherePosClause = "";
                 bool isFirstPos = true;
                 for (int i = infoRequest.START_POS_MAPPE; i <= infoRequest.END_POS_MAPPE; i++)
                 {
@@ -214,25 +214,25 @@ namespace UAWebCommon
                             {
                                 if (infoRequest.END_POS_PAGE > 0)
                                 {
-                                    wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
+                                    wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) > " + infoRequest.START_POS_HEFT + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) <= " + infoRequest.END_POS_PAGE + ")";
                                 }
                                 else
                                 {
-                                    wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
+                                    wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) > " + infoRequest.START_POS_HEFT + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                     " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) = 0)";
                                 }
                             }
                             else
                             {
-                                wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + ")";
+                                wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + ")";
                             }
                         }
                         else
                         {
-                            wherePosClaus = wherePosClaus + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
+                            wherePosClause = wherePosClause + "(ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.START_POS_HEFT + " AND ISNULL(SDP.POS, 0) >= " + infoRequest.START_POS_PAGE + ")" +
                             " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) > " + infoRequest.START_POS_HEFT + ")";
                         }
 
@@ -246,23 +246,23 @@ namespace UAWebCommon
                             {
                                 if (infoRequest.END_POS_PAGE > 0)
                                 {
-                                    wherePosClaus = wherePosClaus + "OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
+                                    wherePosClause = wherePosClause + "OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                         " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) <= " + infoRequest.END_POS_PAGE + ")";
                                 }
                                 else
                                 {
-                                    wherePosClaus = wherePosClaus + " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
+                                    wherePosClause = wherePosClause + " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) < " + infoRequest.END_POS_HEFT + ")" +
                                         " OR (ISNULL(SM.POS, 0) = " + i + " AND ISNULL(DMH.POS, 0) = " + infoRequest.END_POS_HEFT + " AND ISNULL(SDP.POS, 0) = 0)";
                                 }
                             }
                             else
                             {
-                                wherePosClaus = wherePosClaus + " OR (ISNULL(SM.POS, 0) = " + i + ")";
+                                wherePosClause = wherePosClause + " OR (ISNULL(SM.POS, 0) = " + i + ")";
                             }
                         }
                         else
                         {
-                            wherePosClaus = wherePosClaus + "OR (ISNULL(SM.POS, 0) = " + i + ")";
+                            wherePosClause = wherePosClause + "OR (ISNULL(SM.POS, 0) = " + i + ")";
                         }
                     }
                 }
@@ -274,9 +274,9 @@ namespace UAWebCommon
                               LEFT JOIN SYS_DMS_PAGES AS SDP ON DMH.ID = SDP.HEFT_ID
                               LEFT JOIN SYS_DMS_DOC AS SDD ON SDp.SYS_ID = SDD.PAGE_ID
                               WHERE (SP.BETRIEBNR = ? AND SP.KANZLEI = ? AND SP.MANDNR = ? AND SP.MODUL = ? AND SP.USER_ID=? AND (SDD.ART = 0 OR SDD.ART IS NULL) AND SP.ID = ?)";
-                if (!String.IsNullOrWhiteSpace(wherePosClaus))
+                if (!String.IsNullOrWhiteSpace(wherePosClause))
                 {
-                    sqlQ = sqlQ + " AND(" + wherePosClaus + ")";
+                    sqlQ = sqlQ + " AND(" + wherePosClause + ")";
                 }
                 sqlQ += " ORDER BY M_POS, H_POS, P_POS";
                 OdbcCommand Cmd = new OdbcCommand(sqlQ, _OdbcCon);
@@ -394,19 +394,19 @@ namespace UAWebCommon
 
         private string BuildPagePosIdFromReader(OdbcDataReader odbcReader)
         {
-            string headingPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
+            string heftPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
             string pagePos = odbcReader["P_POS"] == System.DBNull.Value ? "0" : odbcReader["P_POS"].ToString();
             string mappePos = odbcReader["M_POS"] == System.DBNull.Value ? "0" : odbcReader["M_POS"].ToString();
 
-            return mappePos + ";" + headingPos + ";" + pagePos;
+            return mappePos + ";" + heftPos + ";" + pagePos;
         }
 
         private string BuildHeftPosIdFromReader(OdbcDataReader odbcReader)
         {
-            string headingPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
+            string heftPos = odbcReader["H_POS"] == System.DBNull.Value ? "0" : odbcReader["H_POS"].ToString();
             string mappePos = odbcReader["M_POS"] == System.DBNull.Value ? "0" : odbcReader["M_POS"].ToString();
 
-            return mappePos + ";" + headingPos;
+            return mappePos + ";" + heftPos;
         }
 
         private string BuildMappePosIdFromReader(OdbcDataReader odbcReader)
@@ -648,11 +648,9 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                OdbcCommand command = new OdbcCommand();
-                command.Connection = _OdbcCon;
                 int iPos = 1;
 
-                command = new OdbcCommand("SELECT STAPEL_ID, POS  FROM SYS_MAPPEN WHERE ID = ?", _OdbcCon);
+                OdbcCommand command = new OdbcCommand("SELECT STAPEL_ID, POS  FROM SYS_MAPPEN WHERE ID = ?", _OdbcCon);
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", sFolderID);
                 reader = command.ExecuteReader();
@@ -762,7 +760,7 @@ namespace UAWebCommon
                     {
                         try
                         {
-                            fulltextPage.CreateOCRText(_sKuerzel, _OdbcCon, (byte)0);
+                            fulltextPage.CreateOCRText(_sKuerzel, _OdbcCon, 0);
                         }
                         catch (Exception)
                         {
@@ -810,11 +808,11 @@ namespace UAWebCommon
             return retVal;
         }
 
-        private string BuildSpaceInsensitivSearchStr(string str)
+        private string BuildSpaceInsensitivSearchStr(string sSearchText)
         {
             string retVal = string.Empty;
             string SpaceInsensitivChars = @"[*][ ]?[ \-\\/.><:~]?[ ]?";
-            char[] chars = str.ToCharArray();
+            char[] chars = sSearchText.ToCharArray();
             foreach (var item in chars)
             {
                 retVal = retVal + SpaceInsensitivChars.Replace('*', item);
@@ -831,9 +829,7 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                OdbcCommand command = new OdbcCommand();
-                command.Connection = _OdbcCon;
-                command = new OdbcCommand("SELECT POS, MAPPEN_ID FROM SYS_DMS_HEFT WHERE ID = ? ", _OdbcCon);
+                OdbcCommand command = new OdbcCommand("SELECT POS, MAPPEN_ID FROM SYS_DMS_HEFT WHERE ID = ? ", _OdbcCon);
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", sDocID);
                 int iPos = 1;
@@ -911,9 +907,7 @@ namespace UAWebCommon
                 if (_OdbcCon.State != ConnectionState.Open)
                     _OdbcCon.Open();
 
-                OdbcCommand command = new OdbcCommand();
-                command.Connection = _OdbcCon;
-                command = new OdbcCommand("DELETE FROM SYS_INDEX WHERE HEFT_ID = ?", _OdbcCon);
+                OdbcCommand command = new OdbcCommand("DELETE FROM SYS_INDEX WHERE HEFT_ID = ?", _OdbcCon);
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", DocId);
                 command.ExecuteNonQuery();
@@ -938,7 +932,7 @@ namespace UAWebCommon
 
         public string[] GetPageIdsFromDocumentId(string sDocumentId)
         {
-            List<string> listDocIds = new List<string>();
+            List<string> listPageIds = new List<string>();
             try
             {
                 OdbcCommand command = new OdbcCommand("SELECT SYS_ID FROM SYS_DMS_PAGES WHERE HEFT_ID = ? order by POS", _OdbcCon);
@@ -947,7 +941,7 @@ namespace UAWebCommon
                 {
                     while (reader.Read())
                     {
-                        listDocIds.Add(reader["SYS_ID"].ToString());
+                        listPageIds.Add(reader["SYS_ID"].ToString());
                     }
                 }
             }
@@ -955,7 +949,7 @@ namespace UAWebCommon
             {
             }
 
-            return listDocIds.ToArray();
+            return listPageIds.ToArray();
         }
 
         public string[] GetDocUnlockedPageIdsFromFolderId(OdbcConnection con, string sFolderId)
@@ -965,7 +959,7 @@ namespace UAWebCommon
                 return null;
             }
 
-            List<string> listDocIds = new List<string>();
+            List<string> listPageIds = new List<string>();
             OdbcDataReader reader = null;
             try
             {
@@ -985,7 +979,7 @@ where sm.ID = ?
                 reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    listDocIds.Add(reader["SYS_ID"].ToString());
+                    listPageIds.Add(reader["SYS_ID"].ToString());
                 }
             }
             catch (Exception)
@@ -1005,7 +999,7 @@ where sm.ID = ?
             }
 
 
-            return listDocIds.ToArray();
+            return listPageIds.ToArray();
         }
 
         public bool DeletePage(string sPageID)
@@ -1429,7 +1423,7 @@ where sm.ID = ?
                 retVal.FROM_MULTITIFF = 0;
                 retVal.HAS_ALL_DATA = 0;
                 retVal.ERROR_FLAG = 0;
-                retVal.SIGNAL_STATE = 1;
+                retVal.SIGNAL_STATE = (int)ThumbSLightState.INACTIVE;
                 retVal.ARCHIVID = "";
 
                 int mandantNrVal = 0;
@@ -1499,7 +1493,7 @@ where sm.ID = ?
             return retVal;
         }
 
-        public string[] EditDocumentStateMultiple(string[] sArrDocumentID, int nLocked, int nExpotedFibu, int nExportedDms, int nArchived)
+        public string[] EditDocumentStateMultiple(string[] sArrDocumentID, int nLocked, int nExportedFibu, int nExportedDms, int nArchived)
         {
             ThrowIfNotAuthorized();
             if (this._OdbcCon.State != ConnectionState.Open)
@@ -1519,8 +1513,8 @@ where sm.ID = ?
             if (nLocked > -1)
                 sSetString += " STAT_GESP = " + nLocked + ",";
 
-            if (nExpotedFibu > -1)
-                sSetString += " STAT_EXP_FIBU = " + nExpotedFibu + ",";
+            if (nExportedFibu > -1)
+                sSetString += " STAT_EXP_FIBU = " + nExportedFibu + ",";
 
             if (nExportedDms > -1)
                 sSetString += " STAT_EXP_DMS = " + nExportedDms + ",";
@@ -1544,7 +1538,7 @@ where sm.ID = ?
             return sArrDocumentID;
         }
 
-        public bool EditDocumentState(string sDocumentId, int nLocked, int nExpotedFibu, int nExportedDms, int nArchived)
+        public bool EditDocumentState(string sDocumentId, int nLocked, int nExportedFibu, int nExportedDms, int nArchived)
         {
             ThrowIfNotAuthorized();
             if (string.IsNullOrEmpty(sDocumentId)) return false;
@@ -1559,7 +1553,7 @@ where sm.ID = ?
                 command.CommandText = "update SYS_DMS_HEFT set STAT_GESP = ?, STAT_EXP_FIBU = ?, STAT_EXP_DMS =?, STAT_ARC = ?    WHERE ID = ?";
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("", nLocked);
-                command.Parameters.AddWithValue("", nExpotedFibu);
+                command.Parameters.AddWithValue("", nExportedFibu);
                 command.Parameters.AddWithValue("", nExportedDms);
                 command.Parameters.AddWithValue("", nArchived);
                 command.Parameters.AddWithValue("", sDocumentId);
@@ -1748,7 +1742,7 @@ where SYS_DMS_HEFT.ID = ?";
         public string[] PageOcr(string[] sArrPageID)
         {
             ThrowIfNotAuthorized();
-            List<string> OCRDeletedPages = new List<string>();
+            List<string> OCRCreatedPages = new List<string>();
 
             if (this._OdbcCon.State != ConnectionState.Open)
                 this._OdbcCon.Open();
@@ -1757,13 +1751,13 @@ where SYS_DMS_HEFT.ID = ?";
             {
                 Uniarchiv.UACommonUD.CPage Page = Uniarchiv.UACommonUD.CPage.GetFromId(this._BaseSystemContext, sel);
 
-                bool ret = Page.CreateOCRText(this._sKuerzel, this._OdbcCon, (byte)0);
+                bool ret = Page.CreateOCRText(this._sKuerzel, this._OdbcCon, 0);
                 if (ret == true)
                 {
-                    OCRDeletedPages.Add(sel);
+                    OCRCreatedPages.Add(sel);
                 }
             }
-            return OCRDeletedPages.ToArray();
+            return OCRCreatedPages.ToArray();
         }
 
         public StringResult GetAnalyseJob(string sJobID)
@@ -1790,19 +1784,19 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     Conn.Open();
 
-                    var statusJob = new Uniarchiv.JobManager(SInfo);
+                    var jobManager = new Uniarchiv.JobManager(SInfo);
 
-                    Uniarchiv.UAServiceLib.JobInstanceInfo JobInfo = statusJob.GetJobInstanceInfo(sJobID);
+                    Uniarchiv.UAServiceLib.JobInstanceInfo JobInfo = jobManager.GetJobInstanceInfo(sJobID);
                     if (JobInfo.Status == JobStatus.FINISHED)
                     {
                         string analyseFolder = JobInfo.FolderID;
-                        FolderInfo fi = UAManagement.Capture.Folder.GetById(analyseFolder, Conn);
-                        FolderInfo fi2 = UAManagement.Capture.Folder.GetById(sJobID, Conn);
-                        fi.STAPEL_ID = this._sStackUID;
-                        fi.POS = fi2.POS;
-                        UAManagement.Capture.Folder.Modify(fi, Conn);
-                        UAManagement.Capture.Folder.Delete(fi2, Conn, false);
-                        statusJob.JobDelete(sJobID);
+                        FolderInfo analyseFolderInfo = UAManagement.Capture.Folder.GetById(analyseFolder, Conn);
+                        FolderInfo jobFolderInfo = UAManagement.Capture.Folder.GetById(sJobID, Conn);
+                        analyseFolderInfo.STAPEL_ID = this._sStackUID;
+                        analyseFolderInfo.POS = jobFolderInfo.POS;
+                        UAManagement.Capture.Folder.Modify(analyseFolderInfo, Conn);
+                        UAManagement.Capture.Folder.Delete(jobFolderInfo, Conn, false);
+                        jobManager.JobDelete(sJobID);
 
                         retVal.Error = null;
                         retVal.Result = analyseFolder;
@@ -1898,7 +1892,7 @@ where SYS_DMS_HEFT.ID = ?";
                         CCapUDDocument myCurrentDoc = stack.GetDocumentFromID(singleGuid);
                         if (myCurrentDoc != null)
                         {
-                            CCapUDDocument.ArchivierenInternResult result = (CCapUDDocument.ArchivierenInternResult)myCurrentDoc.Archivieren();
+                            CCapUDDocument.ArchivierenInternResult result = myCurrentDoc.Archivieren();
                             if (result == CCapUDDocument.ArchivierenInternResult.OKHEFT)
                             {
                                 archiveDocumentFinishedEventArgs.bResult = true;
@@ -1943,8 +1937,8 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd).ToString(), Encoding.UTF8, "application/json");
-                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
+                    var content = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
+                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", content);
                 }
             }
             return true;
@@ -2117,8 +2111,8 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd).ToString(), Encoding.UTF8, "application/json");
-                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
+                    var content = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
+                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", content);
                 }
             }
             return true;
@@ -2158,8 +2152,8 @@ where SYS_DMS_HEFT.ID = ?";
                             listAnalysedFolders.Add(new StringResult() { Error = null, Result = singleNodeId });
                         }
 
-                        Thread analysisFolder = new Thread(() => AnalyseFolder(listAnalysedFolders, currentStack, sFolderIDs, sBearerToken, sInstanceServiceUri, nCompleteMessageType), 16000000);
-                        analysisFolder.Start();
+                        Thread analysestart = new Thread(() => AnalyseFolder(listAnalysedFolders, currentStack, sFolderIDs, sBearerToken, sInstanceServiceUri, nCompleteMessageType), 16000000);
+                        analysestart.Start();
                     }
                     else
                     {
@@ -2230,8 +2224,8 @@ where SYS_DMS_HEFT.ID = ?";
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                    var o1 = new StringContent(JsonConvert.SerializeObject(tmd).ToString(), Encoding.UTF8, "application/json");
-                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", o1);
+                    var content = new StringContent(JsonConvert.SerializeObject(tmd), Encoding.UTF8, "application/json");
+                    await client.PutAsync(sInstanceServiceUri + "/api/auth/AppInstance/SendMessage", content);
                 }
             }
             return true;
@@ -2243,10 +2237,8 @@ where SYS_DMS_HEFT.ID = ?";
             if (this._OdbcCon.State != ConnectionState.Open)
                 this._OdbcCon.Open();
             CBaseSystemContext baseSystemContext = GlobalSettings.GetGlobalSettings().BaseSystemContext;
-            string kurzel = this._sKuerzel;
             UAManagement.Capture.Stapel.GetById(this._sStackUID, _OdbcCon);
-            string tmpDirName = string.Empty;
-            tmpDirName = baseSystemContext.Dirs.DEF_TMP + @"\" + kurzel + @"\" + Guid.NewGuid().ToString("N");
+            string tmpDirName = baseSystemContext.Dirs.DEF_TMP + @"\" + _sKuerzel + @"\" + Guid.NewGuid().ToString("N");
             if (!System.IO.Directory.Exists(tmpDirName))
             {
                 System.IO.Directory.CreateDirectory(tmpDirName);
@@ -2254,7 +2246,7 @@ where SYS_DMS_HEFT.ID = ?";
             List<string> OCRFiles = new List<string>();
 
             List<Uniarchiv.UACommonUD.RuleData> arrRuleDatas = null;
-            Uniarchiv.UACommonUD.Mask betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateMandGlbMask(baseSystemContext.ConContext.ConnStrUD, kurzel, nMandNr, nKanzlei, false);
+            Uniarchiv.UACommonUD.Mask betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateMandGlbMask(baseSystemContext.ConContext.ConnStrUD, _sKuerzel, nMandNr, nKanzlei, false);
             if (betrMaske != null)
             {
                 betrMaske.LoadRulesFromDB(baseSystemContext.ConContext.ConnStrUD);
@@ -2262,7 +2254,7 @@ where SYS_DMS_HEFT.ID = ?";
 
                 if (arrRuleDatas == null || arrRuleDatas.Count == 0)
                 {
-                    betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateGlbMask(baseSystemContext.ConContext.ConnStrUD, kurzel, false);
+                    betrMaske = Uniarchiv.UACommonUD.Mask.LoadOrCreateGlbMask(baseSystemContext.ConContext.ConnStrUD, _sKuerzel, false);
                     if (betrMaske != null)
                     {
                         betrMaske.LoadRulesFromDB(baseSystemContext.ConContext.ConnStrUD);
@@ -2288,7 +2280,7 @@ where SYS_DMS_HEFT.ID = ?";
                         Uniarchiv.UACommonUD.CPage tmpPage = Uniarchiv.UACommonUD.CPage.GetFromId(_BaseSystemContext, singlePage.Id);
                         if (tmpPage.FullTextFile == null)
                         {
-                            tmpPage.CreateOCRText(_sKuerzel, _OdbcCon, (byte)0);
+                            tmpPage.CreateOCRText(_sKuerzel, _OdbcCon, 0);
                         }
                         if (tmpPage.FullTextFile != null)
                         {
@@ -2390,14 +2382,14 @@ where SYS_DMS_HEFT.ID = ?";
             if (conn.State != ConnectionState.Open)
                 conn.Open();
 
-            OdbcCommand cmdDelSplit = new OdbcCommand();
-            cmdDelSplit.Connection = conn;
+            OdbcCommand cmdSplit = new OdbcCommand();
+            cmdSplit.Connection = conn;
 
             try
             {
-                cmdDelSplit.CommandText = "DELETE FROM SYS_BU_SPLIT WHERE HEFT_ID = ?";
-                cmdDelSplit.Parameters.AddWithValue("", docInfo.Id ?? string.Empty);
-                cmdDelSplit.ExecuteNonQuery();
+                cmdSplit.CommandText = "DELETE FROM SYS_BU_SPLIT WHERE HEFT_ID = ?";
+                cmdSplit.Parameters.AddWithValue("", docInfo.Id ?? string.Empty);
+                cmdSplit.ExecuteNonQuery();
             }
             catch
             {
@@ -2438,7 +2430,7 @@ where SYS_DMS_HEFT.ID = ?";
                 Uniarchiv.UACommonUD.CPage Page = Uniarchiv.UACommonUD.CPage.GetFromId(_BaseSystemContext, singlePageInfo.Id);
                 if (Page.FullTextFile == null)
                 {
-                    Page.CreateOCRText(this._sKuerzel, conn, (byte)0);
+                    Page.CreateOCRText(this._sKuerzel, conn, 0);
                 }
                 string ocrFilePath = Page.FullTextFile != null ? Path.Combine(OcrDir.FullName, Page.FullTextFile.Data.SYS_ID + ".txt") : string.Empty;
                 if (Page.FullTextFile != null && !File.Exists(ocrFilePath))
@@ -2452,7 +2444,7 @@ where SYS_DMS_HEFT.ID = ?";
                     return false;
                 }
                 List<RuleMatchResult> results = rp.MatchRuleTypeToPage(24, mask, false, new OCRPageRuleInfo(ocrFilePath));
-                int n = 0;
+                int nSplitNr = 0;
                 if (results != null)
                 {
                     foreach (RuleMatchResult singleResult in results)
@@ -2583,24 +2575,24 @@ where SYS_DMS_HEFT.ID = ?";
                         {
                             if (Math.Abs(dBrutto) > 0.005)  // wenn der Betrag nicht 0 bzw NULL ist
                             {
-                                cmdDelSplit.Parameters.Clear();
-                                cmdDelSplit.CommandText = sInsertQry;
-                                cmdDelSplit.Parameters.AddWithValue("", docInfo.Id);
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.BU > -1 ? ruleDataSplit.BU.ToString("00") : "");
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.GKonto);
-                                cmdDelSplit.Parameters.AddWithValue("", "");
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.Kost1 ?? "");
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.Kost2 ?? "");
-                                cmdDelSplit.Parameters.AddWithValue("", dBrutto);
-                                cmdDelSplit.Parameters.AddWithValue("", dNetto);
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.MW);
-                                cmdDelSplit.Parameters.AddWithValue("", n);
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.UKNR);
-                                cmdDelSplit.Parameters.AddWithValue("", sSachkontentext);
-                                cmdDelSplit.Parameters.AddWithValue("", System.Guid.NewGuid().ToString("N"));
-                                cmdDelSplit.Parameters.AddWithValue("", ruleDataSplit.BetragTyp.ToString());
-                                cmdDelSplit.ExecuteNonQuery();
-                                n++;
+                                cmdSplit.Parameters.Clear();
+                                cmdSplit.CommandText = sInsertQry;
+                                cmdSplit.Parameters.AddWithValue("", docInfo.Id);
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.BU > -1 ? ruleDataSplit.BU.ToString("00") : "");
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.GKonto);
+                                cmdSplit.Parameters.AddWithValue("", "");
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.Kost1 ?? "");
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.Kost2 ?? "");
+                                cmdSplit.Parameters.AddWithValue("", dBrutto);
+                                cmdSplit.Parameters.AddWithValue("", dNetto);
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.MW);
+                                cmdSplit.Parameters.AddWithValue("", nSplitNr);
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.UKNR);
+                                cmdSplit.Parameters.AddWithValue("", sSachkontentext);
+                                cmdSplit.Parameters.AddWithValue("", System.Guid.NewGuid().ToString("N"));
+                                cmdSplit.Parameters.AddWithValue("", ruleDataSplit.BetragTyp.ToString());
+                                cmdSplit.ExecuteNonQuery();
+                                nSplitNr++;
                             }
                         }
                         catch
@@ -2802,19 +2794,19 @@ where SYS_DMS_HEFT.ID = ?";
 
                 OdbcCommand command = new OdbcCommand("SELECT WERT FROM SYS_MAND_PREF WHERE MANDANT = ? AND SCHLUESSEL = 'LEERDOK'", this._OdbcCon);
                 command.Parameters.AddWithValue("MANDANT", nMandNr);
-                object o = command.ExecuteScalar();
-                if (o != null)
+                object val = command.ExecuteScalar();
+                if (val != null)
                 {
-                    long.TryParse(o.ToString(), out FileLimit);
+                    long.TryParse(val.ToString(), out FileLimit);
                 }
                 if (FileLimit == -1)
                 {
                     command = new OdbcCommand("SELECT WERT FROM SYS_USER_PREF WHERE KUERZEL = ? AND SCHLUESSEL = 'LEERDOK_TIF'", this._OdbcCon);
                     command.Parameters.AddWithValue("", this._sKuerzel);
-                    o = command.ExecuteScalar();
-                    if (o != null)
+                    val = command.ExecuteScalar();
+                    if (val != null)
                     {
-                        long.TryParse(o.ToString(), out FileLimit);
+                        long.TryParse(val.ToString(), out FileLimit);
                     }
                 }
 
