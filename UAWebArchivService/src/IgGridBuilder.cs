@@ -51,23 +51,21 @@ namespace UAWebArchivService
 		public static object ProcessGridData(IEnumerable dataOrigSrc, NameValueCollection queryString)
 		{
 			IQueryable queryables = Queryable.AsQueryable(dataOrigSrc);
-			int totalRecordsCount = 0;
-			object summaries = null;
-			totalRecordsCount = DynamicQueryable.Count(queryables);
-			summaries = new ExpandoObject();
-			int num = 0;
-			if (!int.TryParse(queryString["pageSize"], out num))
+			int totalRecordsCount = DynamicQueryable.Count(queryables);
+			object summaries = new ExpandoObject();
+			int pageSize = 0;
+			if (!int.TryParse(queryString["pageSize"], out pageSize))
 			{
-				num = -1;
+				pageSize = -1;
 			}
-			int num1 = 0;
-			if (!int.TryParse(queryString["pageIndex"], out num1))
+			int pageIndex = 0;
+			if (!int.TryParse(queryString["pageIndex"], out pageIndex))
 			{
-				num1 = -1;
+				pageIndex = -1;
 			}
-			if (num > -1 && num1 > -1)
+			if (pageSize > -1 && pageIndex > -1)
 			{
-				queryables = DynamicQueryable.Take(DynamicQueryable.Skip(queryables, num1 * num), num);
+				queryables = DynamicQueryable.Take(DynamicQueryable.Skip(queryables, pageIndex * pageSize), pageSize);
 			}
 			return new { totalRecordsCount = totalRecordsCount, records = queryables, summaries = summaries };
 		}
