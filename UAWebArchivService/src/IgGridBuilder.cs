@@ -73,7 +73,6 @@ namespace UAWebArchivService
 		public static List<SortExpression> BuildSortExpressions(NameValueCollection queryString, string sortKey, bool isTable)
 		{
 			List<SortExpression> sortExpressions = new List<SortExpression>();
-			List<string> strs = new List<string>();
 			foreach (string key in queryString.Keys)
 			{
 				if (string.IsNullOrEmpty(key) || !key.StartsWith(sortKey))
@@ -87,7 +86,6 @@ namespace UAWebArchivService
 					Mode = (queryString[key].ToLower().StartsWith("asc") ? SortMode.Ascending : SortMode.Descending)
 				};
 				sortExpressions.Add(sortExpression);
-				strs.Add(key);
 			}
 			return sortExpressions;
 		}
@@ -95,13 +93,13 @@ namespace UAWebArchivService
 		public static IQueryable ApplySorting(NameValueCollection queryString, IQueryable data)
 		{
 			List<SortExpression> sortExpressions = IgGridResponseHelper.BuildSortExpressions(queryString, "sort", false);
-			string str = "OrderBy";
-			string str1 = "OrderByDescending";
+			string ascendingMethod = "OrderBy";
+			string descendingMethod = "OrderByDescending";
 			foreach (SortExpression sortExpression in sortExpressions)
 			{
-				data = IgGridResponseHelper.ApplyOrder(data, sortExpression.Key, (sortExpression.Mode == SortMode.Ascending ? str : str1));
-				str = "ThenBy";
-				str1 = "ThenByDescending";
+				data = IgGridResponseHelper.ApplyOrder(data, sortExpression.Key, (sortExpression.Mode == SortMode.Ascending ? ascendingMethod : descendingMethod));
+				ascendingMethod = "ThenBy";
+				descendingMethod = "ThenByDescending";
 			}
 			return data;
 		}
@@ -109,37 +107,37 @@ namespace UAWebArchivService
 		public static string BuildSortingSQL(NameValueCollection queryString)
 		{
 			List<SortExpression> sortExpressions = IgGridResponseHelper.BuildSortExpressions(queryString, "sort", false);
-			string str = "";
+			string sortingSql = "";
 			foreach (SortExpression sortExpression in sortExpressions)
 			{
 				if (!IsSafeColumnName(sortExpression.Key))
 				{
 					continue;
 				}
-				if (!string.IsNullOrEmpty(str))
+				if (!string.IsNullOrEmpty(sortingSql))
 				{
-					str = string.Concat(str, ",");
+					sortingSql = string.Concat(sortingSql, ",");
 				}
-				str = string.Concat(str, " ", sortExpression.Key, " ", (sortExpression.Mode == SortMode.Ascending ? "asc" : "desc"));
+				sortingSql = string.Concat(sortingSql, " ", sortExpression.Key, " ", (sortExpression.Mode == SortMode.Ascending ? "asc" : "desc"));
 			}
-			return str;
+			return sortingSql;
 		}
 
 		public static IQueryable ApplyOrder(IQueryable source, string property, string methodName)
 		{
-			string[] strArrays = property.Split(new char[] { '.' });
+			string[] propertyNames = property.Split(new char[] { '.' });
 			Type elementType = source.ElementType;
 			ParameterExpression parameterExpression = Expression.Parameter(elementType, "x");
 			Expression expression = parameterExpression;
-			foreach (string str in strArrays)
+			foreach (string propertyName in propertyNames)
 			{
-				PropertyInfo property1 = elementType.GetProperty(str);
-				expression = Expression.Property(expression, property1);
-				elementType = property1.PropertyType;
+				PropertyInfo propertyInfo = elementType.GetProperty(propertyName);
+				expression = Expression.Property(expression, propertyInfo);
+				elementType = propertyInfo.PropertyType;
 			}
 			LambdaExpression lambdaExpression = Expression.Lambda(typeof(Func<,>).MakeGenericType(new Type[] { source.ElementType, elementType }), expression, new ParameterExpression[] { parameterExpression });
 			return (IQueryable)Enumerable.Single<MethodInfo>(typeof(Queryable).GetMethods(), (MethodInfo method) => {
-				if (method.Name != methodName || !method.IsGenericMethodDefinition || (int)method.GetGenericArguments().Length != 2)
+				if (method.Name != methodName || !method.IsGenericMethodDefinition || method.GetGenericArguments().Length != 2)
 				{
 					return false;
 				}
