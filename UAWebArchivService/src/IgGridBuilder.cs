@@ -145,51 +145,50 @@ namespace UAWebArchivService
 			}).MakeGenericMethod(new Type[] { source.ElementType, elementType }).Invoke(null, new object[] { source, lambdaExpression });
 		}
 
-		public static string ApplyFilterExpr(NameValueCollection queryString, string[] numericFieldNames, string[] dateFieldsNames)
+		public static string ApplyFilterExpr(NameValueCollection queryString, string[] textFieldNames, string[] dateFieldsNames)
 		{
-			List<FilterExpression> filterExpressions = new List<FilterExpression>();
-			string empty = "";
+			string whereClause = "";
 			foreach (string key in queryString.Keys)
 			{
-				List<FilterExpression> filterExpressions1 = GetFilterExpressions(key, queryString[key]);
+				List<FilterExpression> filterExpressions = GetFilterExpressions(key, queryString[key]);
 				int count = 0;
-				StringBuilder stringBuilder = new StringBuilder();
-				for (int i = 0; i < filterExpressions1.Count; i++)
+				StringBuilder columnFilter = new StringBuilder();
+				for (int i = 0; i < filterExpressions.Count; i++)
 				{
-					if (count != 0 && count <= filterExpressions1.Count - 1)
+					if (count != 0 && count <= filterExpressions.Count - 1)
 					{
-						stringBuilder.Append((filterExpressions1[i].Logic.ToLower() == "AND".ToLower() ? " AND " : " OR "));
+						columnFilter.Append((filterExpressions[i].Logic.ToLower() == "AND".ToLower() ? " AND " : " OR "));
 					}
 					count++;
-					string condition = filterExpressions1[i].Condition;
-					string expr = filterExpressions1[i].Expr;
-					string str = filterExpressions1[i].Key;
-					DateTime now = DateTime.Now;
-					bool flag = false;
+					string condition = filterExpressions[i].Condition;
+					string expr = filterExpressions[i].Expr;
+					string columnName = filterExpressions[i].Key;
+					DateTime date = DateTime.Now;
+					bool isNumeric = false;
 					if (Array.Exists<string>(dateFieldsNames, (string v) => {
-						return v.ToUpper() == str.ToUpper();
+						return v.ToUpper() == columnName.ToUpper();
 					}) && !string.IsNullOrEmpty(expr) && Array.IndexOf(new[] { "on", "noton", "after", "before" }, condition.ToLower()) < 0)
 					{
 						try
 						{
-							string[] strArrays = expr.Split(new char[] { '.' });
-							StringBuilder stringBuilder1 = new StringBuilder("__.__.____");
-							int[] numArray = new int[] { 0, 3, 6 };
-							for (int j = 0; j < (int)strArrays.Length; j++)
+							string[] dateParts = expr.Split(new char[] { '.' });
+							StringBuilder paddedDate = new StringBuilder("__.__.____");
+							int[] partPositions = new int[] { 0, 3, 6 };
+							for (int j = 0; j < dateParts.Length; j++)
 							{
-								string str1 = strArrays[j];
-								if (strArrays[j].Length == 1 && (int)strArrays.Length > j + 1)
+								string part = dateParts[j];
+								if (dateParts[j].Length == 1 && dateParts.Length > j + 1)
 								{
-									str1 = string.Concat("0", str1);
+									part = string.Concat("0", part);
 								}
-								StringBuilder stringBuilder2 = new StringBuilder(str1);
-								for (int k = 0; k < stringBuilder2.Length; k++)
+								StringBuilder partChars = new StringBuilder(part);
+								for (int k = 0; k < partChars.Length; k++)
 								{
-									stringBuilder1[numArray[j] + k] = stringBuilder2[k];
+									paddedDate[partPositions[j] + k] = partChars[k];
 								}
 							}
-							strArrays = stringBuilder1.ToString().Split(new char[] { '.' });
-							expr = string.Join("-", Enumerable.Reverse<string>(strArrays));
+							dateParts = paddedDate.ToString().Split(new char[] { '.' });
+							expr = string.Join("-", Enumerable.Reverse<string>(dateParts));
 						}
 						catch
 						{
@@ -204,217 +203,211 @@ namespace UAWebArchivService
 					{
 						case "startswith":
 						{
-							stringBuilder.Append(string.Concat(str, " like '", expr, "%'"));
+							columnFilter.Append(string.Concat(columnName, " like '", expr, "%'"));
 							break;
 						}
 						case "contains":
 						{
-							stringBuilder.Append(string.Concat(str, " like '%", expr, "%'"));
+							columnFilter.Append(string.Concat(columnName, " like '%", expr, "%'"));
 							break;
 						}
 						case "doesnotcontain":
 						{
-							stringBuilder.Append(string.Concat(str, " not like '%", expr, "%'"));
+							columnFilter.Append(string.Concat(columnName, " not like '%", expr, "%'"));
 							break;
 						}
 						case "doesnotequal":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " <> '", expr, "'"));
+								columnFilter.Append(string.Concat(columnName, " <> '", expr, "'"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " <> ", ToSqlNumber(expr)));
+								columnFilter.Append(string.Concat(columnName, " <> ", ToSqlNumber(expr)));
 							}
 							break;
 						}
 						case "empty":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " = ''"));
+								columnFilter.Append(string.Concat(columnName, " = ''"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " = 0"));
+								columnFilter.Append(string.Concat(columnName, " = 0"));
 							}
 							break;
 						}
 						case "endswith":
 						{
-							stringBuilder.Append(string.Concat(str, " like '%", expr, "'"));
+							columnFilter.Append(string.Concat(columnName, " like '%", expr, "'"));
 							break;
 						}
 						case "equals":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " = '", expr, "'"));
+								columnFilter.Append(string.Concat(columnName, " = '", expr, "'"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " = ", ToSqlNumber(expr)));
+								columnFilter.Append(string.Concat(columnName, " = ", ToSqlNumber(expr)));
 							}
 							break;
 						}
 						case "greaterthan":
 						{
-							stringBuilder.Append(string.Concat(str, " > ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " > ", ToSqlNumber(expr)));
 							break;
 						}
 						case "greaterthanorequalto":
 						{
-							stringBuilder.Append(string.Concat(str, " >= ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " >= ", ToSqlNumber(expr)));
 							break;
 						}
 						case "lessthan":
 						{
-							stringBuilder.Append(string.Concat(str, " < ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " < ", ToSqlNumber(expr)));
 							break;
 						}
 						case "lessthanorequalto":
 						{
-							stringBuilder.Append(string.Concat(str, " <= ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " <= ", ToSqlNumber(expr)));
 							break;
 						}
 						case "notempty":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " <> ''"));
+								columnFilter.Append(string.Concat(columnName, " <> ''"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " > 0"));
+								columnFilter.Append(string.Concat(columnName, " > 0"));
 							}
 							break;
 						}
 						case "notnull":
 						{
-							stringBuilder.Append(string.Concat(str, " is not null"));
+							columnFilter.Append(string.Concat(columnName, " is not null"));
 							break;
 						}
 						case "null":
 						{
-							stringBuilder.Append(string.Concat(str, " is null"));
+							columnFilter.Append(string.Concat(columnName, " is null"));
 							break;
 						}
 						case "on":
 						{
 							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
 							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
-							now = dateTime.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " = '", now.ToString("yyyy-MM-dd"), "'"));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " = '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "noton":
 						{
-							DateTime dateTime1 = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-							dateTime1 = dateTime1.AddMilliseconds(double.Parse(expr));
-							now = dateTime1.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " <> '", now.ToString("yyyy-MM-dd"), "'"));
+							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " <> '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "after":
 						{
-							DateTime dateTime2 = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-							dateTime2 = dateTime2.AddMilliseconds(double.Parse(expr));
-							now = dateTime2.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " > '", now.ToString("yyyy-MM-dd"), "'"));
+							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " > '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "before":
 						{
-							DateTime dateTime3 = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-							dateTime3 = dateTime3.AddMilliseconds(double.Parse(expr));
-							now = dateTime3.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " < '", now.ToString("yyyy-MM-dd"), "'"));
+							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " < '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "today":
 						{
-							StringBuilder stringBuilder3 = stringBuilder;
-							string str2 = str;
-							string str3 = " = '";
-							now = DateTime.Now;
-							stringBuilder3.Append(string.Concat(str2, str3, now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							columnFilter.Append(string.Concat(columnName, " = '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "yesterday":
 						{
-							now = DateTime.Now;
-							now = now.AddDays(-1);
-							StringBuilder stringBuilder4 = stringBuilder;
-							string str4 = str;
-							string str5 = " = '";
-							stringBuilder4.Append(string.Concat(str4, str5, now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							date = date.AddDays(-1);
+							columnFilter.Append(string.Concat(columnName, " = '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "thismonth":
 						{
-							now = DateTime.Now;
-							int year = now.Year;
-							now = DateTime.Now;
-							now = new DateTime(year, now.Month, 1);
-							stringBuilder.Append(string.Concat(str, " >= '", now.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							int year = date.Year;
+							date = DateTime.Now;
+							date = new DateTime(year, date.Month, 1);
+							columnFilter.Append(string.Concat(columnName, " >= '", date.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", date.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "lastmonth":
 						{
-							now = DateTime.Now;
-							int year1 = now.Year;
-							now = DateTime.Now;
-							now = new DateTime(year1, now.Month, 1);
-							DateTime dateTime4 = now.AddMonths(-1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime4.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							int year = date.Year;
+							date = DateTime.Now;
+							date = new DateTime(year, date.Month, 1);
+							DateTime previousMonth = date.AddMonths(-1);
+							columnFilter.Append(string.Concat(columnName, " >= '", previousMonth.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "nextmonth":
 						{
-							now = DateTime.Now;
-							int year2 = now.Year;
-							now = DateTime.Now;
-							now = new DateTime(year2, now.Month, 1);
-							DateTime dateTime5 = now.AddMonths(1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime5.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime5.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							int year = date.Year;
+							date = DateTime.Now;
+							date = new DateTime(year, date.Month, 1);
+							DateTime nextMonth = date.AddMonths(1);
+							columnFilter.Append(string.Concat(columnName, " >= '", nextMonth.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", nextMonth.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "thisyear":
 						{
-							now = DateTime.Now;
-							DateTime dateTime6 = new DateTime(now.Year, 1, 1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime6.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime6.AddYears(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							DateTime yearStart = new DateTime(date.Year, 1, 1);
+							columnFilter.Append(string.Concat(columnName, " >= '", yearStart.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", yearStart.AddYears(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "lastyear":
 						{
-							now = DateTime.Now;
-							now = new DateTime(now.Year, 1, 1);
-							DateTime dateTime7 = now.AddYears(-1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime7.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							date = new DateTime(date.Year, 1, 1);
+							DateTime previousYear = date.AddYears(-1);
+							columnFilter.Append(string.Concat(columnName, " >= '", previousYear.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "nextyear":
 						{
-							now = DateTime.Now;
-							now = new DateTime(now.Year, 1, 1);
-							DateTime dateTime8 = now.AddYears(1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime8.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime8.AddYears(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							date = new DateTime(date.Year, 1, 1);
+							DateTime nextYear = date.AddYears(1);
+							columnFilter.Append(string.Concat(columnName, " >= '", nextYear.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", nextYear.AddYears(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 					}
 				}
-				if (stringBuilder.Length > 0)
+				if (columnFilter.Length > 0)
 				{
-					if (!string.IsNullOrEmpty(empty))
+					if (!string.IsNullOrEmpty(whereClause))
 					{
-						empty = string.Concat(empty, " AND ");
+						whereClause = string.Concat(whereClause, " AND ");
 					}
-					empty = string.Concat(empty, string.Format("({0})", stringBuilder));
+					whereClause = string.Concat(whereClause, string.Format("({0})", columnFilter));
 				}
 			}
-			return empty;
+			return whereClause;
 		}
 
 		public static List<FilterExpression> GetFilterExpressions(string key, string value)
