@@ -415,38 +415,38 @@ namespace UAWebArchivService
 			List<FilterExpression> filterExpressions = new List<FilterExpression>();
 			if (!string.IsNullOrEmpty(key) && key.StartsWith("filter"))
 			{
-				string str = key.Substring(key.IndexOf("(")).Replace("(", "").Replace(")", "");
-				if (!IsSafeColumnName(str))
+				string columnName = key.Substring(key.IndexOf("(")).Replace("(", "").Replace(")", "");
+				if (!IsSafeColumnName(columnName))
 				{
 					return filterExpressions;
 				}
-				string str1 = "AND";
-				Regex regex = new Regex(".+?\\(.+?\\) (?<logic>OR|AND) .+?\\(.+?\\)", RegexOptions.IgnoreCase);
-				MatchCollection matches = regex.Matches(value);
-				if (matches.Count > 0)
+				string logic = "AND";
+				Regex logicRegex = new Regex(".+?\\(.+?\\) (?<logic>OR|AND) .+?\\(.+?\\)", RegexOptions.IgnoreCase);
+				MatchCollection logicMatches = logicRegex.Matches(value);
+				if (logicMatches.Count > 0)
 				{
-					str1 = matches[0].Groups["logic"].Value;
+					logic = logicMatches[0].Groups["logic"].Value;
 				}
-				Regex regex1 = new Regex("[a-z]+\\(.*?\\)", RegexOptions.IgnoreCase);
-				MatchCollection matchCollections = regex1.Matches(value);
-				string[] strArrays = new string[matchCollections.Count];
-				int num = 0;
-				foreach (Match match in matchCollections)
+				Regex conditionRegex = new Regex("[a-z]+\\(.*?\\)", RegexOptions.IgnoreCase);
+				MatchCollection conditionMatches = conditionRegex.Matches(value);
+				string[] conditions = new string[conditionMatches.Count];
+				int i = 0;
+				foreach (Match match in conditionMatches)
 				{
-					strArrays[num] = match.Value;
-					num++;
+					conditions[i] = match.Value;
+					i++;
 				}
-				for (num = 0; num < (int)strArrays.Length; num++)
+				for (i = 0; i < conditions.Length; i++)
 				{
 					FilterExpression filterExpression = new FilterExpression()
 					{
-						Logic = str1,
-						Key = str,
-						Condition = strArrays[num].Substring(0, strArrays[num].IndexOf("("))
+						Logic = logic,
+						Key = columnName,
+						Condition = conditions[i].Substring(0, conditions[i].IndexOf("("))
 					};
-					if (!strArrays[num].StartsWith("contains()") && !strArrays[num].StartsWith("equals()") && !strArrays[num].StartsWith("startsWith()") && !strArrays[num].StartsWith("endsWith()") && !strArrays[num].StartsWith("doesNotContain()") && !strArrays[num].StartsWith("doesNotEqual()") || (filterExpression.Condition == "null" || filterExpression.Condition == "notNull" || filterExpression.Condition == "empty" || filterExpression.Condition == "notEmpty" || filterExpression.Condition == "today" || filterExpression.Condition == "yesterday" || filterExpression.Condition == "thisMonth" || filterExpression.Condition == "nextMonth" || filterExpression.Condition == "lastMonth" || filterExpression.Condition == "thisYear" || filterExpression.Condition == "nextYear" || filterExpression.Condition == "lastYear"))
+					if (!conditions[i].StartsWith("contains()") && !conditions[i].StartsWith("equals()") && !conditions[i].StartsWith("startsWith()") && !conditions[i].StartsWith("endsWith()") && !conditions[i].StartsWith("doesNotContain()") && !conditions[i].StartsWith("doesNotEqual()") || (filterExpression.Condition == "null" || filterExpression.Condition == "notNull" || filterExpression.Condition == "empty" || filterExpression.Condition == "notEmpty" || filterExpression.Condition == "today" || filterExpression.Condition == "yesterday" || filterExpression.Condition == "thisMonth" || filterExpression.Condition == "nextMonth" || filterExpression.Condition == "lastMonth" || filterExpression.Condition == "thisYear" || filterExpression.Condition == "nextYear" || filterExpression.Condition == "lastYear"))
 					{
-						filterExpression.Expr = strArrays[num].Substring(strArrays[num].IndexOf("(")).Replace("(", "").Replace(")", "");
+						filterExpression.Expr = conditions[i].Substring(conditions[i].IndexOf("(")).Replace("(", "").Replace(")", "");
 						filterExpressions.Add(filterExpression);
 					}
 				}
