@@ -210,13 +210,13 @@ where SYS_SUCHTAB.UID_THIS = ?",connection);
 
                 List<Feldbeschreibung> fieldbescr = CAROFieldHelpers.GetFildsDescriptionListSorted(aro, gs.BaseSystemContext.ConContext.ConnStrUD, false, CAROFieldHelpers.FieldSelectType.OrderByYA);
 
-                int maxYaMainPart = 0;
+                int maxYeMainPart = 0;
 
                 if (appendedSectionInMask)
                 {
-                    // Uses the largest bottom edge (ye) of the main fields, even though the
-                    // variable is named for YA; 0 when there are no main fields.
-                    maxYaMainPart = fieldbescr.Where(y => y.Appended_Flag == 0).Select(x => x.ye).DefaultIfEmpty(0).Max();
+                    // Uses the largest bottom edge (ye) of the main fields; 0 when there are no
+                    // main fields.
+                    maxYeMainPart = fieldbescr.Where(y => y.Appended_Flag == 0).Select(x => x.ye).DefaultIfEmpty(0).Max();
                 }
 
                 // Vertical scale factor for the web form. It matches the 1.2 used for X.
@@ -246,10 +246,10 @@ where SYS_SUCHTAB.UID_THIS = ?",connection);
                     if (appendedSectionInMask && fs.APPENDED_FLAG == 1)
                     {
                         // Offsets the field by the scaled height of the main part. For example, ya
-                        // 10 with maxYaMainPart 200 gives 12 + 240 = 252. Each term is truncated
+                        // 10 with maxYeMainPart 200 gives 12 + 240 = 252. Each term is truncated
                         // separately.
-                        fs.YA = (int)(feld.ya * resY) + ((int)(maxYaMainPart * resY));
-                        fs.YE = (int)(feld.ye * resY) + ((int)(maxYaMainPart * resY));
+                        fs.YA = (int)(feld.ya * resY) + ((int)(maxYeMainPart * resY));
+                        fs.YE = (int)(feld.ye * resY) + ((int)(maxYeMainPart * resY));
                     }
                     else
                     {
