@@ -50,8 +50,8 @@ namespace UAWebArchivService
 	{
 		public static object ProcessGridData(IEnumerable dataOrigSrc, NameValueCollection queryString)
 		{
-			IQueryable queryables = Queryable.AsQueryable(dataOrigSrc);
-			int totalRecordsCount = DynamicQueryable.Count(queryables);
+			IQueryable records = Queryable.AsQueryable(dataOrigSrc);
+			int totalRecordsCount = DynamicQueryable.Count(records);
 			object summaries = new ExpandoObject();
 			int pageSize = 0;
 			if (!int.TryParse(queryString["pageSize"], out pageSize))
@@ -65,9 +65,9 @@ namespace UAWebArchivService
 			}
 			if (pageSize > -1 && pageIndex > -1)
 			{
-				queryables = DynamicQueryable.Take(DynamicQueryable.Skip(queryables, pageIndex * pageSize), pageSize);
+				records = DynamicQueryable.Take(DynamicQueryable.Skip(records, pageIndex * pageSize), pageSize);
 			}
-			return new { totalRecordsCount = totalRecordsCount, records = queryables, summaries = summaries };
+			return new { totalRecordsCount = totalRecordsCount, records = records, summaries = summaries };
 		}
 
 		public static List<SortExpression> BuildSortExpressions(NameValueCollection queryString, string sortKey, bool isTable)
