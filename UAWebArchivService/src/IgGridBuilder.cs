@@ -31,10 +31,6 @@ namespace UAWebArchivService
 		public static string Ascending = "Ascending";
 
 		public static string Descending = "Descending";
-
-		public SortMode()
-		{
-		}
 	}
 
 	public class SortExpression

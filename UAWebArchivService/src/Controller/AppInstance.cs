@@ -4,8 +4,5 @@ namespace UAWebArchivService.Controller
 {
     public class AppInstance : ApiController
     {
-        public AppInstance()
-        {
-        }
     }
 }
