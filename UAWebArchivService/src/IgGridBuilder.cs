@@ -31,10 +31,6 @@ namespace UAWebArchivService
 		public static string Ascending = "Ascending";
 
 		public static string Descending = "Descending";
-
-		public SortMode()
-		{
-		}
 	}
 
 	public class SortExpression
@@ -50,32 +46,29 @@ namespace UAWebArchivService
 	{
 		public static object ProcessGridData(IEnumerable dataOrigSrc, NameValueCollection queryString)
 		{
-			IQueryable queryables = Queryable.AsQueryable(dataOrigSrc);
-			int totalRecordsCount = 0;
-			object summaries = null;
-			totalRecordsCount = DynamicQueryable.Count(queryables);
-			summaries = new ExpandoObject();
-			int num = 0;
-			if (!int.TryParse(queryString["pageSize"], out num))
+			IQueryable records = Queryable.AsQueryable(dataOrigSrc);
+			int totalRecordsCount = DynamicQueryable.Count(records);
+			object summaries = new ExpandoObject();
+			int pageSize = 0;
+			if (!int.TryParse(queryString["pageSize"], out pageSize))
 			{
-				num = -1;
+				pageSize = -1;
 			}
-			int num1 = 0;
-			if (!int.TryParse(queryString["pageIndex"], out num1))
+			int pageIndex = 0;
+			if (!int.TryParse(queryString["pageIndex"], out pageIndex))
 			{
-				num1 = -1;
+				pageIndex = -1;
 			}
-			if (num > -1 && num1 > -1)
+			if (pageSize > -1 && pageIndex > -1)
 			{
-				queryables = DynamicQueryable.Take(DynamicQueryable.Skip(queryables, num1 * num), num);
+				records = DynamicQueryable.Take(DynamicQueryable.Skip(records, pageIndex * pageSize), pageSize);
 			}
-			return new { totalRecordsCount = totalRecordsCount, records = queryables, summaries = summaries };
+			return new { totalRecordsCount = totalRecordsCount, records = records, summaries = summaries };
 		}
 
 		public static List<SortExpression> BuildSortExpressions(NameValueCollection queryString, string sortKey, bool isTable)
 		{
 			List<SortExpression> sortExpressions = new List<SortExpression>();
-			List<string> strs = new List<string>();
 			foreach (string key in queryString.Keys)
 			{
 				if (string.IsNullOrEmpty(key) || !key.StartsWith(sortKey))
@@ -89,7 +82,6 @@ namespace UAWebArchivService
 					Mode = (queryString[key].ToLower().StartsWith("asc") ? SortMode.Ascending : SortMode.Descending)
 				};
 				sortExpressions.Add(sortExpression);
-				strs.Add(key);
 			}
 			return sortExpressions;
 		}
@@ -97,13 +89,13 @@ namespace UAWebArchivService
 		public static IQueryable ApplySorting(NameValueCollection queryString, IQueryable data)
 		{
 			List<SortExpression> sortExpressions = IgGridResponseHelper.BuildSortExpressions(queryString, "sort", false);
-			string str = "OrderBy";
-			string str1 = "OrderByDescending";
+			string ascendingMethod = "OrderBy";
+			string descendingMethod = "OrderByDescending";
 			foreach (SortExpression sortExpression in sortExpressions)
 			{
-				data = IgGridResponseHelper.ApplyOrder(data, sortExpression.Key, (sortExpression.Mode == SortMode.Ascending ? str : str1));
-				str = "ThenBy";
-				str1 = "ThenByDescending";
+				data = IgGridResponseHelper.ApplyOrder(data, sortExpression.Key, (sortExpression.Mode == SortMode.Ascending ? ascendingMethod : descendingMethod));
+				ascendingMethod = "ThenBy";
+				descendingMethod = "ThenByDescending";
 			}
 			return data;
 		}
@@ -111,37 +103,37 @@ namespace UAWebArchivService
 		public static string BuildSortingSQL(NameValueCollection queryString)
 		{
 			List<SortExpression> sortExpressions = IgGridResponseHelper.BuildSortExpressions(queryString, "sort", false);
-			string str = "";
+			string sortingSql = "";
 			foreach (SortExpression sortExpression in sortExpressions)
 			{
 				if (!IsSafeColumnName(sortExpression.Key))
 				{
 					continue;
 				}
-				if (!string.IsNullOrEmpty(str))
+				if (!string.IsNullOrEmpty(sortingSql))
 				{
-					str = string.Concat(str, ",");
+					sortingSql = string.Concat(sortingSql, ",");
 				}
-				str = string.Concat(str, " ", sortExpression.Key, " ", (sortExpression.Mode == SortMode.Ascending ? "asc" : "desc"));
+				sortingSql = string.Concat(sortingSql, " ", sortExpression.Key, " ", (sortExpression.Mode == SortMode.Ascending ? "asc" : "desc"));
 			}
-			return str;
+			return sortingSql;
 		}
 
 		public static IQueryable ApplyOrder(IQueryable source, string property, string methodName)
 		{
-			string[] strArrays = property.Split(new char[] { '.' });
+			string[] propertyNames = property.Split(new char[] { '.' });
 			Type elementType = source.ElementType;
 			ParameterExpression parameterExpression = Expression.Parameter(elementType, "x");
 			Expression expression = parameterExpression;
-			foreach (string str in strArrays)
+			foreach (string propertyName in propertyNames)
 			{
-				PropertyInfo property1 = elementType.GetProperty(str);
-				expression = Expression.Property(expression, property1);
-				elementType = property1.PropertyType;
+				PropertyInfo propertyInfo = elementType.GetProperty(propertyName);
+				expression = Expression.Property(expression, propertyInfo);
+				elementType = propertyInfo.PropertyType;
 			}
 			LambdaExpression lambdaExpression = Expression.Lambda(typeof(Func<,>).MakeGenericType(new Type[] { source.ElementType, elementType }), expression, new ParameterExpression[] { parameterExpression });
 			return (IQueryable)Enumerable.Single<MethodInfo>(typeof(Queryable).GetMethods(), (MethodInfo method) => {
-				if (method.Name != methodName || !method.IsGenericMethodDefinition || (int)method.GetGenericArguments().Length != 2)
+				if (method.Name != methodName || !method.IsGenericMethodDefinition || method.GetGenericArguments().Length != 2)
 				{
 					return false;
 				}
@@ -149,51 +141,50 @@ namespace UAWebArchivService
 			}).MakeGenericMethod(new Type[] { source.ElementType, elementType }).Invoke(null, new object[] { source, lambdaExpression });
 		}
 
-		public static string ApplyFilterExpr(NameValueCollection queryString, string[] numericFieldNames, string[] dateFieldsNames)
+		public static string ApplyFilterExpr(NameValueCollection queryString, string[] textFieldNames, string[] dateFieldsNames)
 		{
-			List<FilterExpression> filterExpressions = new List<FilterExpression>();
-			string empty = "";
+			string whereClause = "";
 			foreach (string key in queryString.Keys)
 			{
-				List<FilterExpression> filterExpressions1 = GetFilterExpressions(key, queryString[key]);
+				List<FilterExpression> filterExpressions = GetFilterExpressions(key, queryString[key]);
 				int count = 0;
-				StringBuilder stringBuilder = new StringBuilder();
-				for (int i = 0; i < filterExpressions1.Count; i++)
+				StringBuilder columnFilter = new StringBuilder();
+				for (int i = 0; i < filterExpressions.Count; i++)
 				{
-					if (count != 0 && count <= filterExpressions1.Count - 1)
+					if (count != 0 && count <= filterExpressions.Count - 1)
 					{
-						stringBuilder.Append((filterExpressions1[i].Logic.ToLower() == "AND".ToLower() ? " AND " : " OR "));
+						columnFilter.Append((filterExpressions[i].Logic.ToLower() == "AND".ToLower() ? " AND " : " OR "));
 					}
 					count++;
-					string condition = filterExpressions1[i].Condition;
-					string expr = filterExpressions1[i].Expr;
-					string str = filterExpressions1[i].Key;
-					DateTime now = DateTime.Now;
-					bool flag = false;
+					string condition = filterExpressions[i].Condition;
+					string expr = filterExpressions[i].Expr;
+					string columnName = filterExpressions[i].Key;
+					DateTime date = DateTime.Now;
+					bool isNumeric = false;
 					if (Array.Exists<string>(dateFieldsNames, (string v) => {
-						return v.ToUpper() == str.ToUpper();
+						return v.ToUpper() == columnName.ToUpper();
 					}) && !string.IsNullOrEmpty(expr) && Array.IndexOf(new[] { "on", "noton", "after", "before" }, condition.ToLower()) < 0)
 					{
 						try
 						{
-							string[] strArrays = expr.Split(new char[] { '.' });
-							StringBuilder stringBuilder1 = new StringBuilder("__.__.____");
-							int[] numArray = new int[] { 0, 3, 6 };
-							for (int j = 0; j < (int)strArrays.Length; j++)
+							string[] dateParts = expr.Split(new char[] { '.' });
+							StringBuilder paddedDate = new StringBuilder("__.__.____");
+							int[] partPositions = new int[] { 0, 3, 6 };
+							for (int j = 0; j < dateParts.Length; j++)
 							{
-								string str1 = strArrays[j];
-								if (strArrays[j].Length == 1 && (int)strArrays.Length > j + 1)
+								string part = dateParts[j];
+								if (dateParts[j].Length == 1 && dateParts.Length > j + 1)
 								{
-									str1 = string.Concat("0", str1);
+									part = string.Concat("0", part);
 								}
-								StringBuilder stringBuilder2 = new StringBuilder(str1);
-								for (int k = 0; k < stringBuilder2.Length; k++)
+								StringBuilder partChars = new StringBuilder(part);
+								for (int k = 0; k < partChars.Length; k++)
 								{
-									stringBuilder1[numArray[j] + k] = stringBuilder2[k];
+									paddedDate[partPositions[j] + k] = partChars[k];
 								}
 							}
-							strArrays = stringBuilder1.ToString().Split(new char[] { '.' });
-							expr = string.Join("-", Enumerable.Reverse<string>(strArrays));
+							dateParts = paddedDate.ToString().Split(new char[] { '.' });
+							expr = string.Join("-", Enumerable.Reverse<string>(dateParts));
 						}
 						catch
 						{
@@ -208,217 +199,211 @@ namespace UAWebArchivService
 					{
 						case "startswith":
 						{
-							stringBuilder.Append(string.Concat(str, " like '", expr, "%'"));
+							columnFilter.Append(string.Concat(columnName, " like '", expr, "%'"));
 							break;
 						}
 						case "contains":
 						{
-							stringBuilder.Append(string.Concat(str, " like '%", expr, "%'"));
+							columnFilter.Append(string.Concat(columnName, " like '%", expr, "%'"));
 							break;
 						}
 						case "doesnotcontain":
 						{
-							stringBuilder.Append(string.Concat(str, " not like '%", expr, "%'"));
+							columnFilter.Append(string.Concat(columnName, " not like '%", expr, "%'"));
 							break;
 						}
 						case "doesnotequal":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " <> '", expr, "'"));
+								columnFilter.Append(string.Concat(columnName, " <> '", expr, "'"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " <> ", ToSqlNumber(expr)));
+								columnFilter.Append(string.Concat(columnName, " <> ", ToSqlNumber(expr)));
 							}
 							break;
 						}
 						case "empty":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " = ''"));
+								columnFilter.Append(string.Concat(columnName, " = ''"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " = 0"));
+								columnFilter.Append(string.Concat(columnName, " = 0"));
 							}
 							break;
 						}
 						case "endswith":
 						{
-							stringBuilder.Append(string.Concat(str, " like '%", expr, "'"));
+							columnFilter.Append(string.Concat(columnName, " like '%", expr, "'"));
 							break;
 						}
 						case "equals":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " = '", expr, "'"));
+								columnFilter.Append(string.Concat(columnName, " = '", expr, "'"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " = ", ToSqlNumber(expr)));
+								columnFilter.Append(string.Concat(columnName, " = ", ToSqlNumber(expr)));
 							}
 							break;
 						}
 						case "greaterthan":
 						{
-							stringBuilder.Append(string.Concat(str, " > ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " > ", ToSqlNumber(expr)));
 							break;
 						}
 						case "greaterthanorequalto":
 						{
-							stringBuilder.Append(string.Concat(str, " >= ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " >= ", ToSqlNumber(expr)));
 							break;
 						}
 						case "lessthan":
 						{
-							stringBuilder.Append(string.Concat(str, " < ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " < ", ToSqlNumber(expr)));
 							break;
 						}
 						case "lessthanorequalto":
 						{
-							stringBuilder.Append(string.Concat(str, " <= ", ToSqlNumber(expr)));
+							columnFilter.Append(string.Concat(columnName, " <= ", ToSqlNumber(expr)));
 							break;
 						}
 						case "notempty":
 						{
-							if (!flag)
+							if (!isNumeric)
 							{
-								stringBuilder.Append(string.Concat(str, " <> ''"));
+								columnFilter.Append(string.Concat(columnName, " <> ''"));
 							}
 							else
 							{
-								stringBuilder.Append(string.Concat(str, " > 0"));
+								columnFilter.Append(string.Concat(columnName, " > 0"));
 							}
 							break;
 						}
 						case "notnull":
 						{
-							stringBuilder.Append(string.Concat(str, " is not null"));
+							columnFilter.Append(string.Concat(columnName, " is not null"));
 							break;
 						}
 						case "null":
 						{
-							stringBuilder.Append(string.Concat(str, " is null"));
+							columnFilter.Append(string.Concat(columnName, " is null"));
 							break;
 						}
 						case "on":
 						{
 							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
 							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
-							now = dateTime.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " = '", now.ToString("yyyy-MM-dd"), "'"));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " = '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "noton":
 						{
-							DateTime dateTime1 = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-							dateTime1 = dateTime1.AddMilliseconds(double.Parse(expr));
-							now = dateTime1.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " <> '", now.ToString("yyyy-MM-dd"), "'"));
+							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " <> '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "after":
 						{
-							DateTime dateTime2 = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-							dateTime2 = dateTime2.AddMilliseconds(double.Parse(expr));
-							now = dateTime2.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " > '", now.ToString("yyyy-MM-dd"), "'"));
+							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " > '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "before":
 						{
-							DateTime dateTime3 = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-							dateTime3 = dateTime3.AddMilliseconds(double.Parse(expr));
-							now = dateTime3.ToUniversalTime();
-							stringBuilder.Append(string.Concat(str, " < '", now.ToString("yyyy-MM-dd"), "'"));
+							DateTime dateTime = new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+							dateTime = dateTime.AddMilliseconds(double.Parse(expr));
+							date = dateTime.ToUniversalTime();
+							columnFilter.Append(string.Concat(columnName, " < '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "today":
 						{
-							StringBuilder stringBuilder3 = stringBuilder;
-							string str2 = str;
-							string str3 = " = '";
-							now = DateTime.Now;
-							stringBuilder3.Append(string.Concat(str2, str3, now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							columnFilter.Append(string.Concat(columnName, " = '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "yesterday":
 						{
-							now = DateTime.Now;
-							now = now.AddDays(-1);
-							StringBuilder stringBuilder4 = stringBuilder;
-							string str4 = str;
-							string str5 = " = '";
-							stringBuilder4.Append(string.Concat(str4, str5, now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							date = date.AddDays(-1);
+							columnFilter.Append(string.Concat(columnName, " = '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "thismonth":
 						{
-							now = DateTime.Now;
-							int year = now.Year;
-							now = DateTime.Now;
-							now = new DateTime(year, now.Month, 1);
-							stringBuilder.Append(string.Concat(str, " >= '", now.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							int year = date.Year;
+							date = DateTime.Now;
+							date = new DateTime(year, date.Month, 1);
+							columnFilter.Append(string.Concat(columnName, " >= '", date.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", date.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "lastmonth":
 						{
-							now = DateTime.Now;
-							int year1 = now.Year;
-							now = DateTime.Now;
-							now = new DateTime(year1, now.Month, 1);
-							DateTime dateTime4 = now.AddMonths(-1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime4.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							int year = date.Year;
+							date = DateTime.Now;
+							date = new DateTime(year, date.Month, 1);
+							DateTime previousMonth = date.AddMonths(-1);
+							columnFilter.Append(string.Concat(columnName, " >= '", previousMonth.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "nextmonth":
 						{
-							now = DateTime.Now;
-							int year2 = now.Year;
-							now = DateTime.Now;
-							now = new DateTime(year2, now.Month, 1);
-							DateTime dateTime5 = now.AddMonths(1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime5.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime5.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							int year = date.Year;
+							date = DateTime.Now;
+							date = new DateTime(year, date.Month, 1);
+							DateTime nextMonth = date.AddMonths(1);
+							columnFilter.Append(string.Concat(columnName, " >= '", nextMonth.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", nextMonth.AddMonths(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "thisyear":
 						{
-							now = DateTime.Now;
-							DateTime dateTime6 = new DateTime(now.Year, 1, 1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime6.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime6.AddYears(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							DateTime yearStart = new DateTime(date.Year, 1, 1);
+							columnFilter.Append(string.Concat(columnName, " >= '", yearStart.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", yearStart.AddYears(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "lastyear":
 						{
-							now = DateTime.Now;
-							now = new DateTime(now.Year, 1, 1);
-							DateTime dateTime7 = now.AddYears(-1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime7.ToString("yyyy-MM-dd"), "' AND ", str, " < '", now.ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							date = new DateTime(date.Year, 1, 1);
+							DateTime previousYear = date.AddYears(-1);
+							columnFilter.Append(string.Concat(columnName, " >= '", previousYear.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", date.ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 						case "nextyear":
 						{
-							now = DateTime.Now;
-							now = new DateTime(now.Year, 1, 1);
-							DateTime dateTime8 = now.AddYears(1);
-							stringBuilder.Append(string.Concat(str, " >= '", dateTime8.ToString("yyyy-MM-dd"), "' AND ", str, " < '", dateTime8.AddYears(1).ToString("yyyy-MM-dd"), "'"));
+							date = DateTime.Now;
+							date = new DateTime(date.Year, 1, 1);
+							DateTime nextYear = date.AddYears(1);
+							columnFilter.Append(string.Concat(columnName, " >= '", nextYear.ToString("yyyy-MM-dd"), "' AND ", columnName, " < '", nextYear.AddYears(1).ToString("yyyy-MM-dd"), "'"));
 							break;
 						}
 					}
 				}
-				if (stringBuilder.Length > 0)
+				if (columnFilter.Length > 0)
 				{
-					if (!string.IsNullOrEmpty(empty))
+					if (!string.IsNullOrEmpty(whereClause))
 					{
-						empty = string.Concat(empty, " AND ");
+						whereClause = string.Concat(whereClause, " AND ");
 					}
-					empty = string.Concat(empty, string.Format("({0})", stringBuilder));
+					whereClause = string.Concat(whereClause, string.Format("({0})", columnFilter));
 				}
 			}
-			return empty;
+			return whereClause;
 		}
 
 		public static List<FilterExpression> GetFilterExpressions(string key, string value)
@@ -426,38 +411,38 @@ namespace UAWebArchivService
 			List<FilterExpression> filterExpressions = new List<FilterExpression>();
 			if (!string.IsNullOrEmpty(key) && key.StartsWith("filter"))
 			{
-				string str = key.Substring(key.IndexOf("(")).Replace("(", "").Replace(")", "");
-				if (!IsSafeColumnName(str))
+				string columnName = key.Substring(key.IndexOf("(")).Replace("(", "").Replace(")", "");
+				if (!IsSafeColumnName(columnName))
 				{
 					return filterExpressions;
 				}
-				string str1 = "AND";
-				Regex regex = new Regex(".+?\\(.+?\\) (?<logic>OR|AND) .+?\\(.+?\\)", RegexOptions.IgnoreCase);
-				MatchCollection matches = regex.Matches(value);
-				if (matches.Count > 0)
+				string logic = "AND";
+				Regex logicRegex = new Regex(".+?\\(.+?\\) (?<logic>OR|AND) .+?\\(.+?\\)", RegexOptions.IgnoreCase);
+				MatchCollection logicMatches = logicRegex.Matches(value);
+				if (logicMatches.Count > 0)
 				{
-					str1 = matches[0].Groups["logic"].Value;
+					logic = logicMatches[0].Groups["logic"].Value;
 				}
-				Regex regex1 = new Regex("[a-z]+\\(.*?\\)", RegexOptions.IgnoreCase);
-				MatchCollection matchCollections = regex1.Matches(value);
-				string[] strArrays = new string[matchCollections.Count];
-				int num = 0;
-				foreach (Match match in matchCollections)
+				Regex conditionRegex = new Regex("[a-z]+\\(.*?\\)", RegexOptions.IgnoreCase);
+				MatchCollection conditionMatches = conditionRegex.Matches(value);
+				string[] conditions = new string[conditionMatches.Count];
+				int i = 0;
+				foreach (Match match in conditionMatches)
 				{
-					strArrays[num] = match.Value;
-					num++;
+					conditions[i] = match.Value;
+					i++;
 				}
-				for (num = 0; num < (int)strArrays.Length; num++)
+				for (i = 0; i < conditions.Length; i++)
 				{
 					FilterExpression filterExpression = new FilterExpression()
 					{
-						Logic = str1,
-						Key = str,
-						Condition = strArrays[num].Substring(0, strArrays[num].IndexOf("("))
+						Logic = logic,
+						Key = columnName,
+						Condition = conditions[i].Substring(0, conditions[i].IndexOf("("))
 					};
-					if (!strArrays[num].StartsWith("contains()") && !strArrays[num].StartsWith("equals()") && !strArrays[num].StartsWith("startsWith()") && !strArrays[num].StartsWith("endsWith()") && !strArrays[num].StartsWith("doesNotContain()") && !strArrays[num].StartsWith("doesNotEqual()") || (filterExpression.Condition == "null" || filterExpression.Condition == "notNull" || filterExpression.Condition == "empty" || filterExpression.Condition == "notEmpty" || filterExpression.Condition == "today" || filterExpression.Condition == "yesterday" || filterExpression.Condition == "thisMonth" || filterExpression.Condition == "nextMonth" || filterExpression.Condition == "lastMonth" || filterExpression.Condition == "thisYear" || filterExpression.Condition == "nextYear" || filterExpression.Condition == "lastYear"))
+					if (!conditions[i].StartsWith("contains()") && !conditions[i].StartsWith("equals()") && !conditions[i].StartsWith("startsWith()") && !conditions[i].StartsWith("endsWith()") && !conditions[i].StartsWith("doesNotContain()") && !conditions[i].StartsWith("doesNotEqual()") || (filterExpression.Condition == "null" || filterExpression.Condition == "notNull" || filterExpression.Condition == "empty" || filterExpression.Condition == "notEmpty" || filterExpression.Condition == "today" || filterExpression.Condition == "yesterday" || filterExpression.Condition == "thisMonth" || filterExpression.Condition == "nextMonth" || filterExpression.Condition == "lastMonth" || filterExpression.Condition == "thisYear" || filterExpression.Condition == "nextYear" || filterExpression.Condition == "lastYear"))
 					{
-						filterExpression.Expr = strArrays[num].Substring(strArrays[num].IndexOf("(")).Replace("(", "").Replace(")", "");
+						filterExpression.Expr = conditions[i].Substring(conditions[i].IndexOf("(")).Replace("(", "").Replace(")", "");
 						filterExpressions.Add(filterExpression);
 					}
 				}
