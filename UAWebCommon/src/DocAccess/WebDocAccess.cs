@@ -616,8 +616,8 @@ namespace UAWebCommon.DocAccess
             {
                 var _pu_ext = docPages[i];
                 _pu_ext.TYPE = (int)DocPageConverter.GetPageType(_pu_ext.page);
-                if (_pu_ext.TYPE == 2) // TiffLZW ist so nicht Webtauglich
-                    _pu_ext.TYPE = 3; // deshalb wird LZW durch normales TIFF ersetzt.
+                if (_pu_ext.TYPE == (int)DocPageConverter.PageType.TIFF_LZW) // TiffLZW ist so nicht Webtauglich
+                    _pu_ext.TYPE = (int)DocPageConverter.PageType.TIFF; // deshalb wird LZW durch normales TIFF ersetzt.
                 var converted = DocPageConverter.ConvertDocToPNGBasedPageItems(_pu_ext, GlobalSettings.GetValue<string>("UAFILECONVERTERExePath"), GlobalSettings.GetValue<int>("TIF2PDF_V2_Timeout"), bAutoCheckAndRepairPageUnion);
                 if (converted != null)
                 {
@@ -695,7 +695,7 @@ namespace UAWebCommon.DocAccess
             {
                 DATA = ConvertFileToBase64(imgBytes, true),
                 NAME = fi.Name,
-                TYPE = 1
+                TYPE = (int)DocPageConverter.PageType.PNG
             };
         }
 
