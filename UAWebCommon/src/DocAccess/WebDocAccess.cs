@@ -193,7 +193,7 @@ namespace UAWebCommon.DocAccess
                         getLockedByCmd.Parameters.AddWithValue("", this._DocUID);
                         string sLocked;
                         string sName;
-                        DateTime sLockTime;
+                        DateTime dtLockTime;
                         using (OdbcDataReader reader = getLockedByCmd.ExecuteReader())
                         {
 
@@ -206,7 +206,7 @@ namespace UAWebCommon.DocAccess
                                 return result;
                             }
                             sName = reader["NAME"].ToString();
-                            sLockTime = (DateTime)reader["LOCK_TIME"];
+                            dtLockTime = (DateTime)reader["LOCK_TIME"];
 
                         }
                         getLockedByCmd.Dispose();
@@ -230,8 +230,8 @@ namespace UAWebCommon.DocAccess
                         {
                             result.Result = false;
                             result.Error = new CManageError(string.IsNullOrWhiteSpace(sName)
-                                                ? String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} in Bearbeitung.", sLockTime)
-                                                : String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} von {2} ({1}) in Bearbeitung.", sLockTime, sLocked, sName));
+                                                ? String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} in Bearbeitung.", dtLockTime)
+                                                : String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} von {2} ({1}) in Bearbeitung.", dtLockTime, sLocked, sName));
                         }
 
                     }
@@ -583,14 +583,14 @@ namespace UAWebCommon.DocAccess
                 try
                 {
                     byte[] buffer = new byte[65536];
-                    using (var steramFile = File.Open(fi.FullName, FileMode.Open, FileAccess.Read))
+                    using (var fileStream = File.Open(fi.FullName, FileMode.Open, FileAccess.Read))
                     {
 
-                        var length = (int)steramFile.Length;
+                        var length = (int)fileStream.Length;
                         var bytesRead = 1;
                         while (length > 0 && bytesRead > 0)
                         {
-                            bytesRead = steramFile.Read(buffer, 0, Math.Min(length, buffer.Length));
+                            bytesRead = fileStream.Read(buffer, 0, Math.Min(length, buffer.Length));
                             await outputStream.WriteAsync(buffer, 0, bytesRead);
                             length -= bytesRead;
                         }
@@ -637,22 +637,22 @@ namespace UAWebCommon.DocAccess
             for (int i = 0; i < pages.Length; i++)
             {
                 PAGE_UNION page = pages[i].page;
-                var tmp = new DOC_PAGE_BASE64();
+                var docPage = new DOC_PAGE_BASE64();
 
                 if (!string.IsNullOrEmpty(page.fAnnoFile.strPath))
-                    tmp.ANNOTATION = new FILE_ITEM_BASE64
+                    docPage.ANNOTATION = new FILE_ITEM_BASE64
                     {
                         DATA = ConvertFileToBase64(page.fAnnoFile.strPath),
                         NAME = page.fAnnoFile.strName,
                     };
                 if (!string.IsNullOrEmpty(page.fDocFile.strPath))
-                    tmp.DOC = new FILE_ITEM_BASE64
+                    docPage.DOC = new FILE_ITEM_BASE64
                     {
                         DATA = ConvertFileToBase64(page.fDocFile.strPath),
                         NAME = page.fDocFile.strName,
                     };
                 if (!string.IsNullOrEmpty(page.fThumbFile.strPath))
-                    tmp.THUMB = new FILE_ITEM_BASE64
+                    docPage.THUMB = new FILE_ITEM_BASE64
                     {
                         DATA = ConvertFileToBase64(page.fThumbFile.strPath),
                         NAME = page.fThumbFile.strName,
@@ -660,19 +660,19 @@ namespace UAWebCommon.DocAccess
                 if (!string.IsNullOrEmpty(page.fFullTextFile.strPath))
                 {
                     var _fullTextItem = new FILE_ITEM_BASE64();
-                    var resultSB = File.ReadAllText(page.fFullTextFile.strPath, Encoding.Default);
-                    var index = resultSB.IndexOf(":::::~~~~~S2D~~~~~:::::");
+                    var fullText = File.ReadAllText(page.fFullTextFile.strPath, Encoding.Default);
+                    var index = fullText.IndexOf(":::::~~~~~S2D~~~~~:::::");
                     if (index > 0)
-                        resultSB = resultSB.Substring(0, index);
-                    File.WriteAllText(page.fFullTextFile.strPath, resultSB, Encoding.Default);
+                        fullText = fullText.Substring(0, index);
+                    File.WriteAllText(page.fFullTextFile.strPath, fullText, Encoding.Default);
                     _fullTextItem.DATA = ConvertFileToBase64(page.fFullTextFile.strPath);
                     _fullTextItem.NAME = page.fFullTextFile.strName;
-                    tmp.FULLTEXT = _fullTextItem;
+                    docPage.FULLTEXT = _fullTextItem;
                 }
-                tmp.SEITE = pages[i].POS;
-                tmp.TYPE = pages[i].TYPE;
-                tmp.UID = pages[i].UID;
-                result.Add(tmp);
+                docPage.SEITE = pages[i].POS;
+                docPage.TYPE = pages[i].TYPE;
+                docPage.UID = pages[i].UID;
+                result.Add(docPage);
             }
             return result.ToArray();
         }
@@ -755,9 +755,9 @@ namespace UAWebCommon.DocAccess
         #region Static helper methods
         public static string ConvertFileToBase64(string sFilePath)
         {
-            var fileBasyes = System.IO.File.ReadAllBytes(sFilePath);
+            var fileBytes = System.IO.File.ReadAllBytes(sFilePath);
             var extension = System.IO.Path.GetExtension(sFilePath);
-            return ConvertFileToBase64(fileBasyes, extension);
+            return ConvertFileToBase64(fileBytes, extension);
         }
         public static byte[] ImageToByte(Image img)
         {
@@ -943,7 +943,7 @@ namespace UAWebCommon.DocAccess
                     {
                         if (!rasterDimensions.HasValue)
                         {
-                            rasterDimensions = GetImageDeminsions(page.DocFile.DirectAccess().FullName);
+                            rasterDimensions = GetImageDimensions(page.DocFile.DirectAccess().FullName);
                         }
                         var rectAbs = this.RelToAbsoluteRect(new Rectangle((int)item.posX, (int)item.posY, (int)item.width, (int)item.height), rasterDimensions.Value.Width, rasterDimensions.Value.Height);
                         r = new Rectangle(rectAbs.X, rectAbs.Y, rectAbs.Width, rectAbs.Height);
@@ -992,7 +992,7 @@ namespace UAWebCommon.DocAccess
             catch { throw; }
         }
 
-        private static Size GetImageDeminsions(string sFile)
+        private static Size GetImageDimensions(string sFile)
         {
             using (var stream = File.OpenRead(sFile))
             {
