@@ -29,9 +29,9 @@ namespace UAWebCommon.DocAccess
 {
     public partial class WebDocAccess
     {
-        public string FixBase64ForImage(string Image)
+        public string FixBase64ForImage(string base64Image)
         {
-            StringBuilder sbText = new StringBuilder(Image, Image.Length);
+            StringBuilder sbText = new StringBuilder(base64Image, base64Image.Length);
             sbText.Replace("\r\n", string.Empty);
             sbText.Replace(" ", string.Empty);
             sbText.Replace("data:image/png;base64,", "");

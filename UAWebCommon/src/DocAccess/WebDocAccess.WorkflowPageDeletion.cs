@@ -40,7 +40,7 @@ namespace UAWebCommon.DocAccess
                                     if (page.DocFile.Data.ERSTELLER == _Kuerzel)
                                     {
                                         IApproveService _WF_Service;
-                                        String strServer;
+                                        String sError;
                                         var approveServers = Server.GetAllByType(WCFServerType.WCF_Approve_Server, conn_ud);
                                         if (approveServers.Count == 0)
                                         {
@@ -48,11 +48,11 @@ namespace UAWebCommon.DocAccess
                                             result.Error = new CManageError("Es ist kein Freigabe-Server eingerichtet!");
                                             return result;
                                         }
-                                        _WF_Service = WorkflowManager.GetApproveService(approveServers[0], out strServer);
-                                        if (!string.IsNullOrWhiteSpace(strServer))
+                                        _WF_Service = WorkflowManager.GetApproveService(approveServers[0], out sError);
+                                        if (!string.IsNullOrWhiteSpace(sError))
                                         {
                                             result.Result = false;
-                                            result.Error = new CManageError(strServer);
+                                            result.Error = new CManageError(sError);
                                             return result;
                                         }
 
