@@ -68,7 +68,7 @@ namespace UAWebCommon.DocAccess
                                         try
                                         {
                                             CWFHistoryEntry lastHistoryEntry = _WF_Service.GetLastWFHistoryEntryFromDocId(_DocUID, allowedProcessTypes.ToArray());
-                                            if (lastHistoryEntry.GUID == ("EMPTY_HISTORY_ENTRIES"))
+                                            if (lastHistoryEntry.GUID == "EMPTY_HISTORY_ENTRIES")
                                             {
                                                 result.Result = false;
                                                 result.Error = null;

@@ -166,8 +166,8 @@ namespace UAWebCommon.DocAccess
                             else if (sLocked == "SU_WF_UPLOAD")
                             {
                                 result.Result = false;
-                                result.Error = new CManageError(String.Format("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
-                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!"));
+                                result.Error = new CManageError("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
+                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!");
                             }
                             else
                             {
@@ -223,8 +223,8 @@ namespace UAWebCommon.DocAccess
                         else if (sLocked == "SU_WF_UPLOAD")
                         {
                             result.Result = false;
-                            result.Error = new CManageError(String.Format("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
-                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!"));
+                            result.Error = new CManageError("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
+                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!");
                         }
                         else
                         {
@@ -476,7 +476,6 @@ namespace UAWebCommon.DocAccess
                     l_pPages.Add(page[0].page);
                 }
 
-                fullPath = null;
                 fullPath = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(sTmpFileDir, System.Guid.NewGuid().ToString())).FullName + @"\" + _DocUID + ".pdf";
 
                 CPdfPrinter pdfPrinter = this._pageUnionAccessor.GetPdfPrinter(fullPath);
@@ -743,7 +742,7 @@ namespace UAWebCommon.DocAccess
             if (fi == null)
             {
                 DeleteTmpFolder(sTmpFileDir);
-                return null; ;
+                return null;
             }
             var sb = new StringBuilder(256);
             CHelpers.GetTextFromRectangle(fi.FullName, null, zone.X, zone.Y, zone.Width, zone.Height, sb, 255);
