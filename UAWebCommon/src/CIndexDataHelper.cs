@@ -17,7 +17,7 @@ namespace UAWebCommon
         /// </summary>
         public static BoolResult UpdateIndex(string DocId, CapIndexInfoObjects idx, CBaseSystemContext baseSystemContext)
         {
-            BoolResult iRes = new BoolResult(true);
+            BoolResult result = new BoolResult(true);
             CapIndexCollection capCollection = null;
 
             try
@@ -74,10 +74,10 @@ namespace UAWebCommon
             }
             catch (Exception ex)
             {
-                iRes.Error = new CManageError(ex.ToString());
-                iRes.Result = false;
+                result.Error = new CManageError(ex.ToString());
+                result.Result = false;
             }
-            return iRes;
+            return result;
         }
 
         /// <summary>
