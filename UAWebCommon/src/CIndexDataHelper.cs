@@ -90,8 +90,7 @@ namespace UAWebCommon
 
             if (string.IsNullOrEmpty(sDocID) == false)
             {
-                string sSql = null;
-                sSql = @"SELECT GUID
+                string sSql = @"SELECT GUID
       ,WF_ID
       ,KUERZEL
       ,DOC_ID
