@@ -156,7 +156,7 @@ namespace UAWebCommon.DocAccess
                     {
                         Exception fetchException = null;
                         int nFetchResult = 0;
-                        var t = new Thread(() =>
+                        var fetchThread = new Thread(() =>
                         {
                             try
                             {
@@ -167,8 +167,8 @@ namespace UAWebCommon.DocAccess
                                 fetchException = ex;
                             }
                         }, 1024 * 4096);
-                        t.Start();
-                        t.Join();
+                        fetchThread.Start();
+                        fetchThread.Join();
                         if (fetchException != null || nFetchResult != 0)
                             return ReadDocPageResult.SEG_ACCESS_ERROR;
                     }
@@ -274,7 +274,7 @@ namespace UAWebCommon.DocAccess
                         // "p1.txt", "p1.bmp" and "p1.ann", and each is set only if it exists.
                         using (System.IO.StreamReader idxFile = new System.IO.StreamReader(System.IO.File.OpenRead(sThmbDir + @"\Index.dat"), Encoding.Default))
                         {
-                            string strPngFile;
+                            string strFileName;
                             string strFile;
                             string strPng;
 
@@ -287,22 +287,22 @@ namespace UAWebCommon.DocAccess
                                 {
                                     var page = new PAGE_UNION_EXT();
 
-                                    strPngFile = strPng;
+                                    strFileName = strPng;
 
-                                    strFile = sDocDir + @"\" + strPngFile;
+                                    strFile = sDocDir + @"\" + strFileName;
 
                                     if (System.IO.File.Exists(strFile))
                                     {
-                                        page.page.fDocFile.strName = strPngFile;
+                                        page.page.fDocFile.strName = strFileName;
                                         page.page.fDocFile.strPath = strFile;
                                     }
 
-                                    strPngFile = System.IO.Path.GetFileNameWithoutExtension(strPng) + ".txt";
-                                    strFile = sVTDir + @"\" + strPngFile;
+                                    strFileName = System.IO.Path.GetFileNameWithoutExtension(strPng) + ".txt";
+                                    strFile = sVTDir + @"\" + strFileName;
 
                                     if (System.IO.File.Exists(strFile))
                                     {
-                                        page.page.fFullTextFile.strName = strPngFile;
+                                        page.page.fFullTextFile.strName = strFileName;
                                         page.page.fFullTextFile.strPath = strFile;
                                     }
 
@@ -310,21 +310,21 @@ namespace UAWebCommon.DocAccess
                                     page.page.fRDataFile.strName = null;
                                     page.page.fRDataFile.strPath = null;
 
-                                    strPngFile = System.IO.Path.GetFileNameWithoutExtension(strPng) + ".bmp";
-                                    strFile = sThmbDir + @"\" + strPngFile;
+                                    strFileName = System.IO.Path.GetFileNameWithoutExtension(strPng) + ".bmp";
+                                    strFile = sThmbDir + @"\" + strFileName;
 
                                     if (System.IO.File.Exists(strFile))
                                     {
-                                        page.page.fThumbFile.strName = strPngFile;
+                                        page.page.fThumbFile.strName = strFileName;
                                         page.page.fThumbFile.strPath = strFile;
                                     }
 
-                                    strPngFile = System.IO.Path.GetFileNameWithoutExtension(strPng) + ".ann";
-                                    strFile = sAnnoDir + @"\" + strPngFile;
+                                    strFileName = System.IO.Path.GetFileNameWithoutExtension(strPng) + ".ann";
+                                    strFile = sAnnoDir + @"\" + strFileName;
 
                                     if (System.IO.File.Exists(strFile))
                                     {
-                                        page.page.fAnnoFile.strName = strPngFile;
+                                        page.page.fAnnoFile.strName = strFileName;
                                         page.page.fAnnoFile.strPath = strFile;
                                     }
 
@@ -684,13 +684,12 @@ or
                 var actPage = Uniarchiv.UACommonUD.CPage.GetFromId(_BaseSystemContext, _sPageUID);
                 var page_union = actPage.GetAsPage_Union(sDocDir, sThmbDir, sAnnoDir, sVTDir);
 
-                PAGE_UNION_EXT page_Set;
-                page_Set = new PAGE_UNION_EXT();
-                page_Set.page = page_union;
-                page_Set.POS = actPage.Data.POS;
-                page_Set.UID = actPage.Data.SYS_ID;
+                PAGE_UNION_EXT page_union_ext = new PAGE_UNION_EXT();
+                page_union_ext.page = page_union;
+                page_union_ext.POS = actPage.Data.POS;
+                page_union_ext.UID = actPage.Data.SYS_ID;
 
-                pageList.Add(page_Set);
+                pageList.Add(page_union_ext);
             }
 
             pages = pageList.ToArray();
@@ -710,11 +709,11 @@ or
                 OdbcCommand command = new OdbcCommand($"SELECT SYS_ID, POS FROM SYS_DMS_PAGES WHERE HEFT_ID = ? AND SYS_ID = ?", con);
                 command.Parameters.AddWithValue("", _sDocUID);
                 command.Parameters.AddWithValue("", pageUID);
-                var readerp = command.ExecuteReader();
+                var reader = command.ExecuteReader();
 
-                if (readerp.Read())
+                if (reader.Read())
                 {
-                    _sPageUID = readerp["SYS_ID"].ToString();
+                    _sPageUID = reader["SYS_ID"].ToString();
                 }
             }
             return true;
@@ -730,13 +729,13 @@ or
                 // Here the page number is matched against POS.
                 OdbcCommand command = new OdbcCommand($"SELECT SYS_ID, POS FROM SYS_DMS_PAGES WHERE HEFT_ID = ?" + $" AND POS = {pageNumber}", con);
                 command.Parameters.AddWithValue("", _sDocUID);
-                var readerp = command.ExecuteReader();
+                var reader = command.ExecuteReader();
 
                 // If no page has that POS, the selection stays "" and the method still returns
                 // true.
-                if (readerp.Read())
+                if (reader.Read())
                 {
-                    _sPageUID = readerp["SYS_ID"].ToString();
+                    _sPageUID = reader["SYS_ID"].ToString();
                 }
             }
             return true;
