@@ -534,7 +534,7 @@ or
             {
                 con.Open();
 
-                using (OdbcCommand command = new OdbcCommand($"select max(SEITE) from SYS_DOKUMENTE where HEFT_ID=?", con))
+                using (OdbcCommand command = new OdbcCommand("select max(SEITE) from SYS_DOKUMENTE where HEFT_ID=?", con))
                 {
                     command.Parameters.AddWithValue("", _DocHeftUID);
                     nPageCount = CDbFunctions.ConvertDBValueSafe<int>(command.ExecuteScalar(), 0);
@@ -706,7 +706,7 @@ or
             using (OdbcConnection con = new OdbcConnection(_BaseSystemContext.ConContext.ConnStrUD))
             {
                 con.Open();
-                OdbcCommand command = new OdbcCommand($"SELECT SYS_ID, POS FROM SYS_DMS_PAGES WHERE HEFT_ID = ? AND SYS_ID = ?", con);
+                OdbcCommand command = new OdbcCommand("SELECT SYS_ID, POS FROM SYS_DMS_PAGES WHERE HEFT_ID = ? AND SYS_ID = ?", con);
                 command.Parameters.AddWithValue("", _sDocUID);
                 command.Parameters.AddWithValue("", pageUID);
                 var reader = command.ExecuteReader();
@@ -727,7 +727,7 @@ or
             {
                 con.Open();
                 // Here the page number is matched against POS.
-                OdbcCommand command = new OdbcCommand($"SELECT SYS_ID, POS FROM SYS_DMS_PAGES WHERE HEFT_ID = ?" + $" AND POS = {pageNumber}", con);
+                OdbcCommand command = new OdbcCommand("SELECT SYS_ID, POS FROM SYS_DMS_PAGES WHERE HEFT_ID = ?" + $" AND POS = {pageNumber}", con);
                 command.Parameters.AddWithValue("", _sDocUID);
                 var reader = command.ExecuteReader();
 
@@ -749,7 +749,7 @@ or
                 con.Open();
 
                 // Counts page rows, whereas the archive accessor uses the highest page number.
-                using (OdbcCommand command = new OdbcCommand($"select count(*) from SYS_DMS_PAGES where HEFT_ID=?", con))
+                using (OdbcCommand command = new OdbcCommand("select count(*) from SYS_DMS_PAGES where HEFT_ID=?", con))
                 {
                     command.Parameters.AddWithValue("", _sDocUID);
                     nPageCount = CDbFunctions.ConvertDBValueSafe<int>(command.ExecuteScalar(), 0);
