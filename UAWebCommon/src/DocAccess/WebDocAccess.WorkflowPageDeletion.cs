@@ -39,7 +39,7 @@ namespace UAWebCommon.DocAccess
                                 {
                                     if (page.DocFile.Data.ERSTELLER == _Kuerzel)
                                     {
-                                        IApproveService _WF_Service;
+                                        IApproveService wfService;
                                         String sError;
                                         var approveServers = Server.GetAllByType(WCFServerType.WCF_Approve_Server, conn_ud);
                                         if (approveServers.Count == 0)
@@ -48,7 +48,7 @@ namespace UAWebCommon.DocAccess
                                             result.Error = new CManageError("Es ist kein Freigabe-Server eingerichtet!");
                                             return result;
                                         }
-                                        _WF_Service = WorkflowManager.GetApproveService(approveServers[0], out sError);
+                                        wfService = WorkflowManager.GetApproveService(approveServers[0], out sError);
                                         if (!string.IsNullOrWhiteSpace(sError))
                                         {
                                             result.Result = false;
@@ -67,7 +67,7 @@ namespace UAWebCommon.DocAccess
 
                                         try
                                         {
-                                            CWFHistoryEntry lastHistoryEntry = _WF_Service.GetLastWFHistoryEntryFromDocId(_DocUID, allowedProcessTypes.ToArray());
+                                            CWFHistoryEntry lastHistoryEntry = wfService.GetLastWFHistoryEntryFromDocId(_DocUID, allowedProcessTypes.ToArray());
                                             if (lastHistoryEntry.GUID == "EMPTY_HISTORY_ENTRIES")
                                             {
                                                 result.Result = false;
@@ -82,7 +82,7 @@ namespace UAWebCommon.DocAccess
                                         }
                                         finally
                                         {
-                                            WorkflowManager.Disconnect(_WF_Service);
+                                            WorkflowManager.Disconnect(wfService);
                                         }
 
                                     }

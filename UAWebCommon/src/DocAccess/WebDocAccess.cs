@@ -447,9 +447,9 @@ namespace UAWebCommon.DocAccess
             PAGE_UNION_EXT[] pages = this.ConvertToWebBasedPages(docPages, bAutoCheckAndRepairPageUnion);
             for (int i = 0; i < pages.Length; i++)
             {
-                var _page = pages[i];
-                _page.UID = sPageUID;
-                pages[i] = _page;
+                var page = pages[i];
+                page.UID = sPageUID;
+                pages[i] = page;
             }
             return this.ConvertToDOC_PAGE_BASE64(pages);
         }
@@ -613,11 +613,11 @@ namespace UAWebCommon.DocAccess
             List<PAGE_UNION_EXT> result = new List<PAGE_UNION_EXT>();
             for (int i = 0; i < docPages.Length; i++)
             {
-                var _pu_ext = docPages[i];
-                _pu_ext.TYPE = (int)DocPageConverter.GetPageType(_pu_ext.page);
-                if (_pu_ext.TYPE == (int)DocPageConverter.PageType.TIFF_LZW) // TiffLZW ist so nicht Webtauglich
-                    _pu_ext.TYPE = (int)DocPageConverter.PageType.TIFF; // deshalb wird LZW durch normales TIFF ersetzt.
-                var converted = DocPageConverter.ConvertDocToPNGBasedPageItems(_pu_ext, GlobalSettings.GetValue<string>("UAFILECONVERTERExePath"), GlobalSettings.GetValue<int>("TIF2PDF_V2_Timeout"), bAutoCheckAndRepairPageUnion);
+                var docPage = docPages[i];
+                docPage.TYPE = (int)DocPageConverter.GetPageType(docPage.page);
+                if (docPage.TYPE == (int)DocPageConverter.PageType.TIFF_LZW) // TiffLZW ist so nicht Webtauglich
+                    docPage.TYPE = (int)DocPageConverter.PageType.TIFF; // deshalb wird LZW durch normales TIFF ersetzt.
+                var converted = DocPageConverter.ConvertDocToPNGBasedPageItems(docPage, GlobalSettings.GetValue<string>("UAFILECONVERTERExePath"), GlobalSettings.GetValue<int>("TIF2PDF_V2_Timeout"), bAutoCheckAndRepairPageUnion);
                 if (converted != null)
                 {
                     converted = DocPageConverter.ConvertAnnoToJSONBasedPageItems(converted, GlobalSettings.GetGlobalSettings().BaseSystemContext, _pageUnionAccessor.GetAnnoAccessRights());
@@ -658,15 +658,15 @@ namespace UAWebCommon.DocAccess
                     };
                 if (!string.IsNullOrEmpty(page.fFullTextFile.strPath))
                 {
-                    var _fullTextItem = new FILE_ITEM_BASE64();
+                    var fullTextItem = new FILE_ITEM_BASE64();
                     var fullText = File.ReadAllText(page.fFullTextFile.strPath, Encoding.Default);
                     var index = fullText.IndexOf(":::::~~~~~S2D~~~~~:::::");
                     if (index > 0)
                         fullText = fullText.Substring(0, index);
                     File.WriteAllText(page.fFullTextFile.strPath, fullText, Encoding.Default);
-                    _fullTextItem.DATA = ConvertFileToBase64(page.fFullTextFile.strPath);
-                    _fullTextItem.NAME = page.fFullTextFile.strName;
-                    docPage.FULLTEXT = _fullTextItem;
+                    fullTextItem.DATA = ConvertFileToBase64(page.fFullTextFile.strPath);
+                    fullTextItem.NAME = page.fFullTextFile.strName;
+                    docPage.FULLTEXT = fullTextItem;
                 }
                 docPage.SEITE = pages[i].POS;
                 docPage.TYPE = pages[i].TYPE;
