@@ -944,8 +944,7 @@ namespace UAWebCommon.DocAccess
                         {
                             rasterDimensions = GetImageDimensions(page.DocFile.DirectAccess().FullName);
                         }
-                        var rectAbs = this.RelToAbsoluteRect(new Rectangle((int)item.posX, (int)item.posY, (int)item.width, (int)item.height), rasterDimensions.Value.Width, rasterDimensions.Value.Height);
-                        r = new Rectangle(rectAbs.X, rectAbs.Y, rectAbs.Width, rectAbs.Height);
+                        r = this.RelToAbsoluteRect(new Rectangle((int)item.posX, (int)item.posY, (int)item.width, (int)item.height), rasterDimensions.Value.Width, rasterDimensions.Value.Height);
                     }
                     else
                     {
