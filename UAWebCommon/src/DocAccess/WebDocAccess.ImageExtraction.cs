@@ -66,7 +66,7 @@ namespace UAWebCommon.DocAccess
             return result;
         }
 
-        public ExtractData ExtractDataImage(Bitmap bitImage, float[] dewarpRect, bool ceateOverlayImage, bool dewarpImage, IMAGE_COLOR_MODE outImageColorMode)
+        public ExtractData ExtractDataImage(Bitmap bitImage, float[] dewarpRect, bool createOverlayImage, bool dewarpImage, IMAGE_COLOR_MODE outImageColorMode)
         {
             ExtractData result = null;
             try
@@ -83,7 +83,7 @@ namespace UAWebCommon.DocAccess
                     dewarpPoints = tmpPoints.ToArray();
                 }
 
-                result = docExtractor.ExtractDocumentFromImage(bitImage, dewarpImage, outImageColorMode, ceateOverlayImage, dewarpPoints);
+                result = docExtractor.ExtractDocumentFromImage(bitImage, dewarpImage, outImageColorMode, createOverlayImage, dewarpPoints);
             }
             catch 
             {

@@ -516,7 +516,7 @@ namespace UAWebCommon.DocAccess
             return result;
         }
 
-        public DOC_BASE64 GetDocument(int docPageFrom, int docPageCount, int thumpPageFrom, int thumpPageCount)
+        public DOC_BASE64 GetDocument(int docPageFrom, int docPageCount, int thumbPageFrom, int thumbPageCount)
         {
             DOC_BASE64 result = new DOC_BASE64();
             result.PAGE_COUNT = this.GetAllPageCount();
@@ -528,8 +528,8 @@ namespace UAWebCommon.DocAccess
 
             int docFirst = Math.Min(result.PAGE_COUNT - 1, docPageFrom);
             int docLength = Math.Min(result.PAGE_COUNT - docFirst, docPageCount);
-            int thmbFirst = Math.Min(result.PAGE_COUNT - 1, thumpPageFrom);
-            int thmbLength = Math.Min(result.PAGE_COUNT - thmbFirst, thumpPageCount);
+            int thmbFirst = Math.Min(result.PAGE_COUNT - 1, thumbPageFrom);
+            int thmbLength = Math.Min(result.PAGE_COUNT - thmbFirst, thumbPageCount);
 
             for (int i = 0; i < docLength; i++)
             {
