@@ -17,7 +17,7 @@ namespace UAWebCommon
         /// </summary>
         public static BoolResult UpdateIndex(string DocId, CapIndexInfoObjects idx, CBaseSystemContext baseSystemContext)
         {
-            BoolResult iRes = new BoolResult(true);
+            BoolResult result = new BoolResult(true);
             CapIndexCollection capCollection = null;
 
             try
@@ -74,10 +74,10 @@ namespace UAWebCommon
             }
             catch (Exception ex)
             {
-                iRes.Error = new CManageError(ex.ToString());
-                iRes.Result = false;
+                result.Error = new CManageError(ex.ToString());
+                result.Result = false;
             }
-            return iRes;
+            return result;
         }
 
         /// <summary>
@@ -90,8 +90,7 @@ namespace UAWebCommon
 
             if (string.IsNullOrEmpty(sDocID) == false)
             {
-                string sSql = null;
-                sSql = @"SELECT GUID
+                string sSql = @"SELECT GUID
       ,WF_ID
       ,KUERZEL
       ,DOC_ID

@@ -166,8 +166,8 @@ namespace UAWebCommon.DocAccess
                             else if (sLocked == "SU_WF_UPLOAD")
                             {
                                 result.Result = false;
-                                result.Error = new CManageError(String.Format("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
-                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!"));
+                                result.Error = new CManageError("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
+                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!");
                             }
                             else
                             {
@@ -193,7 +193,7 @@ namespace UAWebCommon.DocAccess
                         getLockedByCmd.Parameters.AddWithValue("", this._DocUID);
                         string sLocked;
                         string sName;
-                        DateTime sLockTime;
+                        DateTime dtLockTime;
                         using (OdbcDataReader reader = getLockedByCmd.ExecuteReader())
                         {
 
@@ -206,7 +206,7 @@ namespace UAWebCommon.DocAccess
                                 return result;
                             }
                             sName = reader["NAME"].ToString();
-                            sLockTime = (DateTime)reader["LOCK_TIME"];
+                            dtLockTime = (DateTime)reader["LOCK_TIME"];
 
                         }
                         getLockedByCmd.Dispose();
@@ -223,15 +223,15 @@ namespace UAWebCommon.DocAccess
                         else if (sLocked == "SU_WF_UPLOAD")
                         {
                             result.Result = false;
-                            result.Error = new CManageError(String.Format("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
-                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!"));
+                            result.Error = new CManageError("Die Heftung ist Ziel eines Hinzuladevorgangs!\n" +
+                                                "Bitte warten Sie, bis der Vorgang abgeschlossen ist!");
                         }
                         else
                         {
                             result.Result = false;
                             result.Error = new CManageError(string.IsNullOrWhiteSpace(sName)
-                                                ? String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} in Bearbeitung.", sLockTime)
-                                                : String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} von {2} ({1}) in Bearbeitung.", sLockTime, sLocked, sName));
+                                                ? String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} in Bearbeitung.", dtLockTime)
+                                                : String.Format("Die Heftung ist seit {0:dd.MM.yyyy H:mm:ss} von {2} ({1}) in Bearbeitung.", dtLockTime, sLocked, sName));
                         }
 
                     }
@@ -447,9 +447,9 @@ namespace UAWebCommon.DocAccess
             PAGE_UNION_EXT[] pages = this.ConvertToWebBasedPages(docPages, bAutoCheckAndRepairPageUnion);
             for (int i = 0; i < pages.Length; i++)
             {
-                var _page = pages[i];
-                _page.UID = sPageUID;
-                pages[i] = _page;
+                var page = pages[i];
+                page.UID = sPageUID;
+                pages[i] = page;
             }
             return this.ConvertToDOC_PAGE_BASE64(pages);
         }
@@ -476,7 +476,6 @@ namespace UAWebCommon.DocAccess
                     l_pPages.Add(page[0].page);
                 }
 
-                fullPath = null;
                 fullPath = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(sTmpFileDir, System.Guid.NewGuid().ToString())).FullName + @"\" + _DocUID + ".pdf";
 
                 CPdfPrinter pdfPrinter = this._pageUnionAccessor.GetPdfPrinter(fullPath);
@@ -517,7 +516,7 @@ namespace UAWebCommon.DocAccess
             return result;
         }
 
-        public DOC_BASE64 GetDocument(int docPageFrom, int docPageCount, int thumpPageFrom, int thumpPageCount)
+        public DOC_BASE64 GetDocument(int docPageFrom, int docPageCount, int thumbPageFrom, int thumbPageCount)
         {
             DOC_BASE64 result = new DOC_BASE64();
             result.PAGE_COUNT = this.GetAllPageCount();
@@ -529,8 +528,8 @@ namespace UAWebCommon.DocAccess
 
             int docFirst = Math.Min(result.PAGE_COUNT - 1, docPageFrom);
             int docLength = Math.Min(result.PAGE_COUNT - docFirst, docPageCount);
-            int thmbFirst = Math.Min(result.PAGE_COUNT - 1, thumpPageFrom);
-            int thmbLength = Math.Min(result.PAGE_COUNT - thmbFirst, thumpPageCount);
+            int thmbFirst = Math.Min(result.PAGE_COUNT - 1, thumbPageFrom);
+            int thmbLength = Math.Min(result.PAGE_COUNT - thmbFirst, thumbPageCount);
 
             for (int i = 0; i < docLength; i++)
             {
@@ -583,14 +582,14 @@ namespace UAWebCommon.DocAccess
                 try
                 {
                     byte[] buffer = new byte[65536];
-                    using (var steramFile = File.Open(fi.FullName, FileMode.Open, FileAccess.Read))
+                    using (var fileStream = File.Open(fi.FullName, FileMode.Open, FileAccess.Read))
                     {
 
-                        var length = (int)steramFile.Length;
+                        var length = (int)fileStream.Length;
                         var bytesRead = 1;
                         while (length > 0 && bytesRead > 0)
                         {
-                            bytesRead = steramFile.Read(buffer, 0, Math.Min(length, buffer.Length));
+                            bytesRead = fileStream.Read(buffer, 0, Math.Min(length, buffer.Length));
                             await outputStream.WriteAsync(buffer, 0, bytesRead);
                             length -= bytesRead;
                         }
@@ -614,11 +613,11 @@ namespace UAWebCommon.DocAccess
             List<PAGE_UNION_EXT> result = new List<PAGE_UNION_EXT>();
             for (int i = 0; i < docPages.Length; i++)
             {
-                var _pu_ext = docPages[i];
-                _pu_ext.TYPE = (int)DocPageConverter.GetPageType(_pu_ext.page);
-                if (_pu_ext.TYPE == 2) // TiffLZW ist so nicht Webtauglich
-                    _pu_ext.TYPE = 3; // deshalb wird LZW durch normales TIFF ersetzt.
-                var converted = DocPageConverter.ConvertDocToPNGBasedPageItems(_pu_ext, GlobalSettings.GetValue<string>("UAFILECONVERTERExePath"), GlobalSettings.GetValue<int>("TIF2PDF_V2_Timeout"), bAutoCheckAndRepairPageUnion);
+                var docPage = docPages[i];
+                docPage.TYPE = (int)DocPageConverter.GetPageType(docPage.page);
+                if (docPage.TYPE == (int)DocPageConverter.PageType.TIFF_LZW) // TiffLZW ist so nicht Webtauglich
+                    docPage.TYPE = (int)DocPageConverter.PageType.TIFF; // deshalb wird LZW durch normales TIFF ersetzt.
+                var converted = DocPageConverter.ConvertDocToPNGBasedPageItems(docPage, GlobalSettings.GetValue<string>("UAFILECONVERTERExePath"), GlobalSettings.GetValue<int>("TIF2PDF_V2_Timeout"), bAutoCheckAndRepairPageUnion);
                 if (converted != null)
                 {
                     converted = DocPageConverter.ConvertAnnoToJSONBasedPageItems(converted, GlobalSettings.GetGlobalSettings().BaseSystemContext, _pageUnionAccessor.GetAnnoAccessRights());
@@ -637,42 +636,42 @@ namespace UAWebCommon.DocAccess
             for (int i = 0; i < pages.Length; i++)
             {
                 PAGE_UNION page = pages[i].page;
-                var tmp = new DOC_PAGE_BASE64();
+                var docPage = new DOC_PAGE_BASE64();
 
                 if (!string.IsNullOrEmpty(page.fAnnoFile.strPath))
-                    tmp.ANNOTATION = new FILE_ITEM_BASE64
+                    docPage.ANNOTATION = new FILE_ITEM_BASE64
                     {
                         DATA = ConvertFileToBase64(page.fAnnoFile.strPath),
                         NAME = page.fAnnoFile.strName,
                     };
                 if (!string.IsNullOrEmpty(page.fDocFile.strPath))
-                    tmp.DOC = new FILE_ITEM_BASE64
+                    docPage.DOC = new FILE_ITEM_BASE64
                     {
                         DATA = ConvertFileToBase64(page.fDocFile.strPath),
                         NAME = page.fDocFile.strName,
                     };
                 if (!string.IsNullOrEmpty(page.fThumbFile.strPath))
-                    tmp.THUMB = new FILE_ITEM_BASE64
+                    docPage.THUMB = new FILE_ITEM_BASE64
                     {
                         DATA = ConvertFileToBase64(page.fThumbFile.strPath),
                         NAME = page.fThumbFile.strName,
                     };
                 if (!string.IsNullOrEmpty(page.fFullTextFile.strPath))
                 {
-                    var _fullTextItem = new FILE_ITEM_BASE64();
-                    var resultSB = File.ReadAllText(page.fFullTextFile.strPath, Encoding.Default);
-                    var index = resultSB.IndexOf(":::::~~~~~S2D~~~~~:::::");
+                    var fullTextItem = new FILE_ITEM_BASE64();
+                    var fullText = File.ReadAllText(page.fFullTextFile.strPath, Encoding.Default);
+                    var index = fullText.IndexOf(":::::~~~~~S2D~~~~~:::::");
                     if (index > 0)
-                        resultSB = resultSB.Substring(0, index);
-                    File.WriteAllText(page.fFullTextFile.strPath, resultSB, Encoding.Default);
-                    _fullTextItem.DATA = ConvertFileToBase64(page.fFullTextFile.strPath);
-                    _fullTextItem.NAME = page.fFullTextFile.strName;
-                    tmp.FULLTEXT = _fullTextItem;
+                        fullText = fullText.Substring(0, index);
+                    File.WriteAllText(page.fFullTextFile.strPath, fullText, Encoding.Default);
+                    fullTextItem.DATA = ConvertFileToBase64(page.fFullTextFile.strPath);
+                    fullTextItem.NAME = page.fFullTextFile.strName;
+                    docPage.FULLTEXT = fullTextItem;
                 }
-                tmp.SEITE = pages[i].POS;
-                tmp.TYPE = pages[i].TYPE;
-                tmp.UID = pages[i].UID;
-                result.Add(tmp);
+                docPage.SEITE = pages[i].POS;
+                docPage.TYPE = pages[i].TYPE;
+                docPage.UID = pages[i].UID;
+                result.Add(docPage);
             }
             return result.ToArray();
         }
@@ -695,7 +694,7 @@ namespace UAWebCommon.DocAccess
             {
                 DATA = ConvertFileToBase64(imgBytes, true),
                 NAME = fi.Name,
-                TYPE = 1
+                TYPE = (int)DocPageConverter.PageType.PNG
             };
         }
 
@@ -743,7 +742,7 @@ namespace UAWebCommon.DocAccess
             if (fi == null)
             {
                 DeleteTmpFolder(sTmpFileDir);
-                return null; ;
+                return null;
             }
             var sb = new StringBuilder(256);
             CHelpers.GetTextFromRectangle(fi.FullName, null, zone.X, zone.Y, zone.Width, zone.Height, sb, 255);
@@ -755,9 +754,9 @@ namespace UAWebCommon.DocAccess
         #region Static helper methods
         public static string ConvertFileToBase64(string sFilePath)
         {
-            var fileBasyes = System.IO.File.ReadAllBytes(sFilePath);
+            var fileBytes = System.IO.File.ReadAllBytes(sFilePath);
             var extension = System.IO.Path.GetExtension(sFilePath);
-            return ConvertFileToBase64(fileBasyes, extension);
+            return ConvertFileToBase64(fileBytes, extension);
         }
         public static byte[] ImageToByte(Image img)
         {
@@ -943,10 +942,9 @@ namespace UAWebCommon.DocAccess
                     {
                         if (!rasterDimensions.HasValue)
                         {
-                            rasterDimensions = GetImageDeminsions(page.DocFile.DirectAccess().FullName);
+                            rasterDimensions = GetImageDimensions(page.DocFile.DirectAccess().FullName);
                         }
-                        var rectAbs = this.RelToAbsoluteRect(new Rectangle((int)item.posX, (int)item.posY, (int)item.width, (int)item.height), rasterDimensions.Value.Width, rasterDimensions.Value.Height);
-                        r = new Rectangle(rectAbs.X, rectAbs.Y, rectAbs.Width, rectAbs.Height);
+                        r = this.RelToAbsoluteRect(new Rectangle((int)item.posX, (int)item.posY, (int)item.width, (int)item.height), rasterDimensions.Value.Width, rasterDimensions.Value.Height);
                     }
                     else
                     {
@@ -992,7 +990,7 @@ namespace UAWebCommon.DocAccess
             catch { throw; }
         }
 
-        private static Size GetImageDeminsions(string sFile)
+        private static Size GetImageDimensions(string sFile)
         {
             using (var stream = File.OpenRead(sFile))
             {
