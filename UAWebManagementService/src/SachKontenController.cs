@@ -301,14 +301,14 @@ where res.RowNum>{1} and res.RowNum<{2}
             int betriebNr = -1;
             int.TryParse(queryString.First(f => f.Key == "betriebNr").Value, out betriebNr);
             int fibu = (int)globalOptions.BaseSystemContext.ConContext.Fibu;
-            string kuerzel = queryString.First(f => f.Key == "filter").Value.ToString();
+            string filter = queryString.First(f => f.Key == "filter").Value.ToString();
             NameValueCollection qs = new NameValueCollection();
             foreach (var item in queryString)
             {
                 qs.Add(item.Key, item.Value);
             }
 
-            return GetPersonenKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, kuerzel, pageIndex, pageSize, qs);
+            return GetPersonenKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, filter, pageIndex, pageSize, qs);
         }
 
         private PersonenKontoInfoPaging GetPersonenKontenPaging(int mandantNr, int kanzleiNr, int betriebNr, int fibu, string kuerzel, string sFilter = "", int pageIndex = 0, int pageSize = 0, NameValueCollection queryCollection = null)
@@ -918,7 +918,7 @@ where res.RowNum>{1} and res.RowNum<{2}
             int betriebNr = -1;
             int.TryParse(queryString.First(f => f.Key == "betriebNr").Value, out betriebNr);
             int fibu = (int)globalOptions.BaseSystemContext.ConContext.Fibu;
-            string kuerzel = queryString.First(f => f.Key == "filter").Value.ToString();
+            string filter = queryString.First(f => f.Key == "filter").Value.ToString();
 
             NameValueCollection qs = new NameValueCollection();
             foreach (var item in queryString)
@@ -926,7 +926,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                 qs.Add(item.Key, item.Value);
             }
 
-            return GetSachKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, kuerzel, pageIndex, pageSize, qs);
+            return GetSachKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, filter, pageIndex, pageSize, qs);
         }
 
         public static System.Collections.Generic.List<SortExpression> BuildSortExpressions(NameValueCollection queryString, string sortKey, bool isTable)
