@@ -223,7 +223,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                         {
                             List<PersonenKontoInfo> kontosForPaging = new List<PersonenKontoInfo>();
 
-                            int cnt2 = 0;
+                            int totalRecordsCount = 0;
 
                             //total result count
                             using (OdbcCommand cmd2 = new OdbcCommand(string.Format(@"select count(*) as AGR_COUNT_ALL  from ({0}) as num_tab", sqlString), fbCon))
@@ -232,7 +232,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     if (r.Read())
                                     {
-                                        cnt2 = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
+                                        totalRecordsCount = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
                                     }
                                 }
                             }
@@ -243,12 +243,12 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     while (r.Read())
                                     {
-                                        long dNR = 0;
-                                        if (long.TryParse(r["NR"].ToString(), out dNR))
+                                        long nNR = 0;
+                                        if (long.TryParse(r["NR"].ToString(), out nNR))
                                         {
                                             PersonenKontoInfo p = new PersonenKontoInfo()
                                             {
-                                                NR = dNR,
+                                                NR = nNR,
                                                 BEZEICHNUNG = r["BEZEICHNUNG"].ToString()
                                             };
 
@@ -260,7 +260,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                             }
 
                             returnModel.PersonenKonten = kontosForPaging.ToArray();
-                            returnModel.TotalRecordsCount = cnt2;
+                            returnModel.TotalRecordsCount = totalRecordsCount;
 
                         }
                         catch (Exception)
@@ -400,7 +400,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                         {
                             List<PersonenKontoInfo> kontosForPaging = new List<PersonenKontoInfo>();
 
-                            int cnt2 = 0;
+                            int totalRecordsCount = 0;
 
                             //total result count
                             using (OdbcCommand cmd2 = new OdbcCommand(string.Format(@"select count(*) as AGR_COUNT_ALL  from ({0}) as num_tab", sql), fbCon))
@@ -409,7 +409,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     if (r.Read())
                                     {
-                                        cnt2 = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
+                                        totalRecordsCount = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
                                     }
                                 }
                             }
@@ -420,12 +420,12 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     while (r.Read())
                                     {
-                                        long dNR = 0;
-                                        if (long.TryParse(r["NR"].ToString(), out dNR))
+                                        long nNR = 0;
+                                        if (long.TryParse(r["NR"].ToString(), out nNR))
                                         {
                                             PersonenKontoInfo p = new PersonenKontoInfo()
                                             {
-                                                NR = dNR,
+                                                NR = nNR,
                                                 BEZEICHNUNG = r["BEZEICHNUNG"].ToString()
                                             };
 
@@ -437,7 +437,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                             }
 
                             returnModel.PersonenKonten = kontosForPaging.ToArray();
-                            returnModel.TotalRecordsCount = cnt2;
+                            returnModel.TotalRecordsCount = totalRecordsCount;
 
                         }
                         catch (Exception ex)
@@ -1074,7 +1074,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                         {
                             List<SachKontoInfo> kontosForPaging = new List<SachKontoInfo>();
 
-                            int cnt2 = 0;
+                            int totalRecordsCount = 0;
 
                             //total result count
                             using (OdbcCommand cmd2 = new OdbcCommand(string.Format(@"select count(*) as AGR_COUNT_ALL  from ({0}) as num_tab", sql), fbCon))
@@ -1083,7 +1083,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     if (r.Read())
                                     {
-                                        cnt2 = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
+                                        totalRecordsCount = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
                                     }
                                 }
                             }
@@ -1094,12 +1094,12 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     while (r.Read())
                                     {
-                                        long dNR = 0;
-                                        if (long.TryParse(r["NR"].ToString(), out dNR))
+                                        long nNR = 0;
+                                        if (long.TryParse(r["NR"].ToString(), out nNR))
                                         {
                                             SachKontoInfo p = new SachKontoInfo()
                                             {
-                                                NR = dNR,
+                                                NR = nNR,
                                                 BEZEICHNUNG = r["BESCHREIBUNG"].ToString()
                                             };
 
@@ -1111,7 +1111,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                             }
 
                             returnModel.SachKonten = kontosForPaging.ToArray();
-                            returnModel.TotalRecordsCount = cnt2;
+                            returnModel.TotalRecordsCount = totalRecordsCount;
 
                         }
                         catch (Exception)
