@@ -125,8 +125,6 @@ namespace UAWebManagementService.Controller
 
                     try
                     {
-                        List<PersonenKontoInfo> kontosForPaging = new List<PersonenKontoInfo>();
-
                         int UKNr = -1;
                         long sachKontoID = -1;
 
@@ -283,13 +281,11 @@ where res.RowNum>{1} and res.RowNum<{2}
         [Route("GetPKwPaging")]
         public PersonenKontoInfoPaging GetPKwPaging()
         {
-            PersonenKontoInfo[] empResult = new PersonenKontoInfo[0];
-
             int pageIndex = 0;
             int pageSize = 25;
             IEnumerable<KeyValuePair<string, string>> queryString = Request.GetQueryNameValuePairs();
-            bool bPageIndex = int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
-            bool bPageSize = int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
+            int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
+            int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
 
 
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
@@ -898,15 +894,13 @@ where res.RowNum>{1} and res.RowNum<{2}
         [Route("GetSKwPaging")]
         public SachKontoInfoPaging GetSKwPaging()
         {
-            SachKontoInfo[] empResult = new SachKontoInfo[0];
-
             int pageIndex = 0;
             int pageSize = 25;
 
             IEnumerable<KeyValuePair<string, string>> queryString = Request.GetQueryNameValuePairs();
 
-            bool bPageIndex = int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
-            bool bPageSize = int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
+            int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
+            int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
 
 
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
