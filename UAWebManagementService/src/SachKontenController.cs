@@ -104,7 +104,7 @@ namespace UAWebManagementService.Controller
         {
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
 
-            string pkto = "";
+            string bezeichnung = "";
 
             try
             {
@@ -134,11 +134,11 @@ namespace UAWebManagementService.Controller
 
                         if (UKNr != -1 && sachKonto != null)
                         {
-                            pkto = sachKonto.Unterkonten.Where(c => c.UKNR == UKNr).Select(c => c.BEZEICHNUNG).FirstOrDefault();
+                            bezeichnung = sachKonto.Unterkonten.Where(c => c.UKNR == UKNr).Select(c => c.BEZEICHNUNG).FirstOrDefault();
                         }
                         else if (sachKonto != null)
                         {
-                            pkto = sachKonto.BEZEICHNUNG;
+                            bezeichnung = sachKonto.BEZEICHNUNG;
                         }
 
                         if (sachKonto != null && sachKonto.Error != null)
@@ -146,7 +146,7 @@ namespace UAWebManagementService.Controller
                             return InternalServerError(new Exception(sachKonto.Error.ErrorMsg));
                         }
 
-                        return Ok(pkto);
+                        return Ok(bezeichnung);
                     }
                     catch (Exception ex)
                     {
@@ -480,17 +480,17 @@ where res.RowNum>{1} and res.RowNum<{2}
                 {
                     fbCon.Open();
 
-                    OdbcCommand fbCmd2 = new OdbcCommand("", fbCon);
+                    OdbcCommand fbCmd = new OdbcCommand("", fbCon);
 
-                    fbCmd2.CommandText = @"select * from SYS_UKNR where MANDNR=? and KANZLEI=? and BETRIEBNR=? and FIBU=? and SK_NR=?";
+                    fbCmd.CommandText = @"select * from SYS_UKNR where MANDNR=? and KANZLEI=? and BETRIEBNR=? and FIBU=? and SK_NR=?";
 
-                    fbCmd2.Parameters.AddWithValue("", mandNr);
-                    fbCmd2.Parameters.AddWithValue("", kanzlei);
-                    fbCmd2.Parameters.AddWithValue("", betriebNr);
-                    fbCmd2.Parameters.AddWithValue("", (int)globalOptions.BaseSystemContext.ConContext.Fibu);
-                    fbCmd2.Parameters.AddWithValue("", nr);
+                    fbCmd.Parameters.AddWithValue("", mandNr);
+                    fbCmd.Parameters.AddWithValue("", kanzlei);
+                    fbCmd.Parameters.AddWithValue("", betriebNr);
+                    fbCmd.Parameters.AddWithValue("", (int)globalOptions.BaseSystemContext.ConContext.Fibu);
+                    fbCmd.Parameters.AddWithValue("", nr);
 
-                    using (OdbcDataReader fbRd = fbCmd2.ExecuteReader())
+                    using (OdbcDataReader fbRd = fbCmd.ExecuteReader())
                     {
                         while (fbRd.Read())
                         {
@@ -829,7 +829,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                     return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
                 }
 
-                BoolResult resultMandate = new BoolResult(true);
+                BoolResult deleteResult = new BoolResult(true);
 
                 using (OdbcConnection fbCon = new OdbcConnection(globalOptions.BaseSystemContext.ConContext.ConnStrUD))
                 {
@@ -838,13 +838,13 @@ where res.RowNum>{1} and res.RowNum<{2}
                     CManageError res = SachKonto.Delete(mandNr, kanzlei, (int)globalOptions.BaseSystemContext.ConContext.Fibu, betriebNr, nr, fbCon);
                     if (res == null)
                     {
-                        result.ResultObject = resultMandate;
+                        result.ResultObject = deleteResult;
                     }
                     else
                     {
-                        resultMandate.Error = res;
-                        resultMandate.Result = false;
-                        result.ResultObject = resultMandate;
+                        deleteResult.Error = res;
+                        deleteResult.Result = false;
+                        result.ResultObject = deleteResult;
                     }
 
                     return Ok(result);
