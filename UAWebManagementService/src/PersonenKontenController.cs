@@ -51,12 +51,12 @@ namespace UAWebManagementService.Controller
                 {
 
                     con.Open();
-                    var mva = Mandant.GetMandById2User(mandNr, kanzlei, (int)oGlobSettings.BaseSystemContext.ConContext.Fibu, this.User.Identity.Name, con);
+                    var mandant = Mandant.GetMandById2User(mandNr, kanzlei, (int)oGlobSettings.BaseSystemContext.ConContext.Fibu, this.User.Identity.Name, con);
 
-                    if (mva == null)
+                    if (mandant == null)
                         oResult.Error = new CManageError("Der Mandant existiert nicht oder die Zugriffsrechte sind unzureichend.");
-                    else if (mva.Error != null)
-                        oResult.Error = new CManageError(mva.Error.ErrorMsg);
+                    else if (mandant.Error != null)
+                        oResult.Error = new CManageError(mandant.Error.ErrorMsg);
                     else
                     {
                         try
@@ -111,11 +111,11 @@ namespace UAWebManagementService.Controller
                 {
 
                     con.Open();
-                    var mva = Mandant.GetMandById2User(mandNr, kanzlei, (int)oGlobSettings.BaseSystemContext.ConContext.Fibu, this.User.Identity.Name, con);
+                    var mandant = Mandant.GetMandById2User(mandNr, kanzlei, (int)oGlobSettings.BaseSystemContext.ConContext.Fibu, this.User.Identity.Name, con);
                   
-                    if (mva == null)
+                    if (mandant == null)
                         return Unauthorized();
-                    else if (mva.Error != null)
+                    else if (mandant.Error != null)
                         return Unauthorized();
                     else
                     {
@@ -153,10 +153,10 @@ namespace UAWebManagementService.Controller
 
                 ObservableResult<PersonenKontoInfo> resultPK = new ObservableResult<PersonenKontoInfo>(true);
 
-                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
 
                 if (string.IsNullOrWhiteSpace(beschreibung)) beschreibung = "";
@@ -197,10 +197,10 @@ namespace UAWebManagementService.Controller
 
                 ObservableResult<BoolResult> resultDeleting = new ObservableResult<BoolResult>(true);
 
-                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
                 BoolResult oResult = new BoolResult(true, null);
 
@@ -246,10 +246,10 @@ namespace UAWebManagementService.Controller
 
                 ObservableResult<BoolResult> result = new ObservableResult<BoolResult>(true);
 
-                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
                 BoolResult oResult = new BoolResult(true, null);
 
@@ -301,10 +301,10 @@ namespace UAWebManagementService.Controller
 
                 var result = new ObservableResult<PersonenKontoInfo>(true);
 
-                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
                 using (OdbcConnection con = new OdbcConnection(oGlobSettings.BaseSystemContext.ConContext.ConnStrUD))
                 {
@@ -351,10 +351,10 @@ namespace UAWebManagementService.Controller
 
                 ObservableResult<long> oResult = new ObservableResult<long>(true);
 
-                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
                 using (OdbcConnection con = new OdbcConnection(oGlobSettings.BaseSystemContext.ConContext.ConnStrUD))
                 {
@@ -386,10 +386,10 @@ namespace UAWebManagementService.Controller
 
                 ObservableResult<long> oResult = new ObservableResult<long>(true);
 
-                BoolResult b = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oGlobSettings.BaseSystemContext).Authorize(this.User.Identity.Name, mandNr, kanzlei, betriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
                 using (OdbcConnection con = new OdbcConnection(oGlobSettings.BaseSystemContext.ConContext.ConnStrUD))
                 {
@@ -419,10 +419,10 @@ namespace UAWebManagementService.Controller
 
             try
             {
-                BoolResult b = WebMandantAccess.GetKontoAccess(oBaseSystem).Authorize(this.User.Identity.Name, nMandNr, nKanzlei, nBetriebNr, OAuthSettings.GetSecretIDBase64());
+                BoolResult mandantAccess = WebMandantAccess.GetKontoAccess(oBaseSystem).Authorize(this.User.Identity.Name, nMandNr, nKanzlei, nBetriebNr, OAuthSettings.GetSecretIDBase64());
 
-                if (b.Result == false)
-                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(b.Error.ErrorMsg)));
+                if (mandantAccess.Result == false)
+                    return ResponseMessage(Request.CreateErrorResponse(System.Net.HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
 
                 using (OdbcConnection con = new OdbcConnection(oBaseSystem.ConContext.ConnStrUD))
                 {
