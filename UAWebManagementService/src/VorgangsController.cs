@@ -90,11 +90,11 @@ namespace UAWebManagementService.Controller
 
 
                     }
-                    StapelInfo sInfo = Stapel.GetById(sStackID, odbcCon);
+                    StapelInfo stapelInfo = Stapel.GetById(sStackID, odbcCon);
 
 
                     newEntryData.U_ID = Guid.NewGuid().ToString("N").ToUpper();
-                    newEntryData.ARO = sInfo.ARO;
+                    newEntryData.ARO = stapelInfo.ARO;
                     newEntryData.FOLDER_ID = vorgangFolder.ID;
                     newEntryData.AN = vorgangRequestInfo.AN;
                     newEntryData.ART = 0;
@@ -114,20 +114,20 @@ namespace UAWebManagementService.Controller
                     newEntryData.WICHTIGKEIT = 0;
                     newEntryData.ANSICHT = "0";
                     newEntryData.NEU = 0;
-                    newEntryData.BETRIEBNR = sInfo.BETRIEBNR;
-                    newEntryData.KANZLEI = sInfo.KANZLEI;
-                    newEntryData.MANDANTENNR = sInfo.MANDNR;
-                    UAManagement.Fibu.MandantInfo Mandant = UAManagement.Fibu.Mandant.GetById(sInfo.MANDNR, sInfo.KANZLEI, (int)cbsc.ConContext.Fibu, odbcCon);
-                    newEntryData.MANDANTNAME = Mandant.BESCHR;
+                    newEntryData.BETRIEBNR = stapelInfo.BETRIEBNR;
+                    newEntryData.KANZLEI = stapelInfo.KANZLEI;
+                    newEntryData.MANDANTENNR = stapelInfo.MANDNR;
+                    UAManagement.Fibu.MandantInfo mandant = UAManagement.Fibu.Mandant.GetById(stapelInfo.MANDNR, stapelInfo.KANZLEI, (int)cbsc.ConContext.Fibu, odbcCon);
+                    newEntryData.MANDANTNAME = mandant.BESCHR;
                     newEntryData.MODUL = 0;
                     newEntryData.INFO = "";
                     foreach (string doc_id in vorgangRequestInfo.DOC_UIDS)
                     {
-                        var bWert = new Uniarchiv.UACommon.SysBuMainIndex(cbsc, doc_id);
-                        bWert.Load();
-                        if (bWert.Data != null)
+                        var buMainIndex = new Uniarchiv.UACommon.SysBuMainIndex(cbsc, doc_id);
+                        buMainIndex.Load();
+                        if (buMainIndex.Data != null)
                         {
-                            newEntryData.INFO += bWert.Data.KONTO.ToString().Trim() + '\t' + bWert.Data.KONTO_BEZ_.ToString().Trim() + '\t' + bWert.Data.BELEGDATUM.ToString().Trim() + '\t' + bWert.Data.BUTEXT.ToString().Trim() + '\t' + bWert.Data.BELEGFELD1.ToString().Trim() + '\t' + bWert.Data.BRUTTO.ToString().Trim() + '\n';
+                            newEntryData.INFO += buMainIndex.Data.KONTO.ToString().Trim() + '\t' + buMainIndex.Data.KONTO_BEZ_.ToString().Trim() + '\t' + buMainIndex.Data.BELEGDATUM.ToString().Trim() + '\t' + buMainIndex.Data.BUTEXT.ToString().Trim() + '\t' + buMainIndex.Data.BELEGFELD1.ToString().Trim() + '\t' + buMainIndex.Data.BRUTTO.ToString().Trim() + '\n';
                         }
 
                     }
