@@ -198,10 +198,10 @@ namespace UAWebManagementService.Controller
         bool ValidateUser(string sPasswd, string sKuerzel, OdbcConnection odbcCon)
         {
             Blowfish bwf = new Blowfish("BLOWFISH_KEY_PLACEHOLDER");
-            string decN = bwf.EncryptStr(sKuerzel, sPasswd);
+            string sEncPasswd = bwf.EncryptStr(sKuerzel, sPasswd);
             var users = UAManagement.BBS.User.GetAll(odbcCon);
             UserInfo currUser = users.Result.Where(info => info.KUERZEL == sKuerzel).FirstOrDefault();
-            return (currUser != null && currUser.PASSWORT.ToUpper() == decN.ToUpper());
+            return (currUser != null && currUser.PASSWORT.ToUpper() == sEncPasswd.ToUpper());
         }
 
 
