@@ -88,7 +88,7 @@ namespace UAWebManagementService.Controller
         [Route("getUD_TEXT_AUSWAHL")]
         public IHttpActionResult GetUD_TEXT_AUSWAHL(int mandNr, int kanzlei)
         {
-            var UD_TEXT_AUSWAHLValue = "0"; ;
+            var UD_TEXT_AUSWAHLValue = "0";
 
             using (var mycon = new OdbcConnection(GlobalSettings.GetGlobalSettings().BaseSystemContext.ConContext.ConnStrUD))
             {
