@@ -104,7 +104,7 @@ namespace UAWebManagementService.Controller
         {
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
 
-            string pkto = "";
+            string bezeichnung = "";
 
             try
             {
@@ -125,8 +125,6 @@ namespace UAWebManagementService.Controller
 
                     try
                     {
-                        List<PersonenKontoInfo> kontosForPaging = new List<PersonenKontoInfo>();
-
                         int UKNr = -1;
                         long sachKontoID = -1;
 
@@ -136,11 +134,11 @@ namespace UAWebManagementService.Controller
 
                         if (UKNr != -1 && sachKonto != null)
                         {
-                            pkto = sachKonto.Unterkonten.Where(c => c.UKNR == UKNr).Select(c => c.BEZEICHNUNG).FirstOrDefault();
+                            bezeichnung = sachKonto.Unterkonten.Where(c => c.UKNR == UKNr).Select(c => c.BEZEICHNUNG).FirstOrDefault();
                         }
                         else if (sachKonto != null)
                         {
-                            pkto = sachKonto.BEZEICHNUNG;
+                            bezeichnung = sachKonto.BEZEICHNUNG;
                         }
 
                         if (sachKonto != null && sachKonto.Error != null)
@@ -148,7 +146,7 @@ namespace UAWebManagementService.Controller
                             return InternalServerError(new Exception(sachKonto.Error.ErrorMsg));
                         }
 
-                        return Ok(pkto);
+                        return Ok(bezeichnung);
                     }
                     catch (Exception ex)
                     {
@@ -223,7 +221,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                         {
                             List<PersonenKontoInfo> kontosForPaging = new List<PersonenKontoInfo>();
 
-                            int cnt2 = 0;
+                            int totalRecordsCount = 0;
 
                             //total result count
                             using (OdbcCommand cmd2 = new OdbcCommand(string.Format(@"select count(*) as AGR_COUNT_ALL  from ({0}) as num_tab", sqlString), fbCon))
@@ -232,7 +230,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     if (r.Read())
                                     {
-                                        cnt2 = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
+                                        totalRecordsCount = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
                                     }
                                 }
                             }
@@ -243,12 +241,12 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     while (r.Read())
                                     {
-                                        long dNR = 0;
-                                        if (long.TryParse(r["NR"].ToString(), out dNR))
+                                        long nNR = 0;
+                                        if (long.TryParse(r["NR"].ToString(), out nNR))
                                         {
                                             PersonenKontoInfo p = new PersonenKontoInfo()
                                             {
-                                                NR = dNR,
+                                                NR = nNR,
                                                 BEZEICHNUNG = r["BEZEICHNUNG"].ToString()
                                             };
 
@@ -260,7 +258,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                             }
 
                             returnModel.PersonenKonten = kontosForPaging.ToArray();
-                            returnModel.TotalRecordsCount = cnt2;
+                            returnModel.TotalRecordsCount = totalRecordsCount;
 
                         }
                         catch (Exception)
@@ -283,13 +281,11 @@ where res.RowNum>{1} and res.RowNum<{2}
         [Route("GetPKwPaging")]
         public PersonenKontoInfoPaging GetPKwPaging()
         {
-            PersonenKontoInfo[] empResult = new PersonenKontoInfo[0];
-
             int pageIndex = 0;
             int pageSize = 25;
             IEnumerable<KeyValuePair<string, string>> queryString = Request.GetQueryNameValuePairs();
-            bool bPageIndex = int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
-            bool bPageSize = int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
+            int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
+            int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
 
 
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
@@ -301,14 +297,14 @@ where res.RowNum>{1} and res.RowNum<{2}
             int betriebNr = -1;
             int.TryParse(queryString.First(f => f.Key == "betriebNr").Value, out betriebNr);
             int fibu = (int)globalOptions.BaseSystemContext.ConContext.Fibu;
-            string kuerzel = queryString.First(f => f.Key == "filter").Value.ToString();
+            string filter = queryString.First(f => f.Key == "filter").Value.ToString();
             NameValueCollection qs = new NameValueCollection();
             foreach (var item in queryString)
             {
                 qs.Add(item.Key, item.Value);
             }
 
-            return GetPersonenKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, kuerzel, pageIndex, pageSize, qs);
+            return GetPersonenKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, filter, pageIndex, pageSize, qs);
         }
 
         private PersonenKontoInfoPaging GetPersonenKontenPaging(int mandantNr, int kanzleiNr, int betriebNr, int fibu, string kuerzel, string sFilter = "", int pageIndex = 0, int pageSize = 0, NameValueCollection queryCollection = null)
@@ -400,7 +396,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                         {
                             List<PersonenKontoInfo> kontosForPaging = new List<PersonenKontoInfo>();
 
-                            int cnt2 = 0;
+                            int totalRecordsCount = 0;
 
                             //total result count
                             using (OdbcCommand cmd2 = new OdbcCommand(string.Format(@"select count(*) as AGR_COUNT_ALL  from ({0}) as num_tab", sql), fbCon))
@@ -409,7 +405,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     if (r.Read())
                                     {
-                                        cnt2 = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
+                                        totalRecordsCount = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
                                     }
                                 }
                             }
@@ -420,12 +416,12 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     while (r.Read())
                                     {
-                                        long dNR = 0;
-                                        if (long.TryParse(r["NR"].ToString(), out dNR))
+                                        long nNR = 0;
+                                        if (long.TryParse(r["NR"].ToString(), out nNR))
                                         {
                                             PersonenKontoInfo p = new PersonenKontoInfo()
                                             {
-                                                NR = dNR,
+                                                NR = nNR,
                                                 BEZEICHNUNG = r["BEZEICHNUNG"].ToString()
                                             };
 
@@ -437,7 +433,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                             }
 
                             returnModel.PersonenKonten = kontosForPaging.ToArray();
-                            returnModel.TotalRecordsCount = cnt2;
+                            returnModel.TotalRecordsCount = totalRecordsCount;
 
                         }
                         catch (Exception ex)
@@ -484,17 +480,17 @@ where res.RowNum>{1} and res.RowNum<{2}
                 {
                     fbCon.Open();
 
-                    OdbcCommand fbCmd2 = new OdbcCommand("", fbCon);
+                    OdbcCommand fbCmd = new OdbcCommand("", fbCon);
 
-                    fbCmd2.CommandText = @"select * from SYS_UKNR where MANDNR=? and KANZLEI=? and BETRIEBNR=? and FIBU=? and SK_NR=?";
+                    fbCmd.CommandText = @"select * from SYS_UKNR where MANDNR=? and KANZLEI=? and BETRIEBNR=? and FIBU=? and SK_NR=?";
 
-                    fbCmd2.Parameters.AddWithValue("", mandNr);
-                    fbCmd2.Parameters.AddWithValue("", kanzlei);
-                    fbCmd2.Parameters.AddWithValue("", betriebNr);
-                    fbCmd2.Parameters.AddWithValue("", (int)globalOptions.BaseSystemContext.ConContext.Fibu);
-                    fbCmd2.Parameters.AddWithValue("", nr);
+                    fbCmd.Parameters.AddWithValue("", mandNr);
+                    fbCmd.Parameters.AddWithValue("", kanzlei);
+                    fbCmd.Parameters.AddWithValue("", betriebNr);
+                    fbCmd.Parameters.AddWithValue("", (int)globalOptions.BaseSystemContext.ConContext.Fibu);
+                    fbCmd.Parameters.AddWithValue("", nr);
 
-                    using (OdbcDataReader fbRd = fbCmd2.ExecuteReader())
+                    using (OdbcDataReader fbRd = fbCmd.ExecuteReader())
                     {
                         while (fbRd.Read())
                         {
@@ -833,7 +829,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                     return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, new Exception(mandantAccess.Error.ErrorMsg)));
                 }
 
-                BoolResult resultMandate = new BoolResult(true);
+                BoolResult deleteResult = new BoolResult(true);
 
                 using (OdbcConnection fbCon = new OdbcConnection(globalOptions.BaseSystemContext.ConContext.ConnStrUD))
                 {
@@ -842,13 +838,13 @@ where res.RowNum>{1} and res.RowNum<{2}
                     CManageError res = SachKonto.Delete(mandNr, kanzlei, (int)globalOptions.BaseSystemContext.ConContext.Fibu, betriebNr, nr, fbCon);
                     if (res == null)
                     {
-                        result.ResultObject = resultMandate;
+                        result.ResultObject = deleteResult;
                     }
                     else
                     {
-                        resultMandate.Error = res;
-                        resultMandate.Result = false;
-                        result.ResultObject = resultMandate;
+                        deleteResult.Error = res;
+                        deleteResult.Result = false;
+                        result.ResultObject = deleteResult;
                     }
 
                     return Ok(result);
@@ -898,15 +894,13 @@ where res.RowNum>{1} and res.RowNum<{2}
         [Route("GetSKwPaging")]
         public SachKontoInfoPaging GetSKwPaging()
         {
-            SachKontoInfo[] empResult = new SachKontoInfo[0];
-
             int pageIndex = 0;
             int pageSize = 25;
 
             IEnumerable<KeyValuePair<string, string>> queryString = Request.GetQueryNameValuePairs();
 
-            bool bPageIndex = int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
-            bool bPageSize = int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
+            int.TryParse(queryString.First(f => f.Key == "pageIndex").Value, out pageIndex);
+            int.TryParse(queryString.First(f => f.Key == "pageSize").Value, out pageSize);
 
 
             UAWebCommon.Helpers.GlobalSettings globalOptions = UAWebCommon.Helpers.GlobalSettings.GetGlobalSettings();
@@ -918,7 +912,7 @@ where res.RowNum>{1} and res.RowNum<{2}
             int betriebNr = -1;
             int.TryParse(queryString.First(f => f.Key == "betriebNr").Value, out betriebNr);
             int fibu = (int)globalOptions.BaseSystemContext.ConContext.Fibu;
-            string kuerzel = queryString.First(f => f.Key == "filter").Value.ToString();
+            string filter = queryString.First(f => f.Key == "filter").Value.ToString();
 
             NameValueCollection qs = new NameValueCollection();
             foreach (var item in queryString)
@@ -926,7 +920,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                 qs.Add(item.Key, item.Value);
             }
 
-            return GetSachKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, kuerzel, pageIndex, pageSize, qs);
+            return GetSachKontenPaging(mandNr, kanzleiNr, betriebNr, fibu, User.Identity.Name, filter, pageIndex, pageSize, qs);
         }
 
         public static System.Collections.Generic.List<SortExpression> BuildSortExpressions(NameValueCollection queryString, string sortKey, bool isTable)
@@ -1074,7 +1068,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                         {
                             List<SachKontoInfo> kontosForPaging = new List<SachKontoInfo>();
 
-                            int cnt2 = 0;
+                            int totalRecordsCount = 0;
 
                             //total result count
                             using (OdbcCommand cmd2 = new OdbcCommand(string.Format(@"select count(*) as AGR_COUNT_ALL  from ({0}) as num_tab", sql), fbCon))
@@ -1083,7 +1077,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     if (r.Read())
                                     {
-                                        cnt2 = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
+                                        totalRecordsCount = CDbFunctions.ConvertDBValueSafe<int>(r["AGR_COUNT_ALL"]);
                                     }
                                 }
                             }
@@ -1094,12 +1088,12 @@ where res.RowNum>{1} and res.RowNum<{2}
                                 {
                                     while (r.Read())
                                     {
-                                        long dNR = 0;
-                                        if (long.TryParse(r["NR"].ToString(), out dNR))
+                                        long nNR = 0;
+                                        if (long.TryParse(r["NR"].ToString(), out nNR))
                                         {
                                             SachKontoInfo p = new SachKontoInfo()
                                             {
-                                                NR = dNR,
+                                                NR = nNR,
                                                 BEZEICHNUNG = r["BESCHREIBUNG"].ToString()
                                             };
 
@@ -1111,7 +1105,7 @@ where res.RowNum>{1} and res.RowNum<{2}
                             }
 
                             returnModel.SachKonten = kontosForPaging.ToArray();
-                            returnModel.TotalRecordsCount = cnt2;
+                            returnModel.TotalRecordsCount = totalRecordsCount;
 
                         }
                         catch (Exception)
