@@ -606,7 +606,7 @@ order by WFT.POS";
                     }
                     else
                     {
-                      obj.DMSFieldTipe = 0b100;
+                      obj.DMSFieldTipe = 4;
                     }
 
                     if (int.TryParse(readerSelectIndexFields["FELDART"].ToString(), out result2))
@@ -615,21 +615,21 @@ order by WFT.POS";
                     }
                     else
                     {
-                      obj.ART = 0b100;
+                      obj.ART = 4;
                     }
 
-                    if (obj.ART != 0b1100100 && obj.ART != 0b1100101)
+                    if (obj.ART != 100 && obj.ART != 101)
                     {
                       YA += 45;
                       YE += 45;
                     }
                     else
                     {
-                      if (obj.ART == 0b1100100)
+                      if (obj.ART == 100)
                       {
                         YE = obj.YE + 515;
                       }
-                      else if (obj.ART == 0b1100101)
+                      else if (obj.ART == 101)
                       {
                         YE = obj.YE + 620;
                       }
