@@ -315,8 +315,8 @@ namespace UAWebWorkflowService.Controller
             foreach (FeldInfo f in pErfMaske.Felder)
             {
               f.ARO = dat.ZIELARO;
-              f.XA = (int)(f.XA * 1.2 - 1.9999999999999996);
-              f.XE = (int)(f.XE * 1.2 - 1.9999999999999996);
+              f.XA = (int)(f.XA * 1.2 - (1.2 - 1.0) * 10);
+              f.XE = (int)(f.XE * 1.2 - (1.2 - 1.0) * 10);
               f.YA = (int)(f.YA * 1.0 - 0.0);
               f.YE = (int)(f.YE * 1.0 - 0.0);
             }
@@ -373,8 +373,8 @@ namespace UAWebWorkflowService.Controller
                 else
                 {
                   element.ARO = dat.ZIELARO;
-                  element.XA = (int)(f.XA * 1.2 - 1.9999999999999996);
-                  element.XE = (int)(f.XE * 1.2 - 1.9999999999999996);
+                  element.XA = (int)(f.XA * 1.2 - (1.2 - 1.0) * 10);
+                  element.XE = (int)(f.XE * 1.2 - (1.2 - 1.0) * 10);
                   element.YA = (int)(f.YA * 1.0 - 0.0);
                   element.YE = (int)(f.YE * 1.0 - 0.0);
 
@@ -596,8 +596,8 @@ order by WFT.POS";
                     obj.Name = readerSelectIndexFields["FELDNAME"].ToString();
                     obj.DocID = readerSelectIndexFields["DOC_ID"].ToString();
                     obj.ARCFIELD = readerSelectIndexFields["ARCFIELD"].ToString();
-                    obj.XA = (int)(XA * 1.2 - 1.9999999999999996);
-                    obj.XE = (int)(XE * 1.2 - 1.9999999999999996);
+                    obj.XA = (int)(XA * 1.2 - (1.2 - 1.0) * 10);
+                    obj.XE = (int)(XE * 1.2 - (1.2 - 1.0) * 10);
                     obj.YA = (int)(YA * 1.0 - 0.0);
                     obj.YE = (int)(YE * 1.0 - 0.0) - 13;
                     if (int.TryParse(readerSelectIndexFields["DMSFIELDTYPE"].ToString(), out result2))
@@ -877,8 +877,8 @@ order by WFT.POS";
                   }
 
                   mask.ARO = dat.ZIELARO;
-                  mask.XA = (int)(mask.XA * 1.2 - 1.9999999999999996);
-                  mask.XE = (int)(mask.XE * 1.2 - 1.9999999999999996);
+                  mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
+                  mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
                   mask.YA = (int)(mask.YA * 1.0 - 0.0);
                   mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
                 }
@@ -969,8 +969,8 @@ order by WFT.POS";
                 else
                 {
                   element.ARO = dat.ZIELARO;
-                  element.XA = (int)(f.XA * 1.2 - 1.9999999999999996);
-                  element.XE = (int)(f.XE * 1.2 - 1.9999999999999996);
+                  element.XA = (int)(f.XA * 1.2 - (1.2 - 1.0) * 10);
+                  element.XE = (int)(f.XE * 1.2 - (1.2 - 1.0) * 10);
                   element.YA = (int)(f.YA * 1.0 - 0.0);
                   element.YE = (int)(f.YE * 1.0 - 0.0);
 
@@ -1090,8 +1090,8 @@ order by WFT.POS";
             foreach (var mask in masks.Felder)
             {
               mask.ARO = dat.ZIELARO;
-              mask.XA = (int)(mask.XA * 1.2 - 1.9999999999999996);
-              mask.XE = (int)(mask.XE * 1.2 - 1.9999999999999996);
+              mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
+              mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
               mask.YA = (int)(mask.YA * 1.0 - 0.0);
               mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
             }
@@ -1167,8 +1167,8 @@ order by WFT.POS";
                 {
                   {
                     element.ARO = dat.ZIELARO;
-                    element.XA = (int)(f.XA * 1.2 - 1.9999999999999996);
-                    element.XE = (int)(f.XE * 1.2 - 1.9999999999999996);
+                    element.XA = (int)(f.XA * 1.2 - (1.2 - 1.0) * 10);
+                    element.XE = (int)(f.XE * 1.2 - (1.2 - 1.0) * 10);
                     element.YA = (int)(f.YA * 1.0 - 0.0);
                     element.YE = (int)(f.YE * 1.0 - 0.0);
 
@@ -1285,8 +1285,8 @@ order by WFT.POS";
               }
 
               mask.ARO = dat.ZIELARO;
-              mask.XA = (int)(mask.XA * 1.2 - 1.9999999999999996);
-              mask.XE = (int)(mask.XE * 1.2 - 1.9999999999999996);
+              mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
+              mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
               mask.YA = (int)(mask.YA * 1.0 - 0.0);
               mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
             }
@@ -1483,8 +1483,8 @@ order by WFT.POS";
               }
 
               mask.ARO = dat.ZIELARO;
-              mask.XA = (int)(mask.XA * 1.2 - 1.9999999999999996);
-              mask.XE = (int)(mask.XE * 1.2 - 1.9999999999999996);
+              mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
+              mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
               mask.YA = (int)(mask.YA * 1.0 - 0.0);
               mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
             }
@@ -1542,8 +1542,8 @@ order by WFT.POS";
                 {
                   {
                     element.ARO = dat.ZIELARO;
-                    element.XA = (int)(f.XA * 1.2 - 1.9999999999999996);
-                    element.XE = (int)(f.XE * 1.2 - 1.9999999999999996);
+                    element.XA = (int)(f.XA * 1.2 - (1.2 - 1.0) * 10);
+                    element.XE = (int)(f.XE * 1.2 - (1.2 - 1.0) * 10);
                     element.YA = (int)(f.YA * 1.0 - 0.0);
                     element.YE = (int)(f.YE * 1.0 - 0.0);
 
