@@ -493,15 +493,13 @@ namespace UAWebWorkflowService.Controller
               return this.Ok(result);
             }
 
-            string mask = "";
+            string selectPrefix = "";
             string where = "";
             List<string> whereAliases = new List<string>();
-            string aliase = sKennung;
-            var splitAliases = ',';
-            var containsValue = sKennung.Contains(splitAliases);
-            if (containsValue)
+            var aliasSeparator = ',';
+            if (sKennung.Contains(aliasSeparator))
             {
-              var resAliases = aliase.Split(new[] { splitAliases }, StringSplitOptions.RemoveEmptyEntries);
+              var resAliases = sKennung.Split(new[] { aliasSeparator }, StringSplitOptions.RemoveEmptyEntries);
               bool first =true;
               foreach (var resAliase in resAliases)
               {
@@ -532,7 +530,7 @@ namespace UAWebWorkflowService.Controller
                 whereAliases.Add(realAliase);
               }
 
-              mask = "distinct";
+              selectPrefix = "distinct";
               where = $" AND ({where})";
             }
             else
@@ -549,12 +547,12 @@ namespace UAWebWorkflowService.Controller
                   realAliase = readerAliases["SUBMITTER_ID"].ToString();
                 }
               }
-              mask = "KUERZEL,";
+              selectPrefix = "KUERZEL,";
               where = " AND  KUERZEL = ?";
               whereAliases.Add(realAliase);
             }
 
-            string weekStartQuery = $@"select {mask} WF_ID, ASK, DOC_ID, DF_ID, DF_VALUE, WFS.TEMPLATE_ID as TID, WFT.POS, WFDF.ART FELDART 
+            string query = $@"select {selectPrefix} WF_ID, ASK, DOC_ID, DF_ID, DF_VALUE, WFS.TEMPLATE_ID as TID, WFT.POS, WFDF.ART FELDART 
 , WFDF.LABEL FELDLABEL
 , WFDF.NAME FELDNAME
 , WFDF.FIELDTYPE DMSFIELDTYPE
@@ -569,7 +567,7 @@ order by WFT.POS";
             string templateId = "";
             try
             {
-              using (var selectIndexFieldsCmd = new OdbcCommand(weekStartQuery, pConnection))
+              using (var selectIndexFieldsCmd = new OdbcCommand(query, pConnection))
               {
                 selectIndexFieldsCmd.Parameters.AddWithValue("", wfId);
                 foreach (var whereAlias in whereAliases)
@@ -586,87 +584,87 @@ order by WFT.POS";
                       templateId = readerSelectIndexFields["TID"].ToString();
                     }
 
-                    int result2 = 0;
-                    var obj = new UAManagement.Archiv.WFFieldInfo();
-                    obj.FeldID = readerSelectIndexFields["DF_ID"].ToString();
-                    obj.ART = (int)readerSelectIndexFields["FELDART"];
-                    if (obj.ART == 102)
-                      obj.VALUE = readerSelectIndexFields["DF_VALUE"].ToString();
-                    obj.Label = readerSelectIndexFields["FELDLABEL"].ToString();
-                    obj.Name = readerSelectIndexFields["FELDNAME"].ToString();
-                    obj.DocID = readerSelectIndexFields["DOC_ID"].ToString();
-                    obj.ARCFIELD = readerSelectIndexFields["ARCFIELD"].ToString();
-                    obj.XA = (int)(XA * 1.2 - (1.2 - 1.0) * 10);
-                    obj.XE = (int)(XE * 1.2 - (1.2 - 1.0) * 10);
-                    obj.YA = (int)(YA * 1.0 - 0.0);
-                    obj.YE = (int)(YE * 1.0 - 0.0) - 13;
-                    if (int.TryParse(readerSelectIndexFields["DMSFIELDTYPE"].ToString(), out result2))
+                    int iValue = 0;
+                    var fieldInfo = new UAManagement.Archiv.WFFieldInfo();
+                    fieldInfo.FeldID = readerSelectIndexFields["DF_ID"].ToString();
+                    fieldInfo.ART = (int)readerSelectIndexFields["FELDART"];
+                    if (fieldInfo.ART == 102)
+                      fieldInfo.VALUE = readerSelectIndexFields["DF_VALUE"].ToString();
+                    fieldInfo.Label = readerSelectIndexFields["FELDLABEL"].ToString();
+                    fieldInfo.Name = readerSelectIndexFields["FELDNAME"].ToString();
+                    fieldInfo.DocID = readerSelectIndexFields["DOC_ID"].ToString();
+                    fieldInfo.ARCFIELD = readerSelectIndexFields["ARCFIELD"].ToString();
+                    fieldInfo.XA = (int)(XA * 1.2 - (1.2 - 1.0) * 10);
+                    fieldInfo.XE = (int)(XE * 1.2 - (1.2 - 1.0) * 10);
+                    fieldInfo.YA = (int)(YA * 1.0 - 0.0);
+                    fieldInfo.YE = (int)(YE * 1.0 - 0.0) - 13;
+                    if (int.TryParse(readerSelectIndexFields["DMSFIELDTYPE"].ToString(), out iValue))
                     {
-                      obj.DMSFieldTipe = result2;
+                      fieldInfo.DMSFieldTipe = iValue;
                     }
                     else
                     {
-                      obj.DMSFieldTipe = 4;
+                      fieldInfo.DMSFieldTipe = 4;
                     }
 
-                    if (int.TryParse(readerSelectIndexFields["FELDART"].ToString(), out result2))
+                    if (int.TryParse(readerSelectIndexFields["FELDART"].ToString(), out iValue))
                     {
-                      obj.ART = result2;
+                      fieldInfo.ART = iValue;
                     }
                     else
                     {
-                      obj.ART = 4;
+                      fieldInfo.ART = 4;
                     }
 
-                    if (obj.ART != 100 && obj.ART != 101)
+                    if (fieldInfo.ART != 100 && fieldInfo.ART != 101)
                     {
                       YA += 45;
                       YE += 45;
                     }
                     else
                     {
-                      if (obj.ART == 100)
+                      if (fieldInfo.ART == 100)
                       {
-                        YE = obj.YE + 515;
+                        YE = fieldInfo.YE + 515;
                       }
-                      else if (obj.ART == 101)
+                      else if (fieldInfo.ART == 101)
                       {
-                        YE = obj.YE + 620;
+                        YE = fieldInfo.YE + 620;
                       }
 
-                      obj.YE = YE;
-                      YA = obj.YE + 45;
+                      fieldInfo.YE = YE;
+                      YA = fieldInfo.YE + 45;
                       YE = YA + 35;
                     }
 
-                    obj.EXT_ART = obj.ART;
-                    obj.TAG = obj.Name;
+                    fieldInfo.EXT_ART = fieldInfo.ART;
+                    fieldInfo.TAG = fieldInfo.Name;
 
-                    if (int.TryParse(readerSelectIndexFields["EXECUTIONTYP"].ToString(), out result2))
+                    if (int.TryParse(readerSelectIndexFields["EXECUTIONTYP"].ToString(), out iValue))
                     {
-                      obj.DMSExecutionType = result2;
+                      fieldInfo.DMSExecutionType = iValue;
                     }
                     else
                     {
-                      obj.DMSExecutionType = 0;
+                      fieldInfo.DMSExecutionType = 0;
                     }
 
-                    if (obj.DMSFieldTipe != 1)
+                    if (fieldInfo.DMSFieldTipe != 1)
                     {
-                      list.Add(obj);
+                      list.Add(fieldInfo);
                     }
                   }
                 }
               }
 
-              weekStartQuery = "select DATAFIELD_ID , FELDNAME from WF_PFLICHTFELDER where TEMPLATE_ID = ? order by DATAFIELD_ID";
-              using (OdbcCommand comand = new OdbcCommand(weekStartQuery, pConnection))
+              query = "select DATAFIELD_ID , FELDNAME from WF_PFLICHTFELDER where TEMPLATE_ID = ? order by DATAFIELD_ID";
+              using (OdbcCommand comand = new OdbcCommand(query, pConnection))
               {
                 comand.Parameters.AddWithValue("", templateId ?? string.Empty);
                 using (OdbcDataReader reader = comand.ExecuteReader())
                 {
                   UAManagement.Archiv.WFFieldInfo dfi = null;
-                  List<string> strList = new List<string>();
+                  List<string> pflichtFelder = new List<string>();
                   string lastDataFieldId = "";
                   while (reader.Read())
                   {
@@ -674,10 +672,10 @@ order by WFT.POS";
 
                     if (lastDataFieldId != sDF_ID)
                     {
-                      if (dfi != null && strList.Count > 0)
+                      if (dfi != null && pflichtFelder.Count > 0)
                       {
-                        dfi.PflichtFelder = strList.ToArray();
-                        strList = new List<string>();
+                        dfi.PflichtFelder = pflichtFelder.ToArray();
+                        pflichtFelder = new List<string>();
                       }
 
                       dfi = list.FirstOrDefault(f => f.FeldID == sDF_ID);
@@ -686,18 +684,18 @@ order by WFT.POS";
                     if (dfi != null)
                     {
                       string pfl = reader["FELDNAME"].ToString();
-                      if (!strList.Contains(pfl))
+                      if (!pflichtFelder.Contains(pfl))
                       {
-                        strList.Add(pfl);
+                        pflichtFelder.Add(pfl);
                       }
                     }
 
                     lastDataFieldId = sDF_ID;
                   }
 
-                  if (dfi != null && strList != null && strList.Count > 0)
+                  if (dfi != null && pflichtFelder != null && pflichtFelder.Count > 0)
                   {
-                    dfi.PflichtFelder = strList.ToArray();
+                    dfi.PflichtFelder = pflichtFelder.ToArray();
                   }
                 }
               }
@@ -720,16 +718,16 @@ order by WFT.POS";
                       var treename = "CMB_" + CHelpers.OnlyASCII(wfInf.ARCFIELD);
                       var sqlTreeTable = new OdbcCommand("", pConnection);
                       sqlTreeTable.CommandText = "select * from " + treename + " ";
-                      List<string> list2 = new List<string>();
+                      List<string> entries = new List<string>();
                       using (var treeTableReader = sqlTreeTable.ExecuteReader())
                       {
                         while (treeTableReader.Read())
                         {
-                          list2.Add(treeTableReader["ENTRY"].ToString());
+                          entries.Add(treeTableReader["ENTRY"].ToString());
                         }
                       }
 
-                      wfInf.LIST_ENTRIES = list2.ToArray();
+                      wfInf.LIST_ENTRIES = entries.ToArray();
                     }
 
                     break;
