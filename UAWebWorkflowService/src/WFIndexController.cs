@@ -863,25 +863,25 @@ order by WFT.POS";
                 throw new NotImplementedException();
               }
 
-              ErfMaskeInfo masks;
-              UAManagement.Archiv.ErfMaske.GetByName(sMaskName, pConnection, out masks, true, 1);
-              if (masks != null)
+              ErfMaskeInfo pErfMaske;
+              UAManagement.Archiv.ErfMaske.GetByName(sMaskName, pConnection, out pErfMaske, true, 1);
+              if (pErfMaske != null)
               {
-                foreach (var mask in masks.Felder)
+                foreach (var feld in pErfMaske.Felder)
                 {
-                  if (string.IsNullOrWhiteSpace(mask.TAG))
+                  if (string.IsNullOrWhiteSpace(feld.TAG))
                   {
-                    mask.TAG = mask.Name;
+                    feld.TAG = feld.Name;
                   }
 
-                  mask.ARO = dat.ZIELARO;
-                  mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
-                  mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
-                  mask.YA = (int)(mask.YA * 1.0 - 0.0);
-                  mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
+                  feld.ARO = dat.ZIELARO;
+                  feld.XA = (int)(feld.XA * 1.2 - (1.2 - 1.0) * 10);
+                  feld.XE = (int)(feld.XE * 1.2 - (1.2 - 1.0) * 10);
+                  feld.YA = (int)(feld.YA * 1.0 - 0.0);
+                  feld.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(feld);
                 }
 
-                feldInfoArr = Feld.OrderByMaskPosition(masks.Felder);
+                feldInfoArr = Feld.OrderByMaskPosition(pErfMaske.Felder);
               }
             }
             else
@@ -1081,20 +1081,20 @@ order by WFT.POS";
             throw new NotImplementedException();
           }
 
-          ErfMaskeInfo masks;
-          UAManagement.Archiv.ErfMaske.GetByName(maskName, pConnection, out masks, true, 1);
-          if (masks != null)
+          ErfMaskeInfo pErfMaske;
+          UAManagement.Archiv.ErfMaske.GetByName(maskName, pConnection, out pErfMaske, true, 1);
+          if (pErfMaske != null)
           {
-            foreach (var mask in masks.Felder)
+            foreach (var feld in pErfMaske.Felder)
             {
-              mask.ARO = dat.ZIELARO;
-              mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
-              mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
-              mask.YA = (int)(mask.YA * 1.0 - 0.0);
-              mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
+              feld.ARO = dat.ZIELARO;
+              feld.XA = (int)(feld.XA * 1.2 - (1.2 - 1.0) * 10);
+              feld.XE = (int)(feld.XE * 1.2 - (1.2 - 1.0) * 10);
+              feld.YA = (int)(feld.YA * 1.0 - 0.0);
+              feld.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(feld);
             }
 
-            feldInfoArr = Feld.OrderByMaskPosition(masks.Felder);
+            feldInfoArr = Feld.OrderByMaskPosition(pErfMaske.Felder);
           }
 
           string templateId = new WorkflowManagerBase(gSettings.BaseSystemContext).GetTemplateIdFromDocId(docUID);
@@ -1271,25 +1271,25 @@ order by WFT.POS";
             throw new NotImplementedException();
           }
 
-          ErfMaskeInfo masks;
-          UAManagement.Archiv.ErfMaske.GetByName(maskName, pConnection, out masks, true, 1);
-          if (masks != null)
+          ErfMaskeInfo pErfMaske;
+          UAManagement.Archiv.ErfMaske.GetByName(maskName, pConnection, out pErfMaske, true, 1);
+          if (pErfMaske != null)
           {
-            foreach (var mask in masks.Felder)
+            foreach (var feld in pErfMaske.Felder)
             {
-              if (string.IsNullOrWhiteSpace(mask.TAG))
+              if (string.IsNullOrWhiteSpace(feld.TAG))
               {
-                mask.TAG = mask.Name;
+                feld.TAG = feld.Name;
               }
 
-              mask.ARO = dat.ZIELARO;
-              mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
-              mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
-              mask.YA = (int)(mask.YA * 1.0 - 0.0);
-              mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
+              feld.ARO = dat.ZIELARO;
+              feld.XA = (int)(feld.XA * 1.2 - (1.2 - 1.0) * 10);
+              feld.XE = (int)(feld.XE * 1.2 - (1.2 - 1.0) * 10);
+              feld.YA = (int)(feld.YA * 1.0 - 0.0);
+              feld.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(feld);
             }
 
-            feldInfoArr = Feld.OrderByMaskPosition(masks.Felder);
+            feldInfoArr = Feld.OrderByMaskPosition(pErfMaske.Felder);
           }
 
           string templateId = new WorkflowManagerBase(gSettings.BaseSystemContext).GetTemplateIdFromDocId(docUID);
@@ -1469,25 +1469,25 @@ order by WFT.POS";
             throw new NotImplementedException();
           }
 
-          ErfMaskeInfo masks;
-          UAManagement.Archiv.ErfMaske.GetByName(maskName, pConnection, out masks, true, 1);
-          if (masks != null)
+          ErfMaskeInfo pErfMaske;
+          UAManagement.Archiv.ErfMaske.GetByName(maskName, pConnection, out pErfMaske, true, 1);
+          if (pErfMaske != null)
           {
-            foreach (var mask in masks.Felder)
+            foreach (var feld in pErfMaske.Felder)
             {
-              if (string.IsNullOrWhiteSpace(mask.TAG))
+              if (string.IsNullOrWhiteSpace(feld.TAG))
               {
-                mask.TAG = mask.Name;
+                feld.TAG = feld.Name;
               }
 
-              mask.ARO = dat.ZIELARO;
-              mask.XA = (int)(mask.XA * 1.2 - (1.2 - 1.0) * 10);
-              mask.XE = (int)(mask.XE * 1.2 - (1.2 - 1.0) * 10);
-              mask.YA = (int)(mask.YA * 1.0 - 0.0);
-              mask.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(mask);
+              feld.ARO = dat.ZIELARO;
+              feld.XA = (int)(feld.XA * 1.2 - (1.2 - 1.0) * 10);
+              feld.XE = (int)(feld.XE * 1.2 - (1.2 - 1.0) * 10);
+              feld.YA = (int)(feld.YA * 1.0 - 0.0);
+              feld.YE = UAWebCommon.Helpers.FieldHelper.GetFieldYEFromType(feld);
             }
 
-            feldInfoArr = Feld.OrderByMaskPosition(masks.Felder);
+            feldInfoArr = Feld.OrderByMaskPosition(pErfMaske.Felder);
           }
         }
 
