@@ -301,15 +301,13 @@ namespace UAWebWorkflowService.Controller
           pConnection.Open();
           dat = UAManagement.Capture.Document.GetById(docUID, pConnection);
 
-          string CardName = sMaskName;
-
           ErfMaskeInfo pErfMaske;
           if (string.IsNullOrWhiteSpace(sMaskName))
           {
             throw new NotImplementedException();
           }
 
-          UAManagement.Archiv.ErfMaske.GetByName(CardName, pConnection, out pErfMaske, true, 1);
+          UAManagement.Archiv.ErfMaske.GetByName(sMaskName, pConnection, out pErfMaske, true, 1);
           if (pErfMaske != null)
           {
             foreach (FeldInfo f in pErfMaske.Felder)
@@ -779,7 +777,6 @@ order by WFT.POS";
 
           using (OdbcCommand cmd = new OdbcCommand(query, con))
           {
-            cmd.CommandText = "UPDATE WFSTEPS set DF_VALUE = ?, ASK = ?, TIME_STAMP = ? WHERE WF_ID = ? AND DOC_ID = ? AND ASK = 0 AND DF_ID = ? AND KUERZEL=? AND (KUERZEL=? OR KUERZEL IN (select SUBMITTER_ID from WFINVITED_ALIASES where WF_INSTANCEID=? and ALIAS_ID=?))";
             int ask = 1;
             foreach (var inf in idx.WFIndexInfos)
             {
