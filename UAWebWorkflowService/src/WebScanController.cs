@@ -109,23 +109,23 @@ namespace UAWebWorkflowService.Controller
 
                                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                                    Task<HttpResponseMessage> response2 = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/GetMessage?clientSession={0}&lastMsgUID=ONLY_NEW", sClientSessionParam));
-                                    Task<HttpResponseMessage> response = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/PutMessage?clientSession={0}&message=UPLOAD_REQUEST", sClientSessionParam));
+                                    Task<HttpResponseMessage> getMessageTask = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/GetMessage?clientSession={0}&lastMsgUID=ONLY_NEW", sClientSessionParam));
+                                    Task<HttpResponseMessage> putMessageTask = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/PutMessage?clientSession={0}&message=UPLOAD_REQUEST", sClientSessionParam));
 
-                                    await response;
-                                    HttpResponseMessage result = await response2;
+                                    await putMessageTask;
+                                    HttpResponseMessage messageResponse = await getMessageTask;
 
-                                    if (result.IsSuccessStatusCode)
+                                    if (messageResponse.IsSuccessStatusCode)
                                     {
-                                        var jsonResult = JsonConvert.DeserializeObject<dynamic>(await result.Content.ReadAsStringAsync());
+                                        var jsonResult = JsonConvert.DeserializeObject<dynamic>(await messageResponse.Content.ReadAsStringAsync());
                                         if (jsonResult == null)
                                         {
                                             throw new Exception("Die Sitzungsnachricht enthält keine Daten!");
                                         }
-                                        NameValueCollection list = HttpUtility.ParseQueryString((string)jsonResult.message);
+                                        NameValueCollection messageValues = HttpUtility.ParseQueryString((string)jsonResult.message);
 
-                                        sWfID = list["sWfID"];
-                                        sDocID = list["sDocID"];
+                                        sWfID = messageValues["sWfID"];
+                                        sDocID = messageValues["sDocID"];
                                     }
                                 }
 
