@@ -186,7 +186,7 @@ namespace UAWebWorkflowService.Controller
                                             ".tif");
 
                                 string tiffFilename = Path.Combine(sTempPath, newFileName);
-                                if (imageColorMode == 3)
+                                if ((IMAGE_COLOR_MODE)imageColorMode == IMAGE_COLOR_MODE.BITONAL)
                                 {
                                     ImageHelper.Convert2BitonalHThreshTIFF(fi.FullName, tiffFilename);
                                 }
