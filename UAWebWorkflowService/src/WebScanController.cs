@@ -88,7 +88,7 @@ namespace UAWebWorkflowService.Controller
                             CustomMultipartFormDataStreamProvider streamProvider = new CustomMultipartFormDataStreamProvider(sTempPath);
                             await Request.Content.ReadAsMultipartAsync(streamProvider);
 
-                            List<FileInfo> listFileNames = new List<System.IO.FileInfo>();
+                            List<FileInfo> listFileNames = new List<FileInfo>();
                             foreach (MultipartFileData fileData in streamProvider.FileData)
                             {
                                 listFileNames.Add(new FileInfo(fileData.LocalFileName));
@@ -136,7 +136,7 @@ namespace UAWebWorkflowService.Controller
                             }
                             catch (Exception ex)
                             {
-                                return await Task.FromResult(InternalServerError(ex));
+                                return InternalServerError(ex);
                             }
 
 
@@ -209,7 +209,7 @@ namespace UAWebWorkflowService.Controller
                             info.WorkflowId = sWfID;
                             info.Kuerzel = User.Identity.Name;
                             info.FileName = Path.GetFileName(listFiles[0]);
-                            using (FileStream fs = new FileStream(listFiles[0], FileMode.Open, System.IO.FileAccess.Read))
+                            using (FileStream fs = new FileStream(listFiles[0], FileMode.Open, FileAccess.Read))
                             {
                                 info.FileByteStream = fs;
 
