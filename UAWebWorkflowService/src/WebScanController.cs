@@ -1,4 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -90,7 +88,7 @@ namespace UAWebWorkflowService.Controller
                             CustomMultipartFormDataStreamProvider streamProvider = new CustomMultipartFormDataStreamProvider(sTempPath);
                             await Request.Content.ReadAsMultipartAsync(streamProvider);
 
-                            List<FileInfo> listFileNames = new List<System.IO.FileInfo>();
+                            List<FileInfo> listFileNames = new List<FileInfo>();
                             foreach (MultipartFileData fileData in streamProvider.FileData)
                             {
                                 listFileNames.Add(new FileInfo(fileData.LocalFileName));
@@ -111,23 +109,23 @@ namespace UAWebWorkflowService.Controller
 
                                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sBearerToken);
 
-                                    Task<HttpResponseMessage> response2 = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/GetMessage?clientSession={0}&lastMsgUID=ONLY_NEW", sClientSessionParam));
-                                    Task<HttpResponseMessage> response = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/PutMessage?clientSession={0}&message=UPLOAD_REQUEST", sClientSessionParam));
+                                    Task<HttpResponseMessage> getMessageTask = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/GetMessage?clientSession={0}&lastMsgUID=ONLY_NEW", sClientSessionParam));
+                                    Task<HttpResponseMessage> putMessageTask = client.GetAsync(sInstanceServiceUri + string.Format("api/auth/FileTransfer/PutMessage?clientSession={0}&message=UPLOAD_REQUEST", sClientSessionParam));
 
-                                    await response;
-                                    HttpResponseMessage result = await response2;
+                                    await putMessageTask;
+                                    HttpResponseMessage messageResponse = await getMessageTask;
 
-                                    if (result.IsSuccessStatusCode)
+                                    if (messageResponse.IsSuccessStatusCode)
                                     {
-                                        var jsonResult = JsonConvert.DeserializeObject<dynamic>(await result.Content.ReadAsStringAsync());
+                                        var jsonResult = JsonConvert.DeserializeObject<dynamic>(await messageResponse.Content.ReadAsStringAsync());
                                         if (jsonResult == null)
                                         {
                                             throw new Exception("Die Sitzungsnachricht enthält keine Daten!");
                                         }
-                                        NameValueCollection list = HttpUtility.ParseQueryString((string)jsonResult.message);
+                                        NameValueCollection messageValues = HttpUtility.ParseQueryString((string)jsonResult.message);
 
-                                        sWfID = list["sWfID"];
-                                        sDocID = list["sDocID"];
+                                        sWfID = messageValues["sWfID"];
+                                        sDocID = messageValues["sDocID"];
                                     }
                                 }
 
@@ -138,7 +136,7 @@ namespace UAWebWorkflowService.Controller
                             }
                             catch (Exception ex)
                             {
-                                return await Task.FromResult(InternalServerError(ex));
+                                return InternalServerError(ex);
                             }
 
 
@@ -188,7 +186,7 @@ namespace UAWebWorkflowService.Controller
                                             ".tif");
 
                                 string tiffFilename = Path.Combine(sTempPath, newFileName);
-                                if (imageColorMode == 3)
+                                if ((IMAGE_COLOR_MODE)imageColorMode == IMAGE_COLOR_MODE.BITONAL)
                                 {
                                     ImageHelper.Convert2BitonalHThreshTIFF(fi.FullName, tiffFilename);
                                 }
@@ -211,7 +209,7 @@ namespace UAWebWorkflowService.Controller
                             info.WorkflowId = sWfID;
                             info.Kuerzel = User.Identity.Name;
                             info.FileName = Path.GetFileName(listFiles[0]);
-                            using (FileStream fs = new FileStream(listFiles[0], FileMode.Open, System.IO.FileAccess.Read))
+                            using (FileStream fs = new FileStream(listFiles[0], FileMode.Open, FileAccess.Read))
                             {
                                 info.FileByteStream = fs;
 
