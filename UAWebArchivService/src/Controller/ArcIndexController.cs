@@ -240,8 +240,8 @@ where SYS_SUCHTAB.UID_THIS = ?",connection);
                     fs.TAG = feld.szName;
                     // Scales by 1.2 and shifts left by about 2, truncating toward zero. For
                     // example, xa 100 gives 118 and xa 10 gives 10.
-                    fs.XA = (int)(feld.xa * 1.2 - 1.9999999999999996);
-                    fs.XE = (int)(feld.xe * 1.2 - 1.9999999999999996);
+                    fs.XA = (int)(feld.xa * 1.2 - (1.2 - 1.0) * 10);
+                    fs.XE = (int)(feld.xe * 1.2 - (1.2 - 1.0) * 10);
 
                     if (appendedSectionInMask && fs.APPENDED_FLAG == 1)
                     {
