@@ -277,9 +277,9 @@ namespace Dorrinex.Business.ReWe.Import
                                             // Column 13 is filled only on ANFANGSSALDO and
                                             // ENDSALDO lines. On turnover lines TryParse fails and
                                             // leaves balance at 0.
-                                            double.TryParse(parts[13], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
+                                            double.TryParse(parts[WellknownAOCPayPalTurnoverFields.BALANCE], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
 
-                                            int.TryParse(parts[3], out fetch);
+                                            int.TryParse(parts[WellknownAOCPayPalTurnoverFields.FETCHNUMBER], out fetch);
                                             // A new fetch starts on the first line and whenever the fetch number changes
                                             // from the previous line. Lines of one fetch are
                                             // therefore expected to be contiguous, which holds for
@@ -291,8 +291,8 @@ namespace Dorrinex.Business.ReWe.Import
                                                 payPalTurnovers.bankaccount.bankCode = "PAYPAL";
                                                 payPalTurnovers.bankaccount.bic = "PAYPAL";
                                                 payPalTurnovers.bankaccount.bankingServiceProvider = 3;
-                                                payPalTurnovers.bankaccount.iban = parts[0];
-                                                payPalTurnovers.bankaccount.accountNumber = parts[0];
+                                                payPalTurnovers.bankaccount.iban = parts[WellknownAOCPayPalTurnoverFields.PAYPALACCOUNTNAME];
+                                                payPalTurnovers.bankaccount.accountNumber = parts[WellknownAOCPayPalTurnoverFields.PAYPALACCOUNTNAME];
                                                 payPalTurnovers.fetch = new Fetch();
                                                 payPalTurnovers.fetch.fetchNumber = fetch;
                                                 // Marking the fetch as EXISTING makes the writer
@@ -301,7 +301,7 @@ namespace Dorrinex.Business.ReWe.Import
                                                 // separate turnover rows in the file.
                                                 payPalTurnovers.fetch.source = SOURCEEXISTING;
                                                 payPalTurnovers.fetch.organizationId = ORGAID;
-                                                payPalTurnovers.fetch.referenceId = parts[9];
+                                                payPalTurnovers.fetch.referenceId = parts[WellknownAOCPayPalTurnoverFields.FETCHREFERENCEID];
                                                 fetchCheck = fetch;
                                                 // Order numbers restart at 0 for each fetch and
                                                 // count only real turnovers, not the balance lines.
@@ -309,7 +309,7 @@ namespace Dorrinex.Business.ReWe.Import
                                                 listUmsaetze.Add(payPalTurnovers);
                                             }
 
-                                            string subject = parts[7];
+                                            string subject = parts[WellknownAOCPayPalTurnoverFields.PURPOSE];
                                             // Balance lines are not kept as turnovers. They are
                                             // folded back into the fetch's start and end balance
                                             // so that WriteDORRINEXUmsaetze can regenerate them
@@ -318,41 +318,41 @@ namespace Dorrinex.Business.ReWe.Import
                                             {
                                                 PayPalTurnover payPalTurnover = new PayPalTurnover();
                                                 double amount = 0;
-                                                double.TryParse(parts[5], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out amount);
+                                                double.TryParse(parts[WellknownAOCPayPalTurnoverFields.AMOUNT], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out amount);
                                                 payPalTurnover.amount = amount;
-                                                if (parts[1].Length > 0)
+                                                if (parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC].Length > 0)
                                                 {
                                                     // Dates in the import file are German "dd.MM.yyyy".
                                                     // They are converted back to the timestamp format
                                                     // the rest of the class parses.
-                                                    DateTime bookingDate = DateTime.ParseExact(parts[1], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
+                                                    DateTime bookingDate = DateTime.ParseExact(parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
                                                     payPalTurnover.bookingDateUtc = bookingDate.ToString(TIMESTAMPFORMAT);
                                                 }
 
-                                                if (parts[2].Length > 0)
+                                                if (parts[WellknownAOCPayPalTurnoverFields.VALUEDATEUTC].Length > 0)
                                                 {
-                                                    DateTime valueDate = DateTime.ParseExact(parts[2], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
+                                                    DateTime valueDate = DateTime.ParseExact(parts[WellknownAOCPayPalTurnoverFields.VALUEDATEUTC], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
                                                     payPalTurnover.valueDateUtc = valueDate.ToString(TIMESTAMPFORMAT);
                                                 }
 
-                                                payPalTurnover.name = parts[4];
+                                                payPalTurnover.name = parts[WellknownAOCPayPalTurnoverFields.NAME];
                                                 payPalTurnover.orderNumber = ordnerNumber++;
-                                                payPalTurnover.referenceId = parts[8];
-                                                payPalTurnover.currency = parts[6];
+                                                payPalTurnover.referenceId = parts[WellknownAOCPayPalTurnoverFields.TURNOVERREFERENCEID];
+                                                payPalTurnover.currency = parts[WellknownAOCPayPalTurnoverFields.CURRENCY];
                                                 payPalTurnover.purpose = subject;
                                                 payPalTurnover.balance = balance;
                                                 payPalTurnover.hasBalance = true;
-                                                payPalTurnover.transactionCodeText = parts[11];
-                                                payPalTurnover.transactionCode = parts[10];
-                                                payPalTurnover.otherPartyAccount = parts[12];
+                                                payPalTurnover.transactionCodeText = parts[WellknownAOCPayPalTurnoverFields.TRANSACTIONCODETEXT];
+                                                payPalTurnover.transactionCode = parts[WellknownAOCPayPalTurnoverFields.TRANSACTIONCODE];
+                                                payPalTurnover.otherPartyAccount = parts[WellknownAOCPayPalTurnoverFields.OTHERPARTYACCOUNT];
                                                 payPalTurnovers.turnover.Add(payPalTurnover);
                                             }
                                             else
                                             {
                                                 string bookingDateUtc = "";
-                                                if (parts[1].Length > 0)
+                                                if (parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC].Length > 0)
                                                 {
-                                                        bookingDateUtc = DateTime.ParseExact(parts[1], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE)).ToString(TIMESTAMPFORMAT);
+                                                        bookingDateUtc = DateTime.ParseExact(parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE)).ToString(TIMESTAMPFORMAT);
                                                 }
 
                                                 if (subject.Equals(ANFANGSSALDO))
