@@ -264,7 +264,7 @@ namespace Dorrinex.Business.ReWe.Import
                                         int fetch = 0;
                                         int fetchCheck = 0;
                                         double balance = 0;
-                                        int ordnerNumber = 0;
+                                        int orderNumber = 0;
                                         PayPalTurnovers payPalTurnovers = null;
                                         while (!reader.EndOfStream)
                                         {
@@ -305,7 +305,7 @@ namespace Dorrinex.Business.ReWe.Import
                                                 fetchCheck = fetch;
                                                 // Order numbers restart at 0 for each fetch and
                                                 // count only real turnovers, not the balance lines.
-                                                ordnerNumber = 0;
+                                                orderNumber = 0;
                                                 listUmsaetze.Add(payPalTurnovers);
                                             }
 
@@ -336,7 +336,7 @@ namespace Dorrinex.Business.ReWe.Import
                                                 }
 
                                                 payPalTurnover.name = parts[WellknownAOCPayPalTurnoverFields.NAME];
-                                                payPalTurnover.orderNumber = ordnerNumber++;
+                                                payPalTurnover.orderNumber = orderNumber++;
                                                 payPalTurnover.referenceId = parts[WellknownAOCPayPalTurnoverFields.TURNOVERREFERENCEID];
                                                 payPalTurnover.currency = parts[WellknownAOCPayPalTurnoverFields.CURRENCY];
                                                 payPalTurnover.purpose = subject;
@@ -519,11 +519,11 @@ namespace Dorrinex.Business.ReWe.Import
                             _originalFiles.Add(filePath);
                             if (payPalTurnovers != null)
                             {
-                                var payPalTurnover = payPalTurnovers.turnover.GetEnumerator();
-                                if (payPalTurnover.MoveNext())
+                                var turnoverEnumerator = payPalTurnovers.turnover.GetEnumerator();
+                                if (turnoverEnumerator.MoveNext())
                                 {
-                                    PayPalTurnover nextPayPalTurnover = payPalTurnover.Current;
-                                    if (nextPayPalTurnover != null)
+                                    PayPalTurnover firstPayPalTurnover = turnoverEnumerator.Current;
+                                    if (firstPayPalTurnover != null)
                                     {
                                         // The key is the SHA1 of the IBAN plus the month of the
                                         // first turnover's booking date. For example, a first
@@ -535,7 +535,7 @@ namespace Dorrinex.Business.ReWe.Import
                                         // match TIMESTAMPFORMAT exactly. Otherwise ParseExact
                                         // throws a FormatException, which the ProtoException
                                         // handler does not catch.
-                                        DateTime bookingDate = DateTime.ParseExact(nextPayPalTurnover.bookingDateUtc, TIMESTAMPFORMAT, new CultureInfo(GERMANCULTURE));
+                                        DateTime bookingDate = DateTime.ParseExact(firstPayPalTurnover.bookingDateUtc, TIMESTAMPFORMAT, new CultureInfo(GERMANCULTURE));
                                         key = key + bookingDate.ToString(MMYYYY);
                                         this._tracer.TraceInfo("Suchen einer passenden Liste für Schlüssel: " + key);
                                         List<PayPalTurnovers> listUmsaetze;
