@@ -159,8 +159,7 @@ namespace Dorrinex.Business.ReWe.Import
             // Existing import files are read only when at least one new original was found.
             // Without new originals nothing is rewritten or moved, so reruns on an empty folder
             // leave the Import folder untouched.
-            bool result = false;
-            result = AnalyzeNewFiles();
+            bool result = AnalyzeNewFiles();
             if (result && _payPalTurnovers.Count > 0)
             {
                 // This has to run after AnalyzeNewFiles. It appends the already written fetches to
@@ -205,8 +204,7 @@ namespace Dorrinex.Business.ReWe.Import
             SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
             // The phrase is lowercased before hashing, so IBANs that differ only in letter case
             // produce the same key. The result is 40 uppercase hex characters with no dashes.
-            string hash = BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(phrase.ToLower()))).Replace("-", string.Empty);
-            return hash;
+            return BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(phrase.ToLower()))).Replace("-", string.Empty);
         }
 
         /// <summary>
@@ -221,18 +219,16 @@ namespace Dorrinex.Business.ReWe.Import
             // Existing import files are named "<hash>_<MMyyyy>.txt", the same key AnalyzeNewFiles
             // builds. The file name minus its extension can therefore be used directly as the
             // dictionary key.
-            string path = _payPalTurnoversRootPath;
-            path = Path.Combine(path, IMPORT);
+            string path = Path.Combine(_payPalTurnoversRootPath, IMPORT);
             this._tracer.TraceInfo("Bereits existierende Import-Files im Ordner " + path + " werden eingelesen.");
 
             if (Directory.Exists(path))
             {
                 foreach (string filePath in Directory.EnumerateFiles(path))
                 {
-                    string shortFileName = filePath;
                     // The remaining short name (the file name without its folder) is what GetKey
                     // parses.
-                    shortFileName = Path.GetFileName(shortFileName);
+                    string shortFileName = Path.GetFileName(filePath);
                     this._tracer.TraceInfo("Datei gefunden: " + shortFileName);
                     if (shortFileName.EndsWith(".txt", true, null))
                     {
@@ -500,8 +496,7 @@ namespace Dorrinex.Business.ReWe.Import
         private bool AnalyzeNewFiles()
         {
             bool result = true;
-            string path = _payPalTurnoversRootPath;
-            path = Path.Combine(path, ORIGINALABRUFE);
+            string path = Path.Combine(_payPalTurnoversRootPath, ORIGINALABRUFE);
             PayPalTurnovers payPalTurnovers = null;
             if (Directory.Exists(path))
             {
@@ -646,9 +641,8 @@ namespace Dorrinex.Business.ReWe.Import
             foreach (string filePath in this._originalFiles)
             {
                 string outputFullPath = outputPath + Path.GetFileName(filePath);
-                string fallback = this._payPalTurnoversRootPath;
-                fallback += @"Orgabrufe PayPal\";
-                outputFullPath = outputFullPath.Replace(fallback, "");
+                string originalsFolder = this._payPalTurnoversRootPath + @"Orgabrufe PayPal\";
+                outputFullPath = outputFullPath.Replace(originalsFolder, "");
                 Exception copyError = null;
                 try
                 {
