@@ -126,8 +126,7 @@ namespace Dorrinex.Business.ReWe.Import
                                 curDate = DateTime.ParseExact(strBuchungsdatum, GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
                             }
 
-                            string strWertstellung = "";
-                            strWertstellung = tokens[_fieldConfiguration.GetFieldPosition("Wertstellung")];
+                            string strWertstellung = tokens[_fieldConfiguration.GetFieldPosition("Wertstellung")];
                             _tracer.TraceInfo("Wertstellungsdatum wurde von Stelle " + _fieldConfiguration.GetFieldPosition("Wertstellung") + " gelesen.");
 
                             string Name_Absender = tokens[_fieldConfiguration.GetFieldPosition("Absender1")];
@@ -178,9 +177,9 @@ namespace Dorrinex.Business.ReWe.Import
                                 if (bankkontoUmsaetze != null)
                                 {
                                     // An unparsable balance becomes 0.
-                                    double _saldo = 0;
-                                    Double.TryParse(oldSaldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out _saldo);
-                                    bankkontoUmsaetze.bankkontoAbruf.endsaldo = _saldo;
+                                    double endsaldo = 0;
+                                    Double.TryParse(oldSaldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out endsaldo);
+                                    bankkontoUmsaetze.bankkontoAbruf.endsaldo = endsaldo;
                                     bankkontoUmsaetze.bankkontoAbruf.hasEndsaldo = true;
                                     bankkontoUmsaetze.bankkontoAbruf.datumBisUtc = oldDate.ToString(TIMESTAMPFORMAT);
                                     SerializeUmsaetze(bankkontoUmsaetze, auszugNrSoll, oldDate);
@@ -193,24 +192,24 @@ namespace Dorrinex.Business.ReWe.Import
                                 bankkontoAbruf.herkunft = HERKUNFT;
                                 bankkontoAbruf.organizationId = ORGAID;
                                 bankkontoAbruf.referenzId = AbrufReferenz;
-                                double _anfangssaldo = 0;
+                                double anfangssaldo = 0;
                                 // The opening balance is the balance column of the first line of
                                 // the group, whether that is a balance row or a transaction.
-                                Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out _anfangssaldo);
-                                bankkontoAbruf.anfangssaldo = _anfangssaldo;
+                                Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out anfangssaldo);
+                                bankkontoAbruf.anfangssaldo = anfangssaldo;
                                 bankkontoAbruf.datumVonUtc = curDate.ToString(TIMESTAMPFORMAT);
                                 bankkontoAbruf.hasAnfangssaldo = true;
                                 bankkontoAbruf.lfdAbrufNr = auszugNrIst;
                                 bankkontoUmsaetze.bankkontoAbruf = bankkontoAbruf;
 
-                                Common.Business.Rechnungswesen.AOCBankingTools.Bankkonto bankkontoCls = new Common.Business.Rechnungswesen.AOCBankingTools.Bankkonto();
-                                bankkontoCls.bic = bicSwift;
-                                bankkontoCls.iban = iban;
-                                bankkontoCls.konto = bankConto;
-                                bankkontoCls.blz = bankLeitZahl;
-                                bankkontoCls.test = true;
+                                Common.Business.Rechnungswesen.AOCBankingTools.Bankkonto bankkonto = new Common.Business.Rechnungswesen.AOCBankingTools.Bankkonto();
+                                bankkonto.bic = bicSwift;
+                                bankkonto.iban = iban;
+                                bankkonto.konto = bankConto;
+                                bankkonto.blz = bankLeitZahl;
+                                bankkonto.test = true;
 
-                                bankkontoUmsaetze.bankkonto = bankkontoCls;
+                                bankkontoUmsaetze.bankkonto = bankkonto;
 
                                 // The order number is reset so each group numbers its transactions
                                 // 0, 1, 2, … in file order.
@@ -256,9 +255,9 @@ namespace Dorrinex.Business.ReWe.Import
                                 newUmsatz.verwendungszweck = Verwendungszweck;
                                 newUmsatz.waehrungskuerzel = waehrungsKuerzel;
 
-                                double saldo1 = 0;
-                                Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out saldo1);
-                                newUmsatz.saldo = saldo1;
+                                double umsatzSaldo = 0;
+                                Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out umsatzSaldo);
+                                newUmsatz.saldo = umsatzSaldo;
                                 newUmsatz.hasSaldo = true;
 
                                 newUmsatz.referenzId = UmsatzReferenz;
@@ -281,9 +280,9 @@ namespace Dorrinex.Business.ReWe.Import
                     // here. The values of the final line are used.
                     if (bankkontoUmsaetze != null)
                     {
-                        double _saldo = 0;
-                        Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out _saldo);
-                        bankkontoUmsaetze.bankkontoAbruf.endsaldo = _saldo;
+                        double endsaldo = 0;
+                        Double.TryParse(saldo, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out endsaldo);
+                        bankkontoUmsaetze.bankkontoAbruf.endsaldo = endsaldo;
                         bankkontoUmsaetze.bankkontoAbruf.hasEndsaldo = true;                        
                         bankkontoUmsaetze.bankkontoAbruf.datumBisUtc = curDate.ToString(TIMESTAMPFORMAT);
                         SerializeUmsaetze(bankkontoUmsaetze, auszugNrIst, curDate);
@@ -302,8 +301,7 @@ namespace Dorrinex.Business.ReWe.Import
         {
             if (umsaetze != null)
             {
-                string filePath = _dstFolder;
-                filePath = filePath + umsaetze.bankkonto.iban + "_" + string.Format("{0:D2}", buchDat.Month) + buchDat.Year + "_" + auszugNr + ".proto";
+                string filePath = _dstFolder + umsaetze.bankkonto.iban + "_" + string.Format("{0:D2}", buchDat.Month) + buchDat.Year + "_" + auszugNr + ".proto";
                 string xmlFilePath = _dstFolder + "\\" + umsaetze.bankkonto.iban + "_" + string.Format("{0:D2}", buchDat.Month) + buchDat.Year + "_" + auszugNr + ".xml";
                 // The IBAN comes from the input file and becomes part of the file name. If either
                 // resolved path leaves the target folder, neither file is written and the group is
@@ -315,13 +313,13 @@ namespace Dorrinex.Business.ReWe.Import
                 }
                 BankingUmsatzSerializer.Serialize(umsaetze, filePath);
 
-                System.Xml.Serialization.XmlSerializer x = new System.Xml.Serialization.XmlSerializer(umsaetze.GetType());
+                System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(umsaetze.GetType());
                 // FileMode.Create overwrites an existing file with the same name, so a second
                 // group with the same IBAN, month and number replaces the first.
                 System.IO.FileStream fs = new System.IO.FileStream(xmlFilePath, System.IO.FileMode.Create);
                 if (fs != null)
                 {
-                    x.Serialize(fs, umsaetze);
+                    xmlSerializer.Serialize(fs, umsaetze);
                     fs.Close();
                 }
             }
