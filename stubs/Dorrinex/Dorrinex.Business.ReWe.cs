@@ -28,10 +28,10 @@ namespace Dorrinex.Business.ReWe.Base
         /// <summary>
         /// Reads one PayPal fetch; invalid data throws a ProtoException.
         /// </summary>
-        public static bool Deserialize(string filePath, ref PayPalTurnovers obj)
+        public static bool Deserialize(string filePath, ref PayPalTurnovers payPalTurnovers)
         {
             using (FileStream stream = File.OpenRead(filePath))
-                obj = Serializer.Deserialize<PayPalTurnovers>(stream);
+                payPalTurnovers = Serializer.Deserialize<PayPalTurnovers>(stream);
             return true;
         }
     }
