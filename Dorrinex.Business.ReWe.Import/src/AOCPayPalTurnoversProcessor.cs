@@ -159,8 +159,7 @@ namespace Dorrinex.Business.ReWe.Import
             // Existing import files are read only when at least one new original was found.
             // Without new originals nothing is rewritten or moved, so reruns on an empty folder
             // leave the Import folder untouched.
-            bool result = false;
-            result = AnalyzeNewFiles();
+            bool result = AnalyzeNewFiles();
             if (result && _payPalTurnovers.Count > 0)
             {
                 // This has to run after AnalyzeNewFiles. It appends the already written fetches to
@@ -205,8 +204,7 @@ namespace Dorrinex.Business.ReWe.Import
             SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
             // The phrase is lowercased before hashing, so IBANs that differ only in letter case
             // produce the same key. The result is 40 uppercase hex characters with no dashes.
-            string hash = BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(phrase.ToLower()))).Replace("-", string.Empty);
-            return hash;
+            return BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(phrase.ToLower()))).Replace("-", string.Empty);
         }
 
         /// <summary>
@@ -221,18 +219,16 @@ namespace Dorrinex.Business.ReWe.Import
             // Existing import files are named "<hash>_<MMyyyy>.txt", the same key AnalyzeNewFiles
             // builds. The file name minus its extension can therefore be used directly as the
             // dictionary key.
-            string path = _payPalTurnoversRootPath;
-            path = Path.Combine(path, IMPORT);
+            string path = Path.Combine(_payPalTurnoversRootPath, IMPORT);
             this._tracer.TraceInfo("Bereits existierende Import-Files im Ordner " + path + " werden eingelesen.");
 
             if (Directory.Exists(path))
             {
                 foreach (string filePath in Directory.EnumerateFiles(path))
                 {
-                    string shortFileName = filePath;
                     // The remaining short name (the file name without its folder) is what GetKey
                     // parses.
-                    shortFileName = Path.GetFileName(shortFileName);
+                    string shortFileName = Path.GetFileName(filePath);
                     this._tracer.TraceInfo("Datei gefunden: " + shortFileName);
                     if (shortFileName.EndsWith(".txt", true, null))
                     {
@@ -264,7 +260,7 @@ namespace Dorrinex.Business.ReWe.Import
                                         int fetch = 0;
                                         int fetchCheck = 0;
                                         double balance = 0;
-                                        int ordnerNumber = 0;
+                                        int orderNumber = 0;
                                         PayPalTurnovers payPalTurnovers = null;
                                         while (!reader.EndOfStream)
                                         {
@@ -277,9 +273,9 @@ namespace Dorrinex.Business.ReWe.Import
                                             // Column 13 is filled only on ANFANGSSALDO and
                                             // ENDSALDO lines. On turnover lines TryParse fails and
                                             // leaves balance at 0.
-                                            double.TryParse(parts[13], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
+                                            double.TryParse(parts[WellknownAOCPayPalTurnoverFields.BALANCE], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out balance);
 
-                                            int.TryParse(parts[3], out fetch);
+                                            int.TryParse(parts[WellknownAOCPayPalTurnoverFields.FETCHNUMBER], out fetch);
                                             // A new fetch starts on the first line and whenever the fetch number changes
                                             // from the previous line. Lines of one fetch are
                                             // therefore expected to be contiguous, which holds for
@@ -291,8 +287,8 @@ namespace Dorrinex.Business.ReWe.Import
                                                 payPalTurnovers.bankaccount.bankCode = "PAYPAL";
                                                 payPalTurnovers.bankaccount.bic = "PAYPAL";
                                                 payPalTurnovers.bankaccount.bankingServiceProvider = 3;
-                                                payPalTurnovers.bankaccount.iban = parts[0];
-                                                payPalTurnovers.bankaccount.accountNumber = parts[0];
+                                                payPalTurnovers.bankaccount.iban = parts[WellknownAOCPayPalTurnoverFields.PAYPALACCOUNTNAME];
+                                                payPalTurnovers.bankaccount.accountNumber = parts[WellknownAOCPayPalTurnoverFields.PAYPALACCOUNTNAME];
                                                 payPalTurnovers.fetch = new Fetch();
                                                 payPalTurnovers.fetch.fetchNumber = fetch;
                                                 // Marking the fetch as EXISTING makes the writer
@@ -301,15 +297,15 @@ namespace Dorrinex.Business.ReWe.Import
                                                 // separate turnover rows in the file.
                                                 payPalTurnovers.fetch.source = SOURCEEXISTING;
                                                 payPalTurnovers.fetch.organizationId = ORGAID;
-                                                payPalTurnovers.fetch.referenceId = parts[9];
+                                                payPalTurnovers.fetch.referenceId = parts[WellknownAOCPayPalTurnoverFields.FETCHREFERENCEID];
                                                 fetchCheck = fetch;
                                                 // Order numbers restart at 0 for each fetch and
                                                 // count only real turnovers, not the balance lines.
-                                                ordnerNumber = 0;
+                                                orderNumber = 0;
                                                 listUmsaetze.Add(payPalTurnovers);
                                             }
 
-                                            string subject = parts[7];
+                                            string subject = parts[WellknownAOCPayPalTurnoverFields.PURPOSE];
                                             // Balance lines are not kept as turnovers. They are
                                             // folded back into the fetch's start and end balance
                                             // so that WriteDORRINEXUmsaetze can regenerate them
@@ -318,41 +314,41 @@ namespace Dorrinex.Business.ReWe.Import
                                             {
                                                 PayPalTurnover payPalTurnover = new PayPalTurnover();
                                                 double amount = 0;
-                                                double.TryParse(parts[5], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out amount);
+                                                double.TryParse(parts[WellknownAOCPayPalTurnoverFields.AMOUNT], NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo(GERMANCULTURE), out amount);
                                                 payPalTurnover.amount = amount;
-                                                if (parts[1].Length > 0)
+                                                if (parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC].Length > 0)
                                                 {
                                                     // Dates in the import file are German "dd.MM.yyyy".
                                                     // They are converted back to the timestamp format
                                                     // the rest of the class parses.
-                                                    DateTime bookingDate = DateTime.ParseExact(parts[1], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
+                                                    DateTime bookingDate = DateTime.ParseExact(parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
                                                     payPalTurnover.bookingDateUtc = bookingDate.ToString(TIMESTAMPFORMAT);
                                                 }
 
-                                                if (parts[2].Length > 0)
+                                                if (parts[WellknownAOCPayPalTurnoverFields.VALUEDATEUTC].Length > 0)
                                                 {
-                                                    DateTime valueDate = DateTime.ParseExact(parts[2], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
+                                                    DateTime valueDate = DateTime.ParseExact(parts[WellknownAOCPayPalTurnoverFields.VALUEDATEUTC], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE));
                                                     payPalTurnover.valueDateUtc = valueDate.ToString(TIMESTAMPFORMAT);
                                                 }
 
-                                                payPalTurnover.name = parts[4];
-                                                payPalTurnover.orderNumber = ordnerNumber++;
-                                                payPalTurnover.referenceId = parts[8];
-                                                payPalTurnover.currency = parts[6];
+                                                payPalTurnover.name = parts[WellknownAOCPayPalTurnoverFields.NAME];
+                                                payPalTurnover.orderNumber = orderNumber++;
+                                                payPalTurnover.referenceId = parts[WellknownAOCPayPalTurnoverFields.TURNOVERREFERENCEID];
+                                                payPalTurnover.currency = parts[WellknownAOCPayPalTurnoverFields.CURRENCY];
                                                 payPalTurnover.purpose = subject;
                                                 payPalTurnover.balance = balance;
                                                 payPalTurnover.hasBalance = true;
-                                                payPalTurnover.transactionCodeText = parts[11];
-                                                payPalTurnover.transactionCode = parts[10];
-                                                payPalTurnover.otherPartyAccount = parts[12];
+                                                payPalTurnover.transactionCodeText = parts[WellknownAOCPayPalTurnoverFields.TRANSACTIONCODETEXT];
+                                                payPalTurnover.transactionCode = parts[WellknownAOCPayPalTurnoverFields.TRANSACTIONCODE];
+                                                payPalTurnover.otherPartyAccount = parts[WellknownAOCPayPalTurnoverFields.OTHERPARTYACCOUNT];
                                                 payPalTurnovers.turnover.Add(payPalTurnover);
                                             }
                                             else
                                             {
                                                 string bookingDateUtc = "";
-                                                if (parts[1].Length > 0)
+                                                if (parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC].Length > 0)
                                                 {
-                                                        bookingDateUtc = DateTime.ParseExact(parts[1], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE)).ToString(TIMESTAMPFORMAT);
+                                                        bookingDateUtc = DateTime.ParseExact(parts[WellknownAOCPayPalTurnoverFields.BOOKINGDATEUTC], GERMANDATEFORMAT, new CultureInfo(GERMANCULTURE)).ToString(TIMESTAMPFORMAT);
                                                 }
 
                                                 if (subject.Equals(ANFANGSSALDO))
@@ -500,8 +496,7 @@ namespace Dorrinex.Business.ReWe.Import
         private bool AnalyzeNewFiles()
         {
             bool result = true;
-            string path = _payPalTurnoversRootPath;
-            path = Path.Combine(path, ORIGINALABRUFE);
+            string path = Path.Combine(_payPalTurnoversRootPath, ORIGINALABRUFE);
             PayPalTurnovers payPalTurnovers = null;
             if (Directory.Exists(path))
             {
@@ -519,11 +514,11 @@ namespace Dorrinex.Business.ReWe.Import
                             _originalFiles.Add(filePath);
                             if (payPalTurnovers != null)
                             {
-                                var payPalTurnover = payPalTurnovers.turnover.GetEnumerator();
-                                if (payPalTurnover.MoveNext())
+                                var turnoverEnumerator = payPalTurnovers.turnover.GetEnumerator();
+                                if (turnoverEnumerator.MoveNext())
                                 {
-                                    PayPalTurnover nextPayPalTurnover = payPalTurnover.Current;
-                                    if (nextPayPalTurnover != null)
+                                    PayPalTurnover firstPayPalTurnover = turnoverEnumerator.Current;
+                                    if (firstPayPalTurnover != null)
                                     {
                                         // The key is the SHA1 of the IBAN plus the month of the
                                         // first turnover's booking date. For example, a first
@@ -535,7 +530,7 @@ namespace Dorrinex.Business.ReWe.Import
                                         // match TIMESTAMPFORMAT exactly. Otherwise ParseExact
                                         // throws a FormatException, which the ProtoException
                                         // handler does not catch.
-                                        DateTime bookingDate = DateTime.ParseExact(nextPayPalTurnover.bookingDateUtc, TIMESTAMPFORMAT, new CultureInfo(GERMANCULTURE));
+                                        DateTime bookingDate = DateTime.ParseExact(firstPayPalTurnover.bookingDateUtc, TIMESTAMPFORMAT, new CultureInfo(GERMANCULTURE));
                                         key = key + bookingDate.ToString(MMYYYY);
                                         this._tracer.TraceInfo("Suchen einer passenden Liste für Schlüssel: " + key);
                                         List<PayPalTurnovers> listUmsaetze;
@@ -646,9 +641,8 @@ namespace Dorrinex.Business.ReWe.Import
             foreach (string filePath in this._originalFiles)
             {
                 string outputFullPath = outputPath + Path.GetFileName(filePath);
-                string fallback = this._payPalTurnoversRootPath;
-                fallback += @"Orgabrufe PayPal\";
-                outputFullPath = outputFullPath.Replace(fallback, "");
+                string originalsFolder = this._payPalTurnoversRootPath + @"Orgabrufe PayPal\";
+                outputFullPath = outputFullPath.Replace(originalsFolder, "");
                 Exception copyError = null;
                 try
                 {
