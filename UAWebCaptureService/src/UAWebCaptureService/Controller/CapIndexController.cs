@@ -328,17 +328,17 @@ namespace UAWebCaptureService.Controller
             // The rest is formatted with a fixed German culture, whatever the system culture is.
             CultureInfo ci = new System.Globalization.CultureInfo("de-DE");
 
-            double d = CalcSumRest(mainBruttoD, splitInfos);
+            double dRest = CalcSumRest(mainBruttoD, splitInfos);
 
             // The same rule as in GetUmsatz applies here: zero or a negative rest gives "H". The
             // amount is formatted with a German comma decimal, while mainBrutto is parsed with the
             // thread culture.
-            if (d > 0)
+            if (dRest > 0)
                 umsatzValues.SH = "S";
             else
                 umsatzValues.SH = "H";
 
-            umsatzValues.Umsatz = d.ToString("F02", ci);
+            umsatzValues.Umsatz = dRest.ToString("F02", ci);
 
             return umsatzValues;
         }
@@ -393,13 +393,13 @@ namespace UAWebCaptureService.Controller
 
                 double nettoD = 0.0, bruttoD = 0.0;
                 double mwstFaktor = 0.0;
-                double sum_nettoD;
+                double restD;
 
                 double umsatzD;
 
                 // The rest is computed over the splits sent by the client, before this new entry
                 // is added. It is used only to decide whether the typed amount closes that rest.
-                sum_nettoD = CalcSumRest(mainBruttoD, cpi.splitInfos);
+                restD = CalcSumRest(mainBruttoD, cpi.splitInfos);
 
                 splitInfoExt.MWST = mwstD;
                 // The VAT rate is a percentage, so 19 gives a factor of 1.19. An unparsable or
@@ -413,7 +413,7 @@ namespace UAWebCaptureService.Controller
                 // lets the last split line close the rest exactly. Otherwise the amount is taken
                 // as net and the gross is computed from it. Example: rest 238.00, umsatz 238.00,
                 // sh "S", so 238.00 is treated as brutto.
-                if (Math.Abs(sum_nettoD - nSH * umsatzD) < 0.01)
+                if (Math.Abs(restD - nSH * umsatzD) < 0.01)
                 {
                     bruttoD = umsatzD;
                     
@@ -599,15 +599,15 @@ namespace UAWebCaptureService.Controller
         {
             UmsatzValues umsatzValues = new UmsatzValues();
 
-            Double d = CalcSumRest(dMainBrutto, splitInfos);
+            Double dRest = CalcSumRest(dMainBrutto, splitInfos);
 
             // A rest of exactly zero is reported as "H", and so is any negative rest.
-            if (d > 0)
+            if (dRest > 0)
                 umsatzValues.SH = "S";
             else
                 umsatzValues.SH = "H";
 
-            umsatzValues.Umsatz = d.ToString("F02", ci);
+            umsatzValues.Umsatz = dRest.ToString("F02", ci);
 
             return umsatzValues;
         }
