@@ -301,7 +301,7 @@ namespace UAWebCaptureService.Controller
             }
 
             // This value is read but not used by this method.
-            String apnString = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
+            String customMaskFileName = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
 
             System.Console.WriteLine("===================================================================");
             foreach (DynamicColumnDefinition column in cols)
@@ -887,17 +887,17 @@ namespace UAWebCaptureService.Controller
                     // When a static custom mask is configured, a layout file from DEF_SYNC is used
                     // if that folder exists, otherwise from DEF_DATA. The file then decides which
                     // fields appear and in what order, and where they sit.
-                    String apnString = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
-                    if (!string.IsNullOrWhiteSpace(apnString))
+                    String customMaskFileName = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
+                    if (!string.IsNullOrWhiteSpace(customMaskFileName))
                     {
                         String fieldInputMaskConfigFile = string.Empty;
                         if (!string.IsNullOrEmpty(settings.BaseSystemContext.Dirs.DEF_SYNC) && Directory.Exists(settings.BaseSystemContext.Dirs.DEF_SYNC))
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, customMaskFileName);
                         }
                         else
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, customMaskFileName);
                         }
 
                         if (File.Exists(fieldInputMaskConfigFile))
@@ -911,39 +911,39 @@ namespace UAWebCaptureService.Controller
                                 string fieldName = fieldConfig.Name;
                                 // felderInfoArray stays empty for a non-invoice folder without
                                 // fields or when the mask is missing, and then nothing is found.
-                                FeldInfo fields = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
+                                FeldInfo feld = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
 
-                                if (fields == null)
+                                if (feld == null)
                                 {
                                     // The file's SH entry has no field of its own. Its right edge
                                     // widens the UMSATZ field instead, but only when UMSATZ came
                                     // earlier in tab order. The SH width is taken unscaled.
                                     if (fieldName == "SH")
                                     {
-                                        fields = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
-                                        if (fields != null)
-                                            fields.XE = fieldConfig.XE;
+                                        feld = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
+                                        if (feld != null)
+                                            feld.XE = fieldConfig.XE;
                                     }
 
                                     continue;
                                 }
 
-                                fields.ARO = docTmp.ZIELARO;
-                                fields.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
-                                fields.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
-                                fields.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
-                                fields.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
+                                feld.ARO = docTmp.ZIELARO;
+                                feld.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
+                                feld.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
+                                feld.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
+                                feld.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
 
                                 // TAG becomes the archive index key when one is set, so the client
                                 // binds values under that key.
-                                if (!string.IsNullOrWhiteSpace(fields.ArcIdxKey))
-                                    fields.TAG = fields.ArcIdxKey;
+                                if (!string.IsNullOrWhiteSpace(feld.ArcIdxKey))
+                                    feld.TAG = feld.ArcIdxKey;
                                 else
-                                    fields.TAG = fieldConfig.Name.Replace(" Splitt", "");
+                                    feld.TAG = fieldConfig.Name.Replace(" Splitt", "");
 
-                                fields.Name = fieldConfig.Label;
-                                fields.Label = fieldConfig.Label;
-                                tmpFelderList.Add(fields);
+                                feld.Name = fieldConfig.Label;
+                                feld.Label = fieldConfig.Label;
+                                tmpFelderList.Add(feld);
                             }
 
                             felderInfoArray = tmpFelderList.ToArray();
@@ -954,11 +954,11 @@ namespace UAWebCaptureService.Controller
                             // hidden. Without a custom mask at all, only the SYS_ fields are
                             // dropped and MWST stays.
                             List<FeldInfo> feldList = new List<FeldInfo>();
-                            foreach (var feldLib in felderInfoArray)
+                            foreach (var feld in felderInfoArray)
                             {
-                                if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_") && feldLib.Name.ToUpper() != "MWST")
+                                if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_") && feld.Name.ToUpper() != "MWST")
                                 {
-                                    feldList.Add(feldLib);
+                                    feldList.Add(feld);
                                 }
                             }
 
@@ -968,11 +968,11 @@ namespace UAWebCaptureService.Controller
                     else
                     {
                         List<FeldInfo> feldList = new List<FeldInfo>();
-                        foreach (var feldLib in felderInfoArray)
+                        foreach (var feld in felderInfoArray)
                         {
-                            if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_"))
+                            if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_"))
                             {
-                                feldList.Add(feldLib);
+                                feldList.Add(feld);
                             }
                         }
 
@@ -1081,17 +1081,17 @@ namespace UAWebCaptureService.Controller
                         felderInfoArray = Feld.OrderByMaskPosition(fibuMask.Felder);
                     }
 
-                    String apnString = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
-                    if (!string.IsNullOrWhiteSpace(apnString))
+                    String customMaskFileName = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
+                    if (!string.IsNullOrWhiteSpace(customMaskFileName))
                     {
                         String fieldInputMaskConfigFile = string.Empty;
                         if (!string.IsNullOrEmpty(settings.BaseSystemContext.Dirs.DEF_SYNC) && Directory.Exists(settings.BaseSystemContext.Dirs.DEF_SYNC))
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, customMaskFileName);
                         }
                         else
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, customMaskFileName);
                         }
 
                         if (File.Exists(fieldInputMaskConfigFile))
@@ -1103,35 +1103,35 @@ namespace UAWebCaptureService.Controller
                                 // The suffix is removed so that the entry matches the split mask
                                 // field's TAG.
                                 string fieldName = fieldConfig.Name.Replace(" Splitt", "");
-                                FeldInfo fields = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
+                                FeldInfo feld = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
 
-                                if (fields == null)
+                                if (feld == null)
                                 {
                                     if (fieldName == "SH")
                                     {
-                                        fields = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
-                                        if (fields != null)
-                                            fields.XE = fieldConfig.XE;
+                                        feld = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
+                                        if (feld != null)
+                                            feld.XE = fieldConfig.XE;
                                     }
 
                                     continue;
                                 }
 
-                                fields.ARO = docTmp.ZIELARO;
-                                fields.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
-                                fields.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
-                                fields.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
-                                fields.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
+                                feld.ARO = docTmp.ZIELARO;
+                                feld.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
+                                feld.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
+                                feld.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
+                                feld.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
 
-                                if (!string.IsNullOrWhiteSpace(fields.ArcIdxKey))
-                                    fields.TAG = fields.ArcIdxKey;
+                                if (!string.IsNullOrWhiteSpace(feld.ArcIdxKey))
+                                    feld.TAG = feld.ArcIdxKey;
                                 else
-                                    fields.TAG = fieldConfig.Name.Replace(" Splitt", "");
+                                    feld.TAG = fieldConfig.Name.Replace(" Splitt", "");
 
                                 // Unlike the main mask, only Name takes the label here, and Label
                                 // stays unchanged.
-                                fields.Name = fieldConfig.Label;
-                                tmpFelderList.Add(fields);
+                                feld.Name = fieldConfig.Label;
+                                tmpFelderList.Add(feld);
                             }
 
                             felderInfoArray = tmpFelderList.ToArray();
@@ -1141,11 +1141,11 @@ namespace UAWebCaptureService.Controller
                             // MWST is kept in the split mask even without the layout file, because
                             // the VAT rate is needed to calculate split entries.
                             List<FeldInfo> feldList = new List<FeldInfo>();
-                            foreach (var feldLib in felderInfoArray)
+                            foreach (var feld in felderInfoArray)
                             {
-                                if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_"))
+                                if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_"))
                                 {
-                                    feldList.Add(feldLib);
+                                    feldList.Add(feld);
                                 }
                             }
 
@@ -1155,11 +1155,11 @@ namespace UAWebCaptureService.Controller
                     else
                     {
                         List<FeldInfo> feldList = new List<FeldInfo>();
-                        foreach (var feldLib in felderInfoArray)
+                        foreach (var feld in felderInfoArray)
                         {
-                            if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_"))
+                            if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_"))
                             {
-                                feldList.Add(feldLib);
+                                feldList.Add(feld);
                             }
                         }
 
