@@ -451,16 +451,16 @@ namespace UAWebCaptureService.Controller
                 int nUKNr = -1;
                 CHelpers.SplitGKonto(cpi.gkonto, out nGkonto, out nUKNr);
 
-                bool isRechnungszustand = false;
+                bool isDorrinex = false;
 
                 if (settings.BaseSystemContext.ConContext.Fibu == Uniarchiv.Context.FIBU.DORRINEX)
-                    isRechnungszustand = true;
+                    isDorrinex = true;
                 else
-                    isRechnungszustand = false;
+                    isDorrinex = false;
 
                 // A sub-account number is kept only for DORRINEX. For every other accounting system
                 // UKNR stays unset, even if the counter-account string carries one.
-                if (!isRechnungszustand)
+                if (!isDorrinex)
                     nUKNr = -1;
 
                 splitInfoExt.GKONTO = nGkonto;
@@ -572,14 +572,14 @@ namespace UAWebCaptureService.Controller
         private string GetDescription(int mandNr, int kanzlei, int betriebNr, string gkonto, GlobalSettings settings)
         {
             int nUKNr = -1;
-            Int64 nUKSyNr = -1;
-            CHelpers.SplitGKonto(gkonto, out nUKSyNr, out nUKNr);
+            Int64 nGkonto = -1;
+            CHelpers.SplitGKonto(gkonto, out nGkonto, out nUKNr);
 
             SachKontoInfo sachkontoInfo = null;
             using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
             {
                 sqlConGlobal.Open();
-                sachkontoInfo = SachKonto.GetById(mandNr, kanzlei, (int)settings.BaseSystemContext.ConContext.Fibu, betriebNr, nUKSyNr, sqlConGlobal);
+                sachkontoInfo = SachKonto.GetById(mandNr, kanzlei, (int)settings.BaseSystemContext.ConContext.Fibu, betriebNr, nGkonto, sqlConGlobal);
             }
 
             string description = "";
@@ -681,11 +681,11 @@ namespace UAWebCaptureService.Controller
                 if (capIndexCollection.ZUGFeRD != null)
                     zugPFeRDIdxInfo = capIndexCollection.ZUGFeRD.GetInfoData();
 
-                List<CWFHistoryEntry> ls = new List<CWFHistoryEntry>();
+                List<CWFHistoryEntry> wfHistoryEntries = new List<CWFHistoryEntry>();
                 using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
                 {
                     sqlConGlobal.Open();
-                    ls.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
+                    wfHistoryEntries.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
                 }
                 
                 CapIndexInfoObjects capIdx = new CapIndexInfoObjects();
@@ -696,7 +696,7 @@ namespace UAWebCaptureService.Controller
                 capIdx.SplitInfos = splitInfos;
                 capIdx.WareneingangsInfos = wareneingangInfoArray;
                 capIdx.ZUGPFeRDIndexInfo = zugPFeRDIdxInfo;
-                capIdx.WfHistoryInfos = ls.ToArray();
+                capIdx.WfHistoryInfos = wfHistoryEntries.ToArray();
 
                 result.ResultObject = capIdx;
             }
@@ -763,11 +763,11 @@ namespace UAWebCaptureService.Controller
                     if (capIndexCollection.ZUGFeRD != null)
                         zugPFeRDInfo = capIndexCollection.ZUGFeRD.GetInfoData();
 
-                    List<CWFHistoryEntry> ls = new List<CWFHistoryEntry>();
+                    List<CWFHistoryEntry> wfHistoryEntries = new List<CWFHistoryEntry>();
                     using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
                     {
                         sqlConGlobal.Open();
-                        ls.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
+                        wfHistoryEntries.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
                     }
 
                     CapIndexInfoObjects capIdx = new CapIndexInfoObjects();
@@ -778,7 +778,7 @@ namespace UAWebCaptureService.Controller
                     capIdx.SplitInfos = splitInfos;
                     capIdx.WareneingangsInfos = wareneingangInfoArray;
                     capIdx.ZUGPFeRDIndexInfo = zugPFeRDInfo;
-                    capIdx.WfHistoryInfos = ls.ToArray();
+                    capIdx.WfHistoryInfos = wfHistoryEntries.ToArray();
 
                     capIdxs.Add(capIdx);
                 }
@@ -1008,7 +1008,7 @@ namespace UAWebCaptureService.Controller
                 // returned.
                 saveIndexResult.Result = CIndexDataHelper.UpdateIndex(DocId, idx, settings.BaseSystemContext);
                 Uniarchiv.UACommonUD.DocState docState;
-                bool rules = Uniarchiv.UACommon.ExtendedDocIndex.CapIndexCollection.PruefePflichtfelderUD(DocId, settings.BaseSystemContext, mandNr, kanzlei, betriebNr, out docState);
+                Uniarchiv.UACommon.ExtendedDocIndex.CapIndexCollection.PruefePflichtfelderUD(DocId, settings.BaseSystemContext, mandNr, kanzlei, betriebNr, out docState);
                 saveIndexResult.DocumentState = docState;
                 observableResult.ResultObject = saveIndexResult;
             }
