@@ -363,24 +363,19 @@ namespace UAWebCaptureService.Controller
                 CultureInfo ci = settings.BaseSystemContext.CurrentCultureInfo;
                 splitInfoExt = new SplitInfoExt();
 
-                int buchflag = 0;
-                string kostmenge = cpi.kostmenge;
-                string mwst = cpi.mwst;
-
                 splitInfoExt.HEFT_ID = docUID;
-                splitInfoExt.BUCHFLAG = buchflag;
-                splitInfoExt.KOSTMENGE = kostmenge;
+                splitInfoExt.BUCHFLAG = 0;
+                splitInfoExt.KOSTMENGE = cpi.kostmenge;
 
                 double mwstD = 0.0;
-                double.TryParse(mwst, out mwstD);
+                double.TryParse(cpi.mwst, out mwstD);
 
                 splitInfoExt.SH = cpi.sh;
                 // nSH is the sign of the booking. "H" gives -1, and every other value, including
                 // null or unknown text, counts as "S" with +1. NETTO and BRUTTO are stored signed,
                 // while the VIEW fields keep the unsigned amounts.
                 int nSH = 1;
-                string sSH = cpi.sh;
-                switch (sSH)	// S/H 
+                switch (cpi.sh)	// S/H 
                 {
                     case "S":
                     default:
@@ -467,7 +462,7 @@ namespace UAWebCaptureService.Controller
                 if (nUKNr != -1)
                     splitInfoExt.UKNR = nUKNr;
 
-                splitInfoExt.GKONTO_BEZ_ = cpi.gkonto_bez; ;
+                splitInfoExt.GKONTO_BEZ_ = cpi.gkonto_bez;
                 splitInfoExt.KOST1 = cpi.kost1;
                 splitInfoExt.KOST_1_BEZ_ = cpi.kost1_bez;
                 splitInfoExt.KOST2 = cpi.kost2;
