@@ -171,21 +171,21 @@ namespace UAWebCaptureService.Controller
                                 cols.Add(bruttoColumnDefinition);
 
 
-                                DynamicColumnDefinition umsatzColumnDefinition = new DynamicColumnDefinition();
-                                umsatzColumnDefinition.header = "Brutto";
-                                umsatzColumnDefinition.hidden = false;
-                                umsatzColumnDefinition.key = "BRUTTOVIEW";
-                                umsatzColumnDefinition.dataType = "number";
-                                umsatzColumnDefinition.width = init_width;
-                                cols.Add(umsatzColumnDefinition);
+                                DynamicColumnDefinition bruttoViewColumnDefinition = new DynamicColumnDefinition();
+                                bruttoViewColumnDefinition.header = "Brutto";
+                                bruttoViewColumnDefinition.hidden = false;
+                                bruttoViewColumnDefinition.key = "BRUTTOVIEW";
+                                bruttoViewColumnDefinition.dataType = "number";
+                                bruttoViewColumnDefinition.width = init_width;
+                                cols.Add(bruttoViewColumnDefinition);
 
-                                DynamicColumnDefinition netColumnDefinition = new DynamicColumnDefinition();
-                                netColumnDefinition.header = "Netto";
-                                netColumnDefinition.hidden = false;
-                                netColumnDefinition.key = "NETTOVIEW";
-                                netColumnDefinition.dataType = "number";
-                                netColumnDefinition.width = init_width;
-                                cols.Add(netColumnDefinition);
+                                DynamicColumnDefinition nettoViewColumnDefinition = new DynamicColumnDefinition();
+                                nettoViewColumnDefinition.header = "Netto";
+                                nettoViewColumnDefinition.hidden = false;
+                                nettoViewColumnDefinition.key = "NETTOVIEW";
+                                nettoViewColumnDefinition.dataType = "number";
+                                nettoViewColumnDefinition.width = init_width;
+                                cols.Add(nettoViewColumnDefinition);
 
                                 DynamicColumnDefinition shColumnDefinition = new DynamicColumnDefinition();
                                 shColumnDefinition.header = "S/H";
