@@ -763,15 +763,15 @@ namespace UAWebCaptureService.Controllers
             ObservableResult<string> obsRes = new ObservableResult<string>(false);
             obsRes.ResultObjectCollection = null;
             obsRes.Error = null;
-            string sAuthHash = Request.Headers.Authorization.Parameter;
+            string sBearerToken = Request.Headers.Authorization.Parameter;
 
             try
             {
                 UAManagement.StringResult[] tResult;
 
-                string hostAuthToken = EnvClassHelper.GetJsonSettings().hostAuth;
+                string hostAuthUri = EnvClassHelper.GetJsonSettings().hostAuth;
                 tResult = capStackAccess.DoArchiveDocuments(listTreeNodes, nNodeType, 0, nMandNr, nKanzlei,
-                    nBetriebsNr, sAuthHash, hostAuthToken, nCompleteMessageType);
+                    nBetriebsNr, sBearerToken, hostAuthUri, nCompleteMessageType);
 
                 if (tResult == null)
                 {
