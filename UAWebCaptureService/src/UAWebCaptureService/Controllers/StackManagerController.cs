@@ -88,12 +88,12 @@ namespace UAWebCaptureService.Controllers
             ObservableResult<string> obsRes = new ObservableResult<string>(false);
             try
             {
-                if (nNodeType == 2)
+                if (nNodeType == (int)NodeType.Mappe)
                 {
                     obsRes.ResultObjectCollection = capStackAccess.GetDummyStackRangeFolder(sID);
                     obsRes.Error = null;
                 }
-                else if (nNodeType == 1)
+                else if (nNodeType == (int)NodeType.Heftung)
                 {
                     obsRes.ResultObjectCollection = capStackAccess.GetDummyStackRangeDoc(sID);
                     obsRes.Error = null;
