@@ -1084,31 +1084,31 @@ namespace UAWebCaptureService.Controllers
             {
                 //Neuberechnung der MoveParameter, da ja hinter Seitenzahlen neue dazu kommen
                 bool first = true;
-                int minus = 0;
+                int prev = 0;
                 string targetID = movingMultiRequest.MovingParameters[0].TargetNodeID;
                 for (int i = 0; i < movingMultiRequest.MovingParameters.Length; i++)
                 {
                     if (first == false)
                     {
-                        minus = i - 1;
-                        if (movingMultiRequest.MovingParameters[minus].SourceNodeParentID == movingMultiRequest.MovingParameters[i].SourceNodeParentID)
+                        prev = i - 1;
+                        if (movingMultiRequest.MovingParameters[prev].SourceNodeParentID == movingMultiRequest.MovingParameters[i].SourceNodeParentID)
                         {
-                            if (movingMultiRequest.MovingParameters[minus].SourceNodeParentID != movingMultiRequest.MovingParameters[minus].TargetNodeID)
+                            if (movingMultiRequest.MovingParameters[prev].SourceNodeParentID != movingMultiRequest.MovingParameters[prev].TargetNodeID)
                             {
-                                if (movingMultiRequest.MovingParameters[minus].SourcePos < movingMultiRequest.MovingParameters[i].SourcePos)
+                                if (movingMultiRequest.MovingParameters[prev].SourcePos < movingMultiRequest.MovingParameters[i].SourcePos)
                                 {
                                     movingMultiRequest.MovingParameters[i].SourcePos -= 1;
                                 }
                             }
                             else
                             {
-                                if (movingMultiRequest.MovingParameters[minus].TargetPos > movingMultiRequest.MovingParameters[i].SourcePos)
+                                if (movingMultiRequest.MovingParameters[prev].TargetPos > movingMultiRequest.MovingParameters[i].SourcePos)
                                 {
                                     movingMultiRequest.MovingParameters[i].SourcePos -= 1;
                                 }
                                 else
                                 {
-                                    if (movingMultiRequest.MovingParameters[minus].SourcePos > movingMultiRequest.MovingParameters[i].SourcePos)
+                                    if (movingMultiRequest.MovingParameters[prev].SourcePos > movingMultiRequest.MovingParameters[i].SourcePos)
                                     {
                                         movingMultiRequest.MovingParameters[i].SourcePos += 1;
                                     }
