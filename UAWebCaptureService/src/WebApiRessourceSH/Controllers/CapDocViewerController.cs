@@ -70,12 +70,11 @@ namespace WebApiRessourceSH.Controllers
         [Route("GetDocument")]
         public DOC_BASE64 GetDocument(string docUID, int docPageFrom, int docPageCount, int thumpPageFrom, int thumpPageCount)
         {
-            DOC_BASE64 result = new DOC_BASE64();
             WebDocAccess webDocAccess = WebDocAccess.GetCapWebDocAccess(User, docUID, OAuthSettings.GetSecretIDBase64());
             if (webDocAccess == null)
                 return  new DOC_BASE64();
             else
-                return result= webDocAccess.GetDocument(docPageFrom, docPageCount, thumpPageFrom, thumpPageCount);
+                return webDocAccess.GetDocument(docPageFrom, docPageCount, thumpPageFrom, thumpPageCount);
         }
 
         [HttpGet]
@@ -96,7 +95,6 @@ namespace WebApiRessourceSH.Controllers
         [Route("GetNewAnnotation")]
         public string GetNewAnnotation(string docUID, int selectedPageIndex, string annoType, double posX, double posY, double width, double height)
         {
-            DOC_BASE64 result = new DOC_BASE64();
             WebDocAccess webDocAccess = WebDocAccess.GetCapWebDocAccess(User, docUID, OAuthSettings.GetSecretIDBase64());
 
             if (webDocAccess == null)
@@ -121,7 +119,6 @@ namespace WebApiRessourceSH.Controllers
         [Route("GetNewAnnotationByPageUid")]
         public string GetNewAnnotationByPageUID(string pageUID, string annoType, bool percentMetric, double posX, double posY, double width, double height)
         {
-            DOC_BASE64 result = new DOC_BASE64();
             WebDocAccess webDocAccess = WebDocAccess.GetCapWebDocAccessByPageUID(User, pageUID, OAuthSettings.GetSecretIDBase64());
 
             if (webDocAccess == null)
@@ -228,7 +225,6 @@ namespace WebApiRessourceSH.Controllers
             webDocAccess.Authorize(User, OAuthSettings.GetSecretIDBase64());
 
             Stream fileStream = null;
-            MemoryStream outputMemStream = new MemoryStream();
 
             string sZipFilePath = webDocAccess.GetZipFile(downloadAsZipRequest);
             string fileName = Path.GetFileName(sZipFilePath);
