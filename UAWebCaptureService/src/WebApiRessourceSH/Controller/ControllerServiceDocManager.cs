@@ -15,7 +15,7 @@ namespace WebApiRessourceSH.Controller
         /// </summary>
         public static string[] GetPageIdsFromDocumentId( OdbcConnection con, string sDocumentId )
         {
-            List<string> lstDOcPath = new List<string>();
+            List<string> lstPageIds = new List<string>();
             OdbcDataReader msR = null;
             // Any database error is handed on to the caller; the reader is closed either way.
             try
@@ -29,7 +29,7 @@ namespace WebApiRessourceSH.Controller
                 msR = pageCommand.ExecuteReader();
                 while (msR.Read())
                 {
-                    lstDOcPath.Add( msR[ "SYS_ID" ].ToString() );
+                    lstPageIds.Add( msR[ "SYS_ID" ].ToString() );
                 }
             }
             catch
@@ -42,7 +42,7 @@ namespace WebApiRessourceSH.Controller
                     msR.Close();
             }
 
-            return lstDOcPath.ToArray();
+            return lstPageIds.ToArray();
         }
 
         public string[] GetAllPages( string docUID )
@@ -71,16 +71,16 @@ namespace WebApiRessourceSH.Controller
             {
                 connection.Open();
 
-                var lstBeitragIDs = GetPageIdsFromDocumentId( connection, docUID );
+                var arrPageIds = GetPageIdsFromDocumentId( connection, docUID );
 
-                foreach (var pageIds in lstBeitragIDs)
+                foreach (var pageId in arrPageIds)
                 {
                     PageFulltextInfo pageFullTextInfo = new PageFulltextInfo();
 
                     // Read Data
                     Uniarchiv.UACommonUD.CPage page =
                         Uniarchiv.UACommonUD.CPage.GetFromId(
-                            GlobalSettings.GetGlobalSettings().BaseSystemContext, pageIds );
+                            GlobalSettings.GetGlobalSettings().BaseSystemContext, pageId );
 
                     // Pages that cannot be loaded or have no full-text file are skipped rather
                     // than ending the whole call.
