@@ -25,7 +25,7 @@ namespace WebApiRessourceSH.Controller
                         "SELECT SYS_ID FROM SYS_DMS_PAGES WHERE HEFT_ID = ? order by POS", con );
                 // A null document id is sent as an empty string, so the query runs and matches by
                 // that value instead of failing on a null parameter.
-                pageCommand.Parameters.AddWithValue( "@HEFT_ID", (object)sDocumentId ?? string.Empty );
+                pageCommand.Parameters.AddWithValue( "@HEFT_ID", sDocumentId ?? string.Empty );
                 msR = pageCommand.ExecuteReader();
                 while (msR.Read())
                 {
@@ -55,8 +55,7 @@ namespace WebApiRessourceSH.Controller
                 connection.Open();
             }
 
-            string[] sret = null;
-            return sret;
+            return null;
         }
 
         /// <summary>
