@@ -52,12 +52,12 @@ namespace UAWebCaptureService.Controller
             }
 
             List<StringKeyValuePaarInfo> vectReturn = new List<StringKeyValuePaarInfo>();
-            foreach (KeyValuePair<string, string> odbcParameter in globCUDFeldCon.GetPublicDicEnabledItems())
+            foreach (KeyValuePair<string, string> enabledField in globCUDFeldCon.GetPublicDicEnabledItems())
             {
                 vectReturn.Add(new StringKeyValuePaarInfo()
                 {
-                    DicKey = odbcParameter.Key,
-                    DicValue = odbcParameter.Value
+                    DicKey = enabledField.Key,
+                    DicValue = enabledField.Value
                 });
             }
 
