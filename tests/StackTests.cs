@@ -369,8 +369,8 @@ namespace Tests
         {
             string page = (string)Upload("", 3, F("Seite.png", Picture(700, 200, ImageFormat.Png, "Rechnung RE-4711")))[2]["ID"];
             Assert.Equal(new[] { page }, Strings(Post("startocr", new[] { page })));
-            string text = (string)Get("getpagedescriptions?sPageID=" + page)["PTXT_ID"];
-            string[] lines = File.ReadAllLines(DefData + "/Pages/" + text + ".txt");
+            string textId = (string)Get("getpagedescriptions?sPageID=" + page)["PTXT_ID"];
+            string[] lines = File.ReadAllLines(DefData + "/Pages/" + textId + ".txt");
             Assert.Equal("Rechnung RE-4711", lines[0]);
             int[] box = lines.Single(l => l.EndsWith(";Rechnung")).Split(';').Take(4).Select(int.Parse).ToArray();
             Assert.InRange(box[0], 40, 55);
