@@ -171,21 +171,21 @@ namespace UAWebCaptureService.Controller
                                 cols.Add(bruttoColumnDefinition);
 
 
-                                DynamicColumnDefinition umsatzColumnDefinition = new DynamicColumnDefinition();
-                                umsatzColumnDefinition.header = "Brutto";
-                                umsatzColumnDefinition.hidden = false;
-                                umsatzColumnDefinition.key = "BRUTTOVIEW";
-                                umsatzColumnDefinition.dataType = "number";
-                                umsatzColumnDefinition.width = init_width;
-                                cols.Add(umsatzColumnDefinition);
+                                DynamicColumnDefinition bruttoViewColumnDefinition = new DynamicColumnDefinition();
+                                bruttoViewColumnDefinition.header = "Brutto";
+                                bruttoViewColumnDefinition.hidden = false;
+                                bruttoViewColumnDefinition.key = "BRUTTOVIEW";
+                                bruttoViewColumnDefinition.dataType = "number";
+                                bruttoViewColumnDefinition.width = init_width;
+                                cols.Add(bruttoViewColumnDefinition);
 
-                                DynamicColumnDefinition netColumnDefinition = new DynamicColumnDefinition();
-                                netColumnDefinition.header = "Netto";
-                                netColumnDefinition.hidden = false;
-                                netColumnDefinition.key = "NETTOVIEW";
-                                netColumnDefinition.dataType = "number";
-                                netColumnDefinition.width = init_width;
-                                cols.Add(netColumnDefinition);
+                                DynamicColumnDefinition nettoViewColumnDefinition = new DynamicColumnDefinition();
+                                nettoViewColumnDefinition.header = "Netto";
+                                nettoViewColumnDefinition.hidden = false;
+                                nettoViewColumnDefinition.key = "NETTOVIEW";
+                                nettoViewColumnDefinition.dataType = "number";
+                                nettoViewColumnDefinition.width = init_width;
+                                cols.Add(nettoViewColumnDefinition);
 
                                 DynamicColumnDefinition shColumnDefinition = new DynamicColumnDefinition();
                                 shColumnDefinition.header = "S/H";
@@ -301,7 +301,7 @@ namespace UAWebCaptureService.Controller
             }
 
             // This value is read but not used by this method.
-            String apnString = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
+            String customMaskFileName = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
 
             System.Console.WriteLine("===================================================================");
             foreach (DynamicColumnDefinition column in cols)
@@ -328,17 +328,17 @@ namespace UAWebCaptureService.Controller
             // The rest is formatted with a fixed German culture, whatever the system culture is.
             CultureInfo ci = new System.Globalization.CultureInfo("de-DE");
 
-            double d = CalcSumRest(mainBruttoD, splitInfos);
+            double dRest = CalcSumRest(mainBruttoD, splitInfos);
 
             // The same rule as in GetUmsatz applies here: zero or a negative rest gives "H". The
             // amount is formatted with a German comma decimal, while mainBrutto is parsed with the
             // thread culture.
-            if (d > 0)
+            if (dRest > 0)
                 umsatzValues.SH = "S";
             else
                 umsatzValues.SH = "H";
 
-            umsatzValues.Umsatz = d.ToString("F02", ci);
+            umsatzValues.Umsatz = dRest.ToString("F02", ci);
 
             return umsatzValues;
         }
@@ -363,24 +363,19 @@ namespace UAWebCaptureService.Controller
                 CultureInfo ci = settings.BaseSystemContext.CurrentCultureInfo;
                 splitInfoExt = new SplitInfoExt();
 
-                int buchflag = 0;
-                string kostmenge = cpi.kostmenge;
-                string mwst = cpi.mwst;
-
                 splitInfoExt.HEFT_ID = docUID;
-                splitInfoExt.BUCHFLAG = buchflag;
-                splitInfoExt.KOSTMENGE = kostmenge;
+                splitInfoExt.BUCHFLAG = 0;
+                splitInfoExt.KOSTMENGE = cpi.kostmenge;
 
                 double mwstD = 0.0;
-                double.TryParse(mwst, out mwstD);
+                double.TryParse(cpi.mwst, out mwstD);
 
                 splitInfoExt.SH = cpi.sh;
                 // nSH is the sign of the booking. "H" gives -1, and every other value, including
                 // null or unknown text, counts as "S" with +1. NETTO and BRUTTO are stored signed,
                 // while the VIEW fields keep the unsigned amounts.
                 int nSH = 1;
-                string sSH = cpi.sh;
-                switch (sSH)	// S/H 
+                switch (cpi.sh)	// S/H 
                 {
                     case "S":
                     default:
@@ -393,13 +388,13 @@ namespace UAWebCaptureService.Controller
 
                 double nettoD = 0.0, bruttoD = 0.0;
                 double mwstFaktor = 0.0;
-                double sum_nettoD;
+                double restD;
 
                 double umsatzD;
 
                 // The rest is computed over the splits sent by the client, before this new entry
                 // is added. It is used only to decide whether the typed amount closes that rest.
-                sum_nettoD = CalcSumRest(mainBruttoD, cpi.splitInfos);
+                restD = CalcSumRest(mainBruttoD, cpi.splitInfos);
 
                 splitInfoExt.MWST = mwstD;
                 // The VAT rate is a percentage, so 19 gives a factor of 1.19. An unparsable or
@@ -413,7 +408,7 @@ namespace UAWebCaptureService.Controller
                 // lets the last split line close the rest exactly. Otherwise the amount is taken
                 // as net and the gross is computed from it. Example: rest 238.00, umsatz 238.00,
                 // sh "S", so 238.00 is treated as brutto.
-                if (Math.Abs(sum_nettoD - nSH * umsatzD) < 0.01)
+                if (Math.Abs(restD - nSH * umsatzD) < 0.01)
                 {
                     bruttoD = umsatzD;
                     
@@ -451,23 +446,23 @@ namespace UAWebCaptureService.Controller
                 int nUKNr = -1;
                 CHelpers.SplitGKonto(cpi.gkonto, out nGkonto, out nUKNr);
 
-                bool isRechnungszustand = false;
+                bool isDorrinex = false;
 
                 if (settings.BaseSystemContext.ConContext.Fibu == Uniarchiv.Context.FIBU.DORRINEX)
-                    isRechnungszustand = true;
+                    isDorrinex = true;
                 else
-                    isRechnungszustand = false;
+                    isDorrinex = false;
 
                 // A sub-account number is kept only for DORRINEX. For every other accounting system
                 // UKNR stays unset, even if the counter-account string carries one.
-                if (!isRechnungszustand)
+                if (!isDorrinex)
                     nUKNr = -1;
 
                 splitInfoExt.GKONTO = nGkonto;
                 if (nUKNr != -1)
                     splitInfoExt.UKNR = nUKNr;
 
-                splitInfoExt.GKONTO_BEZ_ = cpi.gkonto_bez; ;
+                splitInfoExt.GKONTO_BEZ_ = cpi.gkonto_bez;
                 splitInfoExt.KOST1 = cpi.kost1;
                 splitInfoExt.KOST_1_BEZ_ = cpi.kost1_bez;
                 splitInfoExt.KOST2 = cpi.kost2;
@@ -572,14 +567,14 @@ namespace UAWebCaptureService.Controller
         private string GetDescription(int mandNr, int kanzlei, int betriebNr, string gkonto, GlobalSettings settings)
         {
             int nUKNr = -1;
-            Int64 nUKSyNr = -1;
-            CHelpers.SplitGKonto(gkonto, out nUKSyNr, out nUKNr);
+            Int64 nGkonto = -1;
+            CHelpers.SplitGKonto(gkonto, out nGkonto, out nUKNr);
 
             SachKontoInfo sachkontoInfo = null;
             using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
             {
                 sqlConGlobal.Open();
-                sachkontoInfo = SachKonto.GetById(mandNr, kanzlei, (int)settings.BaseSystemContext.ConContext.Fibu, betriebNr, nUKSyNr, sqlConGlobal);
+                sachkontoInfo = SachKonto.GetById(mandNr, kanzlei, (int)settings.BaseSystemContext.ConContext.Fibu, betriebNr, nGkonto, sqlConGlobal);
             }
 
             string description = "";
@@ -599,15 +594,15 @@ namespace UAWebCaptureService.Controller
         {
             UmsatzValues umsatzValues = new UmsatzValues();
 
-            Double d = CalcSumRest(dMainBrutto, splitInfos);
+            Double dRest = CalcSumRest(dMainBrutto, splitInfos);
 
             // A rest of exactly zero is reported as "H", and so is any negative rest.
-            if (d > 0)
+            if (dRest > 0)
                 umsatzValues.SH = "S";
             else
                 umsatzValues.SH = "H";
 
-            umsatzValues.Umsatz = d.ToString("F02", ci);
+            umsatzValues.Umsatz = dRest.ToString("F02", ci);
 
             return umsatzValues;
         }
@@ -681,11 +676,11 @@ namespace UAWebCaptureService.Controller
                 if (capIndexCollection.ZUGFeRD != null)
                     zugPFeRDIdxInfo = capIndexCollection.ZUGFeRD.GetInfoData();
 
-                List<CWFHistoryEntry> ls = new List<CWFHistoryEntry>();
+                List<CWFHistoryEntry> wfHistoryEntries = new List<CWFHistoryEntry>();
                 using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
                 {
                     sqlConGlobal.Open();
-                    ls.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
+                    wfHistoryEntries.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
                 }
                 
                 CapIndexInfoObjects capIdx = new CapIndexInfoObjects();
@@ -696,7 +691,7 @@ namespace UAWebCaptureService.Controller
                 capIdx.SplitInfos = splitInfos;
                 capIdx.WareneingangsInfos = wareneingangInfoArray;
                 capIdx.ZUGPFeRDIndexInfo = zugPFeRDIdxInfo;
-                capIdx.WfHistoryInfos = ls.ToArray();
+                capIdx.WfHistoryInfos = wfHistoryEntries.ToArray();
 
                 result.ResultObject = capIdx;
             }
@@ -763,11 +758,11 @@ namespace UAWebCaptureService.Controller
                     if (capIndexCollection.ZUGFeRD != null)
                         zugPFeRDInfo = capIndexCollection.ZUGFeRD.GetInfoData();
 
-                    List<CWFHistoryEntry> ls = new List<CWFHistoryEntry>();
+                    List<CWFHistoryEntry> wfHistoryEntries = new List<CWFHistoryEntry>();
                     using (OdbcConnection sqlConGlobal = new OdbcConnection(settings.BaseSystemContext.ConContext.ConnStrUD))
                     {
                         sqlConGlobal.Open();
-                        ls.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
+                        wfHistoryEntries.AddRange(CIndexDataHelper.GetWFHistoryEntrysFromDocId(sHeftId, settings.BaseSystemContext));
                     }
 
                     CapIndexInfoObjects capIdx = new CapIndexInfoObjects();
@@ -778,7 +773,7 @@ namespace UAWebCaptureService.Controller
                     capIdx.SplitInfos = splitInfos;
                     capIdx.WareneingangsInfos = wareneingangInfoArray;
                     capIdx.ZUGPFeRDIndexInfo = zugPFeRDInfo;
-                    capIdx.WfHistoryInfos = ls.ToArray();
+                    capIdx.WfHistoryInfos = wfHistoryEntries.ToArray();
 
                     capIdxs.Add(capIdx);
                 }
@@ -887,17 +882,17 @@ namespace UAWebCaptureService.Controller
                     // When a static custom mask is configured, a layout file from DEF_SYNC is used
                     // if that folder exists, otherwise from DEF_DATA. The file then decides which
                     // fields appear and in what order, and where they sit.
-                    String apnString = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
-                    if (!string.IsNullOrWhiteSpace(apnString))
+                    String customMaskFileName = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
+                    if (!string.IsNullOrWhiteSpace(customMaskFileName))
                     {
                         String fieldInputMaskConfigFile = string.Empty;
                         if (!string.IsNullOrEmpty(settings.BaseSystemContext.Dirs.DEF_SYNC) && Directory.Exists(settings.BaseSystemContext.Dirs.DEF_SYNC))
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, customMaskFileName);
                         }
                         else
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, customMaskFileName);
                         }
 
                         if (File.Exists(fieldInputMaskConfigFile))
@@ -911,39 +906,39 @@ namespace UAWebCaptureService.Controller
                                 string fieldName = fieldConfig.Name;
                                 // felderInfoArray stays empty for a non-invoice folder without
                                 // fields or when the mask is missing, and then nothing is found.
-                                FeldInfo fields = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
+                                FeldInfo feld = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
 
-                                if (fields == null)
+                                if (feld == null)
                                 {
                                     // The file's SH entry has no field of its own. Its right edge
                                     // widens the UMSATZ field instead, but only when UMSATZ came
                                     // earlier in tab order. The SH width is taken unscaled.
                                     if (fieldName == "SH")
                                     {
-                                        fields = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
-                                        if (fields != null)
-                                            fields.XE = fieldConfig.XE;
+                                        feld = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
+                                        if (feld != null)
+                                            feld.XE = fieldConfig.XE;
                                     }
 
                                     continue;
                                 }
 
-                                fields.ARO = docTmp.ZIELARO;
-                                fields.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
-                                fields.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
-                                fields.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
-                                fields.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
+                                feld.ARO = docTmp.ZIELARO;
+                                feld.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
+                                feld.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
+                                feld.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
+                                feld.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
 
                                 // TAG becomes the archive index key when one is set, so the client
                                 // binds values under that key.
-                                if (!string.IsNullOrWhiteSpace(fields.ArcIdxKey))
-                                    fields.TAG = fields.ArcIdxKey;
+                                if (!string.IsNullOrWhiteSpace(feld.ArcIdxKey))
+                                    feld.TAG = feld.ArcIdxKey;
                                 else
-                                    fields.TAG = fieldConfig.Name.Replace(" Splitt", "");
+                                    feld.TAG = fieldConfig.Name.Replace(" Splitt", "");
 
-                                fields.Name = fieldConfig.Label;
-                                fields.Label = fieldConfig.Label;
-                                tmpFelderList.Add(fields);
+                                feld.Name = fieldConfig.Label;
+                                feld.Label = fieldConfig.Label;
+                                tmpFelderList.Add(feld);
                             }
 
                             felderInfoArray = tmpFelderList.ToArray();
@@ -954,11 +949,11 @@ namespace UAWebCaptureService.Controller
                             // hidden. Without a custom mask at all, only the SYS_ fields are
                             // dropped and MWST stays.
                             List<FeldInfo> feldList = new List<FeldInfo>();
-                            foreach (var feldLib in felderInfoArray)
+                            foreach (var feld in felderInfoArray)
                             {
-                                if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_") && feldLib.Name.ToUpper() != "MWST")
+                                if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_") && feld.Name.ToUpper() != "MWST")
                                 {
-                                    feldList.Add(feldLib);
+                                    feldList.Add(feld);
                                 }
                             }
 
@@ -968,11 +963,11 @@ namespace UAWebCaptureService.Controller
                     else
                     {
                         List<FeldInfo> feldList = new List<FeldInfo>();
-                        foreach (var feldLib in felderInfoArray)
+                        foreach (var feld in felderInfoArray)
                         {
-                            if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_"))
+                            if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_"))
                             {
-                                feldList.Add(feldLib);
+                                feldList.Add(feld);
                             }
                         }
 
@@ -1008,7 +1003,7 @@ namespace UAWebCaptureService.Controller
                 // returned.
                 saveIndexResult.Result = CIndexDataHelper.UpdateIndex(DocId, idx, settings.BaseSystemContext);
                 Uniarchiv.UACommonUD.DocState docState;
-                bool rules = Uniarchiv.UACommon.ExtendedDocIndex.CapIndexCollection.PruefePflichtfelderUD(DocId, settings.BaseSystemContext, mandNr, kanzlei, betriebNr, out docState);
+                Uniarchiv.UACommon.ExtendedDocIndex.CapIndexCollection.PruefePflichtfelderUD(DocId, settings.BaseSystemContext, mandNr, kanzlei, betriebNr, out docState);
                 saveIndexResult.DocumentState = docState;
                 observableResult.ResultObject = saveIndexResult;
             }
@@ -1081,17 +1076,17 @@ namespace UAWebCaptureService.Controller
                         felderInfoArray = Feld.OrderByMaskPosition(fibuMask.Felder);
                     }
 
-                    String apnString = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
-                    if (!string.IsNullOrWhiteSpace(apnString))
+                    String customMaskFileName = SystemContextVarHelper.GetCHAR_WERTFromKey("StaticCustomMask", settings.BaseSystemContext.ConContext.ConnStrUD);
+                    if (!string.IsNullOrWhiteSpace(customMaskFileName))
                     {
                         String fieldInputMaskConfigFile = string.Empty;
                         if (!string.IsNullOrEmpty(settings.BaseSystemContext.Dirs.DEF_SYNC) && Directory.Exists(settings.BaseSystemContext.Dirs.DEF_SYNC))
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_SYNC, customMaskFileName);
                         }
                         else
                         {
-                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, apnString);
+                            fieldInputMaskConfigFile = Path.Combine(settings.BaseSystemContext.Dirs.DEF_DATA, customMaskFileName);
                         }
 
                         if (File.Exists(fieldInputMaskConfigFile))
@@ -1103,35 +1098,35 @@ namespace UAWebCaptureService.Controller
                                 // The suffix is removed so that the entry matches the split mask
                                 // field's TAG.
                                 string fieldName = fieldConfig.Name.Replace(" Splitt", "");
-                                FeldInfo fields = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
+                                FeldInfo feld = felderInfoArray.Where(c => c.TAG == fieldName).FirstOrDefault();
 
-                                if (fields == null)
+                                if (feld == null)
                                 {
                                     if (fieldName == "SH")
                                     {
-                                        fields = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
-                                        if (fields != null)
-                                            fields.XE = fieldConfig.XE;
+                                        feld = tmpFelderList.Where(c => c.TAG.ToUpper() == "UMSATZ").FirstOrDefault();
+                                        if (feld != null)
+                                            feld.XE = fieldConfig.XE;
                                     }
 
                                     continue;
                                 }
 
-                                fields.ARO = docTmp.ZIELARO;
-                                fields.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
-                                fields.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
-                                fields.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
-                                fields.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
+                                feld.ARO = docTmp.ZIELARO;
+                                feld.XA = (int)(fieldConfig.XA * 1.2 - (1.2 - 1.0) * 10);
+                                feld.XE = (int)(fieldConfig.XE * 1.2 - (1.2 - 1.0) * 10);
+                                feld.YA = (int)(fieldConfig.YA * 1.0 - 0.0 * 2);
+                                feld.YE = (int)(fieldConfig.YE * 1.0 - 0.0 * 2);
 
-                                if (!string.IsNullOrWhiteSpace(fields.ArcIdxKey))
-                                    fields.TAG = fields.ArcIdxKey;
+                                if (!string.IsNullOrWhiteSpace(feld.ArcIdxKey))
+                                    feld.TAG = feld.ArcIdxKey;
                                 else
-                                    fields.TAG = fieldConfig.Name.Replace(" Splitt", "");
+                                    feld.TAG = fieldConfig.Name.Replace(" Splitt", "");
 
                                 // Unlike the main mask, only Name takes the label here, and Label
                                 // stays unchanged.
-                                fields.Name = fieldConfig.Label;
-                                tmpFelderList.Add(fields);
+                                feld.Name = fieldConfig.Label;
+                                tmpFelderList.Add(feld);
                             }
 
                             felderInfoArray = tmpFelderList.ToArray();
@@ -1141,11 +1136,11 @@ namespace UAWebCaptureService.Controller
                             // MWST is kept in the split mask even without the layout file, because
                             // the VAT rate is needed to calculate split entries.
                             List<FeldInfo> feldList = new List<FeldInfo>();
-                            foreach (var feldLib in felderInfoArray)
+                            foreach (var feld in felderInfoArray)
                             {
-                                if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_"))
+                                if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_"))
                                 {
-                                    feldList.Add(feldLib);
+                                    feldList.Add(feld);
                                 }
                             }
 
@@ -1155,11 +1150,11 @@ namespace UAWebCaptureService.Controller
                     else
                     {
                         List<FeldInfo> feldList = new List<FeldInfo>();
-                        foreach (var feldLib in felderInfoArray)
+                        foreach (var feld in felderInfoArray)
                         {
-                            if (!feldLib.Name.Contains("SYS_STRING_") && !feldLib.Name.Contains("SYS_DATUM_"))
+                            if (!feld.Name.Contains("SYS_STRING_") && !feld.Name.Contains("SYS_DATUM_"))
                             {
-                                feldList.Add(feldLib);
+                                feldList.Add(feld);
                             }
                         }
 
