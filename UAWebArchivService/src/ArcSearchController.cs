@@ -616,7 +616,7 @@ namespace UAWebArchivService
       var oResult = new ObservableResult<SEARCH_FIELD[]>(true);//return oject
 
       var m_Settings = GlobalSettings.GetGlobalSettings();
-      OdbcConnection oativmConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD);
+      OdbcConnection oConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD);
 
       string m_nonImagedFields = @"
 SELECT distinct NAME, ART     
@@ -659,11 +659,11 @@ order by NAME
         }
 
 
-        oativmConnection =
+        oConnection =
           new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD);
 
-        OdbcCommand nonImagedFieldsCommand = new OdbcCommand(m_nonImagedFields, oativmConnection);
-        oativmConnection.Open();
+        OdbcCommand nonImagedFieldsCommand = new OdbcCommand(m_nonImagedFields, oConnection);
+        oConnection.Open();
         m_NonImagedFieldsReader = nonImagedFieldsCommand.ExecuteReader();
 
         while (m_NonImagedFieldsReader.Read())
@@ -709,8 +709,8 @@ order by NAME
       {
         if (m_NonImagedFieldsReader != null)
           m_NonImagedFieldsReader.Close();
-        if (oativmConnection != null && oativmConnection.State != ConnectionState.Closed)
-          oativmConnection.Close();
+        if (oConnection != null && oConnection.State != ConnectionState.Closed)
+          oConnection.Close();
       }
 
       oResult.ResultObject = m_SearchFields.ToArray();
@@ -739,21 +739,21 @@ order by NAME
         result.ResultObject = false;
         return Ok(result);
       }
-      OdbcConnection oativmConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD);
+      OdbcConnection oConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD);
 
       string m_SearchDeleteQuery = "DELETE FROM {0} WHERE MASKNAME = ? AND KUERZEL= ?";
       const string m_SearchFieldsInsertQuery = "INSERT INTO SYS_SUCHMASKE (MASKNAME,KUERZEL,FELDNAME,POS,VALUE,IST_DATUM,IST_COMBOBOX, IST_BAUM) values(?,?,?,?,?,?,?,?);";
       const string m_DisplayFieldsInsertQuery = "INSERT INTO SYS_ANZEIGEMASKE (MASKNAME,KUERZEL,FELDNAME,POS) values(?,?,?,?)";
 
-      var m_query = new OdbcCommand(String.Format(m_SearchDeleteQuery, "SYS_SUCHMASKE"), oativmConnection);
+      var m_query = new OdbcCommand(String.Format(m_SearchDeleteQuery, "SYS_SUCHMASKE"), oConnection);
       try
       {
 
-        oativmConnection.Open();
+        oConnection.Open();
 
         if (!string.Equals(owner, User.Identity.Name, StringComparison.OrdinalIgnoreCase))
         {
-          var isAdmin = Gruppe.GetByUser(User.Identity.Name, false, oativmConnection).Result
+          var isAdmin = Gruppe.GetByUser(User.Identity.Name, false, oConnection).Result
             .Where(c => c.NAME.ToUpper() == "ADMINISTRATOREN")
             .FirstOrDefault() != null;
           if (!isAdmin)
@@ -763,7 +763,7 @@ order by NAME
           }
         }
 
-        m_query.Transaction = oativmConnection.BeginTransaction();
+        m_query.Transaction = oConnection.BeginTransaction();
         m_query.Parameters.Clear();
         m_query.Parameters.AddWithValue("", searchMaskDefinition.MaskName);
         m_query.Parameters.AddWithValue("", owner);
@@ -815,8 +815,8 @@ order by NAME
       }
       finally
       {
-        if (oativmConnection != null && oativmConnection.State != ConnectionState.Closed)
-          oativmConnection.Close();
+        if (oConnection != null && oConnection.State != ConnectionState.Closed)
+          oConnection.Close();
       }
 
       result.ResultObject = true;
@@ -847,10 +847,10 @@ order by NAME
         return false;
       }
 
-      using (var oativmConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD))
+      using (var oConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD))
       {
-        oativmConnection.Open();
-        if (Gruppe.GetByUser(User.Identity.Name, false, oativmConnection).Result
+        oConnection.Open();
+        if (Gruppe.GetByUser(User.Identity.Name, false, oConnection).Result
             .Where(c => c.NAME.ToUpper() == "ADMINISTRATOREN")
             .FirstOrDefault() == null)
         {
@@ -869,7 +869,7 @@ order by NAME
 
         const string searchDeleteQuery = "DELETE FROM {0} WHERE MASKNAME =? and KUERZEL = ?;";
 
-        var query = new OdbcCommand(String.Format(searchDeleteQuery, "SYS_SUCHMASKE"), oativmConnection);
+        var query = new OdbcCommand(String.Format(searchDeleteQuery, "SYS_SUCHMASKE"), oConnection);
 
         try
         {
@@ -906,11 +906,11 @@ order by NAME
       var m_Settings = GlobalSettings.GetGlobalSettings();
 
       var result = new ObservableResult<BoolResult>(false);
-      using (var oativmConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD))
+      using (var oConnection = new OdbcConnection(m_Settings.BaseSystemContext.ConContext.ConnStrUD))
       {
-        oativmConnection.Open();
+        oConnection.Open();
 
-        var isAdmin = Gruppe.GetByUser(User.Identity.Name, false, oativmConnection)
+        var isAdmin = Gruppe.GetByUser(User.Identity.Name, false, oConnection)
         .Result
                         .Where(c => c.NAME.ToUpper() == "ADMINISTRATOREN")
                         .FirstOrDefault();
