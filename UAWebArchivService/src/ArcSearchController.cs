@@ -44,15 +44,15 @@ namespace UAWebArchivService
       var m_Params = Request.GetQueryNameValuePairs();
       var pageIndex = 0;
       var pageSize = 0;
-      var msg = m_Params.FirstOrDefault(f => f.Key == "pageIndex");
-      if (!string.IsNullOrEmpty(msg.Value))
+      var paging_param = m_Params.FirstOrDefault(f => f.Key == "pageIndex");
+      if (!string.IsNullOrEmpty(paging_param.Value))
       {
-        int.TryParse(msg.Value, out pageIndex);
+        int.TryParse(paging_param.Value, out pageIndex);
       }
-      msg = m_Params.FirstOrDefault(f => f.Key == "pageSize");
-      if (!string.IsNullOrEmpty(msg.Value))
+      paging_param = m_Params.FirstOrDefault(f => f.Key == "pageSize");
+      if (!string.IsNullOrEmpty(paging_param.Value))
       {
-        int.TryParse(msg.Value, out pageSize);
+        int.TryParse(paging_param.Value, out pageSize);
       }
 
       var from_row = pageIndex * pageSize;
@@ -71,8 +71,8 @@ namespace UAWebArchivService
       var m_QueryUserMaskeSetings = new Dictionary<string, string>();
       if (!string.IsNullOrEmpty(filter))
       {
-        byte[] m_QUerydata = Convert.FromBase64String(Uri.UnescapeDataString(filter));
-        string m_Data = Encoding.Default.GetString(m_QUerydata);
+        byte[] m_QueryData = Convert.FromBase64String(Uri.UnescapeDataString(filter));
+        string m_Data = Encoding.Default.GetString(m_QueryData);
 
         var jSonSettings = m_Data.Replace(@"_dicKey", "DicKey").Replace("_dicValue", "DicValue");
         var jqSetting = JsonConvert.DeserializeObject<StringKeyValuePaarInfo[]>(jSonSettings);
@@ -86,8 +86,8 @@ namespace UAWebArchivService
       List<string> m_visCols = new List<string>();
       if (!string.IsNullOrEmpty(vt_cols))
       {
-        byte[] m_QUerydata = Convert.FromBase64String(Uri.UnescapeDataString(vt_cols));
-        string m_Data = Encoding.Default.GetString(m_QUerydata);
+        byte[] m_QueryData = Convert.FromBase64String(Uri.UnescapeDataString(vt_cols));
+        string m_Data = Encoding.Default.GetString(m_QueryData);
 
         m_visCols = JsonConvert.DeserializeObject<List<string>>(m_Data);
       }
@@ -274,8 +274,8 @@ namespace UAWebArchivService
       var m_QueryUserMaskeSetings = new Dictionary<string, string>();
       if (!string.IsNullOrEmpty(filter))
       {
-        byte[] m_QUerydata = Convert.FromBase64String(filter);
-        string m_Data = Encoding.Default.GetString(m_QUerydata);
+        byte[] m_QueryData = Convert.FromBase64String(filter);
+        string m_Data = Encoding.Default.GetString(m_QueryData);
 
         var jSonSettings = m_Data.Replace(@"_dicKey", "DicKey").Replace("_dicValue", "DicValue");
         var jqSetting = JsonConvert.DeserializeObject<StringKeyValuePaarInfo[]>(jSonSettings);
